@@ -1060,5 +1060,167 @@ namespace ValheimAxiom.Studio.Selection
             float yMax = Mathf.Max(a.y, b.y);
             return Rect.MinMaxRect(xMin, yMin, xMax, yMax);
         }
+
+        private void CollectTargetsInScreenRectangle(Camera camera, Rect screenRect, List<HoverTarget> results, bool throughDepth)
+        {
+            CollectTargetsInScreenRectangle(camera, screenRect, results, throughDepth, DragSelectSampleStepPixels, DragSelectMaxColumns, DragSelectMaxRows);
+        }
+
+        /// <summary>
+        /// Casts one selection ray through each point of a grid laid over the rectangle, edges
+        /// included, about stepPixels apart and capped at maxColumns x maxRows. On the visible
+        /// surface a ray takes only the target a click there would take; through depth it takes
+        /// every target along it, nearest first.
+        /// </summary>
+        private void CollectTargetsInScreenRectangle(Camera camera, Rect screenRect, List<HoverTarget> results, bool throughDepth, float stepPixels, int maxColumns, int maxRows)
+        {
+            if (results == null)
+            {
+                return;
+            }
+
+            results.Clear();
+            if (camera == null)
+            {
+                return;
+            }
+
+            int columns = Mathf.Clamp(Mathf.CeilToInt(screenRect.width / stepPixels) + 1, 2, maxColumns);
+            int rows = Mathf.Clamp(Mathf.CeilToInt(screenRect.height / stepPixels) + 1, 2, maxRows);
+            for (int row = 0; row < rows; row++)
+            {
+                float y = Mathf.Lerp(screenRect.yMin, screenRect.yMax, row / (float)(rows - 1));
+                for (int column = 0; column < columns; column++)
+                {
+                    float x = Mathf.Lerp(screenRect.xMin, screenRect.xMax, column / (float)(columns - 1));
+                    int hitCount = RaycastNonAllocGrowing(camera.ScreenPointToRay(new Vector3(x, y, 0f)));
+                    if (hitCount <= 0)
+                    {
+                        continue;
+                    }
+
+                    if (!throughDepth)
+                    {
+                        HoverTarget nearest;
+                        if (PickClosestTarget(_hits, hitCount, out nearest, false) && IsSelectableTarget(nearest))
+                        {
+                            AddUniqueDragTarget(results, nearest);
+                        }
+
+                        continue;
+                    }
+
+                    int ordered = Mathf.Min(hitCount, _hitOrder.Length);
+                    for (int i = 0; i < ordered; i++)
+                    {
+                        _hitOrder[i] = i;
+                    }
+
+                    System.Array.Sort(_hitOrder, 0, ordered, _hitDistanceComparer.With(_hits));
+                    for (int i = 0; i < ordered; i++)
+                    {
+                        Collider hitCollider = _hits[_hitOrder[i]].collider;
+                        if (hitCollider == null || hitCollider.isTrigger || IsSoftDeletedObject(hitCollider.gameObject) || IsMoveGizmoObject(hitCollider.gameObject))
+                        {
+                            continue;
+                        }
+
+                        HoverTarget candidate = GetCachedTargetFromCollider(hitCollider);
+                        if (!IsHighlightableCandidate(candidate) || !IsSelectableTarget(candidate) || ShouldRaycastIgnorePlacementBlocker(candidate, false))
+                        {
+                            continue;
+                        }
+
+                        AddUniqueDragTarget(results, candidate);
+                    }
+                }
+            }
+        }
+
+        private static void AddUniqueDragTarget(List<HoverTarget> targets, HoverTarget target)
+        {
+            if (targets == null || !target.IsValid || targets.Contains(target))
+            {
+                return;
+            }
+
+            targets.Add(target);
+        }
+
+        /// <summary>
+        /// Highlights what the drag rectangle would select, on a coarser grid than the final
+        /// selection and at most every DragPreviewRefreshSeconds. Targets that left the rectangle
+        /// lose the preview highlight unless they are selected.
+        /// </summary>
+        private void UpdateDragSelectionPreview(Camera camera, Vector3 startMouse, Vector3 currentMouse)
+        {
+            if (camera == null || Time.unscaledTime < _nextDragPreviewTime)
+            {
+                return;
+            }
+
+            _nextDragPreviewTime = Time.unscaledTime + DragPreviewRefreshSeconds;
+            _dragSelectionBuffer.Clear();
+            CollectTargetsInScreenRectangle(camera, MakeScreenRect(startMouse, currentMouse), _dragSelectionBuffer, _dragSelectionThroughDepth, DragPreviewSampleStepPixels, DragPreviewMaxColumns, DragPreviewMaxRows);
+
+            for (int i = _dragPreviewTargets.Count - 1; i >= 0; i--)
+            {
+                HoverTarget previewed = _dragPreviewTargets[i];
+                if (_dragSelectionBuffer.Contains(previewed))
+                {
+                    continue;
+                }
+
+                if (previewed.IsValid && !IsSelected(previewed))
+                {
+                    RemoveHighlight(previewed);
+                    _selectionHighlightRefreshedAt.Remove(previewed.GameObject.GetInstanceID());
+                }
+
+                _dragPreviewTargets.RemoveAt(i);
+            }
+
+            for (int i = 0; i < _dragSelectionBuffer.Count && _dragPreviewTargets.Count < DragPreviewGlowMaxTargets; i++)
+            {
+                HoverTarget candidate = _dragSelectionBuffer[i];
+                if (_dragPreviewTargets.Contains(candidate))
+                {
+                    continue;
+                }
+
+                if (!IsSelected(candidate))
+                {
+                    ApplyHighlight(candidate);
+                }
+
+                _dragPreviewTargets.Add(candidate);
+            }
+        }
+
+        /// <summary>
+        /// Takes the preview highlight off every previewed target that is not selected. Cheap when
+        /// nothing is previewed, since callers run it every frame while selection is blocked.
+        /// </summary>
+        private void ClearDragPreviewVisuals()
+        {
+            if (_dragPreviewTargets.Count == 0)
+            {
+                return;
+            }
+
+            for (int i = 0; i < _dragPreviewTargets.Count; i++)
+            {
+                HoverTarget previewed = _dragPreviewTargets[i];
+                if (!previewed.IsValid || IsSelected(previewed))
+                {
+                    continue;
+                }
+
+                RemoveHighlight(previewed);
+                _selectionHighlightRefreshedAt.Remove(previewed.GameObject.GetInstanceID());
+            }
+
+            _dragPreviewTargets.Clear();
+        }
     }
 }

@@ -144,6 +144,171 @@ namespace ValheimAxiom.Studio.Selection
             RefreshSelection();
         }
 
+        /// <summary>
+        /// A left press on an arrow of the move gizmo starts an axis drag; while it runs, the
+        /// held button moves the selection and the release commits it. Returns true whenever the
+        /// gizmo took the input.
+        /// </summary>
+        private bool HandleMoveGizmoInput(Camera camera)
+        {
+            if (_moveDragging)
+            {
+                if (Input.GetMouseButtonUp(0))
+                {
+                    EndMoveDrag(true);
+                    return true;
+                }
+
+                if (Input.GetMouseButton(0))
+                {
+                    UpdateMoveDrag(camera);
+                    return true;
+                }
+
+                // A release that never arrived as an up event, such as with focus lost, still
+                // commits, so the drag never stays stuck on.
+                EndMoveDrag(true);
+                return true;
+            }
+
+            if (_toolMode != StudioToolMode.Move || _rotationMode || camera == null || _selectedTargets.Count == 0)
+            {
+                return false;
+            }
+
+            if (!Input.GetMouseButtonDown(0) || IsPointerBlockedByUi())
+            {
+                return false;
+            }
+
+            MoveAxis axis;
+            if (!TryPickMoveAxis(camera, out axis))
+            {
+                return false;
+            }
+
+            return BeginMoveDrag(axis, camera);
+        }
+
+        /// <summary>
+        /// The drag plane contains the axis and faces the camera as far as it can, so the cursor
+        /// ray meets it at a usable angle; travel is later projected onto the axis. Snap targets and
+        /// the selection's own snap points are gathered once, at the start.
+        /// </summary>
+        private bool BeginMoveDrag(MoveAxis axis, Camera camera)
+        {
+            _moveDragStartStates.Clear();
+            CaptureMoveStartStates(_moveDragStartStates);
+            if (_moveDragStartStates.Count == 0)
+            {
+                return false;
+            }
+
+            Vector3 axisVector = GetDirectMoveAxisVector(axis, camera);
+            Vector3 anchor = _moveGizmoRoot != null ? _moveGizmoRoot.transform.position : GetSelectionCenter();
+            Vector3 normal = Vector3.Cross(axisVector, Vector3.Cross(camera.transform.forward, axisVector));
+            if (normal.sqrMagnitude < 0.0001f)
+            {
+                normal = camera.transform.forward;
+            }
+
+            _moveDragPlane = new Plane(normal.normalized, anchor);
+            Ray ray = camera.ScreenPointToRay(Input.mousePosition);
+            float enter;
+            if (!_moveDragPlane.Raycast(ray, out enter))
+            {
+                _moveDragStartStates.Clear();
+                return false;
+            }
+
+            _moveDragStartWorldPoint = ray.GetPoint(enter);
+            _moveDragStartCenter = GetSelectionCenter();
+            _moveDragHasStartBounds = TryGetSelectionBoundsFromMoveStates(_moveDragStartStates, out _moveDragStartSelectionBounds);
+            RefreshMoveSnapTargets(_moveDragStartCenter);
+            _moveDragSourceSnapOffsets.Clear();
+            for (int i = 0; i < _moveDragStartStates.Count; i++)
+            {
+                MoveObjectState state = _moveDragStartStates[i];
+                if (state == null || state.GameObject == null)
+                {
+                    continue;
+                }
+
+                _sourceSnapScratchPoints.Clear();
+                CollectPieceSnapPoints(state.GameObject, _sourceSnapScratchPoints);
+                for (int p = 0; p < _sourceSnapScratchPoints.Count; p++)
+                {
+                    AddUniqueVector(_moveDragSourceSnapOffsets, _sourceSnapScratchPoints[p] - _moveDragStartCenter);
+                }
+            }
+
+            _activeMoveAxis = axis;
+            _moveDragging = true;
+            HighlightMoveGizmoAxis(axis);
+            LogClick("Move: dragging " + axis + " arrow.");
+            return true;
+        }
+
+        /// <summary>
+        /// Shifts the drag delta along the axis so that one of the selection's snap points lands on
+        /// a target snap point within MoveSnapDistance. The pair must also lie within that distance
+        /// sideways. On false snappedDelta is the unchanged delta.
+        /// </summary>
+        private bool TryApplyMoveDragPointSnap(Vector3 delta, Vector3 axisVector, out Vector3 snappedDelta)
+        {
+            snappedDelta = delta;
+            if (!IsMoveSnapAxisEnabled(_activeMoveAxis) || _moveSnapTargets.Count == 0 || _moveDragSourceSnapOffsets.Count == 0 || axisVector.sqrMagnitude < 0.0001f)
+            {
+                return false;
+            }
+
+            axisVector.Normalize();
+            Vector3 currentCenter = _moveDragStartCenter + delta;
+            float bestDistance = MoveSnapDistance;
+            float bestDelta = 0f;
+            bool found = false;
+            for (int ti = 0; ti < _moveSnapTargets.Count; ti++)
+            {
+                MoveSnapTarget target = _moveSnapTargets[ti];
+                if (target == null || target.GameObject == null || target.SnapPoints == null)
+                {
+                    continue;
+                }
+
+                for (int pi = 0; pi < target.SnapPoints.Count; pi++)
+                {
+                    Vector3 point = target.SnapPoints[pi];
+                    for (int si = 0; si < _moveDragSourceSnapOffsets.Count; si++)
+                    {
+                        Vector3 sourcePoint = currentCenter + _moveDragSourceSnapOffsets[si];
+                        float signed = Vector3.Dot(point - sourcePoint, axisVector);
+                        float absolute = Mathf.Abs(signed);
+                        if (absolute >= bestDistance)
+                        {
+                            continue;
+                        }
+
+                        if (((sourcePoint + axisVector * signed) - point).magnitude > MoveSnapDistance)
+                        {
+                            continue;
+                        }
+
+                        bestDistance = absolute;
+                        bestDelta = signed;
+                        found = true;
+                    }
+                }
+            }
+
+            if (!found)
+            {
+                return false;
+            }
+
+            snappedDelta = delta + axisVector * bestDelta;
+            return true;
+        }
+
         private bool HandleDirectMoveInput(Camera camera)
         {
             if (camera == null)

@@ -1131,6 +1131,37 @@ namespace ValheimAxiom.Studio.Selection
             EnsureDirectMoveSourceSnapIndexValid();
         }
 
+        /// <summary>
+        /// The selection's source snap points in world space for the number markers, with the
+        /// active one flagged. During a move they follow the moved objects. Built at most once a
+        /// frame; the same array is handed out again within the frame.
+        /// </summary>
+        public SourceSnapInfo[] GetDirectMoveSourceSnapInfos()
+        {
+            if (_lastSnapInfosFrame == Time.frameCount)
+            {
+                return _cachedDirectMoveSourceSnapInfos;
+            }
+
+            _lastSnapInfosFrame = Time.frameCount;
+            EnsureSourceSnapCacheForUi();
+            int count = _directMoveSourceSnapOffsets.Count;
+            Vector3 center = _directMoveStartCenter + _directMoveCurrentDelta;
+            if (_cachedDirectMoveSourceSnapInfos.Length != count)
+            {
+                _cachedDirectMoveSourceSnapInfos = new SourceSnapInfo[count];
+            }
+
+            for (int i = 0; i < count; i++)
+            {
+                _cachedDirectMoveSourceSnapInfos[i].Index = i;
+                _cachedDirectMoveSourceSnapInfos[i].WorldPosition = center + _directMoveSourceSnapOffsets[i];
+                _cachedDirectMoveSourceSnapInfos[i].Active = i == _directMoveSourceSnapIndex;
+            }
+
+            return _cachedDirectMoveSourceSnapInfos;
+        }
+
         private void CycleSourceSnapForUi(int direction)
         {
             // Camera.main is used when the editor has no active camera.

@@ -10,8 +10,6 @@ using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using ValheimAxiom.Core;
-using ValheimAxiom.Selection;
-using ZdoBlueprints = ValheimAxiom.Placement.Blueprints;
 
 namespace ValheimAxiom.Studio.Selection
 {
@@ -380,7 +378,7 @@ namespace ValheimAxiom.Studio.Selection
         /// whose own history is empty, or whose move batch has no live objects left, are discarded
         /// and the next older entry is tried.
         /// </summary>
-        private void UndoLastAction()
+        public void UndoLastDelete()
         {
             while (_undoActionStack.Count > 0)
             {
@@ -559,7 +557,7 @@ namespace ValheimAxiom.Studio.Selection
                 ".");
         }
 
-        private void RedoLastAction()
+        public void RedoLastUndo()
         {
             while (_redoActionStack.Count > 0)
             {

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using ValheimAxiom.Core;
-using ValheimAxiom.Studio.EditorItems;
-using ValheimAxiom.Studio.Tools;
-using ValheimAxiom.UI.Shared;
 using ValheimAxiom.UI.Studio;
 
 namespace ValheimAxiom.Studio.Selection
@@ -583,6 +580,12 @@ namespace ValheimAxiom.Studio.Selection
             if (GetUndoShortcutDown())
             {
                 UndoLastDelete();
+                return;
+            }
+
+            if (StudioShortcutBindings.IsShortcutDown("Redo"))
+            {
+                RedoLastUndo();
                 return;
             }
 

@@ -1033,6 +1033,22 @@ namespace ValheimAxiom.Studio.Selection
         }
 
         /// <summary>
+        /// Repairs every selected object fully; the shared id set keeps a piece selected twice
+        /// (or through a child) from being counted twice.
+        /// </summary>
+        public int RepairSelectedObjectsFully()
+        {
+            HashSet<int> repairedIds = new HashSet<int>();
+            int repaired = 0;
+            for (int i = 0; i < _selectedTargets.Count; i++)
+            {
+                repaired += RepairWearNTearsOnObjectFully(_selectedTargets[i].GameObject, repairedIds);
+            }
+
+            return repaired;
+        }
+
+        /// <summary>
         /// Repairs each WearNTear once per shared id set, counting only successful repairs. A null
         /// set disables the check for duplicates.
         /// </summary>

@@ -2,12 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using ValheimAxiom.Core;
-using ValheimAxiom.Studio.Snap;
-using ValheimAxiom.Studio.UI;
 
 namespace ValheimAxiom.Studio.Selection
 {

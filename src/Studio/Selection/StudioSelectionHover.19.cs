@@ -901,7 +901,7 @@ namespace ValheimAxiom.Studio.Selection
         /// Maps the German mode labels (Klar, Nebel, Regen) to environment names. Any other mode
         /// gives an empty string, which ForceEditorEnvironment treats as "force nothing".
         /// </summary>
-        private static string GetEditorEnvironmentNameForWeather(string mode)
+        internal static string GetEditorEnvironmentNameForWeather(string mode)
         {
             if (string.Equals(mode, "Klar", StringComparison.OrdinalIgnoreCase))
             {

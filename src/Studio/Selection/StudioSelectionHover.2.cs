@@ -5,21 +5,8 @@ using System.Text;
 using BepInEx;
 using UnityEngine;
 using ValheimAxiom.Core;
-using ValheimAxiom.BuildMenu;
-using ValheimAxiom.Hammer;
-#if NO_PLANBUILD
-using ValheimAxiom.PlanBuildStub;
-#else
-using PlanBuild.Plans;
-using PlanBuild.Blueprints;
-#endif
-using ValheimAxiom.Shared;
-using ValheimAxiom.CreatureSpawner;
 using ValheimAxiom.Studio.Selection;
-using ValheimAxiom.UI.Core;
-using ValheimAxiom.UI.Panels;
 using ValheimAxiom.UI.Studio;
-using ValheimAxiom.UI.Controls;
 using Object = UnityEngine.Object;
 
 namespace ValheimAxiom.Studio.Selection
@@ -53,7 +40,7 @@ namespace ValheimAxiom.Studio.Selection
                 Instance.EndDirectMove(false);
 
             if (wasBuildMovePending)
-                Instance.CancelActiveBuildMoveObject(restoreOriginalTransform: true, forceRemovePlacement: true);
+                Instance.CancelActiveBuildMoveObject(true, true);
             else if (hadRepeatPlacement || hadPasteMove)
             {
                 Instance.FastDeleteSelectedStagedObjectsNoUndo(pasteStagedObjectsForCleanup);
@@ -93,6 +80,28 @@ namespace ValheimAxiom.Studio.Selection
             _toolMode = mode;
             if (Instance != null)
                 Instance.OnToolModeChanged();
+        }
+
+        /// <summary>
+        /// Leaving Move commits a running gizmo drag and turns rotation mode off, so no drag or
+        /// ring carries over into Select. A box selection in progress is dropped with its preview.
+        /// </summary>
+        private void OnToolModeChanged()
+        {
+            if (_toolMode != StudioToolMode.Move)
+            {
+                if (_moveDragging)
+                    EndMoveDrag(true);
+                if (_rotationDragging)
+                    EndRotationDrag(true);
+                _rotationMode = false;
+                HideMoveGizmo();
+                HideRotationGizmo();
+            }
+
+            _leftMouseSelectionDown = false;
+            _dragSelecting = false;
+            ClearDragPreviewVisuals();
         }
 
         private static bool IsDragSelectThroughDepthActive()
@@ -608,6 +617,30 @@ namespace ValheimAxiom.Studio.Selection
         {
             get { return _selectionRange; }
             set { _selectionRange = Mathf.Clamp(value, 1f, 1000f); }
+        }
+
+        /// <summary>
+        /// The ray length of hover, click and box selection; the default range before the module
+        /// exists.
+        /// </summary>
+        public static float SelectionRangeMaxDistanceMeters
+        {
+            get { return Instance != null ? Instance.SelectionRange : SelectionRangeDefault; }
+        }
+
+        /// <summary>
+        /// Screenshot mode stops Update and hides the gizmos; the selection highlights are taken
+        /// down at once so they stay out of the picture, and RefreshSelection puts them back after
+        /// the mode ends.
+        /// </summary>
+        public void SetScreenshotMode(bool active)
+        {
+            _screenshotMode = active;
+            if (active)
+            {
+                ClearDragPreviewVisuals();
+                ClearSelectionVisuals();
+            }
         }
 
         public int SelectedCount { get { return _selectedTargets.Count; } }

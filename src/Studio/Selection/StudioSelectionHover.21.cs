@@ -520,7 +520,7 @@ namespace ValheimAxiom.Studio.Selection
 
             // Visuals and glow are cleared before deleting, so no highlight stays attached to
             // destroyed objects.
-            ClearSelectionVisuals(immediate: true);
+            ClearSelectionVisuals(true);
             SelectionGlow.ClearAll();
             for (int i = 0; i < objects.Count; i++)
             {
@@ -542,8 +542,16 @@ namespace ValheimAxiom.Studio.Selection
             RefreshSelection();
         }
 
-        private void DeleteSelectedObjects()
+        public void DeleteSelection()
         {
+            // EditorHost and this module's own shortcut poll both see the Delete key; only the
+            // first call in a frame deletes.
+            if (_lastDeleteShortcutFrame == Time.frameCount)
+            {
+                return;
+            }
+
+            _lastDeleteShortcutFrame = Time.frameCount;
             if (_selectedTargets.Count == 0)
             {
                 LogClick("Delete: no selected objects.");
@@ -568,7 +576,7 @@ namespace ValheimAxiom.Studio.Selection
                 return;
             }
 
-            ClearSelectionVisuals(immediate: true);
+            ClearSelectionVisuals(true);
             SelectionGlow.ClearAll();
             for (int i = 0; i < batch.Objects.Count; i++) DeleteObjectForUndo(batch.Objects[i]);
 
@@ -671,7 +679,7 @@ namespace ValheimAxiom.Studio.Selection
             }
 
             DeletedSelectionBatch batch = _deleteRedoStack.Pop();
-            ClearSelectionVisuals(immediate: true);
+            ClearSelectionVisuals(true);
             SelectionGlow.ClearAll();
             int deleted = 0;
             for (int i = 0; i < batch.Objects.Count; i++)

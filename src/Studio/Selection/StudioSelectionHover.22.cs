@@ -423,6 +423,20 @@ namespace ValheimAxiom.Studio.Selection
             return CleanCloneName(go.name);
         }
 
+        /// <summary>
+        /// Strips every "(Clone)" that instantiating adds, so "wood_wall(Clone)" gives the prefab
+        /// name "wood_wall". Null gives an empty string.
+        /// </summary>
+        private static string CleanCloneName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return string.Empty;
+            }
+
+            return name.Replace("(Clone)", string.Empty).Trim();
+        }
+
 
         private static GameObject ResolvePrefabForUndo(DeletedObjectState state)
         {
@@ -800,6 +814,28 @@ namespace ValheimAxiom.Studio.Selection
             ClearSelectionAxisAnchor();
         }
 
+        /// <summary>
+        /// An unconfirmed placement (build preview, pending build move, pasted objects still
+        /// following the cursor) is dropped first, so its staged objects are removed instead of
+        /// being left in the world unselected. A plain move still in progress is cancelled.
+        /// </summary>
+        public void DeselectAllFromShortcut()
+        {
+            if (HasUnconfirmedPlacement)
+            {
+                TryDismissActiveBuildPlacement();
+            }
+
+            if (_directMoveDragging)
+            {
+                EndDirectMove(false);
+            }
+
+            int selectedCount = _selectedTargets.Count;
+            ClearSelection();
+            LogClick("Deselect: " + selectedCount + " ausgewählte Objekt(e) abgewählt.");
+        }
+
         private void RefreshSelection()
         {
             if (_selectedTargets.Count == 0)
@@ -1073,6 +1109,56 @@ namespace ValheimAxiom.Studio.Selection
             }
 
             return "anchored";
+        }
+
+        /// <summary>
+        /// One entry per live selected object for the inspector, numbered from 1 in selection
+        /// order. The preview texture is only looked up for a single selection, the only case the
+        /// inspector shows it.
+        /// </summary>
+        public SelectionInfo[] GetSelectionInfos()
+        {
+            List<SelectionInfo> infos = new List<SelectionInfo>(_selectedTargets.Count);
+            GameObject firstObject = null;
+            for (int i = 0; i < _selectedTargets.Count; i++)
+            {
+                HoverTarget target = _selectedTargets[i];
+                GameObject go = target.GameObject;
+                if (go == null)
+                {
+                    continue;
+                }
+
+                float support = GetSupportColorValue(target);
+                SelectionInfo info = new SelectionInfo();
+                info.Index = infos.Count + 1;
+                info.InstanceId = go.GetInstanceID();
+                info.Name = CleanCloneName(go.name);
+                info.PieceName = target.Piece != null ? TryGetPieceDisplayName(target.Piece, CleanCloneName(target.Piece.name)) : string.Empty;
+                info.HasWearNTear = target.WearNTear != null;
+                info.Position = go.transform.position;
+                info.CenterPosition = GetObjectBoundsCenter(go);
+                info.Rotation = go.transform.eulerAngles;
+                info.Scale = go.transform.localScale;
+                info.SupportValue = support;
+                info.SupportPercent = SupportPercent(support);
+                info.SupportLabel = SupportLabel(support);
+                if (infos.Count == 0)
+                {
+                    firstObject = go;
+                }
+
+                infos.Add(info);
+            }
+
+            if (infos.Count == 1)
+            {
+                SelectionInfo single = infos[0];
+                single.PreviewTexture = GetOrCreateSelectionPreview(firstObject);
+                infos[0] = single;
+            }
+
+            return infos.ToArray();
         }
 
         private static Color GetSupportColor(float support, float alpha)

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ValheimAxiom.Core;
-using ValheimAxiom.Studio.Blueprint;
-using ValheimAxiom.Studio.Grid;
-using ValheimAxiom.Studio.Scene;
 using ValheimAxiom.Studio.Terrain;
 using ValheimAxiom.UI.Studio;
 

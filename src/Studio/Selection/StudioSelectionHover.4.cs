@@ -10,7 +10,6 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using ValheimAxiom.Core;
-using ValheimAxiom.Studio.CopyPaste;
 
 namespace ValheimAxiom.Studio.Selection
 {
@@ -546,6 +545,125 @@ namespace ValheimAxiom.Studio.Selection
                 .Append(FloatJson(scale.x)).Append(';')
                 .Append(FloatJson(scale.y)).Append(';')
                 .Append(FloatJson(scale.z)).Append("\r\n");
+        }
+
+        /// <summary>
+        /// Invariant culture keeps the decimal point a '.', so the file reads the same on a
+        /// German-locale game. Six decimals are kept; 0.5f gives "0.5", 2f gives "2".
+        /// </summary>
+        private static string FloatJson(float value)
+        {
+            return value.ToString("0.######", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// ';' separates the fields, a quote would open a quoted field and a line break ends the
+        /// row, so none of them may appear inside a field.
+        /// </summary>
+        private static string SanitizePlanBuildField(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return string.Empty;
+            }
+
+            return value.Replace(';', '_').Replace('"', '\'').Replace('\r', ' ').Replace('\n', ' ').Trim();
+        }
+
+        /// <summary>
+        /// A header is one "#Key:value" line, so line breaks in the value become spaces.
+        /// </summary>
+        private static string SanitizePlanBuildHeaderValue(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return string.Empty;
+            }
+
+            return value.Replace('\r', ' ').Replace('\n', ' ').Trim();
+        }
+
+        /// <summary>
+        /// Replaces each character that is not allowed in a file name with '_' and trims the
+        /// result. Example: " Haus/Dach " becomes "Haus_Dach". Null or empty gives an empty string.
+        /// </summary>
+        private static string SanitizeBlueprintFileName(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return string.Empty;
+            }
+
+            char[] invalid = Path.GetInvalidFileNameChars();
+            for (int i = 0; i < invalid.Length; i++)
+            {
+                name = name.Replace(invalid[i], '_');
+            }
+
+            return name.Trim();
+        }
+
+        /// <summary>
+        /// The local player's name, read by reflection like the player id. Without a player the
+        /// creator header stays empty.
+        /// </summary>
+        private static string GetBlueprintCreatorName()
+        {
+            try
+            {
+                Player player = GetLocalPlayer();
+                MethodInfo getPlayerName = player != null ? FindMethodNoLog(typeof(Player), "GetPlayerName") : null;
+                if (getPlayerName == null || getPlayerName.GetParameters().Length != 0)
+                {
+                    return string.Empty;
+                }
+
+                object value = getPlayerName.Invoke(player, null);
+                return value != null ? value.ToString() : string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// The category is the name of the folder the blueprint is saved in; for example
+        /// ".../blueprints/Haus" gives "Haus".
+        /// </summary>
+        private static string GetBlueprintCategoryName(string folder)
+        {
+            if (string.IsNullOrWhiteSpace(folder))
+            {
+                return string.Empty;
+            }
+
+            string name = Path.GetFileName(folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            return name ?? string.Empty;
+        }
+
+        /// <summary>
+        /// The piece's crafting station is read by reflection and written by its object name, so
+        /// "piece_workbench(Clone)" gives "piece_workbench". Pieces without a station give an
+        /// empty field.
+        /// </summary>
+        private static string GetPlanBuildCraftingStationName(Piece piece)
+        {
+            if (piece == null)
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                FieldInfo stationField = FindFieldNoLog(typeof(Piece), "m_craftingStation");
+                Component station = stationField != null ? stationField.GetValue(piece) as Component : null;
+                return station != null ? CleanCloneName(station.name) : string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
         }
 
         public BlueprintSaveResult CreateBlueprintFromSelection(string blueprintName, string folderPath, bool useSelectionCenter, bool includeScale)

@@ -860,7 +860,7 @@ namespace ValheimAxiom.Studio.Selection
                 }
                 else
                 {
-                    List<string> objectBlocks = ExtractBlueprintPieceBlocks(json);
+                    List<string> objectBlocks = UI.Studio.WorkspaceCanvasModule.ExtractBlueprintPieceBlocks(json);
                     if (objectBlocks.Count == 0)
                     {
                         error = "keine Blueprint-Objekte gefunden";
@@ -871,7 +871,7 @@ namespace ValheimAxiom.Studio.Selection
                     for (int i = 0; i < objectBlocks.Count; i++)
                     {
                         string block = objectBlocks[i];
-                        string prefabName = ExtractBlueprintJsonString(block, "prefab");
+                        string prefabName = UI.Studio.WorkspaceCanvasModule.ExtractBlueprintJsonString(block, "prefab");
                         if (string.IsNullOrEmpty(prefabName))
                         {
                             // Entries without a prefab are skipped; missing position and rotation
@@ -880,24 +880,24 @@ namespace ValheimAxiom.Studio.Selection
                         }
 
                         Vector3 offset;
-                        if (!TryExtractBlueprintVector(block, "position", out offset))
+                        if (!UI.Studio.WorkspaceCanvasModule.TryExtractBlueprintVector(block, "position", out offset))
                         {
                             offset = Vector3.zero;
                         }
 
                         Vector3 rotationEuler;
-                        if (!TryExtractBlueprintVector(block, "rotationEuler", out rotationEuler))
+                        if (!UI.Studio.WorkspaceCanvasModule.TryExtractBlueprintVector(block, "rotationEuler", out rotationEuler))
                         {
                             rotationEuler = Vector3.zero;
                         }
 
                         Vector3 localScale;
-                        if (!TryExtractBlueprintVector(block, "scale", out localScale))
+                        if (!UI.Studio.WorkspaceCanvasModule.TryExtractBlueprintVector(block, "scale", out localScale))
                         {
                             localScale = Vector3.one;
                         }
 
-                        string displayName = ExtractBlueprintJsonString(block, "name");
+                        string displayName = UI.Studio.WorkspaceCanvasModule.ExtractBlueprintJsonString(block, "name");
                         if (string.IsNullOrEmpty(displayName))
                         {
                             displayName = prefabName + "(Clone)";
@@ -1006,6 +1006,80 @@ namespace ValheimAxiom.Studio.Selection
 
             return text.IndexOf("#Pieces", System.StringComparison.OrdinalIgnoreCase) >= 0 &&
                    text.IndexOf("#Name:", System.StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// Reads the rows under "#Pieces" in the layout AppendPlanBuildPieceLine writes:
+        /// prefab;station;x;y;z;qx;qy;qz;qw;"";sx;sy;sz. Every other header ends the section, so
+        /// the "#SnapPoints" rows are not taken as pieces. Rows with fewer than nine fields or an
+        /// empty prefab are skipped, and missing scale fields read as 1. The position is the
+        /// offset; the caller centres the pieces.
+        /// </summary>
+        private static bool TryParsePlanBuildBlueprint(string text, out List<ClipboardObjectState> objects, out List<Vector3> offsets, out string error)
+        {
+            objects = new List<ClipboardObjectState>();
+            offsets = new List<Vector3>();
+            error = string.Empty;
+            string[] lines = (text ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
+            bool inPieces = false;
+            for (int i = 0; i < lines.Length; i++)
+            {
+                string line = lines[i].Trim();
+                if (line.Length == 0)
+                {
+                    continue;
+                }
+
+                if (line.StartsWith("#", StringComparison.Ordinal))
+                {
+                    inPieces = line.Equals("#Pieces", StringComparison.OrdinalIgnoreCase);
+                    continue;
+                }
+
+                if (!inPieces)
+                {
+                    continue;
+                }
+
+                string[] fields = line.Split(';');
+                string prefabName = fields[0].Trim();
+                if (fields.Length < 9 || prefabName.Length == 0)
+                {
+                    continue;
+                }
+
+                Vector3 offset = new Vector3(ReadPlanBuildFloat(fields, 2, 0f), ReadPlanBuildFloat(fields, 3, 0f), ReadPlanBuildFloat(fields, 4, 0f));
+                ClipboardObjectState state = new ClipboardObjectState();
+                state.PrefabName = prefabName;
+                state.DisplayName = prefabName + "(Clone)";
+                state.OffsetFromCenter = offset;
+                state.Rotation = new Quaternion(ReadPlanBuildFloat(fields, 5, 0f), ReadPlanBuildFloat(fields, 6, 0f), ReadPlanBuildFloat(fields, 7, 0f), ReadPlanBuildFloat(fields, 8, 1f));
+                state.LocalScale = new Vector3(ReadPlanBuildFloat(fields, 10, 1f), ReadPlanBuildFloat(fields, 11, 1f), ReadPlanBuildFloat(fields, 12, 1f));
+                objects.Add(state);
+                offsets.Add(offset);
+            }
+
+            if (objects.Count == 0)
+            {
+                error = "keine Blueprint-Objekte gefunden";
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Invariant culture, matching FloatJson; a missing or unreadable field gives the fallback.
+        /// </summary>
+        private static float ReadPlanBuildFloat(string[] fields, int index, float fallback)
+        {
+            float value;
+            if (index < fields.Length && float.TryParse(fields[index].Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
+            {
+                return value;
+            }
+
+            return fallback;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ValheimAxiom.Architecture;
 using ValheimAxiom.Core;
 using ValheimAxiom.Studio.Terrain;
 using ValheimAxiom.UI.Studio;

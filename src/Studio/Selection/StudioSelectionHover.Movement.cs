@@ -2,18 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Reflection.Emit;
-using BepInEx.Bootstrap;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ValheimAxiom.Config;
 using ValheimAxiom.Core;
 using ValheimAxiom.UI.Studio;
-using ValheimAxiom.Studio.Objects;
-using ValheimAxiom.Studio.TerrainEditing;
-using ValheimAxiom.Studio.Scenes;
-using ValheimAxiom.Studio.Toolbar;
-using ValheimAxiom.Studio.Building;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -727,6 +720,21 @@ namespace ValheimAxiom.Studio.Selection
                 }
             }
             return hasBounds;
+        }
+
+        /// <summary>
+        /// The centre of the object's render bounds; an object without renderable bounds falls
+        /// back to its pivot.
+        /// </summary>
+        private static Vector3 GetObjectBoundsCenter(GameObject go)
+        {
+            Bounds bounds;
+            if (TryGetObjectBounds(go, out bounds))
+            {
+                return bounds.center;
+            }
+
+            return go != null ? go.transform.position : Vector3.zero;
         }
 
         /// <summary>

@@ -8,13 +8,8 @@ using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using ValheimAxiom.Balance;
-using ValheimAxiom.Blueprints;
 using ValheimAxiom.Core;
 using ValheimAxiom.Studio.Selection;
-using ValheimAxiom.Studio.Tools;
-using ValheimAxiom.Studio.UI;
-using ValheimAxiom.Studio.Weather;
 using Object = UnityEngine.Object;
 
 namespace ValheimAxiom.Studio.Selection
@@ -63,7 +58,7 @@ namespace ValheimAxiom.Studio.Selection
             var scanned = new HashSet<int>();
             // This scans every Piece in the scene, so the cost grows with world size rather than
             // with assembly size.
-            Piece[] pieces = FindObjectsByType<Piece>(FindObjectsSortMode.None);
+            Piece[] pieces = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None);
             if (pieces != null)
             {
                 for (int pieceIndex = 0; pieceIndex < pieces.Length; pieceIndex++)
@@ -571,6 +566,9 @@ namespace ValheimAxiom.Studio.Selection
         private bool _dragSelectionAdditive;
         private Vector3 _dragSelectionStartMouse;
         private Vector3 _dragSelectionCurrentMouse;
+        public bool IsDragSelecting => _dragSelecting;
+        public Vector2 DragSelectionStartScreen => new Vector2(_dragSelectionStartMouse.x, _dragSelectionStartMouse.y);
+        public Vector2 DragSelectionCurrentScreen => new Vector2(_dragSelectionCurrentMouse.x, _dragSelectionCurrentMouse.y);
         private GameObject _activeBuildMoveObject;
         private bool _activeBuildMovePending;
         private bool _activeBuildPlacementBottomAnchor;

@@ -34,7 +34,7 @@ namespace ValheimAxiom.UI.Studio
         /// Every text is registered with StudioLanguage and normalized through StudioTypography, so
         /// the size passed in is not the final fontSize.
         /// </summary>
-        public static Text CreateText(string name, Transform parent, string value, int size, Color color, TextAnchor anchor)
+        public static Text CreateText(string name, Transform parent, string value, int size, Color color, TextAnchor anchor = TextAnchor.MiddleLeft)
         {
             var go = new GameObject(name, typeof(RectTransform), typeof(Text));
             go.transform.SetParent(parent, false);
@@ -103,7 +103,7 @@ namespace ValheimAxiom.UI.Studio
             rect.sizeDelta = new Vector2(width, height);
         }
 
-        public static void Stretch(RectTransform rect, float left, float top, float right, float bottom)
+        public static void Stretch(RectTransform rect, float left = 0f, float top = 0f, float right = 0f, float bottom = 0f)
         {
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;

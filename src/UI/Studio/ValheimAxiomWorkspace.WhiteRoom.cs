@@ -267,11 +267,16 @@ namespace ValheimAxiom.UI.Studio
             // A new dialog always starts uncaptured so saving takes a fresh screenshot of this
             // session's framing.
             _blueprintCreateDialogCaptured = false;
-            _blueprintCreateDialogPreviewPath = BuildBlueprintStudioPreviewPath();
+            // The host writes a preview blueprint of the live selection into the preview cache;
+            // without it the header-only stub stands in.
+            StudioSelectionHover.BlueprintSaveResult preview = CreateBlueprintPreviewRequested != null
+                ? CreateBlueprintPreviewRequested(_blueprintNameText, _blueprintFolderPath, _blueprintUseSelectionCenter, _blueprintIncludeScale)
+                : default(StudioSelectionHover.BlueprintSaveResult);
+            _blueprintCreateDialogPreviewPath = preview.Success ? preview.Path : BuildBlueprintStudioPreviewPath();
 
             if (_blueprintCreateDialogNameInput != null) _blueprintCreateDialogNameInput.text = _blueprintNameText;
             if (_blueprintCreateDialogFolderText != null) _blueprintCreateDialogFolderText.text = _blueprintFolderPath;
-            if (_blueprintCreateDialogPreviewImage != null) _blueprintCreateDialogPreviewImage.texture = CreateBlueprintPlaceholderTexture(false);
+            if (_blueprintCreateDialogPreviewImage != null) _blueprintCreateDialogPreviewImage.texture = preview.Success ? CreateBlueprintPreviewTexture(preview.Path) : CreateBlueprintPlaceholderTexture(false);
             if (_blueprintCreateDialogInfoText != null) _blueprintCreateDialogInfoText.text = "White-Room wird geöffnet...";
             if (_blueprintCreateDialogCaptureButtonText != null) _blueprintCreateDialogCaptureButtonText.text = "Speichern (#)";
 

@@ -11,14 +11,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using ValheimAxiom.Studio.Selection;
-using ValheimAxiom.Studio.Prefabs;
-using ValheimAxiom.Studio.Actions;
-using ValheimAxiom.Studio.Build;
-using ValheimAxiom.Studio.Environment;
-using ValheimAxiom.Studio.Integration;
-using ValheimAxiom.Studio.Lighting;
-using ValheimAxiom.Saves;
-using ValheimAxiom.Studio.Undo;
 
 namespace ValheimAxiom.UI.Studio
 {

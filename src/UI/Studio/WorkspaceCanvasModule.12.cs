@@ -270,7 +270,7 @@ namespace ValheimAxiom.UI.Studio
                   "Extrude " + StudioSelectionHover.GetExtrudeDirectionLabel(direction));
 
                 Slider countSlider = CreateExtrudeCountSlider(p2, countMinusX, y + 5f, sliderWidth, 12f, captured);
-                countSlider.onValueChanged.AddListener(newValue => SetExtrudeCountFromUiValue(captured, newValue));
+                countSlider.onValueChanged.AddListener(new ExtrudeDirectionControl { Direction = captured, Owner = this }.OnSliderChanged);
                 _extrudeCountSliders[dirIndex] = countSlider;
 
                 Button minusCount = StudioUIFactory.CreateButton("ExtrudeCountMinus_" + dirIndex, p2, "-", 12, StudioTile, StudioPalette.Text);

@@ -87,43 +87,43 @@ private void BuildInspectorDock()
             _selectionRangeValueText = StudioUIFactory.CreateText("SelectionRangeValue", content, "50 m", 10, StudioPalette.Text, TextAnchor.MiddleRight);
             StudioUIFactory.SetTopLeft(_selectionRangeValueText.rectTransform, RightDockWidth - 78, 384, 66, 22);
             // The typed range is limited to 1..1000 and shown with a " m" suffix. The getter reads
-            // back SelectionRangeLimitMeters, so the field always reflects the applied limit.
-            MakeNumericValueEditable(_selectionRangeValueText, "SelectionRangeValueInput", 1f, 1000f, true, 0, " m", () => SelectionRangeLimitMeters, SetSelectionRangeMeters, "Auswahl-Reichweite");
+            // back GetSelectionRangeMeters, so the field always reflects the applied limit.
+            MakeNumericValueEditable(_selectionRangeValueText, "SelectionRangeValueInput", 1f, 1000f, true, 0, " m", GetSelectionRangeMeters, SetSelectionRangeMeters, "Auswahl-Reichweite");
             _selectionRangeSlider = CreateSelectionRangeSlider(content, 12f, 410f, RightDockWidth - 24f, 13f, "SelectionRangeSlider");
             RefreshSelectionRangeText();
 
             Button deleteSelection = StudioUIFactory.CreateButton("DeleteSelection", content, "Entf löscht Auswahl", 10, StudioPalette.Button, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(deleteSelection.GetComponent<RectTransform>(), 12, 434, RightDockWidth - 24f, 24);
-            deleteSelection.onClick.AddListener(DeleteSelection);
+            deleteSelection.onClick.AddListener(RequestDeleteSelection);
 
             Button repairSelection = StudioUIFactory.CreateButton("RepairSelection", content, "100% reparieren", 10, StudioOrange, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(repairSelection.GetComponent<RectTransform>(), 12, 464, RightDockWidth - 24f, 24);
-            repairSelection.onClick.AddListener(StudioHealth.RepairSelectedToFull);
+            repairSelection.onClick.AddListener(RequestRepairSelection);
 
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("UndoHistoryLabel", content, "Undo-Schritte", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 12, 498, 128, 22);
             _undoHistoryValueText = StudioUIFactory.CreateText("UndoHistoryValue", content, "10 / 100", 10, StudioPalette.Text, TextAnchor.MiddleRight);
             StudioUIFactory.SetTopLeft(_undoHistoryValueText.rectTransform, RightDockWidth - 96, 498, 84, 22);
             // The " / 100" suffix matches the 1..100 bounds given here, so the displayed maximum
             // and the accepted maximum stay in step.
-            MakeNumericValueEditable(_undoHistoryValueText, "UndoHistoryValueInput", 1f, 100f, true, 0, " / 100", () => StudioConfig.UndoHistoryLimit, SetUndoHistoryLimit, "Undo-Schritte");
+            MakeNumericValueEditable(_undoHistoryValueText, "UndoHistoryValueInput", 1f, 100f, true, 0, " / 100", GetUndoHistoryLimit, SetUndoHistoryLimit, "Undo-Schritte");
             _undoHistorySlider = CreateUndoHistoryLimitSlider(content, 12f, 526f, RightDockWidth - 24f, 13f);
             RefreshUndoHistoryText();
 
             AddSection(content, "EDITOR-QUICKSAVE", 546);
             Button quickSavePrevious = StudioUIFactory.CreateButton("QuickSaveIntervalPrevious", content, "‹", 12, StudioPalette.Button, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(quickSavePrevious.GetComponent<RectTransform>(), 12, 570, 32, 26);
-            quickSavePrevious.onClick.AddListener(PreviousEditorQuickSaveInterval);
+            quickSavePrevious.onClick.AddListener(DecreaseQuickSaveInterval);
 
             Button quickSaveInterval = StudioUIFactory.CreateButton("QuickSaveInterval", content, "Alle 5 min", 10, StudioPalette.Button, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(quickSaveInterval.GetComponent<RectTransform>(), 50, 570, RightDockWidth - 100, 26);
             // The middle button's own caption shows the current interval. The arrows on either
             // side step it.
             _editorQuickSaveValueText = quickSaveInterval.GetComponentInChildren<Text>();
-            quickSaveInterval.onClick.AddListener(ToggleEditorQuickSaveInterval);
+            quickSaveInterval.onClick.AddListener(CycleQuickSaveInterval);
 
             Button quickSaveNext = StudioUIFactory.CreateButton("QuickSaveIntervalNext", content, "›", 12, StudioPalette.Button, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(quickSaveNext.GetComponent<RectTransform>(), RightDockWidth - 44, 570, 32, 26);
-            quickSaveNext.onClick.AddListener(NextEditorQuickSaveInterval);
+            quickSaveNext.onClick.AddListener(IncreaseQuickSaveInterval);
 
             _editorQuickSaveNextText = StudioUIFactory.CreateText("QuickSaveNextHint", content, "Editor speichert automatisch alle 5 min.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _editorQuickSaveNextText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -444,5 +444,93 @@ private void BuildInspectorDock()
                 SetCameraPanSpeedPercent(Mathf.RoundToInt(value));
             });
             return slider;
+        }
+
+        /// <summary>
+        /// Puts the "Einstellungen" button at the top right of the inspector body. It opens the
+        /// floating editor menu, moved by its header, where the start view is chosen: the main
+        /// tools menu or the menu that was open when the editor was left.
+        /// </summary>
+        private void BuildEditorStartSettings(Transform body)
+        {
+            Button settingsButton = StudioUIFactory.CreateButton("EditorSettingsButton", body, "Einstellungen", 9, StudioPalette.Button, StudioPalette.Text);
+            StudioUIFactory.SetTopLeft(settingsButton.GetComponent<RectTransform>(), RightDockWidth - 96f, 10f, 84f, 20f);
+
+            // The menu hangs on the workspace itself, so it floats above the docks and keeps its
+            // place when the inspector scrolls or is resized.
+            _editorSettingsPanel = StudioUIFactory.CreateRect("EditorSettingsPanel", _workspace, StudioPalette.Panel);
+            StudioUIFactory.SetTopLeft(_editorSettingsPanel.GetComponent<RectTransform>(), 1920f - RightDockWidth - 292f, 60f, 280f, 132f);
+            StudioPanelController controller = _editorSettingsPanel.AddComponent<StudioPanelController>();
+            controller.Initialize("EditorSettings", _workspace, new Vector2(280f, 132f));
+            Text title = StudioUIFactory.CreateText("EditorSettingsTitle", _editorSettingsPanel.transform, "EINSTELLUNGEN", 12, StudioPalette.Text, TextAnchor.MiddleLeft);
+            title.fontStyle = FontStyle.Bold;
+            StudioUIFactory.SetTopLeft(title.rectTransform, 12f, 4f, 220f, 22f);
+            Button close = StudioUIFactory.CreateButton("EditorSettingsClose", _editorSettingsPanel.transform, "X", 10, StudioPalette.Button, StudioPalette.Text);
+            StudioUIFactory.SetTopLeft(close.GetComponent<RectTransform>(), 248f, 5f, 24f, 20f);
+            controller.AttachCloseButton(close);
+
+            Button startMenu = StudioUIFactory.CreateButton("EditorStartMenuToggle", _editorSettingsPanel.transform, string.Empty, 10, StudioTile, StudioPalette.Text);
+            StudioUIFactory.SetTopLeft(startMenu.GetComponent<RectTransform>(), 12f, 40f, 256f, 26f);
+            Text startMenuText = startMenu.GetComponentInChildren<Text>();
+            startMenuText.text = _startWithLastEditorMenu ? "Beim Start: zuletzt geöffnetes Menü" : "Beim Start: Hauptmenü";
+            startMenu.onClick.AddListener(delegate
+            {
+                _startWithLastEditorMenu = !_startWithLastEditorMenu;
+                startMenuText.text = _startWithLastEditorMenu ? "Beim Start: zuletzt geöffnetes Menü" : "Beim Start: Hauptmenü";
+                SetStatus("Editor-Start: " + (_startWithLastEditorMenu ? "zuletzt geöffnetes Menü." : "Hauptmenü."));
+            });
+
+            Text hint = StudioUIFactory.CreateText("EditorStartMenuHint", _editorSettingsPanel.transform, "Gilt beim nächsten Öffnen des Editors. Kopfzeile ziehen verschiebt das Menü.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            hint.horizontalOverflow = HorizontalWrapMode.Wrap;
+            hint.verticalOverflow = VerticalWrapMode.Truncate;
+            StudioUIFactory.SetTopLeft(hint.rectTransform, 12f, 76f, 256f, 44f);
+
+            settingsButton.onClick.AddListener(delegate
+            {
+                if (_editorSettingsPanel.activeSelf)
+                {
+                    controller.Hide();
+                    return;
+                }
+
+                controller.Show();
+                _editorSettingsPanel.transform.SetAsLastSibling();
+            });
+            _editorSettingsPanel.SetActive(false);
+        }
+
+        /// <summary>
+        /// Called when the editor is left. Remembers where the floating editor menu stands, whether
+        /// it is open and which menu is open, for RestoreEditorMenu on the next entry.
+        /// </summary>
+        public void CaptureEditorMenu()
+        {
+            if (_editorSettingsPanel == null) return;
+            _editorMenuPosition = _editorSettingsPanel.GetComponent<RectTransform>().anchoredPosition;
+            _editorMenuWasOpen = _editorSettingsPanel.activeSelf;
+            _lastEditorMenuLabel = _activeToolLabel;
+            _hasEditorMenuThisSession = true;
+        }
+
+        /// <summary>
+        /// Called when the editor is entered. Shows the floating editor menu where it was last
+        /// placed, and opens the main tools menu or the last menu, as the start setting says.
+        /// Before the first capture of the session nothing changes.
+        /// </summary>
+        public void RestoreEditorMenu()
+        {
+            if (_editorSettingsPanel == null || !_hasEditorMenuThisSession) return;
+            _editorSettingsPanel.GetComponent<RectTransform>().anchoredPosition = _editorMenuPosition;
+            if (_editorMenuWasOpen) _editorSettingsPanel.GetComponent<StudioPanelController>().Show();
+            else _editorSettingsPanel.SetActive(false);
+
+            if (!_startWithLastEditorMenu)
+            {
+                if (_activeToolLabel != "Tools") ReturnToMainToolsFromContext();
+            }
+            else if (!string.IsNullOrEmpty(_lastEditorMenuLabel) && _lastEditorMenuLabel != _activeToolLabel)
+            {
+                ActivateNamedTool(_lastEditorMenuLabel);
+            }
         }
 }

@@ -3,22 +3,10 @@ using UnityEngine;
 using UnityEngine.UI;
 using ValheimAxiom;
 using ValheimAxiom.Core;
-using ValheimAxiom.Motion;
-using ValheimAxiom.Services;
 using ValheimAxiom.Studio;
-using ValheimAxiom.Studio.Configuration;
-using ValheimAxiom.Studio.Editing;
-using ValheimAxiom.Studio.History;
-using ValheimAxiom.Studio.Input;
-using ValheimAxiom.Studio.Panels;
-using ValheimAxiom.Studio.Runtime;
-using ValheimAxiom.Studio.Scene;
 using ValheimAxiom.Studio.Selection;
-using ValheimAxiom.Studio.Tools;
 using ValheimAxiom.UI;
 using ValheimAxiom.UI.Studio;
-using ValheimAxis.Shared.Contracts;
-using ValheimAxis.Shared.Models;
 
 namespace ValheimAxiom.UI.Studio
 {

@@ -816,5 +816,268 @@ namespace ValheimAxiom.UI.Studio
             if (_shortcutsOverlay != null) _shortcutsOverlay.SetActive(false);
             _modalUiOpen = false;
         }
+
+        /// <summary>
+        /// Writes the current binding onto every bind button of the overlay, built-in and custom.
+        /// The button that waits for a key says so instead.
+        /// </summary>
+        private void RefreshShortcutLabels()
+        {
+            foreach (KeyValuePair<string, Button> pair in _shortcutButtons)
+            {
+                SetText(pair.Value.GetComponentInChildren<Text>(), StudioShortcutBindings.GetBindingLabel(pair.Key));
+            }
+
+            foreach (KeyValuePair<int, Button> pair in _customKeyButtons)
+            {
+                SetText(pair.Value.GetComponentInChildren<Text>(), StudioShortcutBindings.GetCustomBindingLabel(pair.Key));
+            }
+
+            if (!string.IsNullOrEmpty(_shortcutCaptureId) && _shortcutCaptureButton != null)
+            {
+                SetText(_shortcutCaptureButton.GetComponentInChildren<Text>(), "Taste drücken ...");
+            }
+        }
+
+        /// <summary>
+        /// Waits for a key combination for a built-in action id, or for a custom slot given as
+        /// "Custom" plus its number. HandleShortcutsOverlayInput binds the next key that goes down.
+        /// </summary>
+        private void BeginShortcutCapture(string id, Button button)
+        {
+            _shortcutCaptureId = id ?? string.Empty;
+            _shortcutCaptureButton = button;
+            // The click that started the capture falls in this frame, so keys are read from the
+            // next frame on.
+            _shortcutCaptureStartedFrame = Time.frameCount;
+            RefreshShortcutLabels();
+            SetStatus("Tastenkombination drücken (mit Ctrl/Alt/Shift möglich). Backspace hebt die Belegung auf, Esc bricht ab.");
+        }
+
+        /// <summary>
+        /// Runs before every other shortcut. While a target is picked, Alt+P takes the last clicked
+        /// target and Esc cancels; both reopen the overlay. While the overlay is open it binds the
+        /// captured key or closes on Esc, and like the tutorial it consumes all other input.
+        /// </summary>
+        private bool HandleShortcutsOverlayInput()
+        {
+            if (_pickingShortcutTarget)
+            {
+                bool altDown = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+                if (altDown && Input.GetKeyDown(KeyCode.P))
+                {
+                    if (string.IsNullOrEmpty(_pickedTarget))
+                    {
+                        SetStatus("Eigener Shortcut: zuerst eine Schaltfläche oder ein Bauteil anklicken, dann Alt+P.");
+                        return true;
+                    }
+
+                    // Slot 0 makes a new shortcut, which takes the picked label as its first name.
+                    int slot = _replaceCustomSlot > 0 ? _replaceCustomSlot : StudioShortcutBindings.AddCustom();
+                    if (slot > 0)
+                    {
+                        StudioShortcutBindings.SetCustomActions(slot, _pickedTarget);
+                        if (_replaceCustomSlot <= 0) StudioShortcutBindings.SetCustomName(slot, _pickedLabel);
+                    }
+
+                    string picked = _pickedLabel;
+                    OpenShortcutsOverlay();
+                    SetStatus("Eigener Shortcut: Ziel '" + picked + "' übernommen. Jetzt Namen und Tastenkombination festlegen.");
+                    return true;
+                }
+
+                if (Input.GetKeyDown(KeyCode.Escape))
+                {
+                    OpenShortcutsOverlay();
+                    SetStatus("Zielauswahl abgebrochen.");
+                    return true;
+                }
+
+                return false;
+            }
+
+            if (!_shortcutsOpen) return false;
+            if (string.IsNullOrEmpty(_shortcutCaptureId))
+            {
+                if (Input.GetKeyDown(KeyCode.Escape) && !IsTextInputActive()) CloseShortcutsOverlay();
+                return true;
+            }
+
+            if (Time.frameCount == _shortcutCaptureStartedFrame) return true;
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (key == KeyCode.None || !Input.GetKeyDown(key)) continue;
+                // Modifiers only count together with a key. Mouse and joystick buttons are not
+                // bound, so the clicks in the overlay never become a shortcut.
+                if (key == KeyCode.LeftControl || key == KeyCode.RightControl || key == KeyCode.LeftAlt || key == KeyCode.RightAlt ||
+                    key == KeyCode.LeftShift || key == KeyCode.RightShift || key == KeyCode.LeftCommand || key == KeyCode.RightCommand) continue;
+                string keyName = key.ToString();
+                if (keyName.StartsWith("Mouse", StringComparison.Ordinal) || keyName.StartsWith("Joystick", StringComparison.Ordinal)) continue;
+
+                if (key != KeyCode.Escape)
+                {
+                    // Backspace clears the binding, as the config entries describe.
+                    KeyCode bound = key == KeyCode.Backspace ? KeyCode.None : key;
+                    bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
+                    bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
+                    bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+                    if (StudioShortcutBindings.IsKnownAction(_shortcutCaptureId))
+                        StudioShortcutBindings.SetBinding(_shortcutCaptureId, bound, ctrl, alt, shift);
+                    else
+                        StudioShortcutBindings.SetCustomBinding(int.Parse(_shortcutCaptureId.Substring("Custom".Length)), bound, ctrl, alt, shift);
+                }
+
+                _shortcutCaptureId = string.Empty;
+                _shortcutCaptureButton = null;
+                RefreshShortcutLabels();
+                SetStatus(key == KeyCode.Escape ? "Belegung abgebrochen." : key == KeyCode.Backspace ? "Belegung aufgehoben." : "Shortcut belegt.");
+                break;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// One row per custom slot: name field, target, key button, X to clear the key, Ziel to
+        /// pick a new target and Löschen. The content is sized to the rows so the list scrolls.
+        /// </summary>
+        private void RebuildCustomRows()
+        {
+            if (_customRowsContent == null) return;
+            ClearChildren(_customRowsContent);
+            _customKeyButtons.Clear();
+            float y = 4f;
+            int count = StudioShortcutBindings.GetCustomCount();
+            for (int slot = 1; slot <= count; slot++)
+            {
+                // A per-iteration copy, so each listener closes over its own slot.
+                int captured = slot;
+                InputField nameInput = CreateStudioInputField(_customRowsContent, "CustomName_" + slot, StudioShortcutBindings.GetCustomName(slot), 6f, y, 170f, 22f);
+                nameInput.onEndEdit.AddListener(delegate(string value) { StudioShortcutBindings.SetCustomName(captured, value); });
+                Text target = StudioUIFactory.CreateText("CustomTarget_" + slot, _customRowsContent, StudioShortcutBindings.GetCustomActions(slot), 9, StudioPalette.MutedText, TextAnchor.MiddleLeft);
+                StudioUIFactory.SetTopLeft(target.rectTransform, 182f, y, 236f, 22f);
+                Button key = StudioUIFactory.CreateButton("CustomKey_" + slot, _customRowsContent, string.Empty, 10, StudioTile, StudioPalette.Text);
+                StudioUIFactory.SetTopLeft(key.GetComponent<RectTransform>(), 424f, y, 130f, 22f);
+                key.onClick.AddListener(delegate { BeginShortcutCapture("Custom" + captured, key); });
+                _customKeyButtons[slot] = key;
+                Button clear = StudioUIFactory.CreateButton("CustomClear_" + slot, _customRowsContent, "X", 10, new Color(0.55f, 0.08f, 0.05f), StudioPalette.Text);
+                StudioUIFactory.SetTopLeft(clear.GetComponent<RectTransform>(), 558f, y, 26f, 22f);
+                clear.onClick.AddListener(delegate
+                {
+                    StudioShortcutBindings.SetCustomBinding(captured, KeyCode.None, false, false, false);
+                    RefreshShortcutLabels();
+                });
+                Button retarget = StudioUIFactory.CreateButton("CustomPickTarget_" + slot, _customRowsContent, "Ziel", 10, StudioPalette.Button, StudioPalette.Text);
+                StudioUIFactory.SetTopLeft(retarget.GetComponent<RectTransform>(), 588f, y, 54f, 22f);
+                retarget.onClick.AddListener(delegate { BeginTargetSelection(captured); });
+                Button remove = StudioUIFactory.CreateButton("CustomDelete_" + slot, _customRowsContent, "Löschen", 10, StudioPalette.Button, StudioPalette.Text);
+                StudioUIFactory.SetTopLeft(remove.GetComponent<RectTransform>(), 646f, y, 64f, 22f);
+                remove.onClick.AddListener(delegate
+                {
+                    StudioShortcutBindings.DeleteCustom(captured);
+                    RebuildCustomRows();
+                    RefreshShortcutLabels();
+                });
+                y += 26f;
+            }
+
+            _customRowsContent.GetComponent<RectTransform>().sizeDelta = new Vector2(0f, y + 4f);
+        }
+
+        /// <summary>
+        /// Closes the overlay so a button or a piece can be clicked as the target. Slot 0 makes a
+        /// new custom shortcut on Alt+P; any other slot gets its target replaced.
+        /// </summary>
+        private void BeginTargetSelection(int slot)
+        {
+            CloseShortcutsOverlay();
+            _replaceCustomSlot = slot;
+            _pickedTarget = string.Empty;
+            _pickedLabel = string.Empty;
+            _pickingShortcutTarget = true;
+            SetStatus("Eigener Shortcut: Schaltfläche oder Bauteil anklicken, dann Alt+P. Esc bricht ab.");
+        }
+
+        /// <summary>
+        /// Fires the first custom shortcut whose keys went down and marks the frame, so no built-in
+        /// shortcut reacts to the same press. Silent while shortcuts are edited or text is typed.
+        /// </summary>
+        private bool HandleCustomShortcutInput()
+        {
+            if (_shortcutsOpen || _pickingShortcutTarget || IsTextInputActive()) return false;
+            int count = StudioShortcutBindings.GetCustomCount();
+            for (int slot = 1; slot <= count; slot++)
+            {
+                if (!StudioShortcutBindings.IsCustomShortcutDown(slot)) continue;
+                _lastCustomShortcutFrame = Time.frameCount;
+                string action = StudioShortcutBindings.GetCustomActions(slot);
+                string name = StudioShortcutBindings.GetCustomName(slot);
+                // The flag keeps CaptureShortcutButton from reading the invoked click as a pick.
+                _runningShortcutAction = true;
+                try
+                {
+                    if (action.StartsWith("Build:", StringComparison.Ordinal)) SelectBuildMaterial(action.Substring("Build:".Length), name);
+                    else if (action.StartsWith("Vegetation:", StringComparison.Ordinal)) SelectVegetationMaterial(action.Substring("Vegetation:".Length), name);
+                    else
+                    {
+                        Button target = FindCustomShortcutButton(action.StartsWith("Button:", StringComparison.Ordinal) ? action.Substring("Button:".Length) : action);
+                        if (target != null) target.onClick.Invoke();
+                        else SetStatus("Eigener Shortcut '" + name + "': Ziel nicht gefunden.");
+                    }
+                }
+                finally
+                {
+                    _runningShortcutAction = false;
+                }
+
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Finds a workspace button by its object name, hidden ones included; a visible match wins.
+        /// </summary>
+        private Button FindCustomShortcutButton(string name)
+        {
+            if (_root == null) return null;
+            Button found = null;
+            Button[] buttons = _root.GetComponentsInChildren<Button>(true);
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                if (buttons[i].name != name) continue;
+                if (buttons[i].gameObject.activeInHierarchy) return buttons[i];
+                if (found == null) found = buttons[i];
+            }
+
+            return found;
+        }
+
+        /// <summary>
+        /// Every factory button reports its clicks here before its own listeners. Only while a
+        /// custom-shortcut target is picked is the click kept, by the button's object name.
+        /// </summary>
+        internal static void CaptureShortcutButton(Button button)
+        {
+            WorkspaceCanvasModule instance = _activeInstance;
+            if (instance == null || button == null || !instance._pickingShortcutTarget || instance._runningShortcutAction) return;
+            Text label = button.GetComponentInChildren<Text>();
+            instance._pickedTarget = "Button:" + button.name;
+            instance._pickedLabel = label != null && !string.IsNullOrEmpty(label.text) ? label.text : button.name;
+            instance.SetStatus("Ziel gewählt: " + instance._pickedLabel + " | Alt+P bestätigt, Esc bricht ab.");
+        }
+
+        /// <summary>
+        /// Build and vegetation tiles report their piece right after the button click, so while a
+        /// target is picked the piece replaces the tile button as the target.
+        /// </summary>
+        private void CapturePrefabShortcut(string prefabName, string label, bool vegetation)
+        {
+            if (!_pickingShortcutTarget || _runningShortcutAction || string.IsNullOrEmpty(prefabName)) return;
+            _pickedTarget = (vegetation ? "Vegetation:" : "Build:") + prefabName;
+            _pickedLabel = string.IsNullOrEmpty(label) ? prefabName : label;
+            SetStatus("Ziel gewählt: " + _pickedLabel + " | Alt+P bestätigt, Esc bricht ab.");
+        }
     }
 }

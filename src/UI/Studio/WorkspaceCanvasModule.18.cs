@@ -10,6 +10,15 @@ namespace ValheimAxiom.UI.Studio;
 public sealed partial class WorkspaceCanvasModule
 {
     /// <summary>
+    /// True while the structural-integrity panel is shown; its lifetime component closes it
+    /// whenever a parent hides it.
+    /// </summary>
+    private bool StructuralMenuOpen
+    {
+        get { return _structuralSettingsPanel != null && _structuralSettingsPanel.activeInHierarchy; }
+    }
+
+    /// <summary>
     /// Returns false when the structural menu is not open, so callers can tell whether this call
     /// consumed the action.
     /// </summary>

@@ -133,6 +133,14 @@ namespace ValheimAxiom.UI.Studio
         private Button _resetShortcutsButton;
         private GameObject _editorSettingsPanel;
         private static bool _hasEditorMenuThisSession;
+        /// <summary>
+        /// Kept for the session by CaptureEditorMenu: where the floating editor menu stood, whether
+        /// it was open and which menu was open. The start setting picks the main menu or that one.
+        /// </summary>
+        private static Vector2 _editorMenuPosition;
+        private static bool _editorMenuWasOpen;
+        private static string _lastEditorMenuLabel = string.Empty;
+        private static bool _startWithLastEditorMenu;
         private GameObject _structuralSettingsPanel;
         private GameObject _terrainContextPanel;
         private GameObject _terrainSettingsPanel;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ValheimAxiom.Studio.Gizmos;
 using ValheimAxiom.Studio.Selection;
 
 namespace ValheimAxiom.UI.Studio

@@ -6,18 +6,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ValheimAxiom.Studio.Buildings;
-using ValheimAxiom.Studio.Camera;
-using ValheimAxiom.Studio.Controls;
-using ValheimAxiom.Studio.Core;
-using ValheimAxiom.Studio.Forms;
-using ValheimAxiom.Studio.Instances;
-using ValheimAxiom.Studio.Scene;
 using ValheimAxiom.Studio.Selection;
-using ValheimAxiom.Studio.Serialization;
-using ValheimAxiom.Studio.Transform;
-using ValheimAxiom.Studio.VegetationPlacement;
-using ValheimAxiom.Studio.WorldDim;
 using ValheimAxiom.UI;
 
 namespace ValheimAxiom.UI.Studio

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using ValheimAxiom.Blueprints;
-using ValheimAxiom.Studio.Core;
-using ValheimAxiom.Studio.Input;
-using ValheimAxiom.ValheimBridge;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -12,29 +12,6 @@ namespace ValheimAxiom.UI.Studio
     /// </summary>
     public sealed partial class WorkspaceCanvasModule
     {
-        private InputField _blueprintRenameInput;
-        private Text _blueprintPreviewTitleText;
-        private Text _blueprintPreviewMetaText;
-        private Text _blueprintSelectedPathText;
-        private RawImage _blueprintPreviewImage;
-        /// <summary>
-        /// Also used as the generated preview width in pixels (256).
-        /// </summary>
-        private const int PrefabPreviewIconsPerFrame = 256;
-
-        /// <summary>
-        /// Also used as the padding around the drawn preview (14 px).
-        /// </summary>
-        private const float TutorialCardGap = 14f;
-        private string _blueprintBrowserPath;
-        private string _blueprintRenameText;
-        private string _blueprintSelectedPath;
-        private readonly List<string> _blueprintForwardHistory = new List<string>();
-        /// <summary>
-        /// Static, so every module instance shares the textures. Keys carry the file's write time.
-        /// </summary>
-        private static readonly Dictionary<string, Texture2D> _blueprintPreviewTextureCache = new Dictionary<string, Texture2D>();
-
         /// <summary>
         /// Folders only update the selection and the preview. Files also refresh the browser list,
         /// and they are placed only when placeBlueprint is set.

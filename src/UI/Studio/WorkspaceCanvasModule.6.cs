@@ -151,14 +151,6 @@ namespace ValheimAxiom.UI.Studio
             return path.EndsWith(".blueprint", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".valheimstudio.blueprint.json", StringComparison.OrdinalIgnoreCase);
         }
 
-        private struct BlueprintPreviewPiece
-        {
-            public Vector3 Position;
-            public Vector3 RotationEuler;
-            public Vector3 Scale;
-            public string Prefab;
-        }
-
         /// <summary>
         /// Lists both supported formats in one folder, non-recursively. A missing or blank folder,
         /// or any IO/permission error, gives an empty array instead of an exception.
@@ -405,7 +397,7 @@ namespace ValheimAxiom.UI.Studio
         /// counting keeps nested objects like position inside their piece. Braces inside JSON
         /// strings are skipped via the string/escape tracking.
         /// </summary>
-        private static List<string> ExtractBlueprintPieceBlocks(string json)
+        internal static List<string> ExtractBlueprintPieceBlocks(string json)
         {
             List<string> result = new List<string>();
             if (string.IsNullOrEmpty(json)) return result;
@@ -455,7 +447,7 @@ namespace ValheimAxiom.UI.Studio
         /// are decoded. Any other escaped character is appended as is, so \" gives a quote and \\
         /// gives a backslash.
         /// </summary>
-        private static string ExtractBlueprintJsonString(string json, string key)
+        internal static string ExtractBlueprintJsonString(string json, string key)
         {
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return string.Empty;
             string token = "\"" + key + "\"";
@@ -491,7 +483,7 @@ namespace ValheimAxiom.UI.Studio
         /// '}', so the vector object must be flat. Returns true once the object is found, even if
         /// some of x/y/z are missing; those become 0.
         /// </summary>
-        private static bool TryExtractBlueprintVector(string json, string key, out Vector3 value)
+        internal static bool TryExtractBlueprintVector(string json, string key, out Vector3 value)
         {
             value = Vector3.zero;
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return false;

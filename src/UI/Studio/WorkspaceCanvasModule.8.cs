@@ -498,7 +498,7 @@ namespace ValheimAxiom.UI.Studio
             return button;
         }
 
-        private Button AddToolButtonAt(Transform body, string label, float y, bool active) { return AddToolButtonAt(body, label, string.Empty, y, active); }
+        private Button AddToolButtonAt(Transform body, string label, float y, bool active = false) { return AddToolButtonAt(body, label, string.Empty, y, active); }
 
         private Button AddToolButtonAt(Transform body, string label, string icon, float y, bool active)
         {

@@ -7,19 +7,7 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using ValheimAxiom.Configuration;
-using ValheimAxiom.Gizmo;
-using ValheimAxiom.Selection;
-using ValheimAxiom.Studio.Main;
-using ValheimAxiom.Studio.System;
-using ValheimAxiom.Studio.Input;
-using ValheimAxiom.Studio.Gizmo;
-using ValheimAxiom.Studio.Data;
 using ValheimAxiom.Studio.Terrain;
-using ValheimAxiom.Studio.Scene;
-using ValheimAxiom.Studio.UI;
-using ValheimAxiom.Studio.Snap;
-using ValheimAxiom.Studio.Blueprint;
 using ValheimAxiom.Studio.Selection;
 
 namespace ValheimAxiom.UI.Studio
@@ -78,7 +66,7 @@ namespace ValheimAxiom.UI.Studio
                 0,
                 "%",
                 () => Mathf.Clamp(Mathf.RoundToInt(_cameraMoveSpeedMultiplier * 100f), 10, 800),
-                SetCameraMoveSpeedPercent,
+                OnScreenshotMoveSpeedPercentChanged,
                 "Kamera-Bewegung");
             _screenshotMoveSpeedSlider = CreateCameraMoveSpeedPercentSlider(panelBody, 16f, 132f, 428f, 12f);
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ScreenshotZoomLabel", panelBody, "Mausrad Zoom", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 16f, 156f, 140f, 22f);
@@ -93,7 +81,7 @@ namespace ValheimAxiom.UI.Studio
                 0,
                 "%",
                 () => Mathf.Clamp(Mathf.RoundToInt(_cameraZoomMultiplier * 100f), 1, 100),
-                SetCameraZoomPercent,
+                OnScreenshotZoomPercentChanged,
                 "Kamera-Zoom");
             _screenshotZoomSlider = CreateZoomPercentSlider(panelBody, 16f, 184f, 428f, 12f);
             Text hint = StudioUIFactory.CreateText(
@@ -686,6 +674,22 @@ namespace ValheimAxiom.UI.Studio
             if (StudioSelectionHover.GetBuildDismissShortcutDown() && TryDismissActiveBuildMaterialFromShortcut())
             {
                 _lastBuildShortcutFrameHandled = Time.frameCount;
+                return true;
+            }
+
+            // Undo and Redo run the top toolbar arrows. In point selection the undo key removes the
+            // last snap point instead, which the hover handles itself.
+            if (StudioShortcutBindings.IsShortcutDown("Undo") && !StudioSelectionHover.FourPointSelectionMode)
+            {
+                _lastBuildShortcutFrameHandled = Time.frameCount;
+                TriggerUndoToolbarActionFromShortcut();
+                return true;
+            }
+
+            if (StudioShortcutBindings.IsShortcutDown("Redo"))
+            {
+                _lastBuildShortcutFrameHandled = Time.frameCount;
+                TriggerRedoToolbarActionFromShortcut();
                 return true;
             }
 

@@ -113,7 +113,7 @@ public sealed partial class WorkspaceCanvasModule
         // The button only shows a status hint; deletion itself happens through the Delete key.
         deleteSelection.onClick.AddListener(() =>
         {
-            ShowStatus("Nutze im Studio die Taste Entf oder ESC zum Abbrechen.");
+            SetStatus("Nutze im Studio die Taste Entf oder ESC zum Abbrechen.");
         });
         y += 32f;
 
@@ -123,7 +123,7 @@ public sealed partial class WorkspaceCanvasModule
         // itself.
         repair.onClick.AddListener(() =>
         {
-            ShowStatus("Nutze im Studio die Taste F zum Reparieren.");
+            SetStatus("Nutze im Studio die Taste F zum Reparieren.");
         });
         y += 38f;
 

@@ -273,6 +273,12 @@ namespace ValheimAxiom.UI.Studio
         }
     }
 
+    internal enum StudioDockResizeEdge
+    {
+        Left,
+        Right
+    }
+
     /// <summary>
     /// Sends horizontal drag deltas to the dock width selected by Edge. A handle on the Right edge
     /// resizes the left dock; every other edge resizes the right dock.
