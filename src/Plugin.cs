@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using ValheimAxiom.Core;
 
 namespace ValheimAxiom
 {
@@ -35,6 +36,7 @@ namespace ValheimAxiom
             IgnoreHeightLimit = Config.Bind("FreeBuild", "IgnoreHeightLimit", false, "Build above the game's height limit.");
             FreeRequirements = Config.Bind("FreeBuild", "FreeRequirements", false, "Build without the pieces' materials.");
             new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
+            gameObject.AddComponent<EditorHost>();
         }
 
         public static void SaveConfigNow()

@@ -4,12 +4,11 @@ using ValheimAxiom.Studio.Selection;
 namespace ValheimAxiom.Core
 {
     /// <summary>
-    /// The editor's fixed time of day and weather, set on the game's EnvMan. Without an EnvMan
-    /// there is no world time to fix, so TryGetTime reports none.
+    /// The editor's fixed time of day and weather, set on the game's EnvMan. The time is read back
+    /// from the world, so a world without a fixed time reports none.
     /// </summary>
     public static class StudioWorldEnvironment
     {
-        private static bool _timeFixed;
         private static string _weather = "Auto";
 
         /// <summary>
@@ -23,21 +22,24 @@ namespace ValheimAxiom.Core
         public static bool TryGetTime(out float dayFraction)
         {
             EnvMan env = EnvMan.instance;
-            dayFraction = env != null ? env.GetDayFraction() : 0f;
-            return _timeFixed && env != null;
+            dayFraction = env != null ? env.m_debugTime : 0f;
+            return env != null && env.m_debugTimeOfDay;
         }
 
         /// <summary>
-        /// Turning the fixed time off hands the time back to the game's clock.
+        /// The fraction is wrapped into [0,1), so 1.25 becomes 0.25. Turning the fixed time off
+        /// hands the time back to the game's clock.
         /// </summary>
         public static void SetTime(bool enabled, float dayFraction)
         {
-            _timeFixed = enabled;
             EnvMan env = EnvMan.instance;
-            if (env != null)
+            if (env == null)
             {
-                env.SetForcedDayFraction(enabled ? Mathf.Repeat(dayFraction, 1f) : -1f);
+                return;
             }
+
+            env.m_debugTime = Mathf.Repeat(dayFraction, 1f);
+            env.m_debugTimeOfDay = enabled;
         }
 
         public static void SetWeather(string mode)
@@ -46,7 +48,7 @@ namespace ValheimAxiom.Core
             EnvMan env = EnvMan.instance;
             if (env != null)
             {
-                env.SetForceEnvironment(StudioSelectionHover.GetEditorEnvironmentNameForWeather(_weather));
+                env.m_debugEnv = StudioSelectionHover.GetEditorEnvironmentNameForWeather(_weather);
             }
         }
     }

@@ -111,7 +111,7 @@ namespace BepInEx.Configuration
         {
             StringBuilder text = new StringBuilder();
             List<ConfigEntryBase> entries = new List<ConfigEntryBase>(_entries.Values);
-            entries.Sort((a, b) => string.CompareOrdinal(a.Section, b.Section));
+            entries.Sort((a, b) => a.Section != b.Section ? string.CompareOrdinal(a.Section, b.Section) : string.CompareOrdinal(a.Key, b.Key));
             string section = null;
             foreach (ConfigEntryBase entry in entries)
             {

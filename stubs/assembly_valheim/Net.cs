@@ -29,7 +29,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public bool IsNone() { return UserID == 0L && ID == 0u; }
     public bool Equals(ZDOID other) { return UserID == other.UserID && ID == other.ID; }
     public override bool Equals(object obj) { return obj is ZDOID o && Equals(o); }
     public override int GetHashCode() { return HashCode.Combine(UserID, ID); }
@@ -58,7 +57,6 @@ public class ZDO
 
     public bool IsValid() { return !m_destroyed; }
     public int GetPrefab() { return m_prefab; }
-    public void SetPrefab(int prefab) { m_prefab = prefab; SetDirty(); }
     public Vector3 GetPosition() { return m_position; }
     public void SetPosition(Vector3 pos) { if (m_position != pos) { m_position = pos; SetDirty(); } }
     public Quaternion GetRotation() { return m_rotation; }
@@ -147,20 +145,16 @@ public class ZDOMan
     internal List<ZDO> AllZDOs() { return new List<ZDO>(m_objectsByID.Values); }
 }
 
-// Ties a GameObject to its ZDO. On Awake a view without a ZDO gets a new one from the scene (when there is one).
+// Ties a GameObject to its ZDO. On Awake the view gets a new ZDO from the scene (when there is one).
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent = true;
-    public bool m_syncInitialScale = true;
     private ZDO m_zdo;
 
     private void Awake()
     {
         if (ZNetScene.instance == null) return;
-        m_zdo = ZNetScene.instance.TakePendingZDO() ?? ZNetScene.instance.NewZDOFor(this);
-        if (m_zdo == null) return;
-        if (m_syncInitialScale && m_zdo.GetVec3("scale", Vector3.zero) != Vector3.zero) transform.localScale = m_zdo.GetVec3("scale", Vector3.one);
-        ZNetScene.instance.Track(m_zdo, this);
+        m_zdo = ZNetScene.instance.NewZDOFor(this);
+        if (m_zdo != null) ZNetScene.instance.Track(m_zdo, this);
     }
 
     private void OnDestroy()
@@ -235,7 +229,6 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
-    private ZDO m_pendingZDO;
 
     private void Awake()
     {
@@ -280,20 +273,6 @@ public class ZNetScene : MonoBehaviour
         }
         UnityEngine.Object.Destroy(go);
     }
-
-    public ZNetView FindInstance(ZDO zdo) { return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null; }
-
-    // Brings back the object of a stored ZDO (as on world load): the view's Awake takes the ZDO.
-    public GameObject CreateObjectFor(ZDO zdo)
-    {
-        GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null) return null;
-        m_pendingZDO = zdo;
-        try { return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
-        finally { m_pendingZDO = null; }
-    }
-
-    internal ZDO TakePendingZDO() { ZDO z = m_pendingZDO; m_pendingZDO = null; return z; }
 
     internal ZDO NewZDOFor(ZNetView view)
     {

@@ -99,7 +99,7 @@ public class WearNTear : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSupport()
     {
-        if (m_bounds == null) SetupColliders();
+        SetupColliders();
         GetMaterialProperties(out float max, out _, out float horizontalLoss, out float verticalLoss);
         int terrain = LayerMask.NameToLayer("terrain");
         Vector3 com = CenterOfMass();

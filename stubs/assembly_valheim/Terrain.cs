@@ -32,6 +32,7 @@ public class Heightmap : MonoBehaviour
     private float[] m_baseHeights;
     private readonly List<float> m_heights = new List<float>();
     private Color[] m_paintMask;
+    private float m_minHeight, m_maxHeight;
 
     private void Awake()
     {
@@ -74,6 +75,8 @@ public class Heightmap : MonoBehaviour
         ClearPaint();
         TerrainComp comp = GetCompiler();
         if (comp != null) comp.ApplyToHeightmap(m_paintMask, m_heights);
+        m_minHeight = float.PositiveInfinity; m_maxHeight = float.NegativeInfinity;
+        foreach (float h in m_heights) { if (h < m_minHeight) m_minHeight = h; if (h > m_maxHeight) m_maxHeight = h; }
     }
 
     private void RebuildPaint()
@@ -146,9 +149,7 @@ public class Heightmap : MonoBehaviour
 
     internal void HeightRange(out float min, out float max)
     {
-        min = float.PositiveInfinity; max = float.NegativeInfinity;
-        foreach (float h in m_heights) { if (h < min) min = h; if (h > max) max = h; }
-        min += transform.position.y; max += transform.position.y;
+        min = m_minHeight + transform.position.y; max = m_maxHeight + transform.position.y;
     }
 
     public TerrainComp GetAndCreateTerrainCompiler()

@@ -583,12 +583,6 @@ namespace ValheimAxiom.Studio.Selection
                 return;
             }
 
-            if (StudioShortcutBindings.IsShortcutDown("Redo"))
-            {
-                RedoLastUndo();
-                return;
-            }
-
             if (GetDeleteShortcutDown())
             {
                 DeleteSelection();

@@ -544,14 +544,6 @@ namespace ValheimAxiom.Studio.Selection
 
         public void DeleteSelection()
         {
-            // EditorHost and this module's own shortcut poll both see the Delete key; only the
-            // first call in a frame deletes.
-            if (_lastDeleteShortcutFrame == Time.frameCount)
-            {
-                return;
-            }
-
-            _lastDeleteShortcutFrame = Time.frameCount;
             if (_selectedTargets.Count == 0)
             {
                 LogClick("Delete: no selected objects.");

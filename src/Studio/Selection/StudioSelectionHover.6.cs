@@ -267,12 +267,6 @@ namespace ValheimAxiom.Studio.Selection
             {
                 ToggleRotationModeFromShortcut();
             }
-            // Point selection owns the undo key for its last point, so the history shortcuts
-            // wait until it is off.
-            if (!FourPointSelectionMode)
-            {
-                HandleDeleteUndoInput();
-            }
             // The dismiss shortcut is checked only while some placement, quick-pick repeat or
             // pasted move is in progress, and it ends the frame only if something was actually
             // dismissed.

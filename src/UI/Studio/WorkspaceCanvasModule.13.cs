@@ -471,7 +471,7 @@ private void BuildInspectorDock()
 
             Button startMenu = StudioUIFactory.CreateButton("EditorStartMenuToggle", _editorSettingsPanel.transform, string.Empty, 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(startMenu.GetComponent<RectTransform>(), 12f, 40f, 256f, 26f);
-            Text startMenuText = startMenu.GetComponentInChildren<Text>();
+            Text startMenuText = startMenu.GetComponentInChildren<Text>(true);
             startMenuText.text = _startWithLastEditorMenu ? "Beim Start: zuletzt geöffnetes Menü" : "Beim Start: Hauptmenü";
             startMenu.onClick.AddListener(delegate
             {

@@ -825,17 +825,17 @@ namespace ValheimAxiom.UI.Studio
         {
             foreach (KeyValuePair<string, Button> pair in _shortcutButtons)
             {
-                SetText(pair.Value.GetComponentInChildren<Text>(), StudioShortcutBindings.GetBindingLabel(pair.Key));
+                SetText(pair.Value.GetComponentInChildren<Text>(true), StudioShortcutBindings.GetBindingLabel(pair.Key));
             }
 
             foreach (KeyValuePair<int, Button> pair in _customKeyButtons)
             {
-                SetText(pair.Value.GetComponentInChildren<Text>(), StudioShortcutBindings.GetCustomBindingLabel(pair.Key));
+                SetText(pair.Value.GetComponentInChildren<Text>(true), StudioShortcutBindings.GetCustomBindingLabel(pair.Key));
             }
 
             if (!string.IsNullOrEmpty(_shortcutCaptureId) && _shortcutCaptureButton != null)
             {
-                SetText(_shortcutCaptureButton.GetComponentInChildren<Text>(), "Taste drücken ...");
+                SetText(_shortcutCaptureButton.GetComponentInChildren<Text>(true), "Taste drücken ...");
             }
         }
 
@@ -1062,7 +1062,7 @@ namespace ValheimAxiom.UI.Studio
         {
             WorkspaceCanvasModule instance = _activeInstance;
             if (instance == null || button == null || !instance._pickingShortcutTarget || instance._runningShortcutAction) return;
-            Text label = button.GetComponentInChildren<Text>();
+            Text label = button.GetComponentInChildren<Text>(true);
             instance._pickedTarget = "Button:" + button.name;
             instance._pickedLabel = label != null && !string.IsNullOrEmpty(label.text) ? label.text : button.name;
             instance.SetStatus("Ziel gewählt: " + instance._pickedLabel + " | Alt+P bestätigt, Esc bricht ab.");

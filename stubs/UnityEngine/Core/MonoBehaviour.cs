@@ -22,26 +22,22 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (Coroutine co in Engine.s_coroutines) if (co.m_owner == this) co.m_done = true;
         }
 
         public void Invoke(string methodName, float time) { Engine.s_invokes.Add(new Engine.PendingInvoke { Owner = this, Method = methodName, At = Time.time + time }); }
 
-        public void CancelInvoke() { Engine.s_invokes.RemoveAll(i => i.Owner == this); }
+        internal void CancelInvoke() { Engine.s_invokes.RemoveAll(i => i.Owner == this); }
 
         public void CancelInvoke(string methodName) { Engine.s_invokes.RemoveAll(i => i.Owner == this && i.Method == methodName); }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
-        internal object m_wait;
-        internal float m_resumeAt;
         internal int m_yieldFrame;
         internal bool m_done;
 
@@ -63,76 +59,18 @@ namespace UnityEngine
                     if (m_stack.Count == 0) m_done = true;
                     continue;
                 }
-                object cur = top.Current;
-                if (cur is IEnumerator nested) { m_stack.Push(nested); continue; }
-                m_wait = cur;
+                // A yielded IEnumerator runs nested; anything else waits for the next frame.
+                if (top.Current is IEnumerator nested) { m_stack.Push(nested); continue; }
                 m_yieldFrame = Time.frameCount;
-                if (cur is WaitForSeconds w) m_resumeAt = Time.time + w.m_seconds;
                 return;
             }
         }
-
-        // Whether the current wait is over in the given phase of the frame.
-        internal bool Ready(Engine.Phase phase)
-        {
-            switch (m_wait)
-            {
-                case WaitForEndOfFrame _: return phase == Engine.Phase.EndOfFrame;
-                case WaitForFixedUpdate _: return phase == Engine.Phase.Fixed;
-                default:
-                    if (phase != Engine.Phase.Update || m_yieldFrame == Time.frameCount) return false;
-                    if (m_wait is WaitForSeconds) return Time.time >= m_resumeAt;
-                    if (m_wait is Coroutine other) return other.m_done;
-                    return true;
-            }
-        }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_seconds;
-        public WaitForSeconds(float seconds) { m_seconds = seconds; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_until;
-        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting { get { return Time.realtimeSinceStartup < m_until; } }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting { get { return !m_predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting { get { return m_predicate(); } }
     }
 
     // The engine loop: life cycle messages found by reflection on any component type, the frame
     // phases, deferred destroys, invokes and coroutines.
     internal static class Engine
     {
-        internal enum Phase { Fixed, Update, EndOfFrame }
-
         internal sealed class LifeCycle
         {
             internal MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy;
@@ -281,13 +219,14 @@ namespace UnityEngine
             return s_components.ToArray();
         }
 
-        private static void RunCoroutines(Phase phase)
+        // Resumes the coroutines that yielded in an earlier frame (after Update).
+        private static void RunCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
             {
                 if (co.m_done) continue;
                 if (Object.IsNull(co.m_owner) || !co.m_owner.m_gameObject.activeInHierarchy) { co.m_done = true; continue; }
-                if (co.Ready(phase)) co.Step();
+                if (co.m_yieldFrame != Time.frameCount) co.Step();
             }
             s_coroutines.RemoveAll(co => co.m_done);
         }
@@ -304,19 +243,17 @@ namespace UnityEngine
             {
                 s_fixedAccumulator -= Time.fixedDeltaTime;
                 foreach (Component c in Live()) if (c.m_live && c.m_started && !c.m_destroyed) Call(c, Life(c.GetType()).FixedUpdate);
-                RunCoroutines(Phase.Fixed);
             }
             Time.s_inFixedStep = false;
 
             foreach (Component c in Live()) if (c.m_live && c.m_started && !c.m_destroyed) Call(c, Life(c.GetType()).Update);
-            RunCoroutines(Phase.Update);
+            RunCoroutines();
             RunInvokes();
             foreach (Component c in Live()) if (c.m_live && c.m_started && !c.m_destroyed) Call(c, Life(c.GetType()).LateUpdate);
 
             Action gui = () => { foreach (Component c in Live()) if (c.m_live && !c.m_destroyed) Call(c, Life(c.GetType()).OnGUI); };
             if (Host.GuiDriver != null) Host.GuiDriver(gui); else gui();
 
-            RunCoroutines(Phase.EndOfFrame);
             RunDestroyQueue();
         }
 
@@ -334,12 +271,13 @@ namespace UnityEngine
         // Destroys every object and forgets all pending work (Host.Reset).
         internal static void Clear()
         {
-            foreach (Object o in new List<Object>(Object.s_live.Values))
+            // OnDestroy may make new objects: repeat a few times.
+            for (int pass = 0; pass < 4 && Object.s_live.Count > 0; pass++)
             {
-                if (o.m_destroyed) continue;
-                if (o is GameObject go) { if (go.m_transform.m_parent == null) DestroyNow(go); }
+                foreach (Object o in new List<Object>(Object.s_live.Values))
+                    if (o is GameObject go && !go.m_destroyed && go.m_transform.m_parent == null) DestroyNow(go);
+                foreach (Object o in new List<Object>(Object.s_live.Values)) if (!o.m_destroyed) DestroyNow(o);
             }
-            foreach (Object o in new List<Object>(Object.s_live.Values)) if (!o.m_destroyed) DestroyNow(o);
             Object.s_live.Clear();
             s_components.Clear();
             s_coroutines.Clear();

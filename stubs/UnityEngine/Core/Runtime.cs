@@ -67,7 +67,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        internal static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void BeginFrame(float dt)
         {
@@ -182,7 +182,7 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get { return new Vector2(0f, s_scroll); } }
         public static string inputString { get { return s_inputString; } }
 
-        // Mouse axes: 0.1 per pixel moved since the last frame; the wheel axis 0.1 per notch; keys -1/0/1.
+        // Mouse axes: 0.1 per pixel moved since the last frame; the wheel axis 0.1 per notch.
         public static float GetAxisRaw(string axisName)
         {
             switch (axisName)
@@ -190,18 +190,14 @@ namespace UnityEngine
                 case "Mouse X": return s_dx * 0.1f;
                 case "Mouse Y": return s_dy * 0.1f;
                 case "Mouse ScrollWheel": return s_scroll * 0.1f;
-                case "Horizontal": return Dir(KeyCode.D, KeyCode.RightArrow) - Dir(KeyCode.A, KeyCode.LeftArrow);
-                case "Vertical": return Dir(KeyCode.W, KeyCode.UpArrow) - Dir(KeyCode.S, KeyCode.DownArrow);
                 default: throw new ArgumentException("Input Axis " + axisName + " is not setup.");
             }
         }
 
         public static float GetAxis(string axisName) { return GetAxisRaw(axisName); }
-
-        private static float Dir(KeyCode a, KeyCode b) { return GetKey(a) || GetKey(b) ? 1f : 0f; }
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {
@@ -232,7 +228,7 @@ namespace UnityEngine
         public static void Log(object message) { Console.Error.WriteLine(message); }
         public static void LogWarning(object message) { Console.Error.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
-        public static void LogException(Exception exception) { Console.Error.WriteLine("Exception: " + exception); }
+        internal static void LogException(Exception exception) { Console.Error.WriteLine("Exception: " + exception); }
     }
 
     public sealed class TextAsset : Object

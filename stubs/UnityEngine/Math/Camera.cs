@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Camera (not Unity's code): projection math from the transform, no rendering.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
