@@ -217,8 +217,7 @@ internal sealed class HeightmapCollider : Collider
         if (!ClipToBox(ray, b, maxDistance, out float t0, out float t1)) return false;
         float step = m_hmap.m_scale * 0.25f;
         float prevT = t0;
-        float prevGap = Gap(ray, t0);
-        if (prevGap < 0f) return false; // starts under the ground
+        if (Gap(ray, t0) < 0f) return false; // starts under the ground
         for (float t = Mathf.Min(t0 + step, t1); ; t = Mathf.Min(t + step, t1))
         {
             float gap = Gap(ray, t);
@@ -236,7 +235,7 @@ internal sealed class HeightmapCollider : Collider
                 hit.distance = hi;
                 return true;
             }
-            prevT = t; prevGap = gap;
+            prevT = t;
             if (t >= t1) return false;
         }
     }

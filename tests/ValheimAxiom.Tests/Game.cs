@@ -4,6 +4,8 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using ValheimAxiom.Core;
 using ValheimAxiom;
 using ValheimAxiom.UI.Studio;
 using Xunit;
@@ -50,6 +52,37 @@ namespace ValheimAxiom.Tests
         {
             Host.KeyDown(key); Frames(1);
             Host.KeyUp(key); Frames(1);
+        }
+
+        /// <summary>Starts the game and opens the Studio with RightShift (the first time through its warm-up).</summary>
+        public static void StartEditor()
+        {
+            Start();
+            Key(KeyCode.RightShift);
+            for (int i = 0; i < 600 && !EditorState.IsActive; i++) Frames(1);
+            Frames(5);
+            Assert.True(EditorState.IsActive);
+        }
+
+        /// <summary>Clicks the active UI element labelled (or named) label, as the example's ui command does.</summary>
+        public static void Ui(string label)
+        {
+            Assert.True(EventSystem.ClickElement(label), "no active UI element " + label);
+            Frames(2);
+        }
+
+        public static void Mouse(Vector3 screen)
+        {
+            Host.MouseMove(screen.x, screen.y);
+            Frames(1);
+        }
+
+        /// <summary>Moves the mouse onto a world point through the active camera and clicks there.</summary>
+        public static void ClickAt(Vector3 world, int button = 0)
+        {
+            Mouse(Camera.main.WorldToScreenPoint(world));
+            Host.MouseButton(button, true); Frames(1);
+            Host.MouseButton(button, false); Frames(2);
         }
     }
 }

@@ -251,8 +251,7 @@ namespace UnityEngine
             RunInvokes();
             foreach (Component c in Live()) if (c.m_live && c.m_started && !c.m_destroyed) Call(c, Life(c.GetType()).LateUpdate);
 
-            Action gui = () => { foreach (Component c in Live()) if (c.m_live && !c.m_destroyed) Call(c, Life(c.GetType()).OnGUI); };
-            if (Host.GuiDriver != null) Host.GuiDriver(gui); else gui();
+            foreach (Component c in Live()) if (c.m_live && !c.m_destroyed) Call(c, Life(c.GetType()).OnGUI);
 
             RunDestroyQueue();
         }

@@ -14,14 +14,12 @@ namespace UnityEngine
         // Folder under which Application's paths live.
         public static string DataRoot { get; set; } = Path.Combine(Path.GetTempPath(), "unity-standin");
 
-        // Set by other stand-in parts of this assembly: runs the OnGUI pass (may call it once per GUI event).
-        internal static Action<Action> GuiDriver;
         // Raised by Reset so other stand-in parts of this assembly clear their statics.
         internal static event Action Resetting;
 
         internal static void Report(Exception e) { Exceptions.Add(e); Debug.LogException(e); }
 
-        // One frame: Start, FixedUpdate steps, Update, coroutines, invokes, LateUpdate, OnGUI, end-of-frame coroutines, deferred Destroy.
+        // One frame: input edges, Start, FixedUpdate steps, Update, coroutines, invokes, LateUpdate, OnGUI, deferred Destroy.
         public static void Frame(float dt)
         {
             Time.BeginFrame(dt);
@@ -279,13 +277,6 @@ namespace UnityEngine
             n[8] = "terrain"; n[9] = "piece"; n[10] = "static_solid"; n[11] = "Default_small";
             return n;
         }
-
-        private int m_Mask;
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
 
         public static int NameToLayer(string layerName) { return layerName == null ? -1 : Array.IndexOf(s_names, layerName); }
 
