@@ -676,8 +676,13 @@ namespace ValheimAxiom.Core
             // Reordering changes which save routine runs.
             for (int i = 0; i < names.Length; i++)
             {
-                if (TryInvokeNamedSaveMethod(instance, type, names[i], out error))
+                string methodError;
+                if (TryInvokeNamedSaveMethod(instance, type, names[i], out methodError))
                     return true;
+                // A name the type lacks reports no error, so the message of an earlier failed
+                // save is kept.
+                if (!string.IsNullOrEmpty(methodError))
+                    error = methodError;
             }
 
             return false;

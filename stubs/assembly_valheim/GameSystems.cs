@@ -213,7 +213,10 @@ public class Hud : MonoBehaviour
     private void Awake() { m_instance = this; }
     private void OnDestroy() { if (m_instance == this) m_instance = null; }
 
-    private void Update() { UpdateCrosshair(Player.m_localPlayer, Time.deltaTime); }
+    private void Update() { UpdateCrosshair(Player.m_localPlayer, Time.deltaTime); UpdateBuild(Player.m_localPlayer); }
+
+    // The build HUD shows while the player holds a building tool.
+    private void UpdateBuild(Player player) { if (m_buildHud != null) m_buildHud.SetActive(player != null && player.InPlaceMode()); }
 
     // The crosshair shows while the player is in control.
     [MethodImpl(MethodImplOptions.NoInlining)]

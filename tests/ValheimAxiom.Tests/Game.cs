@@ -6,6 +6,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using ValheimAxiom.Core;
+using ValheimAxiom.Studio.Selection;
 using ValheimAxiom;
 using ValheimAxiom.UI.Studio;
 using Xunit;
@@ -34,6 +35,8 @@ namespace ValheimAxiom.Tests
             // A new start is a new process: the Studio's lazily bound settings are unbound again.
             typeof(StudioShortcutBindings).GetField("_initialized", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             typeof(StudioLanguage).GetField("_language", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            // The game's prefabs live as long as the process; the stand-in world makes new ones each start.
+            ((System.Collections.IDictionary)typeof(StudioSelectionHover).GetField("_prefabSearchCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             StandInWorld.Create();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Frames(2);

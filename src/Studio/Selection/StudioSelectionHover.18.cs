@@ -566,6 +566,7 @@ namespace ValheimAxiom.Studio.Selection
                     HoverTarget remapped = ResolveTargetFromTransform(newGo.transform);
                     if (remapped.IsValid)
                     {
+                        RemoveHighlight(target);
                         _selectedTargets[i] = remapped;
                     }
                 }

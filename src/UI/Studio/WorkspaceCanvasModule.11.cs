@@ -281,7 +281,6 @@ namespace ValheimAxiom.UI.Studio
             EnsureEventSystem();
             _root = new GameObject("ValheimStudio_Workspace", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
             _root.transform.SetParent(parent, false);
-            _root.SetActive(false);
 
             _canvas = _root.GetComponent<Canvas>();
             _canvas.renderMode = RenderMode.ScreenSpaceOverlay;

@@ -158,7 +158,7 @@ namespace ValheimAxiom.UI.Studio
 
             if (_bottomDock != null)
             {
-                _bottomDock.SetActive(visible && _showBrowser);
+                _bottomDock.SetActive(visible && IsMaterialBrowserVisible());
             }
 
             if (_statusBar != null)

@@ -630,7 +630,7 @@ namespace ValheimAxiom.UI.Studio
                 return true;
             }
 
-            if (Input.GetKeyDown(KeyCode.X))
+            if (Input.GetKeyDown(KeyCode.X) && !StudioSelectionHover.IsDirectMoveActive)
             {
                 if (DeselectSelectionRequested != null)
                 {
@@ -742,6 +742,13 @@ namespace ValheimAxiom.UI.Studio
                 _lastBuildShortcutFrameHandled = Time.frameCount;
                 ActivateNamedTool("Move");
                 SetStatus("Move-Menü per M geöffnet.");
+                return true;
+            }
+
+            if (StudioShortcutBindings.IsShortcutDown("Select"))
+            {
+                _lastBuildShortcutFrameHandled = Time.frameCount;
+                ActivateSelectTool();
                 return true;
             }
 

@@ -38,7 +38,7 @@ namespace UnityEngine
         // What Resources.Load(path) returns.
         public static void RegisterResource(string path, Object asset) { Resources.s_registered[path] = asset; }
 
-        // Destroys every object and resets Time, Input, Screen, Cursor and the other statics.
+        // Destroys every object and resets Time (but its clocks), Input, Screen, Cursor and the other statics.
         public static void Reset()
         {
             Engine.Clear();
@@ -79,8 +79,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
-            frameCount = 0;
+            // The clocks keep running: they count from the process's start, as the project's statics do.
+            deltaTime = unscaledDeltaTime = 0f;
             s_inFixedStep = false;
             timeScale = 1f;
             fixedDeltaTime = 0.02f;

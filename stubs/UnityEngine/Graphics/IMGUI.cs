@@ -1,4 +1,7 @@
-// Stand-in for UnityEngine's immediate-mode GUI (not Unity's code): GUI state, styles and skins; drawing calls show nothing.
+// Stand-in for UnityEngine's immediate-mode GUI (not Unity's code): GUI state, styles and skins; drawing calls show nothing
+// but the labels of the latest frame's OnGUI pass are kept for the host's screen listing (EventSystem.ActiveTexts).
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class GUIContent
@@ -42,7 +45,10 @@ namespace UnityEngine
 
         static GUI() { Host.Resetting += Reset; Reset(); }
 
-        private static void Reset() { color = Color.white; matrix = Matrix4x4.identity; }
+        private static readonly List<string> s_labels = new List<string>();
+        private static int s_labelFrame = -1;
+
+        private static void Reset() { color = Color.white; matrix = Matrix4x4.identity; s_labels.Clear(); s_labelFrame = -1; }
 
         public static Color color { get; set; }
         public static Matrix4x4 matrix { get; set; }
@@ -56,10 +62,20 @@ namespace UnityEngine
             }
         }
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, string text) { Record(position, text); }
+        public static void Label(Rect position, string text, GUIStyle style) { Record(position, text); }
         public static void Box(Rect position, GUIContent content) { }
         public static void DrawTexture(Rect position, Texture image) { }
+
+        // A visible, on-screen label of this frame; the first label of a new frame drops the last frame's.
+        private static void Record(Rect position, string text)
+        {
+            if (s_labelFrame != Time.frameCount) { s_labels.Clear(); s_labelFrame = Time.frameCount; }
+            if (!string.IsNullOrEmpty(text) && color.a > 0f && position.Overlaps(new Rect(0f, 0f, Screen.width, Screen.height))) s_labels.Add(text);
+        }
+
+        // The labels drawn in the current frame's OnGUI pass, in drawing order.
+        internal static List<string> DrawnLabels() { return s_labelFrame == Time.frameCount ? new List<string>(s_labels) : new List<string>(); }
     }
 
     public static class GUIUtility

@@ -2,19 +2,21 @@
 //
 // Host helpers (for the example program and the tests):
 //   public static bool EventSystem.ClickElement(string label)
-//     Finds an active, interactable UI element whose Text label (a Text at or under it) or whose
-//     GameObject name equals label, exactly, and clicks it at the centre of its rect: pointer
-//     down, up and click with the left button, sent the way a mouse click on it is sent. Among
-//     several matches the first in hierarchy order that is not covered by another element wins.
-//     Returns false when nothing matches.
+//     Finds an active, interactable UI element whose Text label or whose GameObject name equals
+//     label, exactly, and clicks it at the centre of its rect: pointer down, up and click with
+//     the left button, sent the way a mouse click on it is sent. A label belongs to the first
+//     clickable object at or above it, else to the clickable object laid over it (a button
+//     stretched over its row). Among several matches the first in hierarchy order that is not
+//     covered by another element wins. Returns false when nothing matches.
 //   public static bool EventSystem.TypeText(string text)
-//     Types text into the focused InputField (the selected one): characters its content type
-//     accepts are appended, '\b' deletes the last one, '\n' ends a single-line edit (onEndEdit).
-//     Returns false when no InputField is focused.
+//     Types text into the focused InputField (the selected one) as keys would: characters its
+//     content type accepts are appended, '\b' deletes the last one, '\n' ends a single-line edit
+//     (onEndEdit). The text is all selected when the field is activated, so the first character
+//     replaces it. Returns false when no InputField is focused.
 //   public static IEnumerable<string> EventSystem.ActiveTexts()
 //     The non-empty texts of the active, enabled Text components of the enabled canvases, in
 //     hierarchy order (canvases by sortingOrder), leaving out texts that are transparent, clipped
-//     away by a RectMask2D or off screen.
+//     away by a RectMask2D or off screen; then the labels the immediate-mode GUI drew in the last frame.
 // Keys typed through Host.KeyDown reach the focused InputField too: it reads Input.inputString
 // in its Update (letters, digits, Backspace, Return; Escape cancels), see InputField.
 using System;
@@ -311,8 +313,13 @@ namespace UnityEngine.EventSystems
         public static bool ClickElement(string label)
         {
             Canvas.ForceUpdateCanvases();
-            List<GameObject> targets = new List<GameObject>();
-            foreach (Canvas c in RootCanvases(false)) FindTargets(c.transform, label, targets);
+            List<GameObject> matches = new List<GameObject>(), targets = new List<GameObject>();
+            foreach (Canvas c in RootCanvases(false)) FindMatches(c.transform, label, matches);
+            foreach (GameObject match in matches)
+            {
+                GameObject t = TargetFor(match);
+                if (t != null && !targets.Contains(t)) targets.Add(t);
+            }
             if (targets.Count == 0) return false;
             GameObject target = targets[0];
             foreach (GameObject candidate in targets)
@@ -329,31 +336,50 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
-        private static void FindTargets(Transform t, string label, List<GameObject> targets)
+        private static void FindMatches(Transform t, string label, List<GameObject> matches)
         {
             GameObject go = t.gameObject;
             if (!go.activeSelf) return;
             Text text = go.GetComponent<Text>();
-            if (go.name == label || text != null && text.enabled && text.text == label)
-            {
-                GameObject target = Clickable(go);
-                if (target != null && !targets.Contains(target)) targets.Add(target);
-            }
-            for (int i = 0; i < t.childCount; i++) FindTargets(t.GetChild(i), label, targets);
+            if (go.name == label || text != null && text.enabled && text.text == label) matches.Add(go);
+            for (int i = 0; i < t.childCount; i++) FindMatches(t.GetChild(i), label, matches);
         }
 
-        // The object a click at go reaches: the first, going up, with a pointer down or click
-        // handler; none when that is a Selectable that is not interactable.
-        private static GameObject Clickable(GameObject go)
+        // The element a label or name belongs to, as a click on its centre reaches it: going up
+        // from it, the first object with a pointer down or click handler, or else the topmost such
+        // object in that level's subtree whose rect holds the label's centre (a button laid over
+        // its row or tile); none when that is a Selectable that is not interactable.
+        private static GameObject TargetFor(GameObject match)
         {
-            for (Transform t = go.transform; t != null; t = t.parent)
+            bool rect = match.transform is RectTransform;
+            Vector2 centre = rect ? Centre(match) : Vector2.zero;
+            for (Transform a = match.transform; a != null; a = a.parent)
             {
-                GameObject g = t.gameObject;
-                if (!ExecuteEvents.Has<IPointerClickHandler>(g) && !ExecuteEvents.Has<IPointerDownHandler>(g)) continue;
-                Selectable s = g.GetComponent<Selectable>();
-                return s != null && s.isActiveAndEnabled && !s.interactable ? null : g;
+                if (IsClickable(a.gameObject)) return Interactable(a.gameObject);
+                GameObject best = null;
+                if (rect) FindClickableAt(a, centre, ref best);
+                if (best != null) return Interactable(best);
+                if (a.GetComponent<Canvas>() != null) break;
             }
             return null;
+        }
+
+        private static void FindClickableAt(Transform t, Vector2 screen, ref GameObject best)
+        {
+            if (!t.gameObject.activeSelf) return;
+            if (IsClickable(t.gameObject) && t is RectTransform rt && RectTransformUtility.RectangleContainsScreenPoint(rt, screen, null)) best = t.gameObject;
+            for (int i = 0; i < t.childCount; i++) FindClickableAt(t.GetChild(i), screen, ref best);
+        }
+
+        private static bool IsClickable(GameObject go)
+        {
+            return ExecuteEvents.Has<IPointerClickHandler>(go) || ExecuteEvents.Has<IPointerDownHandler>(go);
+        }
+
+        private static GameObject Interactable(GameObject go)
+        {
+            Selectable s = go.GetComponent<Selectable>();
+            return s != null && s.isActiveAndEnabled && !s.interactable ? null : go;
         }
 
         private static Vector2 Centre(GameObject go)
@@ -387,6 +413,8 @@ namespace UnityEngine.EventSystems
             Canvas.ForceUpdateCanvases();
             List<string> texts = new List<string>();
             foreach (Canvas c in RootCanvases(false)) CollectTexts(c.transform, new Rect(0f, 0f, Screen.width, Screen.height), texts);
+            // The immediate-mode GUI draws over the canvases.
+            texts.AddRange(GUI.DrawnLabels());
             return texts;
         }
 

@@ -417,10 +417,11 @@ namespace UnityEngine.UI
     }
 
     // Focused text entry. Typed text comes from Input.inputString: each frame the focused field
-    // appends the typed characters its content type accepts,
-    // Backspace deletes the last one, Return ends a single-line edit, Escape ends it restoring the
-    // text it had when it was activated; ending fires onEndEdit. Selecting the field (a click on
-    // it) activates it, deselecting it (a click elsewhere) ends the edit, as does disabling it.
+    // appends the typed characters its content type accepts and Backspace deletes the last one;
+    // the whole text is selected on activation, so the first key replaces (or clears) it. Return
+    // ends a single-line edit, Escape ends it restoring the text it had when activated; ending
+    // fires onEndEdit. Selecting the field (a click on it) activates it, deselecting it (a click
+    // elsewhere) ends the edit, as does disabling it.
     public class InputField : Selectable, IPointerClickHandler
     {
         public enum ContentType { Standard = 0, IntegerNumber = 2, DecimalNumber = 3 }
@@ -431,7 +432,7 @@ namespace UnityEngine.UI
         private string m_text = string.Empty, m_original = string.Empty;
         private Text m_textComponent;
         private Graphic m_placeholder;
-        private bool m_focused;
+        private bool m_focused, m_allSelected;
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
@@ -463,6 +464,7 @@ namespace UnityEngine.UI
         {
             if (m_focused || !IsActive() || !interactable) return;
             m_focused = true;
+            m_allSelected = true;
             m_original = m_text;
         }
 
@@ -511,6 +513,8 @@ namespace UnityEngine.UI
             StringBuilder sb = new StringBuilder(m_text);
             foreach (char c in typed)
             {
+                if (m_allSelected && (c == '\b' || !char.IsControl(c))) sb.Clear();
+                if (c != '\n' && c != '\r') m_allSelected = false;
                 if (c == '\b') { if (sb.Length > 0) sb.Length--; continue; }
                 if (c == '\n' || c == '\r')
                 {
