@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using ValheimAxiom.Core;
@@ -17,7 +16,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void ExtrudeCopiesTheSelectionAlongTheChosenDirections()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Game.Ui("Tool_Extrude");
             Game.Ui("ExtrudeCountPlus_0");
@@ -31,7 +30,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void RepairBringsTheSelectedPieceBackToFullHealth()
         {
-            StartEditor();
+            Game.StartEditor();
             GameObject wall = Place("wood_wall", new Vector3(0f, 0f, 4f));
             ZDO zdo = wall.GetComponent<ZNetView>().GetZDO();
             wall.GetComponent<WearNTear>().Damage(60f);
@@ -45,7 +44,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void SavingABlueprintWritesThePlanBuildFileAndItsPreview()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyDown(KeyCode.LeftAlt);
             Game.ClickAt(Place("wood_wall", new Vector3(2f, 0f, 4f)).transform.position + Vector3.up);
@@ -70,7 +69,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void PlacingASavedBlueprintSpawnsItsPiecesAtTheCursor()
         {
-            StartEditor();
+            Game.StartEditor();
             Directory.CreateDirectory(BlueprintFolder);
             File.WriteAllText(Path.Combine(BlueprintFolder, "Hut.blueprint"), "#Name:Hut\r\n#Creator:Builder\r\n#Description:\"\"\r\n#Category:blueprints\r\n#SnapPoints\r\n0;0;0\r\n#Pieces\r\n"
                 + "wood_wall;;-1;-1;0;0;0;0;1;\"\";1;1;1\r\nwood_floor;;1;-1;0;0;0;0;1;\"\";1;1;1\r\n");
@@ -94,7 +93,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void StructuralPreviewColoursAndNumbersAPieceJustBuilt()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.Ui("Tool_Build");
             Game.Ui("[ ] Browser window");
             Game.Ui("MaterialButton_3"); // Wood wall
@@ -112,7 +111,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void LeavingTheEditorTurnsPastedStagingCopiesIntoSavedWorldObjects()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyDown(KeyCode.LeftControl);
             Game.Key(KeyCode.C);
@@ -129,7 +128,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void WorldTimeAndWeatherFollowTheInspectorControls()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.Ui("Play world");
             float start = EnvMan.instance.GetDayFraction();
             Game.Frames(120);
@@ -151,7 +150,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void VegetationBrushStampsTheChosenSpeciesInItsRadiusUndoably()
         {
-            StartEditor();
+            Game.StartEditor();
             Game.Ui("Tool_Vegetation");
             Game.Ui("Multi-select / brush >");
             Game.Ui("MaterialButton_0");
@@ -167,7 +166,7 @@ namespace ValheimAxiom.Tests
         [Fact]
         public void DeleteBrushRemovesWorldObjectsButKeepsPiecesUndoably()
         {
-            StartEditor();
+            Game.StartEditor();
             Place("wood_wall", new Vector3(17f, 0f, 20f));
             Game.Ui("Tool_Vegetation");
             Game.Ui("Multi-select / brush >");
@@ -177,13 +176,6 @@ namespace ValheimAxiom.Tests
             Assert.Single(Saved("wood_wall"));
             Undo();
             Assert.Equal(new[] { "(-22.0, 0.0, 18.0)", "(20.0, 0.0, 20.0)" }, Saved("Beech"));
-        }
-
-        // A new start is a new process: the prefab lookup cache would still hold the last world's (destroyed) prefabs.
-        private static void StartEditor()
-        {
-            ((System.Collections.IDictionary)typeof(ValheimAxiom.Studio.Selection.StudioSelectionHover).GetField("_prefabSearchCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-            Game.StartEditor();
         }
 
         private static string BlueprintFolder => Path.Combine(Game.Root, "BepInEx", "config", "PlanBuild", "blueprints");

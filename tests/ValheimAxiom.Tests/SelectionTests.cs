@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using ValheimAxiom.Studio.Selection;
 using Xunit;
@@ -45,7 +46,11 @@ namespace ValheimAxiom.Tests
             Place("wood_wall", new Vector3(6f, 0f, 4f));
             Vector3 from = ScreenOf(new Vector3(-1.5f, 2.5f, 4f)), to = ScreenOf(new Vector3(1.5f, 0.5f, 4f));
 
-            Drag(from, to);
+            Game.Mouse(from);
+            Host.MouseButton(0, true); Game.Frames(1);
+            Game.Mouse(to);
+            Assert.NotNull(GameObject.Find("SelectionRectangle"));
+            Host.MouseButton(0, false); Game.Frames(2);
             Assert.Equal(1, Selected);
             // Z held during the drag also takes the pole hidden behind the wall.
             Drag(from, to, KeyCode.Z);
@@ -118,7 +123,7 @@ namespace ValheimAxiom.Tests
         }
 
         [Fact]
-        public void GMovesTheSelectionWithTheCursorLeftClickCommitsToTheZdoAndEscapeCancels()
+        public void GMovesTheSelectionWithTheCursorLeftClickCommitsToTheZdoAndEscapeOrRightClickCancels()
         {
             Game.StartEditor();
             GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
@@ -132,12 +137,17 @@ namespace ValheimAxiom.Tests
             Click();
             Assert.Equal("(-3.00, 0.03, 8.00)", Saved(a));
 
-            Game.Key(KeyCode.G);
-            Game.Mouse(ScreenOf(new Vector3(4f, 0f, 8f)));
-            Assert.NotEqual("(-3.00, 0.03, 8.00)", a.transform.position.ToString("F2"));
-            Game.Key(KeyCode.Escape);
-            Assert.Equal("(-3.00, 0.03, 8.00)", a.transform.position.ToString("F2"));
-            Assert.Equal("(-3.00, 0.03, 8.00)", Saved(a));
+            // Escape, or the right button over the workspace panels, puts it back.
+            foreach (bool escape in new[] { true, false })
+            {
+                Game.Key(KeyCode.G);
+                Game.Mouse(ScreenOf(new Vector3(escape ? 4f : 6f, 0f, 8f)));
+                Assert.NotEqual("(-3.00, 0.03, 8.00)", a.transform.position.ToString("F2"));
+                if (escape) Game.Key(KeyCode.Escape);
+                else { Game.Mouse(new Vector3(120f, 500f, 0f)); Click(1); }
+                Assert.Equal("(-3.00, 0.03, 8.00)", a.transform.position.ToString("F2"));
+                Assert.Equal("(-3.00, 0.03, 8.00)", Saved(a));
+            }
         }
 
         [Fact]
@@ -157,6 +167,13 @@ namespace ValheimAxiom.Tests
             Game.Mouse(ScreenOf(new Vector3(0f, 3f, 7f)));
             Click();
             Assert.Equal("(0.00, 2.00, 7.00)", Saved(a));
+            // X locks the axis during the move (the workspace's X deselect waits until the move ends).
+            Game.Key(KeyCode.G);
+            Game.Key(KeyCode.X);
+            Game.Mouse(ScreenOf(new Vector3(-3f, 3f, 7f)));
+            Click();
+            Assert.Equal("(-3.00, 2.00, 7.00)", Saved(a));
+            Assert.Equal(1, Selected);
         }
 
         [Fact]
@@ -165,13 +182,14 @@ namespace ValheimAxiom.Tests
             Game.StartEditor();
             Place("wood_wall", new Vector3(0f, 0f, 4f));
             GameObject b = Place("wood_wall", new Vector3(5f, 0f, 4f));
-            Game.ClickAt(b.transform.position + Vector3.up);
+            // Grabbed near its left bottom corner, which becomes the point that snaps.
+            Game.ClickAt(b.transform.position + new Vector3(-0.8f, 0.2f, -0.1f));
             Game.Key(KeyCode.G);
-            Game.Mouse(ScreenOf(new Vector3(1.2f, 0f, 3.8f)));
-            Assert.Equal("x", b.transform.position.ToString("F2"));
+            // The cursor on the other wall, nearest to its right bottom corner: the two corners meet exactly.
+            Game.Mouse(ScreenOf(new Vector3(0.4f, 0.6f, 3.9f)));
+            Assert.Equal("(2.00, 0.00, 4.00)", b.transform.position.ToString("F2"));
             Click();
-            Click();
-            Assert.Equal("x", Saved(b));
+            Assert.Equal("(2.00, 0.00, 4.00)", Saved(b));
         }
 
         [Fact]
@@ -186,7 +204,194 @@ namespace ValheimAxiom.Tests
             Assert.Equal("(3.00, 0.00, 4.00)", Saved(a));
         }
 
+        [Fact]
+        public void RThenTheWheelTurnsByTheStepSetInTheRotatePanel()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.Ui("Tool_Rotate");
+            Game.Ui("RotatePanelStepValue");
+            Assert.True(UnityEngine.EventSystems.EventSystem.TypeText("45\n"));
+            try
+            {
+                Game.ClickAt(a.transform.position + Vector3.up);
+                Game.Key(KeyCode.R);
+                Host.Scroll(1f); Game.Frames(2);
+                Assert.Equal(45f, Yaw(a));
+                Host.Scroll(-1f); Game.Frames(1);
+                Host.Scroll(-1f); Game.Frames(2);
+                Assert.Equal(315f, Yaw(a));
+            }
+            finally
+            {
+                typeof(StudioSelectionHover).GetField("_rotationStepDegrees", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, 22.5f);
+            }
+        }
+
+        [Fact]
+        public void DraggingARingTurnsAboutItsAxisAndShiftRoundsToTheStep()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.ClickAt(a.transform.position + Vector3.up);
+            Game.Key(KeyCode.R);
+            // From the right end of the horizontal ring a quarter turn round its centre on screen, less a bit.
+            DragRing();
+            float free = Yaw(a);
+            Assert.InRange(free, 70f, 85f);
+            // The same drag with Shift held turns by whole 22.5° steps.
+            DragRing(KeyCode.LeftShift);
+            float stepped = Yaw(a) - free;
+            Assert.InRange(stepped, 60f, 95f);
+            Assert.Equal(0f, stepped % 22.5f, 1);
+        }
+
+        [Fact]
+        public void CtrlCAndCtrlVPlaceACopyAtTheCursorAndEscapeDropsAnUnplacedOne()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.ClickAt(a.transform.position + Vector3.up);
+            Ctrl(KeyCode.C);
+            Ctrl(KeyCode.V);
+            Game.Mouse(ScreenOf(new Vector3(-4f, 0f, 8f)));
+            Assert.Equal(new[] { "(0.00, 0.00, 4.00)" }, SavedWalls());
+            Click();
+            Assert.Equal(new[] { "(-3.00, 0.04, 8.00)", "(0.00, 0.00, 4.00)" }, SavedWalls());
+
+            Ctrl(KeyCode.V);
+            Game.Mouse(ScreenOf(new Vector3(4f, 0f, 8f)));
+            Game.Key(KeyCode.Escape);
+            Assert.Equal(new[] { "(-3.00, 0.04, 8.00)", "(0.00, 0.00, 4.00)" }, SavedWalls());
+            Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Length);
+        }
+
+        [Fact]
+        public void FPicksTheHoveredPieceAndPlacesItAgainOnEveryClickUntilEscape()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.Mouse(ScreenOf(a.transform.position + Vector3.up));
+            Game.Key(KeyCode.F);
+            foreach (float x in new[] { -4f, 4f })
+            {
+                Game.Mouse(ScreenOf(new Vector3(x, 0f, 8f)));
+                Click();
+            }
+            Game.Key(KeyCode.Escape);
+            Assert.Equal(new[] { "(-4, 0, 8)", "(0, 0, 4)", "(4, 0, 8)" }, SavedWalls("F0"));
+            Assert.Equal(3, UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Length);
+        }
+
+        [Fact]
+        public void APieceFromTheBuildBrowserFollowsTheCursorAndEveryLeftClickPlacesOneUntilEscape()
+        {
+            Game.StartEditor();
+            Game.Ui("Tool_Build");
+            Game.Ui("BuildBrowserDockToggle");
+            Game.Ui("Wood floor");
+            Game.Mouse(ScreenOf(new Vector3(-3f, 0f, 6f)));
+            // The floor stands on the ground under the cursor, not yet networked.
+            Assert.Equal(new[] { "(-3.0, 0.2, 6.0)" }, UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Select(p => p.transform.position.ToString("F1")));
+            Assert.Empty(SavedPieces("wood_floor"));
+            Click();
+            Game.Mouse(ScreenOf(new Vector3(3f, 0f, 6f)));
+            Click();
+            Assert.Equal(new[] { "(-3.00, 0.23, 6.00)", "(3.00, 0.23, 6.00)" }, SavedPieces("wood_floor"));
+
+            Game.Key(KeyCode.Escape);
+            Assert.False(StudioSelectionHover.BuildPlacementActive);
+            Game.ClickAt(new Vector3(0f, 0f, 9f));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Length);
+        }
+
+        [Fact]
+        public void DeleteRemovesTheSelectionCtrlYBringsItBackAndCtrlZDeletesItAgain()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Place("wood_wall", new Vector3(3f, 0f, 4f));
+            Game.ClickAt(a.transform.position + Vector3.up);
+            Game.Key(KeyCode.Delete);
+            Assert.True(a == null);
+            Assert.Equal(new[] { "(3.00, 0.00, 4.00)" }, SavedWalls());
+            Ctrl(KeyCode.Y);
+            Assert.Equal(new[] { "(0.00, 0.00, 4.00)", "(3.00, 0.00, 4.00)" }, SavedWalls());
+            Ctrl(KeyCode.Z);
+            Assert.Equal(new[] { "(3.00, 0.00, 4.00)" }, SavedWalls());
+        }
+
+        [Fact]
+        public void TheEditMenuDeletesUndoesAndRedoes()
+        {
+            Game.StartEditor();
+            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.ClickAt(a.transform.position + Vector3.up);
+            foreach (string item in new[] { "Delete", "Undo", "Redo" })
+            {
+                Game.Ui("Edit");
+                Game.Ui(item);
+                Assert.Equal(item == "Undo" ? 1 : 0, SavedWalls().Length);
+            }
+        }
+
+        [Fact]
+        public void UndoStepsBackThroughPasteRotateMoveAndPlacementAndRedoReappliesThem()
+        {
+            Game.StartEditor();
+            Game.Ui("Tool_Build");
+            Game.Ui("BuildBrowserDockToggle");
+            Game.Ui("Wood wall");
+            Game.Mouse(ScreenOf(new Vector3(-1f, 0f, 4f)));
+            Click();
+            Game.Key(KeyCode.Escape);
+            GameObject wall = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Single().gameObject;
+            Game.ClickAt(wall.transform.position + Vector3.up);
+            Game.Key(KeyCode.G);
+            Game.Mouse(ScreenOf(new Vector3(2f, 0f, 6f)));
+            Click();
+            Game.Key(KeyCode.R);
+            Host.Scroll(1f); Game.Frames(2);
+            Ctrl(KeyCode.C);
+            Ctrl(KeyCode.V);
+            Game.Mouse(ScreenOf(new Vector3(-4f, 0f, 8f)));
+            Click();
+            // Each Ctrl+Y takes one step back: the paste, the turn, the move, the placement; each Ctrl+Z redoes one. (A redo past
+            // the undone placement brings back a new wall, which the later steps no longer know, so those are redone before.)
+            string[][] steps =
+            {
+                new[] { "(-3.1, 0.0, 7.6) 22.5", "(1.0, 0.0, 6.0) 22.5" },
+                new[] { "(1.0, 0.0, 6.0) 22.5" },
+                new[] { "(1.0, 0.0, 6.0) 0.0" },
+                new[] { "(-1.0, 0.0, 4.0) 0.0" },
+                new string[0],
+            };
+            Assert.Equal(steps[0], Describe());
+            for (int i = 1; i < 4; i++)
+            {
+                Ctrl(KeyCode.Y);
+                Assert.Equal(steps[i], Describe());
+            }
+            for (int i = 2; i >= 0; i--)
+            {
+                Ctrl(KeyCode.Z);
+                Assert.Equal(steps[i], Describe());
+            }
+            for (int i = 0; i < 4; i++) Ctrl(KeyCode.Y);
+            Assert.Equal(steps[4], Describe());
+            Ctrl(KeyCode.Z);
+            Assert.Equal(steps[3], Describe());
+        }
+
         private static int Selected => StudioSelectionHover.Instance.SelectedCount;
+
+        private static void Ctrl(KeyCode key)
+        {
+            Host.KeyDown(KeyCode.LeftControl);
+            Game.Key(key);
+            Host.KeyUp(KeyCode.LeftControl);
+            Game.Frames(1);
+        }
 
         private static GameObject Place(string prefab, Vector3 position)
         {
@@ -221,6 +426,42 @@ namespace ValheimAxiom.Tests
         private static string Saved(GameObject piece)
         {
             return piece.GetComponent<ZNetView>().GetZDO().GetPosition().ToString("F2");
+        }
+
+        private static void DragRing(KeyCode hold = KeyCode.None)
+        {
+            Transform ring = GameObject.Find("ValheimStudio_RotationGizmo").transform;
+            Vector3 centre = ScreenOf(ring.position), right = ScreenOf(ring.Find("ValheimStudio_RotationGizmo_Y_Ring_0").position);
+            Drag(right, centre + new Vector3(20f, right.x - centre.x, 0f), hold);
+        }
+
+        // The positions the ZDOs of all networked walls keep, sorted.
+        private static string[] SavedWalls(string format = "F2")
+        {
+            return SavedPieces("wood_wall", format);
+        }
+
+        private static string[] SavedPieces(string prefab, string format = "F2")
+        {
+            return Zdos(prefab).Select(z => z.GetPosition().ToString(format)).OrderBy(p => p, System.StringComparer.Ordinal).ToArray();
+        }
+
+        // The walls as their ZDOs keep them: position and yaw, sorted.
+        private static string[] Describe()
+        {
+            return Zdos("wood_wall").Select(z => z.GetPosition().ToString("F1") + " " + z.GetRotation().eulerAngles.y.ToString("F1")).OrderBy(p => p, System.StringComparer.Ordinal).ToArray();
+        }
+
+        private static System.Collections.Generic.IEnumerable<ZDO> Zdos(string prefab)
+        {
+            return UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                .Where(v => v.IsValid() && ZNetScene.instance.GetPrefab(v.GetZDO().GetPrefab()).name == prefab).Select(v => v.GetZDO());
+        }
+
+        // The yaw the piece's ZDO keeps, to a tenth of a degree.
+        private static float Yaw(GameObject piece)
+        {
+            return Mathf.Round(piece.GetComponent<ZNetView>().GetZDO().GetRotation().eulerAngles.y * 10f) / 10f;
         }
 
         // The emission the game's highlight sets on the piece's model.

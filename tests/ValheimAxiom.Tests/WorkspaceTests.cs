@@ -64,6 +64,10 @@ namespace ValheimAxiom.Tests
             Game.Key(KeyCode.B);
             Assert.Equal("TOOLS", DockTitle());
 
+            ClickUi("Tool_Extrude");
+            Assert.Equal(("EXTRUDE", true), (DockTitle(), StudioSelectionHover.ExtrudeToolActive));
+            Game.Key(KeyCode.Backspace);
+            Assert.False(StudioSelectionHover.ExtrudeToolActive);
             ClickUi("Tool_Terrain");
             Assert.Equal(("TERRAIN", true), (DockTitle(), StudioTerrainEditor.Instance.IsActive));
             Game.Key(KeyCode.Backspace);
