@@ -17,7 +17,7 @@ namespace ValheimAxiom.Tests
         public void ExtrudeCopiesTheSelectionAlongTheChosenDirections()
         {
             Game.StartEditor();
-            Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Game.Ui("Tool_Extrude");
             Game.Ui("ExtrudeCountPlus_0");
             Game.Ui("ExtrudeCountPlus_0");
@@ -31,7 +31,7 @@ namespace ValheimAxiom.Tests
         public void RepairBringsTheSelectedPieceBackToFullHealth()
         {
             Game.StartEditor();
-            GameObject wall = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject wall = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             ZDO zdo = wall.GetComponent<ZNetView>().GetZDO();
             wall.GetComponent<WearNTear>().Damage(60f);
             Assert.Equal(40f, zdo.GetFloat("health", 100f));
@@ -45,9 +45,9 @@ namespace ValheimAxiom.Tests
         public void SavingABlueprintWritesThePlanBuildFileAndItsPreview()
         {
             Game.StartEditor();
-            Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyDown(KeyCode.LeftAlt);
-            Game.ClickAt(Place("wood_wall", new Vector3(2f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(2f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyUp(KeyCode.LeftAlt);
             Game.Ui("Blueprint");
             Game.Ui("Create blueprint");
@@ -112,7 +112,7 @@ namespace ValheimAxiom.Tests
         public void LeavingTheEditorTurnsPastedStagingCopiesIntoSavedWorldObjects()
         {
             Game.StartEditor();
-            Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyDown(KeyCode.LeftControl);
             Game.Key(KeyCode.C);
             Game.Key(KeyCode.V);
@@ -167,7 +167,7 @@ namespace ValheimAxiom.Tests
         public void DeleteBrushRemovesWorldObjectsButKeepsPiecesUndoably()
         {
             Game.StartEditor();
-            Place("wood_wall", new Vector3(17f, 0f, 20f));
+            Game.Place("wood_wall", new Vector3(17f, 0f, 20f));
             Game.Ui("Tool_Vegetation");
             Game.Ui("Multi-select / brush >");
             Game.Ui("Delete world objects: OFF");
@@ -180,12 +180,6 @@ namespace ValheimAxiom.Tests
 
         private static string BlueprintFolder => Path.Combine(Game.Root, "BepInEx", "config", "PlanBuild", "blueprints");
 
-        private static GameObject Place(string prefab, Vector3 position)
-        {
-            GameObject go = ZNetScene.instance.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
-            Game.Frames(2);
-            return go;
-        }
 
         private static void Undo()
         {

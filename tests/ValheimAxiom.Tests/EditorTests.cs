@@ -119,7 +119,6 @@ namespace ValheimAxiom.Tests
         public void LeavingTheEditorSavesTheWorldWithAPastedPieceAndTheProfile()
         {
             Game.StartEditor();
-            ForgetLastWorldsPrefabs();
             Vector3 wallPos = new Vector3(0f, 0f, 4f);
             ZNetScene.instance.Instantiate(ZNetScene.instance.GetPrefab("wood_wall"), wallPos, Quaternion.identity);
             Game.Frames(2);
@@ -177,13 +176,6 @@ namespace ValheimAxiom.Tests
             Assert.True(EnvMan.instance.GetDayFraction() > day);
         }
 
-        // The Studio caches prefabs by name for the process; a new start in the same test process
-        // has new prefabs.
-        private static void ForgetLastWorldsPrefabs()
-        {
-            ((System.Collections.IDictionary)typeof(ValheimAxiom.Studio.Selection.StudioSelectionHover)
-                .GetField("_prefabSearchCache", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Clear();
-        }
 
         private static void WaitForEditor()
         {

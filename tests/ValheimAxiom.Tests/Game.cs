@@ -67,6 +67,14 @@ namespace ValheimAxiom.Tests
             Assert.True(EditorState.IsActive);
         }
 
+        /// <summary>Spawns a networked piece of the stand-in world's prefab.</summary>
+        public static GameObject Place(string prefab, Vector3 position)
+        {
+            GameObject go = ZNetScene.instance.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+            Frames(2);
+            return go;
+        }
+
         /// <summary>Clicks the active UI element labelled (or named) label, as the example's ui command does.</summary>
         public static void Ui(string label)
         {

@@ -13,7 +13,7 @@ namespace ValheimAxiom.Tests
         public void HoverAndClickSelectAltTogglesAndAClickOnEmptyGroundClears()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(-2f, 0f, 4f)), b = Place("wood_wall", new Vector3(2f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(-2f, 0f, 4f)), b = Game.Place("wood_wall", new Vector3(2f, 0f, 4f));
             Color unlit = Glow(a);
             Game.Mouse(ScreenOf(a.transform.position + Vector3.up));
             Assert.Same(a, Player.m_localPlayer.m_hovering);
@@ -41,9 +41,9 @@ namespace ValheimAxiom.Tests
         public void DragSelectTakesTheVisiblePiecesAndWithZHeldAlsoTheHiddenOnes()
         {
             Game.StartEditor();
-            Place("wood_wall", new Vector3(0f, 0f, 4f));
-            Place("wood_pole", new Vector3(0f, 0f, 6f));
-            Place("wood_wall", new Vector3(6f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.Place("wood_pole", new Vector3(0f, 0f, 6f));
+            Game.Place("wood_wall", new Vector3(6f, 0f, 4f));
             Vector3 from = ScreenOf(new Vector3(-1.5f, 2.5f, 4f)), to = ScreenOf(new Vector3(1.5f, 0.5f, 4f));
 
             Game.Mouse(from);
@@ -66,9 +66,9 @@ namespace ValheimAxiom.Tests
         public void FourPointSelectionTakesThePiecesInsideTheBoxOfTheClickedCorners()
         {
             Game.StartEditor();
-            Place("wood_wall", new Vector3(-1f, 0f, 4f));
-            Place("wood_wall", new Vector3(1f, 0f, 4f));
-            Place("wood_wall", new Vector3(5f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(-1f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(1f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(5f, 0f, 4f));
             Game.Key(KeyCode.Alpha4);
             Assert.True(StudioSelectionHover.FourPointSelectionMode);
             try
@@ -91,10 +91,10 @@ namespace ValheimAxiom.Tests
         public void ConnectedSelectTakesEveryPieceJoinedBySnapPoints()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
-            Place("wood_wall", new Vector3(2f, 0f, 4f));
-            Place("wood_wall", new Vector3(2f, 2f, 4f));
-            Place("wood_wall", new Vector3(6f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(2f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(2f, 2f, 4f));
+            Game.Place("wood_wall", new Vector3(6f, 0f, 4f));
             Game.Ui("Tool_Select");
             Game.Ui("SelectConnectedSnapToggle");
             try
@@ -112,7 +112,7 @@ namespace ValheimAxiom.Tests
         public void OAndXDeselectEverything()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             foreach (KeyCode key in new[] { KeyCode.O, KeyCode.X })
             {
                 Game.ClickAt(a.transform.position + Vector3.up);
@@ -126,7 +126,7 @@ namespace ValheimAxiom.Tests
         public void GMovesTheSelectionWithTheCursorLeftClickCommitsToTheZdoAndEscapeOrRightClickCancels()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Game.Key(KeyCode.G);
             // The wall's corner nearest the grab point (its left bottom one) follows the cursor on the ground; the ZDO keeps
@@ -154,7 +154,7 @@ namespace ValheimAxiom.Tests
         public void AnAxisKeyDuringTheMoveKeepsTheOtherCoordinates()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Game.Key(KeyCode.G);
             Game.Key(KeyCode.Z);
@@ -180,8 +180,8 @@ namespace ValheimAxiom.Tests
         public void AMovedPieceSnapsOntoTheSnapPointNextToTheCursor()
         {
             Game.StartEditor();
-            Place("wood_wall", new Vector3(0f, 0f, 4f));
-            GameObject b = Place("wood_wall", new Vector3(5f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject b = Game.Place("wood_wall", new Vector3(5f, 0f, 4f));
             // Grabbed near its left bottom corner, which becomes the point that snaps.
             Game.ClickAt(b.transform.position + new Vector3(-0.8f, 0.2f, -0.1f));
             Game.Key(KeyCode.G);
@@ -196,7 +196,7 @@ namespace ValheimAxiom.Tests
         public void DraggingAnArrowOfTheMoveGizmoMovesAlongItsAxis()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Game.Key(KeyCode.M);
             Vector3 head = GameObject.Find("ValheimStudio_MoveGizmo_X_Head").transform.position;
@@ -208,7 +208,7 @@ namespace ValheimAxiom.Tests
         public void RThenTheWheelTurnsByTheStepSetInTheRotatePanel()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.Ui("Tool_Rotate");
             Game.Ui("RotatePanelStepValue");
             Assert.True(UnityEngine.EventSystems.EventSystem.TypeText("45\n"));
@@ -232,7 +232,7 @@ namespace ValheimAxiom.Tests
         public void DraggingARingTurnsAboutItsAxisAndShiftRoundsToTheStep()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Game.Key(KeyCode.R);
             // From the right end of the horizontal ring a quarter turn round its centre on screen, less a bit.
@@ -250,7 +250,7 @@ namespace ValheimAxiom.Tests
         public void CtrlCAndCtrlVPlaceACopyAtTheCursorAndEscapeDropsAnUnplacedOne()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Ctrl(KeyCode.C);
             Ctrl(KeyCode.V);
@@ -270,7 +270,7 @@ namespace ValheimAxiom.Tests
         public void FPicksTheHoveredPieceAndPlacesItAgainOnEveryClickUntilEscape()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.Mouse(ScreenOf(a.transform.position + Vector3.up));
             Game.Key(KeyCode.F);
             foreach (float x in new[] { -4f, 4f })
@@ -309,8 +309,8 @@ namespace ValheimAxiom.Tests
         public void DeleteRemovesTheSelectionCtrlYBringsItBackAndCtrlZDeletesItAgain()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
-            Place("wood_wall", new Vector3(3f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
+            Game.Place("wood_wall", new Vector3(3f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             Game.Key(KeyCode.Delete);
             Assert.True(a == null);
@@ -325,7 +325,7 @@ namespace ValheimAxiom.Tests
         public void TheEditMenuDeletesUndoesAndRedoes()
         {
             Game.StartEditor();
-            GameObject a = Place("wood_wall", new Vector3(0f, 0f, 4f));
+            GameObject a = Game.Place("wood_wall", new Vector3(0f, 0f, 4f));
             Game.ClickAt(a.transform.position + Vector3.up);
             foreach (string item in new[] { "Delete", "Undo", "Redo" })
             {
@@ -393,12 +393,6 @@ namespace ValheimAxiom.Tests
             Game.Frames(1);
         }
 
-        private static GameObject Place(string prefab, Vector3 position)
-        {
-            GameObject go = ZNetScene.instance.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
-            Game.Frames(2);
-            return go;
-        }
 
         private static Vector3 ScreenOf(Vector3 world)
         {

@@ -125,8 +125,7 @@ namespace ValheimAxiom.Tests
         public void FPicksThePieceUnderTheCursorForPlacement()
         {
             Game.StartEditor();
-            ForgetLastWorldsPrefabs();
-            Place("wood_pole", new Vector3(0f, 0f, 4f));
+            Game.Place("wood_pole", new Vector3(0f, 0f, 4f));
             Game.Mouse(Camera.main.WorldToScreenPoint(new Vector3(0f, 0.5f, 4f)));
             Game.Key(KeyCode.F);
             Game.Frames(5);
@@ -138,7 +137,7 @@ namespace ValheimAxiom.Tests
         public void TheInspectorShowsTheSelectionDeletesItAndSetsUndoStepsAndQuickSave()
         {
             Game.StartEditor();
-            GameObject wall = Place("wood_wall", new Vector3(2f, 0f, 4f));
+            GameObject wall = Game.Place("wood_wall", new Vector3(2f, 0f, 4f));
             Game.ClickAt(wall.transform.position + Vector3.up);
             Game.Frames(10);
             Assert.Equal(("#1  wood_wall", "2, 0, 4"), (Text("SelectedName"), Text("PropValue_Position")));
@@ -179,9 +178,9 @@ namespace ValheimAxiom.Tests
         public void TheCreateDialogSavesIntoTheChosenFolderWithItsOptionsThroughTheWhiteRoom()
         {
             Game.StartEditor();
-            Game.ClickAt(Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyDown(KeyCode.LeftAlt);
-            Game.ClickAt(Place("wood_wall", new Vector3(2f, 0f, 4f)).transform.position + Vector3.up);
+            Game.ClickAt(Game.Place("wood_wall", new Vector3(2f, 0f, 4f)).transform.position + Vector3.up);
             Host.KeyUp(KeyCode.LeftAlt);
             Game.Ui("Tool_Blueprint erstellen");
             string folder = Path.Combine(BlueprintFolder, "Walls");
@@ -234,18 +233,7 @@ namespace ValheimAxiom.Tests
 
         private static string BlueprintFolder => Path.Combine(Paths.ConfigPath, "PlanBuild", "blueprints");
 
-        // Until Game.Start does it (requested): the selection's static prefab cache still holds the last test's destroyed prefabs.
-        private static void ForgetLastWorldsPrefabs()
-        {
-            ((System.Collections.IDictionary)typeof(StudioSelectionHover).GetField("_prefabSearchCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-        }
 
-        private static GameObject Place(string prefab, Vector3 position)
-        {
-            GameObject go = ZNetScene.instance.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
-            Game.Frames(1);
-            return go;
-        }
 
         private static string[] Pieces()
         {
