@@ -32,14 +32,25 @@ namespace ValheimAxiom.Tests
                 Directory.CreateDirectory(Paths.ConfigPath);
                 File.WriteAllText(ConfigPath, config);
             }
-            // A new start is a new process: the Studio's lazily bound settings are unbound again.
-            typeof(StudioShortcutBindings).GetField("_initialized", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            typeof(StudioLanguage).GetField("_language", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            // The game's prefabs live as long as the process; the stand-in world makes new ones each start.
-            ((System.Collections.IDictionary)typeof(StudioSelectionHover).GetField("_prefabSearchCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            // A new start is a new process: the Studio's lazily bound settings and its per-session state start
+            // empty again, and the game's prefabs (which the stand-in world makes anew) are looked up again.
+            Fresh(typeof(StudioShortcutBindings), "_initialized", "CustomKeys", "CustomCtrl", "CustomAlt", "CustomShift", "CustomNames", "CustomActions");
+            Fresh(typeof(StudioLanguage), "_language");
+            Fresh(typeof(StudioSelectionHover), "_prefabSearchCache");
+            Fresh(typeof(WorkspaceCanvasModule), "_hasEditorMenuThisSession");
             StandInWorld.Create();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             Frames(2);
+        }
+
+        private static void Fresh(Type type, params string[] fields)
+        {
+            foreach (string name in fields)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
+                if (field.GetValue(null) is System.Collections.IDictionary map) map.Clear();
+                else field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            }
         }
 
         public static string ConfigPath => Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg");
