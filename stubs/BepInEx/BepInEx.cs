@@ -59,8 +59,7 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description) : base(section, key, description) { DefaultValue = defaultValue; Value = defaultValue; }
-        public T DefaultValue { get; }
+        internal ConfigEntry(string section, string key, T defaultValue, string description) : base(section, key, description) { Value = defaultValue; }
         public T Value { get; set; }
         internal override object BoxedValue { get => Value; set => Value = (T)value; }
     }

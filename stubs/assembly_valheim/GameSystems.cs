@@ -56,7 +56,6 @@ public class Game : MonoBehaviour
 
     public static void Pause() { Time.timeScale = 0f; }
     public static void Unpause() { Time.timeScale = 1f; }
-    public static bool IsPaused() { return Time.timeScale == 0f; }
 
     public string GetProfilePath() { return Path.Combine(m_saveFolder, m_playerName + ".fch"); }
 

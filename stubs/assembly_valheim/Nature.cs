@@ -12,7 +12,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_name = "";
         public GameObject m_prefab;
-        public bool m_enable = true;
         public Heightmap.Biome m_biome;
     }
 

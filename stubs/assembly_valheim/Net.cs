@@ -98,10 +98,8 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return Get(name.GetStableHashCode(), defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return Get(name.GetStableHashCode(), defaultValue); }
-    public string GetString(string name, string defaultValue = "") { return Get(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return Get(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(hash, defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return Get(name.GetStableHashCode(), defaultValue); }
     public byte[] GetByteArray(string name) { return Get<byte[]>(name.GetStableHashCode(), null); }
 }
 

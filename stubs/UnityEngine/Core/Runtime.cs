@@ -34,7 +34,6 @@ namespace UnityEngine
         public static void MouseButton(int button, bool down) { if (down) KeyDown(KeyCode.Mouse0 + button); else KeyUp(KeyCode.Mouse0 + button); }
         // Wheel notches (positive = away from the user), seen as Input.mouseScrollDelta.y in the next frame.
         public static void Scroll(float delta) { Input.s_pendingScroll += delta; }
-        public static void SetScreenSize(int width, int height) { Screen.width = width; Screen.height = height; }
         // What Resources.Load(path) returns.
         public static void RegisterResource(string path, Object asset) { Resources.s_registered[path] = asset; }
 
