@@ -1107,6 +1107,7 @@ namespace ValheimAxiom.Core
             _terrainEditor?.SetActive(false);
 
             // VOR dem letzten Autosave: platzierte Objekte finalisieren.
+            _selectionHover?.CancelTransientPlacementBeforeEditorDeactivation();
             StudioSelectionHover.FinalizeDeferredEditorObjectsForWorldSave();
             string autosaveError;
             bool autosaved = TryEditorQuickSave(out autosaveError);

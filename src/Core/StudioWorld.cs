@@ -4,8 +4,9 @@ using ValheimAxiom.Studio.Selection;
 namespace ValheimAxiom.Core
 {
     /// <summary>
-    /// The editor's fixed time of day and weather, set on the game's EnvMan. The time is read back
-    /// from the world, so a world without a fixed time reports none.
+    /// The editor's fixed time of day and weather. StudioSelectionHover applies them through the
+    /// game's console commands (tod, env, resetenv), and they are reported as it applied them, so
+    /// a time or weather whose command failed reports none.
     /// </summary>
     public static class StudioWorldEnvironment
     {
@@ -16,39 +17,41 @@ namespace ValheimAxiom.Core
         /// </summary>
         public static string Weather
         {
-            get { return _weather; }
+            get { return StudioSelectionHover._editorForcedWeatherActive ? _weather : "Auto"; }
         }
 
         public static bool TryGetTime(out float dayFraction)
         {
-            EnvMan env = EnvMan.instance;
-            dayFraction = env != null ? env.m_debugTime : 0f;
-            return env != null && env.m_debugTimeOfDay;
+            dayFraction = StudioSelectionHover._lastAppliedEditorDayFraction;
+            return StudioSelectionHover._editorForcedTimeActive;
         }
 
         /// <summary>
-        /// The fraction is wrapped into [0,1), so 1.25 becomes 0.25. Turning the fixed time off
-        /// hands the time back to the game's clock.
+        /// Turning the fixed time off hands the time back to the game's clock.
         /// </summary>
         public static void SetTime(bool enabled, float dayFraction)
         {
-            EnvMan env = EnvMan.instance;
-            if (env == null)
+            if (enabled)
             {
-                return;
+                StudioSelectionHover.ForceEditorTimeOfDay(dayFraction);
             }
-
-            env.m_debugTime = Mathf.Repeat(dayFraction, 1f);
-            env.m_debugTimeOfDay = enabled;
+            else
+            {
+                StudioSelectionHover.ClearEditorForcedTimeOfDay();
+            }
         }
 
         public static void SetWeather(string mode)
         {
             _weather = string.IsNullOrEmpty(mode) ? "Auto" : mode;
-            EnvMan env = EnvMan.instance;
-            if (env != null)
+            string environmentName = StudioSelectionHover.GetEditorEnvironmentNameForWeather(_weather);
+            if (string.IsNullOrEmpty(environmentName))
             {
-                env.m_debugEnv = StudioSelectionHover.GetEditorEnvironmentNameForWeather(_weather);
+                StudioSelectionHover.ClearEditorForcedEnvironment();
+            }
+            else
+            {
+                StudioSelectionHover.ForceEditorEnvironment(environmentName);
             }
         }
     }

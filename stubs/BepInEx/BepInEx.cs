@@ -106,17 +106,24 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        /// <summary>Writes every bound entry, and every value read from the file that nothing bound in this run, as it was read.</summary>
         public void Save()
         {
             StringBuilder text = new StringBuilder();
-            List<ConfigEntryBase> entries = new List<ConfigEntryBase>(_entries.Values);
+            List<(string Section, string Key, string Description, string Value)> entries = new List<(string, string, string, string)>();
+            foreach (ConfigEntryBase entry in _entries.Values) entries.Add((entry.Section, entry.Key, entry.Description ?? string.Empty, Format(entry.BoxedValue)));
+            foreach (KeyValuePair<string, string> pair in _fileValues)
+            {
+                int cut = pair.Key.IndexOf('\n');
+                if (!_entries.ContainsKey(pair.Key)) entries.Add((pair.Key.Substring(0, cut), pair.Key.Substring(cut + 1), null, pair.Value));
+            }
             entries.Sort((a, b) => a.Section != b.Section ? string.CompareOrdinal(a.Section, b.Section) : string.CompareOrdinal(a.Key, b.Key));
             string section = null;
-            foreach (ConfigEntryBase entry in entries)
+            foreach (var entry in entries)
             {
                 if (entry.Section != section) { section = entry.Section; text.Append(text.Length > 0 ? "\n" : "").Append('[').Append(section).Append("]\n"); }
-                text.Append("# ").Append((entry.Description ?? string.Empty).Replace("\n", " ")).Append('\n');
-                text.Append(entry.Key).Append(" = ").Append(Format(entry.BoxedValue)).Append('\n');
+                if (entry.Description != null) text.Append("# ").Append(entry.Description.Replace("\n", " ")).Append('\n');
+                text.Append(entry.Key).Append(" = ").Append(entry.Value).Append('\n');
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString());

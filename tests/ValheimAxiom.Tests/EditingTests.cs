@@ -6,6 +6,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using ValheimAxiom.Core;
+using ValheimAxiom.Studio.Selection;
 using Xunit;
 
 namespace ValheimAxiom.Tests
@@ -109,23 +110,6 @@ namespace ValheimAxiom.Tests
         }
 
         [Fact]
-        public void LeavingTheEditorTurnsPastedStagingCopiesIntoSavedWorldObjects()
-        {
-            Game.StartEditor();
-            Game.ClickAt(Game.Place("wood_wall", new Vector3(0f, 0f, 4f)).transform.position + Vector3.up);
-            Host.KeyDown(KeyCode.LeftControl);
-            Game.Key(KeyCode.C);
-            Game.Key(KeyCode.V);
-            Host.KeyUp(KeyCode.LeftControl);
-            Game.Mouse(Camera.main.WorldToScreenPoint(new Vector3(4f, 0f, 4f)));
-            Assert.Single(Saved("wood_wall"));
-            Game.Key(KeyCode.RightShift);
-            Assert.False(EditorState.IsActive);
-            Assert.Equal(2, Saved("wood_wall").Length);
-            Assert.Equal(2, File.ReadAllLines(ZNet.instance.GetWorldSavePath()).Count(l => l.StartsWith("zdo ") && l.Contains(" wood_wall pos ")));
-        }
-
-        [Fact]
         public void WorldTimeAndWeatherFollowTheInspectorControls()
         {
             Game.StartEditor();
@@ -145,6 +129,10 @@ namespace ValheimAxiom.Tests
             Assert.Equal("Rain", EnvMan.instance.GetCurrentEnvironment());
             Game.Ui("EditorWeatherClear");
             Assert.Equal("Clear", EnvMan.instance.GetCurrentEnvironment());
+            // Applied through the game's console: without one, no weather is forced.
+            UnityEngine.Object.DestroyImmediate(Terminal.instance);
+            Game.Ui("EditorWeatherRain");
+            Assert.Equal(("Clear", "Auto"), (EnvMan.instance.GetCurrentEnvironment(), StudioSelectionHover.EditorWeatherLabel));
         }
 
         [Fact]

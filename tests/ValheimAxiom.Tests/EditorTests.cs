@@ -131,8 +131,13 @@ namespace ValheimAxiom.Tests
             string world = ZNet.instance.GetWorldSavePath();
             Assert.False(File.Exists(world));
 
+            // A second paste still at the cursor is dropped on leaving, in the world and in its save.
+            Host.KeyDown(KeyCode.LeftControl);
+            Game.Key(KeyCode.V);
+            Host.KeyUp(KeyCode.LeftControl);
+            Game.Mouse(Camera.main.WorldToScreenPoint(new Vector3(-6f, 0f, 4f)));
             Game.Key(KeyCode.RightShift);
-            Assert.Equal(2, File.ReadAllLines(world).Count(l => l.Contains(" wood_wall ")));
+            Assert.Equal((2, 2), (File.ReadAllLines(world).Count(l => l.Contains(" wood_wall ")), UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Length));
             Assert.True(File.Exists(global::Game.instance.GetProfilePath()));
         }
 

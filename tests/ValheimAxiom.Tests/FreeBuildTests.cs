@@ -5,12 +5,14 @@ namespace ValheimAxiom.Tests
 {
     public class FreeBuildTests
     {
-        private const string Rules = "[FreeBuild]\nRespectVanillaBuildRules = {0}\nNoStability = true\nIgnoreHeightLimit = false\nFreeRequirements = true\n";
+        private const string Rules = "[FreeBuild]\nRespectVanillaBuildRules = {0}\nNoStability = {1}\nIgnoreHeightLimit = {2}\nFreeRequirements = true\n";
 
         [Fact]
         public void WithFreeBuildOnThePatchesAnswerTheGamesChecks()
         {
             Assert.Equal(new object[] { true, true, true, true, Player.PlacementStatus.Valid }, Checks(vanillaRules: false));
+            // Ignoring the height limit alone also holds the wall up.
+            Assert.True((bool)Checks(vanillaRules: false, noStability: false, ignoreHeightLimit: true)[0]);
         }
 
         [Fact]
@@ -21,9 +23,9 @@ namespace ValheimAxiom.Tests
 
         // Support, removal, requirements and build checks of a stone wall nobody placed, hanging in the air with no stonecutter near,
         // inside another player's ward that also covers the spot the player aims at.
-        private static object[] Checks(bool vanillaRules)
+        private static object[] Checks(bool vanillaRules, bool noStability = true, bool ignoreHeightLimit = false)
         {
-            Game.Start(config: string.Format(Rules, vanillaRules));
+            Game.Start(config: string.Format(Rules, vanillaRules, noStability, ignoreHeightLimit));
             GameObject ward = new GameObject("ward");
             ward.AddComponent<Piece>();
             ward.AddComponent<PrivateArea>().m_radius = 40f;

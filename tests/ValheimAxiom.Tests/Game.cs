@@ -36,7 +36,7 @@ namespace ValheimAxiom.Tests
             // empty again, and the game's prefabs (which the stand-in world makes anew) are looked up again.
             Fresh(typeof(StudioShortcutBindings), "_initialized", "CustomKeys", "CustomCtrl", "CustomAlt", "CustomShift", "CustomNames", "CustomActions");
             Fresh(typeof(StudioLanguage), "_language");
-            Fresh(typeof(StudioSelectionHover), "_prefabSearchCache");
+            Fresh(typeof(StudioSelectionHover), "_prefabSearchCache", "_editorForcedTimeActive", "_editorForcedWeatherActive");
             Fresh(typeof(WorkspaceCanvasModule), "_hasEditorMenuThisSession");
             StandInWorld.Create();
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();

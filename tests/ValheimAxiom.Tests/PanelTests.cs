@@ -86,6 +86,8 @@ namespace ValheimAxiom.Tests
             Game.Ui("ShortcutBind_Select");
             Game.Key(KeyCode.U);
             Game.Ui("ShortcutClear_Build");
+            Game.Ui("ShortcutBind_Terrain");
+            Game.Key(KeyCode.J);
             Assert.Contains("Move = K", Game.ConfigText);
             Assert.Contains("Select = U", Game.ConfigText);
             Assert.Contains("Build = None", Game.ConfigText);
@@ -96,6 +98,8 @@ namespace ValheimAxiom.Tests
             Game.Key(KeyCode.U);
             Assert.Equal(StudioSelectionHover.StudioToolMode.Select, StudioSelectionHover.ToolMode);
             Assert.Contains("SELECT", EventSystem.ActiveTexts());
+            Game.Key(KeyCode.J);
+            Assert.True(StudioTerrainEditor.Instance.IsActive);
 
             Game.Ui("Shortcuts");
             Game.Ui("Reset all shortcuts");
@@ -176,7 +180,7 @@ namespace ValheimAxiom.Tests
         }
 
         [Fact]
-        public void TheTutorialClosesWithF7OrEscape()
+        public void TheTutorialClosesWithF7EscapeOrSpace()
         {
             Game.StartEditor();
             Game.Ui("Tutorial");
@@ -187,6 +191,9 @@ namespace ValheimAxiom.Tests
             Game.Key(KeyCode.Escape);
             Assert.DoesNotContain("Starting and leaving the editor", EventSystem.ActiveTexts());
             Assert.Contains("Tutorial closed.", EventSystem.ActiveTexts());
+            Game.Ui("Tutorial");
+            Game.Key(KeyCode.Space);
+            Assert.DoesNotContain("Starting and leaving the editor", EventSystem.ActiveTexts());
         }
 
         [Fact]

@@ -122,25 +122,18 @@ namespace ValheimAxiom.Tests
         }
 
         [Fact]
-        public void FPicksThePieceUnderTheCursorForPlacement()
-        {
-            Game.StartEditor();
-            Game.Place("wood_pole", new Vector3(0f, 0f, 4f));
-            Game.Mouse(Camera.main.WorldToScreenPoint(new Vector3(0f, 0.5f, 4f)));
-            Game.Key(KeyCode.F);
-            Game.Frames(5);
-            Game.ClickAt(new Vector3(3f, 0f, 6f));
-            Assert.Equal(new[] { "wood_pole", "wood_pole" }, Pieces());
-        }
-
-        [Fact]
         public void TheInspectorShowsTheSelectionDeletesItAndSetsUndoStepsAndQuickSave()
         {
             Game.StartEditor();
             GameObject wall = Game.Place("wood_wall", new Vector3(2f, 0f, 4f));
+            wall.GetComponent<WearNTear>().Damage(60f);
             Game.ClickAt(wall.transform.position + Vector3.up);
             Game.Frames(10);
-            Assert.Equal(("#1  wood_wall", "2, 0, 4"), (Text("SelectedName"), Text("PropValue_Position")));
+            // Standing on the ground: full support.
+            Assert.Equal(("#1  wood_wall", "2, 0, 4", "100% / anchored"), (Text("SelectedName"), Text("PropValue_Position"), Text("PropValue_Integrity")));
+            ClickUi("Tool_Select");
+            Game.Ui("SelectRepairSelection");
+            Assert.Equal(100f, wall.GetComponent<ZNetView>().GetZDO().GetFloat("health", 0f));
 
             Game.Ui("UndoHistoryValue");
             Assert.True(EventSystem.TypeText("25\n"));

@@ -919,7 +919,7 @@ namespace ValheimAxiom.Studio.Selection
             return string.Empty;
         }
 
-        private static void ForceEditorEnvironment(string environmentName)
+        internal static void ForceEditorEnvironment(string environmentName)
         {
             // The flag is cleared up front, so an empty name or a failed command leaves it false.
             _editorForcedWeatherActive = false;
@@ -947,7 +947,7 @@ namespace ValheimAxiom.Studio.Selection
             }
         }
 
-        private static void ClearEditorForcedEnvironment()
+        internal static void ClearEditorForcedEnvironment()
         {
             _editorForcedWeatherActive = false;
             _lastAppliedEditorWeatherEnv = string.Empty;
@@ -959,7 +959,7 @@ namespace ValheimAxiom.Studio.Selection
             catch { }
         }
 
-        private static void ForceEditorTimeOfDay(float dayFraction)
+        internal static void ForceEditorTimeOfDay(float dayFraction)
         {
             _editorForcedTimeActive = false;
             // The value is wrapped into [0,1) before it is sent. For example, 1.25 becomes 0.25
@@ -982,7 +982,7 @@ namespace ValheimAxiom.Studio.Selection
             }
         }
 
-        private static void ClearEditorForcedTimeOfDay()
+        internal static void ClearEditorForcedTimeOfDay()
         {
             _editorForcedTimeActive = false;
             // NaN marks "no time applied", and since NaN never equals any value, a later

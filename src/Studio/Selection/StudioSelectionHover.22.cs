@@ -1036,7 +1036,7 @@ namespace ValheimAxiom.Studio.Selection
             float snapshotColorValue;
             if (StudioStructuralIntegrityPreview.TryGetColorValue(target.WearNTear, out snapshotColorValue))
             {
-                return snapshotColorValue;
+                return snapshotColorValue < 0f ? 1f : snapshotColorValue;
             }
 
             try
@@ -1053,11 +1053,12 @@ namespace ValheimAxiom.Studio.Selection
                     return -1f;
                 }
 
-                // Negative values are reported as unknown; anything else is clamped to 0..1.
+                // The game, like the snapshot above, gives -1 at full support, so a negative value
+                // is reported as full; anything else is clamped to 0..1.
                 float support = Convert.ToSingle(value);
                 if (support < 0f)
                 {
-                    return -1f;
+                    return 1f;
                 }
 
                 return Mathf.Clamp01(support);

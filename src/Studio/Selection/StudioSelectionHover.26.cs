@@ -59,14 +59,14 @@ namespace ValheimAxiom.Studio.Selection
         private static readonly Dictionary<string, Texture2D> _blueprintPreviewCache = new Dictionary<string, Texture2D>(64, StringComparer.OrdinalIgnoreCase);
         private static bool _editorTimeVisualStateCaptured = false;
         private static bool _editorWeatherVisualStateCaptured = false;
-        private static bool _editorForcedWeatherActive = false;
-        private static bool _editorForcedTimeActive = false;
+        internal static bool _editorForcedWeatherActive = false;
+        internal static bool _editorForcedTimeActive = false;
         private static string _lastAppliedEditorWeatherEnv = string.Empty;
         /// <summary>
         /// NaN never compares equal to any value, so the first day fraction applied always counts
         /// as a change.
         /// </summary>
-        private static float _lastAppliedEditorDayFraction = float.NaN;
+        internal static float _lastAppliedEditorDayFraction = float.NaN;
         /// <summary>
         /// Keyed by instance id and holding the value before the editor touched it, so forced
         /// weather can be undone back to the original state.

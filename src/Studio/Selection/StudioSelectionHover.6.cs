@@ -471,11 +471,12 @@ namespace ValheimAxiom.Studio.Selection
         /// them. The staged paste objects are collected first for the same reason, so they can
         /// still be deleted afterwards.
         /// </summary>
-        private void CancelTransientPlacementBeforeEditorDeactivation()
+        internal void CancelTransientPlacementBeforeEditorDeactivation()
         {
             bool activeBuildMovePending = _activeBuildMovePending;
-            bool pasteRepeatActive = _activeDirectMoveFromPaste && _quickPickRepeatActive;
-            List<GameObject> stagedObjects = pasteRepeatActive ? CaptureActiveDirectMoveStagedObjects() : null;
+            // A paste not yet placed is dropped, as Escape drops it, whether or not it repeats.
+            bool pasteActive = _activeDirectMoveFromPaste;
+            List<GameObject> stagedObjects = pasteActive ? CaptureActiveDirectMoveStagedObjects() : null;
             if (_directMoveDragging)
             {
                 EndDirectMove(false);
@@ -483,11 +484,10 @@ namespace ValheimAxiom.Studio.Selection
             if (activeBuildMovePending)
             {
                 // A pending build move is cancelled through its own path; otherwise the
-                // paste-repeat staged objects are deleted without undo and the tool returns to
-                // Select.
+                // staged paste objects are deleted without undo and the tool returns to Select.
                 CancelActiveBuildMoveObject(true, true);
             }
-            else if (pasteRepeatActive)
+            else if (pasteActive)
             {
                 FastDeleteSelectedStagedObjectsNoUndo(stagedObjects);
                 SetToolMode(StudioToolMode.Select);

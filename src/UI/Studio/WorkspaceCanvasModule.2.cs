@@ -240,6 +240,7 @@ namespace ValheimAxiom.UI.Studio
         private Text _blueprintPreviewMetaText;
         private Text _blueprintSelectedPathText;
         private Transform _blueprintBrowserListRoot;
+        private Transform _blueprintCreateListRoot;
         private GameObject _blueprintPreviewCard;
         private RawImage _blueprintPreviewImage;
         private GameObject _blueprintCreateDialogOverlay;
@@ -352,6 +353,8 @@ namespace ValheimAxiom.UI.Studio
         private InputField _blueprintFolderInput;
         private InputField _blueprintNewFolderInput;
         private InputField _blueprintRenameInput;
+        private InputField _blueprintCreateRenameInput;
+        private InputField _blueprintLibraryRenameInput;
         private InputField _blueprintClassInput;
         private Text _blueprintCenterValueText;
         private Text _blueprintScaleValueText;

@@ -257,7 +257,7 @@ namespace ValheimAxiom.UI.Studio
             renameSelectedButton.onClick.AddListener(RenameSelectedBlueprintPathFromUi);
             y += 29f;
 
-            _blueprintRenameInput = CreateStudioInputField(p, "BlueprintRenameInput", _blueprintRenameText, 18f, y, LeftDockWidth - 36f, 24f);
+            _blueprintRenameInput = _blueprintCreateRenameInput = CreateStudioInputField(p, "BlueprintRenameInput", _blueprintRenameText, 18f, y, LeftDockWidth - 36f, 24f);
             _blueprintRenameInput.onValueChanged.AddListener(delegate(string value) { _blueprintRenameText = value ?? String.Empty; });
             y += 30f;
 
@@ -288,7 +288,7 @@ namespace ValheimAxiom.UI.Studio
             // This transparent rect only hosts the browser entries. RefreshBlueprintBrowser fills
             // it through _blueprintBrowserListRoot.
             StudioUIFactory.SetTopLeft(list.GetComponent<RectTransform>(), 12f, y, LeftDockWidth - 24f, BottomDockMinHeight);
-            _blueprintBrowserListRoot = list.transform;
+            _blueprintBrowserListRoot = _blueprintCreateListRoot = list.transform;
 
             // The library-only panel is built on the context root, not on the settings panel. It
             // is created after the list root is assigned, so both panels exist before the first

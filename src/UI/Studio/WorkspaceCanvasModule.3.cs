@@ -113,7 +113,7 @@ namespace ValheimAxiom.UI.Studio
             newClassButton.onClick.AddListener(() => OpenBlueprintFolderDialog(2));
 
             topY += 30f;
-            _blueprintRenameInput = CreateStudioInputField(libraryRoot, "BlueprintLibraryRenameInput", _blueprintRenameText, 18f, topY, 206f, 24f);
+            _blueprintRenameInput = _blueprintLibraryRenameInput = CreateStudioInputField(libraryRoot, "BlueprintLibraryRenameInput", _blueprintRenameText, 18f, topY, 206f, 24f);
             _blueprintRenameInput.onValueChanged.AddListener((value) => _blueprintRenameText = value ?? string.Empty);
             _blueprintSelectedPathText = StudioUIFactory.CreateText("BlueprintLibrarySelectedPath", libraryRoot, string.Empty, 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintSelectedPathText.horizontalOverflow = HorizontalWrapMode.Wrap;

@@ -18,6 +18,10 @@ namespace ValheimAxiom.UI.Studio
                 _blueprintLibraryOnlyPanel.SetActive(blueprintModeActive);
             }
 
+            // The browser list and the rename input are those of the panel that shows.
+            _blueprintBrowserListRoot = blueprintModeActive ? _blueprintLibraryContentRect : _blueprintCreateListRoot;
+            _blueprintRenameInput = blueprintModeActive ? _blueprintLibraryRenameInput : _blueprintCreateRenameInput;
+
             if (_blueprintContextPanel != null)
             {
                 Transform parent = _blueprintContextPanel.transform;

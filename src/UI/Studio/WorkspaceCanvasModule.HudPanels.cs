@@ -203,7 +203,7 @@ namespace ValheimAxiom.UI.Studio
 
             if (_tutorialOpen)
             {
-                if (Input.GetKeyDown(KeyCode.F7) || Input.GetKeyDown(KeyCode.Escape))
+                if (Input.GetKeyDown(KeyCode.F7) || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Space))
                 {
                     CloseTutorialOverlay();
                 }
@@ -610,7 +610,7 @@ namespace ValheimAxiom.UI.Studio
 
             if (_tutorialOpen)
             {
-                if (Input.GetKeyDown(KeyCode.F7) || Input.GetKeyDown(KeyCode.Escape))
+                if (Input.GetKeyDown(KeyCode.F7) || Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Space))
                 {
                     CloseTutorialOverlay();
                 }
@@ -756,6 +756,26 @@ namespace ValheimAxiom.UI.Studio
             {
                 _lastBuildShortcutFrameHandled = Time.frameCount;
                 ToggleBuildToolFromShortcut();
+                return true;
+            }
+
+            // These tool shortcuts open their tool as its button in the tools dock does.
+            string[] toolShortcutIds = { "ExtrudeTool", "Terrain", "Vegetation", "BlueprintCreate", "BlueprintLibrary" };
+            string[] toolLabels = { "Extrude", "Terrain", "Vegetation", "Blueprint erstellen", "Blueprints" };
+            for (int i = 0; i < toolShortcutIds.Length; i++)
+            {
+                if (StudioShortcutBindings.IsShortcutDown(toolShortcutIds[i]))
+                {
+                    _lastBuildShortcutFrameHandled = Time.frameCount;
+                    ActivateNamedTool(toolLabels[i]);
+                    return true;
+                }
+            }
+
+            if (StudioShortcutBindings.IsShortcutDown("ToggleBrowser"))
+            {
+                _lastBuildShortcutFrameHandled = Time.frameCount;
+                ToggleBrowser();
                 return true;
             }
 

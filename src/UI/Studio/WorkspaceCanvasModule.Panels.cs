@@ -110,21 +110,12 @@ public sealed partial class WorkspaceCanvasModule
 
         Button deleteSelection = StudioUIFactory.CreateButton("SelectDeleteSelection", panelParent, "Entf löscht Auswahl", 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(deleteSelection.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 26f);
-        // The button only shows a status hint; deletion itself happens through the Delete key.
-        deleteSelection.onClick.AddListener(() =>
-        {
-            SetStatus("Nutze im Studio die Taste Entf oder ESC zum Abbrechen.");
-        });
+        deleteSelection.onClick.AddListener(RequestDeleteSelectionFromPanel);
         y += 32f;
 
         Button repair = StudioUIFactory.CreateButton("SelectRepairSelection", panelParent, "100% reparieren", 10, StudioOrange, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(repair.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 26f);
-        // Like the delete button, this only points to the F key and does not repair anything
-        // itself.
-        repair.onClick.AddListener(() =>
-        {
-            SetStatus("Nutze im Studio die Taste F zum Reparieren.");
-        });
+        repair.onClick.AddListener(RequestRepairSelectionFromPanel);
         y += 38f;
 
         Text info = StudioUIFactory.CreateText("SelectSettingsInfo", panelParent, "Bedienung: LMB wählt, Alt+LMB ergänzt, Drag-Auswahl markiert mehrere, O wählt ab. Mit Weltobjekte AN kannst du auch Nicht-Bauteile bearbeiten – vorsichtig löschen.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
