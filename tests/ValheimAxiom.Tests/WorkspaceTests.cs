@@ -192,6 +192,8 @@ namespace ValheimAxiom.Tests
             Assert.True(File.Exists(Path.Combine(folder, "Pair.png")));
             Assert.Contains("Blueprint saved: 2 object(s) → " + Path.Combine(folder, "Pair.blueprint"), EventSystem.ActiveTexts());
             Assert.Contains("Edit", EventSystem.ActiveTexts());
+            // The create panel lists what it saved.
+            Assert.Contains("□ Pair", EventSystem.ActiveTexts());
         }
 
         [Fact]
