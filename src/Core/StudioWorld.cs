@@ -1,4 +1,3 @@
-using UnityEngine;
 using ValheimAxiom.Studio.Selection;
 
 namespace ValheimAxiom.Core

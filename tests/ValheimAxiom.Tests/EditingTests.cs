@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using ValheimAxiom.Core;
 using ValheimAxiom.Studio.Selection;
 using Xunit;
 
