@@ -192,8 +192,10 @@ namespace ValheimAxiom.Tests
             Assert.True(File.Exists(Path.Combine(folder, "Pair.png")));
             Assert.Contains("Blueprint saved: 2 object(s) → " + Path.Combine(folder, "Pair.blueprint"), EventSystem.ActiveTexts());
             Assert.Contains("Edit", EventSystem.ActiveTexts());
-            // The create panel lists what it saved.
+            // The create panel lists what it saved, and its own card shows the one clicked.
             Assert.Contains("□ Pair", EventSystem.ActiveTexts());
+            Game.Ui("□ Pair");
+            Assert.Equal("Pair", Text("BlueprintPreviewTitle"));
         }
 
         [Fact]

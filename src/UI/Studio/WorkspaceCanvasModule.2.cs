@@ -239,6 +239,14 @@ namespace ValheimAxiom.UI.Studio
         private Text _blueprintPreviewTitleText;
         private Text _blueprintPreviewMetaText;
         private Text _blueprintSelectedPathText;
+        private Text _blueprintCreatePathText;
+        private Text _blueprintCreatePreviewTitleText;
+        private Text _blueprintCreatePreviewMetaText;
+        private Text _blueprintCreateSelectedPathText;
+        private Text _blueprintLibraryPathText;
+        private Text _blueprintLibraryPreviewTitleText;
+        private Text _blueprintLibraryPreviewMetaText;
+        private Text _blueprintLibrarySelectedPathText;
         private Transform _blueprintBrowserListRoot;
         private Transform _blueprintCreateListRoot;
         private GameObject _blueprintPreviewCard;

@@ -176,7 +176,7 @@ namespace ValheimAxiom.UI.Studio
             AddSection(p, "BLUEPRINT BIBLIOTHEK", y);
             y += TutorialContentPad;
 
-            _blueprintBrowserPathText = StudioUIFactory.CreateText("BlueprintBrowserPath", p, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintBrowserPathText = _blueprintCreatePathText = StudioUIFactory.CreateText("BlueprintBrowserPath", p, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintBrowserPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintBrowserPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, y, LeftDockWidth - 36f, TutorialContentPad);
@@ -267,16 +267,16 @@ namespace ValheimAxiom.UI.Studio
 
             StudioIcons.AttachToolbarIcon(_blueprintPreviewCard.transform, "BlueprintPreviewIcon", 12f, 20f, 36f, new Color(0.46f, 0.66f, 0.92f, 1f));
 
-            _blueprintPreviewTitleText = StudioUIFactory.CreateText("BlueprintPreviewTitle", _blueprintPreviewCard.transform, "Kein Blueprint ausgewählt", 14, StudioPalette.Text, TextAnchor.UpperLeft);
+            _blueprintPreviewTitleText = _blueprintCreatePreviewTitleText = StudioUIFactory.CreateText("BlueprintPreviewTitle", _blueprintPreviewCard.transform, "Kein Blueprint ausgewählt", 14, StudioPalette.Text, TextAnchor.UpperLeft);
             StudioUIFactory.SetTopLeft(_blueprintPreviewTitleText.rectTransform, 66f, 8f, LeftDockWidth - 104f, 22f);
 
-            _blueprintPreviewMetaText = StudioUIFactory.CreateText("BlueprintPreviewMeta", _blueprintPreviewCard.transform, "Ordner wählen oder Blueprint anklicken.", 12, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintPreviewMetaText = _blueprintCreatePreviewMetaText = StudioUIFactory.CreateText("BlueprintPreviewMeta", _blueprintPreviewCard.transform, "Ordner wählen oder Blueprint anklicken.", 12, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintPreviewMetaText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintPreviewMetaText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintPreviewMetaText.rectTransform, 66f, TutorialContentPad, LeftDockWidth - 104f, 36f);
             y += 80f;
 
-            _blueprintSelectedPathText = StudioUIFactory.CreateText("BlueprintSelectedPath", p, "", 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintSelectedPathText = _blueprintCreateSelectedPathText = StudioUIFactory.CreateText("BlueprintSelectedPath", p, "", 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintSelectedPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintSelectedPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintSelectedPathText.rectTransform, 18f, y, LeftDockWidth - 36f, 24f);

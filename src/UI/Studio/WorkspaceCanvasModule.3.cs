@@ -46,17 +46,17 @@ namespace ValheimAxiom.UI.Studio
             _blueprintPreviewImage = imageObj.GetComponent<RawImage>();
             _blueprintPreviewImage.color = Color.white;
             _blueprintPreviewImage.raycastTarget = false;
-            _blueprintPreviewTitleText = StudioUIFactory.CreateText("BlueprintLibraryPreviewTitle", previewCard.transform, "Blueprint wählen", 14, StudioPalette.Text, TextAnchor.UpperLeft);
+            _blueprintPreviewTitleText = _blueprintLibraryPreviewTitleText = StudioUIFactory.CreateText("BlueprintLibraryPreviewTitle", previewCard.transform, "Blueprint wählen", 14, StudioPalette.Text, TextAnchor.UpperLeft);
             _blueprintPreviewTitleText.fontStyle = FontStyle.Bold;
             StudioUIFactory.SetTopLeft(_blueprintPreviewTitleText.rectTransform, 152f, TutorialCardGap, BlueprintLibraryWidth - 184f, 24f);
-            _blueprintPreviewMetaText = StudioUIFactory.CreateText("BlueprintLibraryPreviewMeta", previewCard.transform, "Vorschau erscheint hier. Die Thumbnails werden sicher aus Blueprint-Daten gerendert, ohne echte Prefabs in die Welt zu spawnen.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintPreviewMetaText = _blueprintLibraryPreviewMetaText = StudioUIFactory.CreateText("BlueprintLibraryPreviewMeta", previewCard.transform, "Vorschau erscheint hier. Die Thumbnails werden sicher aus Blueprint-Daten gerendert, ohne echte Prefabs in die Welt zu spawnen.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintPreviewMetaText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintPreviewMetaText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintPreviewMetaText.rectTransform, 152f, 42f, BlueprintLibraryWidth - 184f, 62f);
             _blueprintPreviewCard = previewCard;
 
             float topY = 222f;
-            _blueprintBrowserPathText = StudioUIFactory.CreateText("BlueprintLibraryPath", libraryRoot, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintBrowserPathText = _blueprintLibraryPathText = StudioUIFactory.CreateText("BlueprintLibraryPath", libraryRoot, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintBrowserPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintBrowserPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, topY, BlueprintLibraryWidth - 36f, TutorialContentPad);
@@ -115,7 +115,7 @@ namespace ValheimAxiom.UI.Studio
             topY += 30f;
             _blueprintRenameInput = _blueprintLibraryRenameInput = CreateStudioInputField(libraryRoot, "BlueprintLibraryRenameInput", _blueprintRenameText, 18f, topY, 206f, 24f);
             _blueprintRenameInput.onValueChanged.AddListener((value) => _blueprintRenameText = value ?? string.Empty);
-            _blueprintSelectedPathText = StudioUIFactory.CreateText("BlueprintLibrarySelectedPath", libraryRoot, string.Empty, 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintSelectedPathText = _blueprintLibrarySelectedPathText = StudioUIFactory.CreateText("BlueprintLibrarySelectedPath", libraryRoot, string.Empty, 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintSelectedPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintSelectedPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintSelectedPathText.rectTransform, 234f, topY, BlueprintLibraryWidth - 252f, 24f);

@@ -18,9 +18,14 @@ namespace ValheimAxiom.UI.Studio
                 _blueprintLibraryOnlyPanel.SetActive(blueprintModeActive);
             }
 
-            // The browser list and the rename input are those of the panel that shows.
+            // The browser list, the rename input, the path label, the preview card and the
+            // selected-path line are those of the panel that shows.
             _blueprintBrowserListRoot = blueprintModeActive ? _blueprintLibraryContentRect : _blueprintCreateListRoot;
             _blueprintRenameInput = blueprintModeActive ? _blueprintLibraryRenameInput : _blueprintCreateRenameInput;
+            _blueprintBrowserPathText = blueprintModeActive ? _blueprintLibraryPathText : _blueprintCreatePathText;
+            _blueprintPreviewTitleText = blueprintModeActive ? _blueprintLibraryPreviewTitleText : _blueprintCreatePreviewTitleText;
+            _blueprintPreviewMetaText = blueprintModeActive ? _blueprintLibraryPreviewMetaText : _blueprintCreatePreviewMetaText;
+            _blueprintSelectedPathText = blueprintModeActive ? _blueprintLibrarySelectedPathText : _blueprintCreateSelectedPathText;
 
             if (_blueprintContextPanel != null)
             {
