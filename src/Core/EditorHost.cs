@@ -916,6 +916,9 @@ namespace ValheimAxiom.Core
 
             if (EditorState.IsActive)
             {
+                if (WorkspaceCanvasModule.IsTextInputActive())
+                    return;
+
                 ExitEditor();
                 return;
             }

@@ -6,6 +6,7 @@ using BepInEx;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using ValheimAxiom.Core;
 using ValheimAxiom.Studio.Selection;
 using ValheimAxiom.Studio.Terrain;
 using ValheimAxiom.UI.Studio;
@@ -212,6 +213,9 @@ namespace ValheimAxiom.Tests
 
             Game.Ui("BlueprintLibraryRenameInput");
             EventSystem.TypeText("Cabin");
+            // Right Shift while typing (a capital letter) leaves the editor open.
+            Game.Key(KeyCode.RightShift);
+            Assert.True(EditorState.IsActive);
             Game.Ui("BlueprintLibraryRename");
             Assert.Equal(new[] { "Cabin.blueprint" }, Directory.GetFiles(BlueprintFolder).Select(Path.GetFileName));
 
