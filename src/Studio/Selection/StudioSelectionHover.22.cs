@@ -80,6 +80,18 @@ namespace ValheimAxiom.Studio.Selection
                 state.PrefabName = CleanCloneName(prefab.name);
             }
 
+            ZNetView ownerView = GetComponentForDelete<ZNetView>(deleteRoot);
+            if (ownerView != null && ownerView.IsValid() && !IsEditorStagingNetworkObject(ownerView))
+            {
+                // Without ownership the piece cannot be destroyed, so it is left visible and intact.
+                ownerView.ClaimOwnership();
+                if (!ownerView.IsOwner())
+                {
+                    UnityEngine.Debug.LogWarning("[AxiomSync] Löschen fehlgeschlagen: Netzwerkzuständigkeit fehlt für " + deleteRoot.name);
+                    return;
+                }
+            }
+
             // The piece is hidden and marked soft-deleted before the hard delete. Unity's Destroy
             // only takes effect at the end of the frame, so hover and selection must already skip
             // the object in the meantime.
