@@ -21,7 +21,11 @@ public sealed partial class StudioSelectionHover : EditorModule
         var label = labelObject.GetComponent<TextMesh>();
         label.text = GetExtrudeDirectionLetter(direction);
         // Falls back to LegacyRuntime.ttf when Arial.ttf is not available as a built-in font.
-        label.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+        try
+        {
+            label.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
+        }
+        catch { }
         if (label.font == null)
             label.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         label.fontSize = 64;
@@ -332,7 +336,10 @@ public sealed partial class StudioSelectionHover : EditorModule
                 Mathf.Clamp(center.y, bounds.min.y, bounds.max.y),
                 center.z
             );
-            var closest = collider.ClosestPoint(samplePoint) - center;
+            // Non-convex mesh colliders do not support ClosestPoint, so their bounds are used instead.
+            var closest = (collider is MeshCollider meshCollider && !meshCollider.convex
+                ? bounds.ClosestPoint(samplePoint)
+                : collider.ClosestPoint(samplePoint)) - center;
             if (closest.x * closest.x + closest.z * closest.z <= radiusSquared)
                 return true;
         }
