@@ -54,9 +54,7 @@ namespace ValheimAxiom.UI.Studio
                 if (_topBar != null) _topBar.SetActive(_restoreTopBarAfterBlueprintStudio);
                 if (_leftDock != null) _leftDock.SetActive(_restoreLeftDockAfterBlueprintStudio);
                 if (_rightDock != null) _rightDock.SetActive(_restoreRightDockAfterBlueprintStudio);
-                // The bottom dock stays hidden on leaving the studio even if it was visible before
-                // entering; its saved flag is never read here.
-                if (_bottomDock != null) _bottomDock.SetActive(false);
+                if (_bottomDock != null) _bottomDock.SetActive(_restoreBottomDockAfterBlueprintStudio);
                 if (_statusBar != null) _statusBar.SetActive(_restoreStatusBarAfterBlueprintStudio);
                 if (_viewportFrame != null) _viewportFrame.SetActive(_restoreViewportFrameAfterBlueprintStudio);
                 // Layout is recomputed after restoring because the docks' visibility changed while
