@@ -137,7 +137,8 @@ namespace ValheimAxiom.UI.Studio
             // rebuilding the pixel loop.
             if (_terrainColorWheelTexture != null) { return _terrainColorWheelTexture; }
 
-            _terrainColorWheelTexture = new Texture2D(PrefabPreviewIconsPerFrame, PrefabPreviewIconsPerFrame, TextureFormat.RGBA32, false);
+            const int wheelTextureSize = 256;
+            _terrainColorWheelTexture = new Texture2D(wheelTextureSize, wheelTextureSize, TextureFormat.RGBA32, false);
             _terrainColorWheelTexture.name = "TerrainGridColorWheelTexture";
             // HideAndDontSave keeps the texture out of the hierarchy and out of scene unloads, so
             // the cached instance survives scene changes.
@@ -145,14 +146,14 @@ namespace ValheimAxiom.UI.Studio
 
             // The centre sits half a pixel below the midpoint so pixel centres are measured
             // symmetrically; with 64 pixels it is (31.5, 31.5), not (32, 32).
-            Vector2 center = new Vector2(PrefabPreviewIconsPerFrame * 0.5f - 0.5f, PrefabPreviewIconsPerFrame * 0.5f - 0.5f);
+            Vector2 center = new Vector2(wheelTextureSize * 0.5f - 0.5f, wheelTextureSize * 0.5f - 0.5f);
             // Hue/saturation disc radius is 48% of the texture size, leaving a transparent border;
             // UpdateTerrainColorWheelMarker uses the same 0.48 factor so the marker lands on the
             // pixel that was picked.
-            float radius = PrefabPreviewIconsPerFrame * 0.48f;
-            for (int y = 0; y < PrefabPreviewIconsPerFrame; y++)
+            float radius = wheelTextureSize * 0.48f;
+            for (int y = 0; y < wheelTextureSize; y++)
             {
-                for (int x = 0; x < PrefabPreviewIconsPerFrame; x++)
+                for (int x = 0; x < wheelTextureSize; x++)
                 {
                     Vector2 offset = new Vector2(x, y) - center;
                     float distance = offset.magnitude;
