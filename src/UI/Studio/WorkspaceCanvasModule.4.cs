@@ -346,6 +346,7 @@ namespace ValheimAxiom.UI.Studio
                 // cleared because it no longer matches.
                 _blueprintBrowserPath = target;
                 _blueprintForwardHistory.Clear();
+                _blueprintSelectedPath = string.Empty;
                 _blueprintNewFolderName = string.Empty;
                 if (_blueprintNewFolderInput != null)
                 {
@@ -400,6 +401,7 @@ namespace ValheimAxiom.UI.Studio
                 Directory.CreateDirectory(target);
                 _blueprintBrowserPath = target;
                 _blueprintForwardHistory.Clear();
+                _blueprintSelectedPath = string.Empty;
                 _blueprintNewClassName = string.Empty;
                 if (_blueprintClassInput != null)
                 {
