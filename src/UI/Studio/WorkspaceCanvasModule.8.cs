@@ -270,7 +270,7 @@ namespace ValheimAxiom.UI.Studio
             for (int i = 0; i < entries.Count; i++)
             {
                 BuildCatalogEntry? e = entries[i];
-                if (labelCounts[e.Label.Trim()] > 1) entries[i] = new BuildCatalogEntry(GetDistinctBuildCatalogLabel(e), e.PrefabName);
+                if (labelCounts[(e.Label ?? string.Empty).Trim()] > 1) entries[i] = new BuildCatalogEntry(GetDistinctBuildCatalogLabel(e), e.PrefabName);
             }
             entries.Sort(CompareBuildCatalogEntries);
         }
