@@ -115,7 +115,7 @@ namespace ValheimAxiom.Studio.Selection
         public static int PolygonSelectionPointCount
         {
             get { return _polygonSelectionPointCount; }
-            set { _polygonSelectionPointCount = Mathf.Clamp(value, 4, 30); }
+            set { _polygonSelectionPointCount = Mathf.Clamp(value, PolygonSelectionPointMinimum, PolygonSelectionPointMaximum); }
         }
 
         public static void SetPolygonSelectionPointCount(int count)
@@ -353,10 +353,10 @@ namespace ValheimAxiom.Studio.Selection
             if (index < 0 || index >= Instance._directMoveSourceSnapOffsets.Count)
                 return string.Empty;
 
-            Vector3 o = Instance._directMoveSourceSnapOffsets[index];
-            string left = Mathf.Abs(o.x) < 0.05f ? "M" : (o.x < 0f ? "L" : "R");
-            string up = Mathf.Abs(o.y) < 0.05f ? "M" : (o.y < 0f ? "U" : "O");
-            string fore = Mathf.Abs(o.z) < 0.05f ? "M" : (o.z < 0f ? "H" : "V");
+            Vector3 offset = Instance._directMoveSourceSnapOffsets[index];
+            string left = Mathf.Abs(offset.x) < 0.05f ? "M" : (offset.x < 0f ? "L" : "R");
+            string up = Mathf.Abs(offset.y) < 0.05f ? "M" : (offset.y < 0f ? "U" : "O");
+            string fore = Mathf.Abs(offset.z) < 0.05f ? "M" : (offset.z < 0f ? "H" : "V");
             return left + up + fore;
         }
 
@@ -375,10 +375,10 @@ namespace ValheimAxiom.Studio.Selection
             sb.Append(count).Append(':').Append(activeIndex).Append(':').Append(safeStart).Append(':');
             for (int i = safeStart; i < Mathf.Min(count, safeStart + visibleCount); i++)
             {
-                Vector3 o = Instance._directMoveSourceSnapOffsets[i];
-                sb.Append(Mathf.Abs(o.x) < 0.05f ? 'M' : o.x < 0f ? 'L' : 'R');
-                sb.Append(Mathf.Abs(o.y) < 0.05f ? 'M' : o.y < 0f ? 'U' : 'O');
-                sb.Append(Mathf.Abs(o.z) < 0.05f ? 'M' : o.z < 0f ? 'H' : 'V');
+                Vector3 offset = Instance._directMoveSourceSnapOffsets[i];
+                sb.Append(Mathf.Abs(offset.x) < 0.05f ? 'M' : offset.x < 0f ? 'L' : 'R');
+                sb.Append(Mathf.Abs(offset.y) < 0.05f ? 'M' : offset.y < 0f ? 'U' : 'O');
+                sb.Append(Mathf.Abs(offset.z) < 0.05f ? 'M' : offset.z < 0f ? 'H' : 'V');
                 sb.Append(';');
             }
 
@@ -414,8 +414,7 @@ namespace ValheimAxiom.Studio.Selection
         public static void FinalizeDeferredEditorObjectsForWorldSave()
         {
             if (Instance == null) return;
-            bool editorActiveForFinalization = EditorState.IsActive;
-            Instance.FlushDeferredEditorPersistence(editorActiveForFinalization);
+            Instance.FlushDeferredEditorPersistence(EditorState.IsActive);
         }
 
         public static bool EditorTimeOverride
@@ -531,7 +530,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             if (float.IsNaN(degrees) || float.IsInfinity(degrees))
                 degrees = VanillaBuildRotationStepDegrees;
-            _rotationStepDegrees = Mathf.Clamp(Mathf.Round(degrees), 1f, RotationStepMaxDegrees);
+            _rotationStepDegrees = Mathf.Clamp(Mathf.Round(degrees), RotationStepMinDegrees, RotationStepMaxDegrees);
         }
 
         public static void ToggleRotationWheelEnabled()
@@ -694,18 +693,18 @@ namespace ValheimAxiom.Studio.Selection
                 CacheBlueprintCaptureStudioSelectionSnapshot();
 
                 _blueprintCaptureStudioRoot = new GameObject("AxiomBlueprintCaptureStudioRoot");
-                _blueprintCaptureStudioRoot.layer = 30;
+                _blueprintCaptureStudioRoot.layer = BlueprintCaptureStudioLayer;
                 _blueprintCaptureStudioRoot.transform.position = BlueprintCaptureStudioOrigin;
 
                 // Der raumhohe Raum und helle Füllstrahler liegen im selben Layer wie die
                 // Preview. Die Kamera rendert diesen Layer allein, aber ein geschlossener
                 // Cube sorgt zusätzlich dafür, dass kein Weltobjekt sichtbar hineinragt.
                 _blueprintCaptureStudioRoomRoot = new GameObject("AxiomBlueprintCaptureStudioRoom");
-                _blueprintCaptureStudioRoomRoot.layer = 30;
+                _blueprintCaptureStudioRoomRoot.layer = BlueprintCaptureStudioLayer;
                 _blueprintCaptureStudioRoomRoot.transform.SetParent(_blueprintCaptureStudioRoot.transform, false);
 
                 _blueprintCaptureStudioObjectRoot = new GameObject("AxiomBlueprintCaptureStudioObjectRoot");
-                _blueprintCaptureStudioObjectRoot.layer = 30;
+                _blueprintCaptureStudioObjectRoot.layer = BlueprintCaptureStudioLayer;
                 _blueprintCaptureStudioObjectRoot.transform.SetParent(_blueprintCaptureStudioRoot.transform, false);
                 _blueprintCaptureStudioObjectRoot.transform.position = BlueprintCaptureStudioOrigin;
 
@@ -864,7 +863,7 @@ namespace ValheimAxiom.Studio.Selection
                     camera.clearFlags = CameraClearFlags.SolidColor;
                     camera.backgroundColor = Color.white;
                     // Nur die isolierte Preview-Ebene zeigen.
-                    camera.cullingMask = 1 << 30;
+                    camera.cullingMask = 1 << BlueprintCaptureStudioLayer;
                     camera.fieldOfView = 42f;
                     _blueprintCaptureStudioCamera = camera;
                     AttachBlueprintCaptureStudioCameraStabilizer(camera);
