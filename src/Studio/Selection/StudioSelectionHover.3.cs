@@ -162,7 +162,7 @@ namespace ValheimAxiom.Studio.Selection
                     camera.backgroundColor = Color.white;
                     // The capture uses the same layer-30-only, white-background setup as the live
                     // studio view, so the PNG matches what the user sees.
-                    camera.cullingMask = 1 << 30;
+                    camera.cullingMask = 1 << BlueprintCaptureStudioLayer;
                     camera.fieldOfView = Mathf.Clamp(camera.fieldOfView, RendererFallbackMaxExtent, 55f);
                     ApplyBlueprintCaptureStudioCameraTransform(camera, true);
                     camera.Render();
@@ -222,7 +222,7 @@ namespace ValheimAxiom.Studio.Selection
             camera.backgroundColor = Color.white;
             // Only layer 30 is rendered. The clones and both studio lights are put on that layer,
             // so the world drops out and the background clears to white.
-            camera.cullingMask = 1 << 30;
+            camera.cullingMask = 1 << BlueprintCaptureStudioLayer;
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             if (parent == null) return;
             GameObject keyLightObject = new GameObject("BlueprintCaptureStudioKeyLight");
-            keyLightObject.layer = 30;
+            keyLightObject.layer = BlueprintCaptureStudioLayer;
             keyLightObject.transform.SetParent(parent, false);
             // The key light sits up, left and in front of the object. Its offset scales with the
             // radius, so small and large blueprints get the same lighting angle.
@@ -262,9 +262,9 @@ namespace ValheimAxiom.Studio.Selection
             _blueprintCaptureStudioKeyLight.shadows = LightShadows.Soft;
             // Setting the light mask can throw on some render setups, so the light still works if
             // this fails.
-            try { _blueprintCaptureStudioKeyLight.cullingMask = 1 << 30; } catch { }
+            try { _blueprintCaptureStudioKeyLight.cullingMask = 1 << BlueprintCaptureStudioLayer; } catch { }
             GameObject fillLightObject = new GameObject("BlueprintCaptureStudioFillLight");
-            fillLightObject.layer = 30;
+            fillLightObject.layer = BlueprintCaptureStudioLayer;
             fillLightObject.transform.SetParent(parent, false);
             fillLightObject.transform.position = center + new Vector3(objectRadius * 1.8f, objectRadius * 1.6f, objectRadius * 2.6f);
             _blueprintCaptureStudioFillLight = fillLightObject.AddComponent<Light>();
@@ -275,7 +275,7 @@ namespace ValheimAxiom.Studio.Selection
             _blueprintCaptureStudioFillLight.intensity = RotationGizmoMinScale;
             _blueprintCaptureStudioFillLight.color = Color.white;
             _blueprintCaptureStudioFillLight.shadows = LightShadows.None;
-            try { _blueprintCaptureStudioFillLight.cullingMask = 1 << 30; } catch { }
+            try { _blueprintCaptureStudioFillLight.cullingMask = 1 << BlueprintCaptureStudioLayer; } catch { }
         }
 
         private static void CreateBlueprintCaptureStudioPanel(Transform parent, Vector3 position, Quaternion rotation, Vector3 scale, string name)
@@ -374,7 +374,7 @@ namespace ValheimAxiom.Studio.Selection
                     continue;
                 }
                 GameObject cloneObject = new GameObject(CleanCloneName(renderer.gameObject.name) + "_BlueprintPreviewStudioMesh");
-                cloneObject.layer = 30;
+                cloneObject.layer = BlueprintCaptureStudioLayer;
                 cloneObject.transform.SetParent(_blueprintCaptureStudioObjectRoot.transform, false);
                 Mesh displayMesh = sourceFilter.sharedMesh;
                 // A sheared transform cannot be copied as position, rotation and scale. Instead
@@ -451,7 +451,7 @@ namespace ValheimAxiom.Studio.Selection
                 }
                 catch { UnityEngine.Object.Destroy(bakedMesh); continue; }
                 GameObject cloneObject = new GameObject(CleanCloneName(renderer.gameObject.name) + "_BlueprintPreviewStudioSkinnedMesh");
-                cloneObject.layer = 30;
+                cloneObject.layer = BlueprintCaptureStudioLayer;
                 cloneObject.transform.SetParent(_blueprintCaptureStudioObjectRoot.transform, false);
                 // The shear test is repeated here so the clone transform matches how the baked
                 // mesh was prepared above.
@@ -550,12 +550,12 @@ namespace ValheimAxiom.Studio.Selection
         private static bool IsBlueprintPreviewTransformSheared(Transform sourceTransform)
         {
             if (sourceTransform == null) return false;
-            Matrix4x4 m = sourceTransform.localToWorldMatrix;
+            Matrix4x4 matrix = sourceTransform.localToWorldMatrix;
             // The axes are normalized first, so scale alone does not count. Shear shows up as a
             // dot product between axes above the threshold, where orthogonal axes give 0.
-            Vector3 axisX = new Vector3(m.m00, m.m10, m.m20).normalized;
-            Vector3 axisY = new Vector3(m.m01, m.m11, m.m21).normalized;
-            Vector3 axisZ = new Vector3(m.m02, m.m12, m.m22).normalized;
+            Vector3 axisX = new Vector3(matrix.m00, matrix.m10, matrix.m20).normalized;
+            Vector3 axisY = new Vector3(matrix.m01, matrix.m11, matrix.m21).normalized;
+            Vector3 axisZ = new Vector3(matrix.m02, matrix.m12, matrix.m22).normalized;
             return Mathf.Abs(Vector3.Dot(axisX, axisY)) > MoveUndoMinDistance ||
                    Mathf.Abs(Vector3.Dot(axisX, axisZ)) > MoveUndoMinDistance ||
                    Mathf.Abs(Vector3.Dot(axisY, axisZ)) > MoveUndoMinDistance;
