@@ -169,7 +169,7 @@ namespace ValheimAxiom.Studio.Selection
 
                 // The comparison is done on squared distances so no square root is needed. The
                 // radius is 80 units.
-                float maxDistanceSqr = 80f * 80f;
+                float maxDistanceSqr = BlueprintCaptureStudioPreviewNeighborhoodRadius * BlueprintCaptureStudioPreviewNeighborhoodRadius;
                 return (bounds.center - anchorCenter).sqrMagnitude <= maxDistanceSqr;
             }
             catch
@@ -638,8 +638,7 @@ namespace ValheimAxiom.Studio.Selection
                 return string.Empty;
             }
 
-            string name = Path.GetFileName(folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-            return name ?? string.Empty;
+            return Path.GetFileName(folder.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? string.Empty;
         }
 
         /// <summary>
