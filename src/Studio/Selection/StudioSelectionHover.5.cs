@@ -67,11 +67,11 @@ namespace ValheimAxiom.Studio.Selection
                 for (int y = 0; y < source.height; y++) {
                     for (int x = 0; x < source.width; x++) {
                         int i = y * source.width + x;
-                        Color c = pixels[i];
-                        float luma = c.r * 0.2126f + c.g * 0.7152f + c.b * 0.0722f;
-                        float diffR = c.r - background.r;
-                        float diffG = c.g - background.g;
-                        float diffB = c.b - background.b;
+                        Color pixel = pixels[i];
+                        float luma = pixel.r * 0.2126f + pixel.g * 0.7152f + pixel.b * 0.0722f;
+                        float diffR = pixel.r - background.r;
+                        float diffG = pixel.g - background.g;
+                        float diffB = pixel.b - background.b;
                         // Squared RGB distance, kept squared to avoid a square root; the
                         // thresholds below are therefore squared distances too.
                         float colorDist = diffR * diffR + diffG * diffG + diffB * diffB;
@@ -81,7 +81,7 @@ namespace ValheimAxiom.Studio.Selection
                         // pixel close in colour to a dark background, or any pixel below the
                         // ClipboardPasteSurfaceOffset luma within squared distance 0.03 of the
                         // background.
-                        if (c.a <= ExtrudeMinimumStep) {
+                        if (pixel.a <= ExtrudeMinimumStep) {
                             isBackground = true;
                         } else if (bgLuma < ConnectedSnapPointTolerance && luma < ConnectedSnapPointTolerance && colorDist < ExtrudeMinimumStep) {
                             isBackground = true;
@@ -93,14 +93,14 @@ namespace ValheimAxiom.Studio.Selection
                             // Only pixels that are not already fully transparent are rewritten, so
                             // "modified" stays false for an image that needed no clearing and the
                             // texture is not re-uploaded.
-                            if (c.a > 0f) {
+                            if (pixel.a > 0f) {
                                 pixels[i] = new Color(0f, 0f, 0f, 0f);
                                 modified = true;
                             }
                         } else {
                             // Faint foreground pixels with alpha of 0.03 or less are kept but do
                             // not widen the content box, so stray haze cannot stop the crop.
-                            if (c.a > 0.03f) {
+                            if (pixel.a > 0.03f) {
                                 if (x < minX) minX = x;
                                 if (y < minY) minY = y;
                                 if (x > maxX) maxX = x;
@@ -144,7 +144,7 @@ namespace ValheimAxiom.Studio.Selection
                 int maxH = targetSize - textPadY * 2;
                 // Uniform scale keeps the aspect ratio; the smaller factor wins. For example a
                 // 200x100 crop into a 220x220 box gives min(1.1, 2.2) = 1.1, drawn as 220x110.
-                float scale = Mathf.Min((float)maxW / (float)contentW, (float)maxH / (float)contentH);
+                float scale = Mathf.Min((float)maxW / contentW, (float)maxH / contentH);
                 // Guards a degenerate scale, for instance when targetSize is not larger than the
                 // 36 pixels of padding.
                 if (float.IsNaN(scale) || float.IsInfinity(scale) || scale <= 0f) {
@@ -725,7 +725,7 @@ namespace ValheimAxiom.Studio.Selection
                     {
                         // Layer 30 must match the culling mask in RenderBlueprintPreviewRoot,
                         // which renders only that layer.
-                        transforms[i].gameObject.layer = 30;
+                        transforms[i].gameObject.layer = PreviewLayer;
                     }
                 }
             }
@@ -758,7 +758,7 @@ namespace ValheimAxiom.Studio.Selection
                 camera.enabled = false;
                 camera.clearFlags = CameraClearFlags.SolidColor;
                 camera.backgroundColor = new Color(0.018f, 0.025f, 0.034f, 1f);
-                camera.cullingMask = 1 << 30;
+                camera.cullingMask = 1 << PreviewLayer;
                 camera.orthographic = true;
                 // The view half-height is 1.65 times the largest extent, never below 1.2, so small
                 // objects are not blown up to fill the frame.
@@ -920,14 +920,14 @@ namespace ValheimAxiom.Studio.Selection
                     return false;
                 }
 
-                // Despite the name, this is the mean of all offsets; subtracting it centres the
-                // structure on the cursor.
-                Vector3 firstOffset = Vector3.zero;
+                // This is the mean of all offsets; subtracting it centres the structure on the
+                // cursor.
+                Vector3 meanOffset = Vector3.zero;
                 for (int i = 0; i < offsets.Count; i++)
                 {
-                    firstOffset += offsets[i];
+                    meanOffset += offsets[i];
                 }
-                firstOffset /= Mathf.Max(1, offsets.Count);
+                meanOffset /= Mathf.Max(1, offsets.Count);
 
                 // The old clipboard and remembered paste placement are cleared only after parsing
                 // succeeds, so a bad file leaves the previous clipboard intact.
@@ -939,7 +939,7 @@ namespace ValheimAxiom.Studio.Selection
                 for (int i = 0; i < objects.Count; i++)
                 {
                     ClipboardObjectState state = objects[i];
-                    state.OffsetFromCenter = state.OffsetFromCenter - firstOffset;
+                    state.OffsetFromCenter = state.OffsetFromCenter - meanOffset;
                     _clipboardObjects.Add(state);
                     if (!_clipboardHasBounds)
                     {
