@@ -47,19 +47,19 @@ namespace ValheimAxiom.Studio.Selection
 
         private string _quickPickRepeatPrefabName = string.Empty;
 
-        private readonly List<Vector3> _fourPointSelectionPoints = new List<Vector3>(30);
+        private readonly List<Vector3> _fourPointSelectionPoints = new List<Vector3>(PolygonSelectionPointMaximum);
 
         private readonly List<HoverTarget> _fourPointSelectionBuffer = new List<HoverTarget>(512);
 
-        private readonly List<HoverTarget> _fourPointSelectionAnchorTargets = new List<HoverTarget>(30);
+        private readonly List<HoverTarget> _fourPointSelectionAnchorTargets = new List<HoverTarget>(PolygonSelectionPointMaximum);
 
-        private readonly List<GameObject> _fourPointSelectionPlacedMarkers = new List<GameObject>(30);
+        private readonly List<GameObject> _fourPointSelectionPlacedMarkers = new List<GameObject>(PolygonSelectionPointMaximum);
 
         private readonly List<Vector3> _fourPointSelectionHoverSnapPoints = new List<Vector3>(32);
 
         private readonly List<GameObject> _fourPointSelectionHoverSnapMarkers = new List<GameObject>(32);
 
-        private RaycastHit[] _hits = new RaycastHit[256];
+        private RaycastHit[] _hits = new RaycastHit[InitialMaxHits];
 
         private RaycastHit[] _placementHits = new RaycastHit[128];
 
@@ -67,7 +67,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private readonly HashSet<int> _snapTargetIdScratch = new HashSet<int>();
 
-        private readonly int[] _hitOrder = new int[1024];
+        private readonly int[] _hitOrder = new int[MaxMaxHits];
 
         private readonly HitDistanceComparer _hitDistanceComparer = new HitDistanceComparer();
 
@@ -75,7 +75,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private readonly Dictionary<int, float> _supportPreparedAt = new Dictionary<int, float>(2048);
 
-        private float _selectionRange = 50f;
+        private float _selectionRange = SelectionRangeDefault;
 
         private Renderer[] _hoveredRenderers = new Renderer[0];
 
@@ -185,7 +185,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private string _extrudeSourceSignature = string.Empty;
 
-        private readonly Transform[] _extrudeGizmoDirectionLabels = new Transform[6];
+        private readonly Transform[] _extrudeGizmoDirectionLabels = new Transform[ExtrudeDirectionCount];
 
         private Vector3 _extrudeLastStepSizes = Vector3.one;
 
@@ -733,7 +733,7 @@ namespace ValheimAxiom.Studio.Selection
                     AddBoundsToScreenRect(camera, bounds, ref anyProjectedVertex, ref left, ref bottom, ref right, ref top);
                     // The cursor must lie inside the projected bounds rectangle widened by 4
                     // pixels on each side.
-                    if (anyProjectedVertex && !(mousePosition.x < left - 4f) && !(mousePosition.x > right + 4f) && !(mousePosition.y < bottom - 4f) && !(mousePosition.y > top + 4f))
+                    if (anyProjectedVertex && !(mousePosition.x < left - RendererFallbackPaddingPixels) && !(mousePosition.x > right + RendererFallbackPaddingPixels) && !(mousePosition.y < bottom - RendererFallbackPaddingPixels) && !(mousePosition.y > top + RendererFallbackPaddingPixels))
                     {
                         HoverTarget hoverTarget = ResolveTargetFromTransform(renderer.transform);
                         if (hoverTarget.IsValid)
@@ -743,7 +743,7 @@ namespace ValheimAxiom.Studio.Selection
                             // a piece 10 units away with its center 50 pixels from the cursor
                             // scores 10 + 0.2 - 0.35 = 9.85 and beats a plain object at 9.9 units
                             // on the cursor, which scores 9.9.
-                            float structureBias = (((UnityEngine.Object)hoverTarget.WearNTear != (UnityEngine.Object)null) || ((UnityEngine.Object)hoverTarget.Piece != (UnityEngine.Object)null)) ? (-0.35f) : 0f;
+                            float structureBias = ((hoverTarget.WearNTear != null) || (hoverTarget.Piece != null)) ? (-0.35f) : 0f;
                             float screenDistance = Vector2.Distance(new Vector2(mousePosition.x, mousePosition.y), new Vector2(screenCenter.x, screenCenter.y));
                             float score = screenCenter.z + screenDistance * 0.004f + structureBias;
                             if (score < bestScore)
