@@ -26,7 +26,7 @@ namespace ValheimAxiom.Studio.Selection
             // pieces-only mode has flipped since the last build. A mode change must force a
             // rebuild because the two modes keep different renderer sets.
             if (_rendererFallbackCache != null
-                && now - _rendererFallbackCacheTime < 8.0f
+                && now - _rendererFallbackCacheTime < RendererFallbackCacheSeconds
                 && piecesOnly == _rendererFallbackCachePiecesOnly)
             {
                 return;
@@ -43,17 +43,17 @@ namespace ValheimAxiom.Studio.Selection
                 _rendererFallbackScratch.Clear();
                 for (int i = 0; i < renderers.Length; i++)
                 {
-                    Renderer r = renderers[i];
-                    if (!IsUsableRendererFallbackCandidateFast(r))
+                    Renderer renderer = renderers[i];
+                    if (!IsUsableRendererFallbackCandidateFast(renderer))
                     {
                         continue;
                     }
 
                     // In pieces-only mode a renderer is kept only if a player build piece sits
                     // above it. Otherwise any renderer that passes the fast checks is kept.
-                    if (!piecesOnly || TryGetBuildPieceFromRenderer(r, out _))
+                    if (!piecesOnly || TryGetBuildPieceFromRenderer(renderer, out _))
                     {
-                        _rendererFallbackScratch.Add(r);
+                        _rendererFallbackScratch.Add(renderer);
                     }
                 }
 
@@ -317,7 +317,7 @@ namespace ValheimAxiom.Studio.Selection
 
             Transform current = start;
 
-            WearNTear wet = null;
+            WearNTear wear = null;
             Piece piece = null;
             ItemDrop item = null;
 
@@ -325,9 +325,9 @@ namespace ValheimAxiom.Studio.Selection
             // found. Each component keeps the nearest match to start.
             while (current != null)
             {
-                if (wet == null)
+                if (wear == null)
                 {
-                    wet = current.GetComponent<WearNTear>();
+                    wear = current.GetComponent<WearNTear>();
                 }
 
                 if (piece == null)
@@ -340,7 +340,7 @@ namespace ValheimAxiom.Studio.Selection
                     item = current.GetComponent<ItemDrop>();
                 }
 
-                if (wet != null && piece != null && item != null)
+                if (wear != null && piece != null && item != null)
                 {
                     break;
                 }
@@ -357,9 +357,9 @@ namespace ValheimAxiom.Studio.Selection
             {
                 go = piece.gameObject;
             }
-            else if (wet != null)
+            else if (wear != null)
             {
-                go = wet.gameObject;
+                go = wear.gameObject;
             }
             else if (item != null)
             {
@@ -370,20 +370,20 @@ namespace ValheimAxiom.Studio.Selection
                 go = FindBestVisualAnchor(start);
             }
 
-            return new HoverTarget(go, piece, wet);
+            return new HoverTarget(go, piece, wear);
         }
 
         private static HoverTarget ResolveBuildPieceTargetFromTransform(Transform start)
         {
             Transform current = start;
-            WearNTear wet = null;
+            WearNTear wear = null;
             Piece piece = null;
 
             for (int depth = 0; current != null && depth < 24; current = current.parent, depth++)
             {
-                if (wet == null)
+                if (wear == null)
                 {
-                    wet = current.GetComponent<WearNTear>();
+                    wear = current.GetComponent<WearNTear>();
                 }
 
                 if (piece == null)
@@ -417,12 +417,12 @@ namespace ValheimAxiom.Studio.Selection
 
             // The wear component may sit on the piece's object even when the walk broke before
             // reaching it, so it is looked up there directly.
-            if (wet == null)
+            if (wear == null)
             {
-                wet = piece.GetComponent<WearNTear>();
+                wear = piece.GetComponent<WearNTear>();
             }
 
-            return new HoverTarget(piece.gameObject, piece, wet);
+            return new HoverTarget(piece.gameObject, piece, wear);
         }
 
         private static GameObject FindBestVisualAnchor(Transform start)
@@ -509,13 +509,13 @@ namespace ValheimAxiom.Studio.Selection
             Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
             {
-                Renderer r = renderers[i];
+                Renderer renderer = renderers[i];
 
-                if (r != null &&
-                    r.enabled &&
-                    r.gameObject.activeInHierarchy &&
-                    !SelectionGlow.IsGlowObject(r.gameObject) &&
-                    !IsMoveGizmoObject(r.gameObject))
+                if (renderer != null &&
+                    renderer.enabled &&
+                    renderer.gameObject.activeInHierarchy &&
+                    !SelectionGlow.IsGlowObject(renderer.gameObject) &&
+                    !IsMoveGizmoObject(renderer.gameObject))
                 {
                     return true;
                 }
@@ -544,16 +544,16 @@ namespace ValheimAxiom.Studio.Selection
 
             for (int i = 0; i < _hoveredRenderers.Length; i++)
             {
-                Renderer r = _hoveredRenderers[i];
+                Renderer renderer = _hoveredRenderers[i];
 
-                if (r == null || !r.enabled)
+                if (renderer == null || !renderer.enabled)
                 {
                     continue;
                 }
 
-                Bounds b = r.bounds;
-                Vector3 min = b.min;
-                Vector3 max = b.max;
+                Bounds bounds = renderer.bounds;
+                Vector3 min = bounds.min;
+                Vector3 max = bounds.max;
 
                 AddScreenBoundsPoint(camera, new Vector3(min.x, min.y, min.z), ref anyVisible, ref minX, ref minY, ref maxX, ref maxY);
                 AddScreenBoundsPoint(camera, new Vector3(min.x, min.y, max.z), ref anyVisible, ref minX, ref minY, ref maxX, ref maxY);
@@ -575,10 +575,10 @@ namespace ValheimAxiom.Studio.Selection
             // The hover holds while the cursor is within 5 pixels of the screen rectangle around
             // all renderer bounds. For example, if the bounds span x 100 to 200, a cursor at x 204
             // still counts.
-            return mouse.x >= minX - 5.0f &&
-                   mouse.x <= maxX + 5.0f &&
-                   mouse.y >= minY - 5.0f &&
-                   mouse.y <= maxY + 5.0f;
+            return mouse.x >= minX - ScreenStickyPaddingPixels &&
+                   mouse.x <= maxX + ScreenStickyPaddingPixels &&
+                   mouse.y >= minY - ScreenStickyPaddingPixels &&
+                   mouse.y <= maxY + ScreenStickyPaddingPixels;
         }
 
         private static void AddScreenBoundsPoint(
@@ -590,20 +590,20 @@ namespace ValheimAxiom.Studio.Selection
             ref float maxX,
             ref float maxY)
         {
-            Vector3 sp = camera.WorldToScreenPoint(worldPoint);
+            Vector3 screenPoint = camera.WorldToScreenPoint(worldPoint);
             // Points at or behind the near side of the camera (z up to 0.01) project mirrored, so
             // they are left out of the rectangle.
-            if (sp.z <= 0.01f)
+            if (screenPoint.z <= 0.01f)
             {
                 return;
             }
 
             anyVisible = true;
 
-            if (sp.x < minX) minX = sp.x;
-            if (sp.y < minY) minY = sp.y;
-            if (sp.x > maxX) maxX = sp.x;
-            if (sp.y > maxY) maxY = sp.y;
+            if (screenPoint.x < minX) minX = screenPoint.x;
+            if (screenPoint.y < minY) minY = screenPoint.y;
+            if (screenPoint.x > maxX) maxX = screenPoint.x;
+            if (screenPoint.y > maxY) maxY = screenPoint.y;
         }
 
         private void SetHover(HoverTarget target)
