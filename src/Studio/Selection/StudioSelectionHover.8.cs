@@ -296,13 +296,13 @@ namespace ValheimAxiom.Studio.Selection
                     continue;
                 }
 
-                GameObject obj = state.GameObject;
-                string prefabName = obj != null ? ResolvePrefabNameForUndo(obj) : string.Empty;
+                GameObject go = state.GameObject;
+                string prefabName = go != null ? ResolvePrefabNameForUndo(go) : string.Empty;
                 if (string.IsNullOrEmpty(prefabName))
                 {
                     prefabName = !string.IsNullOrEmpty(state.DisplayName)
                         ? state.DisplayName
-                        : (obj != null ? obj.name : "object");
+                        : (go != null ? go.name : "object");
                 }
 
                 Vector3 offset = state.Transform.position - center;
@@ -590,7 +590,7 @@ namespace ValheimAxiom.Studio.Selection
 
                     // The mouse must move 8 pixels before a box select begins; a shorter press
                     // counts as a click.
-                    if (Vector2.Distance(start, current) >= 8f)
+                    if (Vector2.Distance(start, current) >= DragSelectStartPixels)
                     {
                         _dragSelecting = true;
                         _dragSelectionThroughDepth = IsDragSelectThroughDepthActive();
