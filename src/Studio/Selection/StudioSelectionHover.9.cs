@@ -135,13 +135,13 @@ namespace ValheimAxiom.Studio.Selection
             string[] parts = raw.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < parts.Length; i++)
             {
-                string p = parts[i];
-                if (p.Length == 0)
+                string part = parts[i];
+                if (part.Length == 0)
                     continue;
-                if (p.Length == 1)
-                    parts[i] = p.ToUpperInvariant();
+                if (part.Length == 1)
+                    parts[i] = part.ToUpperInvariant();
                 else
-                    parts[i] = char.ToUpperInvariant(p[0]) + p.Substring(1);
+                    parts[i] = char.ToUpperInvariant(part[0]) + part.Substring(1);
             }
 
             if (parts.Length == 0)
@@ -173,7 +173,7 @@ namespace ValheimAxiom.Studio.Selection
                 LogClick("Click: fresh ray/current-frame target invalid, falling back to sticky hover (" + (_hoveredTarget.IsValid ? _hoveredTarget.GameObject.name : "none") + ").");
                 target = _hoveredTarget;
             }
-            if (!target.IsValid && _lastValidTarget.IsValid && Time.unscaledTime - _lastValidTargetTime <= 0.30f)
+            if (!target.IsValid && _lastValidTarget.IsValid && Time.unscaledTime - _lastValidTargetTime <= ClickMemorySeconds)
             {
                 target = _lastValidTarget;
                 LogClick("Click: using short hover-memory target '" + target.GameObject.name + "'.");
@@ -273,14 +273,14 @@ namespace ValheimAxiom.Studio.Selection
             {
                 // Enter closes the polygon early, but only once at least four points exist; below
                 // that the points are kept and only a hint is logged.
-                if (_fourPointSelectionPoints.Count >= 4)
+                if (_fourPointSelectionPoints.Count >= PolygonSelectionPointMinimum)
                 {
                     SelectTargetsInsidePolygonRegion();
                     ClearFourPointSelectionState();
                 }
                 else
                 {
-                    LogClick("Punkt-Selektion: mindestens " + 4 + " Snappunkte setzen (oder Slider-Anzahl erreichen), dann Enter.");
+                    LogClick("Punkt-Selektion: mindestens " + PolygonSelectionPointMinimum + " Snappunkte setzen (oder Slider-Anzahl erreichen), dann Enter.");
                 }
                 return;
             }
@@ -507,10 +507,10 @@ namespace ValheimAxiom.Studio.Selection
                     Vector3 screen = camera.WorldToScreenPoint(_fourPointSelectionHoverSnapPoints[i]);
                     if (screen.z <= 0.01f)
                         continue;
-                    float d = (new Vector2(screen.x - mousePosition.x, screen.y - mousePosition.y)).sqrMagnitude;
-                    if (d < bestDistance)
+                    float distance = (new Vector2(screen.x - mousePosition.x, screen.y - mousePosition.y)).sqrMagnitude;
+                    if (distance < bestDistance)
                     {
-                        bestDistance = d;
+                        bestDistance = distance;
                         bestIndex = i;
                     }
                 }
@@ -729,10 +729,10 @@ namespace ValheimAxiom.Studio.Selection
                         MeshFilter mf = meshFilters[i];
                         if (mf == null || mf.sharedMesh == null || mf.transform == null)
                             continue;
-                        Renderer r = mf.GetComponent<Renderer>();
+                        Renderer renderer = mf.GetComponent<Renderer>();
                         // Disabled renderers, selection glow objects and move gizmo objects are
                         // left out so that editor visuals do not enlarge the box.
-                        if (r != null && (!r.enabled || SelectionGlow.IsGlowObject(r.gameObject) || IsMoveGizmoObject(r.gameObject)))
+                        if (renderer != null && (!renderer.enabled || SelectionGlow.IsGlowObject(renderer.gameObject) || IsMoveGizmoObject(renderer.gameObject)))
                             continue;
                         EncapsulateLocalBoundsCorners(root, mf.transform, mf.sharedMesh.bounds, ref localBounds, ref any);
                     }
