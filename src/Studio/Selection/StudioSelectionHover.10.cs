@@ -507,7 +507,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private void SelectTargetsInsidePolygonRegion()
         {
-            if (_fourPointSelectionPoints.Count < 4)
+            if (_fourPointSelectionPoints.Count < PolygonSelectionPointMinimum)
             {
                 return;
             }
@@ -809,15 +809,15 @@ namespace ValheimAxiom.Studio.Selection
                     continue;
                 }
 
-                GameObject obj = piece.gameObject;
+                GameObject pieceObject = piece.gameObject;
                 // Soft-deleted pieces stay in the scene but must not be selected again.
-                if (obj == null || IsSoftDeletedObject(obj))
+                if (pieceObject == null || IsSoftDeletedObject(pieceObject))
                 {
                     continue;
                 }
 
                 Bounds bounds;
-                if (!TryGetObjectBounds(obj, out bounds))
+                if (!TryGetObjectBounds(pieceObject, out bounds))
                 {
                     continue;
                 }
@@ -828,7 +828,7 @@ namespace ValheimAxiom.Studio.Selection
                 }
 
                 WearNTear wnt = piece.GetComponent<WearNTear>();
-                HoverTarget target = new HoverTarget(obj, piece, wnt);
+                HoverTarget target = new HoverTarget(pieceObject, piece, wnt);
                 if (!IsSelectableTarget(target))
                 {
                     continue;
@@ -946,7 +946,7 @@ namespace ValheimAxiom.Studio.Selection
             Rect selectionRect = MakeScreenRect(startMouse, endMouse);
             // A drag under 8 pixels in either direction is treated as a click. It returns before
             // anything is cleared, so the existing selection stays even in non-additive mode.
-            if (selectionRect.width < 8f || selectionRect.height < 8f)
+            if (selectionRect.width < DragSelectStartPixels || selectionRect.height < DragSelectStartPixels)
             {
                 return;
             }
