@@ -380,7 +380,7 @@ namespace ValheimAxiom.Studio.Selection
             {
                 // A cycled source does not snap to a target whose nearest snap point is more than
                 // 4 units from the hit point.
-                if (closestDistance > 4f)
+                if (closestDistance > DirectMoveManualTargetSnapDistance)
                 {
                     return false;
                 }
