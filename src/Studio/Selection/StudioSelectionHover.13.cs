@@ -195,9 +195,9 @@ namespace ValheimAxiom.Studio.Selection
                         if (SelectionGlow.IsGlowObject(filter.gameObject))
                             continue;
 
-                        Bounds b = filter.sharedMesh.bounds;
-                        Vector3 min = b.min;
-                        Vector3 max = b.max;
+                        Bounds meshBounds = filter.sharedMesh.bounds;
+                        Vector3 min = meshBounds.min;
+                        Vector3 max = meshBounds.max;
 
                         for (int xi = 0; xi < 2; xi++)
                         {
@@ -623,10 +623,10 @@ namespace ValheimAxiom.Studio.Selection
             Vector3[] corners = new[] { lowerLeft, upperLeft, lowerRight, upperRight };
             for (int i = 0; i < corners.Length; i++)
             {
-                float d = (active - corners[i]).sqrMagnitude;
-                if (d < best)
+                float distance = (active - corners[i]).sqrMagnitude;
+                if (distance < best)
                 {
-                    best = d;
+                    best = distance;
                     bestIndex = i;
                 }
             }
@@ -653,10 +653,10 @@ namespace ValheimAxiom.Studio.Selection
             float best = float.MaxValue;
             for (int i = 0; i < _directMoveSourceSnapOffsets.Count; i++)
             {
-                float d = (_directMoveSourceSnapOffsets[i] - wantedOffset).sqrMagnitude;
-                if (d < best)
+                float distance = (_directMoveSourceSnapOffsets[i] - wantedOffset).sqrMagnitude;
+                if (distance < best)
                 {
-                    best = d;
+                    best = distance;
                     bestIndex = i;
                 }
             }
