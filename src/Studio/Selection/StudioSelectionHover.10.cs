@@ -119,7 +119,7 @@ namespace ValheimAxiom.Studio.Selection
 
             _fourPointSelectionPreviewMarker = CreateFourPointSelectionMarker(
                 "Axiom_4PointSelection_CurrentSnap_Orange",
-                new Color(1f, 0.48f, ExtrudeMinimumStep, 1f),
+                new Color(1f, 0.48f, 0.02f, 1f),
                 true);
         }
 
@@ -170,7 +170,7 @@ namespace ValheimAxiom.Studio.Selection
                 if (renderer != null && renderer.sharedMaterial != null)
                 {
                     Color color = active
-                        ? new Color(1f, 0.62f, MissGraceSeconds, 1f)
+                        ? new Color(1f, 0.62f, 0.08f, 1f)
                         : new Color(1f, 0.40f, 0.05f, 0.96f);
 
                     // These writes go to sharedMaterial, and each marker owns the material made
@@ -225,7 +225,7 @@ namespace ValheimAxiom.Studio.Selection
             {
                 GameObject marker = CreateFourPointSelectionMarker(
                     "Axiom_4PointSelection_ObjectCorner_" + _fourPointSelectionHoverSnapMarkers.Count,
-                    new Color(1f, 0.36f, ExtrudeMinimumStep, MoveSnapDistance),
+                    new Color(1f, 0.36f, 0.02f, 0.95f),
                     true);
                 _fourPointSelectionHoverSnapMarkers.Add(marker);
             }
@@ -463,7 +463,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             if (camera == null)
             {
-                return preview ? ConnectedSnapPointTolerance : 0.14f;
+                return preview ? 0.18f : 0.14f;
             }
 
             float distance = Vector3.Distance(camera.transform.position, point);
@@ -472,7 +472,7 @@ namespace ValheimAxiom.Studio.Selection
                 return Mathf.Clamp(distance * 0.0125f, 0.11f, 0.26f);
             }
 
-            return Mathf.Clamp(distance * 0.0095f, 0.09f, ConnectedSnapPointTolerance);
+            return Mathf.Clamp(distance * 0.0095f, 0.09f, 0.18f);
         }
 
         private static bool IsFourPointTargetInsideSelectionBounds(Bounds selectionBounds, Bounds targetBounds)
@@ -482,7 +482,7 @@ namespace ValheimAxiom.Studio.Selection
             Vector3 selectionSize = selectionBounds.size;
             Vector3 targetCenter = targetBounds.center;
             const float edgeEpsilon = 0.012f;
-            float flatAxisTolerance = MissGraceSeconds;
+            float flatAxisTolerance = 0.08f;
 
             return IsFourPointAxisInside(selectionMin.x, selectionMax.x, selectionSize.x, targetCenter.x, targetBounds.min.x, targetBounds.max.x, flatAxisTolerance, edgeEpsilon) &&
                    IsFourPointAxisInside(selectionMin.y, selectionMax.y, selectionSize.y, targetCenter.y, targetBounds.min.y, targetBounds.max.y, flatAxisTolerance, edgeEpsilon) &&
@@ -620,7 +620,7 @@ namespace ValheimAxiom.Studio.Selection
         /// <summary>
         /// Needs at least one point, because points[0] is read without a check;
         /// SelectTargetsInsidePolygonRegion only calls it with four or more. The result is the
-        /// axis-aligned box around every point, grown by MissGraceSeconds on each side.
+        /// axis-aligned box around every point, grown by 0.08 on each side.
         /// </summary>
         private static Bounds BuildPolygonSelectionBounds(List<Vector3> points)
         {
@@ -633,30 +633,30 @@ namespace ValheimAxiom.Studio.Selection
                 max = Vector3.Max(max, point);
             }
 
-            min -= new Vector3(MissGraceSeconds, MissGraceSeconds, MissGraceSeconds);
-            max += new Vector3(MissGraceSeconds, MissGraceSeconds, MissGraceSeconds);
+            min -= new Vector3(0.08f, 0.08f, 0.08f);
+            max += new Vector3(0.08f, 0.08f, 0.08f);
             Vector3 size = max - min;
             // If the grown box is still thinner than 0.12 on an axis, for example when every
             // corner point lies on one floor plane, that axis is rebuilt as
-            // ±ConnectedCollisionTolerance around its centre. Pieces lying on that plane can then
+            // ±0.06 around its centre. Pieces lying on that plane can then
             // still overlap the box.
             if (size.x < 0.12f)
             {
                 float center = (min.x + max.x) * 0.5f;
-                min.x = center - ConnectedCollisionTolerance;
-                max.x = center + ConnectedCollisionTolerance;
+                min.x = center - 0.06f;
+                max.x = center + 0.06f;
             }
             if (size.y < 0.12f)
             {
                 float center = (min.y + max.y) * 0.5f;
-                min.y = center - ConnectedCollisionTolerance;
-                max.y = center + ConnectedCollisionTolerance;
+                min.y = center - 0.06f;
+                max.y = center + 0.06f;
             }
             if (size.z < 0.12f)
             {
                 float center = (min.z + max.z) * 0.5f;
-                min.z = center - ConnectedCollisionTolerance;
-                max.z = center + ConnectedCollisionTolerance;
+                min.z = center - 0.06f;
+                max.z = center + 0.06f;
             }
 
             return new Bounds((min + max) * 0.5f, max - min);
@@ -664,7 +664,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private static bool IsTargetInsideSelectionVolume(Bounds volume, Bounds targetBounds)
         {
-            float edgeEpsilon = ConnectedCollisionTolerance;
+            float edgeEpsilon = 0.06f;
             // A fixed tolerance of 0.14 here means that a volume thinner than 0.14 on any axis is
             // treated as a slab on that axis.
             const float flatAxisTolerance = 0.14f;
@@ -920,7 +920,7 @@ namespace ValheimAxiom.Studio.Selection
 
             // Pieces without WearNTear cannot use the game's own highlight, so they get the custom
             // glow instead.
-            Color liftedColor = new Color(1f, MoveGizmoSurfaceOffset, DragSelectThroughBehindEpsilon, 0.12f);
+            Color liftedColor = new Color(1f, 0.46f, 0.04f, 0.12f);
             Color emission = new Color(2.9f, 1.25f, 0.12f, 1f);
             SelectionGlow.Apply(target.GameObject, liftedColor, emission);
         }

@@ -652,9 +652,9 @@ namespace ValheimAxiom.Studio.Selection
                 }
             }
             // The tolerance scales with the set's width across the camera. For example, a width of
-            // 4 gives 4 * ConnectedSnapPointTolerance, with MissGraceSeconds as the floor.
-            float localScale = Mathf.Max(MoveUndoMinDistance, maxRightScalar - minRightScalar);
-            float sideTolerance = Mathf.Max(MissGraceSeconds, localScale * ConnectedSnapPointTolerance);
+            // 4 gives 4 * 0.18, with 0.08 as the floor.
+            float localScale = Mathf.Max(0.001f, maxRightScalar - minRightScalar);
+            float sideTolerance = Mathf.Max(0.08f, localScale * 0.18f);
             bool found = false;
             float targetUpScalar = upper ? float.MinValue : float.MaxValue;
             float bestSideDistance = float.MaxValue;
@@ -675,15 +675,15 @@ namespace ValheimAxiom.Studio.Selection
                 {
                     betterUp = true;
                 }
-                else if (upper && upScalar > targetUpScalar + MoveUndoMinDistance)
+                else if (upper && upScalar > targetUpScalar + 0.001f)
                 {
                     betterUp = true;
                 }
-                else if (!upper && upScalar < targetUpScalar - MoveUndoMinDistance)
+                else if (!upper && upScalar < targetUpScalar - 0.001f)
                 {
                     betterUp = true;
                 }
-                else if (Mathf.Abs(upScalar - targetUpScalar) <= MoveUndoMinDistance && sideDistance < bestSideDistance)
+                else if (Mathf.Abs(upScalar - targetUpScalar) <= 0.001f && sideDistance < bestSideDistance)
                 {
                     betterUp = true;
                 }

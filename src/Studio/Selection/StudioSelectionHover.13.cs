@@ -161,7 +161,7 @@ namespace ValheimAxiom.Studio.Selection
 
             // Corners within this tolerance of the extreme count as on the same face. This absorbs
             // float noise from the transforms.
-            float tolerance = MissGraceSeconds;
+            float tolerance = 0.08f;
             for (int i = 0; i < corners.Count; i++)
             {
                 if (Mathf.Abs(Vector3.Dot(corners[i], normal) - targetScore) <= tolerance)
@@ -401,7 +401,7 @@ namespace ValheimAxiom.Studio.Selection
                 // Offsets more than the tolerance above the lowest layer are skipped. Example:
                 // with normal up and offsets at y -1, -1 and +1 (minimum -1), only the two at -1
                 // are scored.
-                if (Vector3.Dot(offset, supportNormal) > minimum + MissGraceSeconds)
+                if (Vector3.Dot(offset, supportNormal) > minimum + 0.08f)
                     continue;
 
                 Vector3 wantedCenter = currentCenter + offset;
@@ -783,7 +783,7 @@ namespace ValheimAxiom.Studio.Selection
                         float score =
                             (verticalSign < 0f ? verticalScore : -verticalScore) * 1000f +
                             (horizontalSign < 0f ? horizontalScore : -horizontalScore) +
-                            depthScore * ExtrudeMinimumStep;
+                            depthScore * 0.02f;
 
                         if (score < bestScore)
                         {
@@ -816,7 +816,7 @@ namespace ValheimAxiom.Studio.Selection
             {
                 // When supportSideOnly is false, every offset is kept. Otherwise only those in the
                 // lowest layer along the normal are kept.
-                if (!supportSideOnly || Vector3.Dot(_directMoveSourceSnapOffsets[i], supportNormal) <= minimum + MissGraceSeconds)
+                if (!supportSideOnly || Vector3.Dot(_directMoveSourceSnapOffsets[i], supportNormal) <= minimum + 0.08f)
                     result.Add(i);
             }
 

@@ -368,7 +368,7 @@ namespace ValheimAxiom.Studio.Selection
             Instance.EnsureSourceSnapCacheForUi();
             int count = Instance._directMoveSourceSnapOffsets.Count;
             int activeIndex = Instance._directMoveSourceSnapIndex;
-            int visibleCount = Mathf.Clamp(maxButtons, 0, Mathf.Min(count, StudioSelectionHover.BulkSelectionVisualThreshold));
+            int visibleCount = Mathf.Clamp(maxButtons, 0, Mathf.Min(count, 64));
             int safeStart = Mathf.Clamp(startIndex, 0, Mathf.Max(0, count - visibleCount));
 
             StringBuilder sb = new StringBuilder(48 + visibleCount * 8);

@@ -92,7 +92,7 @@ namespace ValheimAxiom.Studio.Selection
             // Clamping the frame time keeps one long frame from making a large orbit or zoom jump.
             // It also puts a floor under the step so keys still move the camera when the frame
             // time reads near zero.
-            float frameDeltaTime = Mathf.Clamp(Time.unscaledDeltaTime, MoveUndoMinDistance, 0.05f);
+            float frameDeltaTime = Mathf.Clamp(Time.unscaledDeltaTime, 0.001f, 0.05f);
             float speedMultiplier = 1f;
             if (!pointerOverBottomSheet)
             {
@@ -102,7 +102,7 @@ namespace ValheimAxiom.Studio.Selection
                     // Each scroll notch multiplies the distance by 0.86. With speedMultiplier at
                     // 1, one notch in gives 10 × 0.86 = 8.6, and one notch out gives 10 / 0.86 ≈
                     // 11.6. Zoom therefore feels the same at any distance.
-                    float zoomFactor = Mathf.Pow(0.86f, scroll * Mathf.Clamp(speedMultiplier, BlueprintGhostGizmoSensitivity, 2.5f));
+                    float zoomFactor = Mathf.Pow(0.86f, scroll * Mathf.Clamp(speedMultiplier, 0.35f, 2.5f));
                     _blueprintCaptureStudioTargetCameraDistance = Mathf.Clamp(_blueprintCaptureStudioTargetCameraDistance * zoomFactor, _blueprintCaptureStudioMinDistance, _blueprintCaptureStudioMaxDistance);
                 }
                 if (Input.GetMouseButton(1))
@@ -163,7 +163,7 @@ namespace ValheimAxiom.Studio.Selection
                     // The capture uses the same layer-30-only, white-background setup as the live
                     // studio view, so the PNG matches what the user sees.
                     camera.cullingMask = 1 << BlueprintCaptureStudioLayer;
-                    camera.fieldOfView = Mathf.Clamp(camera.fieldOfView, RendererFallbackMaxExtent, 55f);
+                    camera.fieldOfView = Mathf.Clamp(camera.fieldOfView, 28f, 55f);
                     ApplyBlueprintCaptureStudioCameraTransform(camera, true);
                     camera.Render();
                     // ReadPixels reads from RenderTexture.active, so the target must be made
@@ -254,7 +254,7 @@ namespace ValheimAxiom.Studio.Selection
             // The key light sits up, left and in front of the object. Its offset scales with the
             // radius, so small and large blueprints get the same lighting angle.
             keyLightObject.transform.position = center + new Vector3(-objectRadius * 1.6f, objectRadius * 2.8f, -objectRadius * 2.4f);
-            keyLightObject.transform.rotation = Quaternion.Euler(SelectionRangeDefault, -30f, 0f);
+            keyLightObject.transform.rotation = Quaternion.Euler(50f, -30f, 0f);
             _blueprintCaptureStudioKeyLight = keyLightObject.AddComponent<Light>();
             _blueprintCaptureStudioKeyLight.type = LightType.Directional;
             _blueprintCaptureStudioKeyLight.color = Color.white;
@@ -272,7 +272,7 @@ namespace ValheimAxiom.Studio.Selection
             // The fill light range is 8 times the radius, kept between 12 and the preview
             // neighbourhood radius.
             _blueprintCaptureStudioFillLight.range = Mathf.Clamp(objectRadius * 8f, 12f, BlueprintCaptureStudioPreviewNeighborhoodRadius);
-            _blueprintCaptureStudioFillLight.intensity = RotationGizmoMinScale;
+            _blueprintCaptureStudioFillLight.intensity = 0.55f;
             _blueprintCaptureStudioFillLight.color = Color.white;
             _blueprintCaptureStudioFillLight.shadows = LightShadows.None;
             try { _blueprintCaptureStudioFillLight.cullingMask = 1 << BlueprintCaptureStudioLayer; } catch { }
@@ -556,9 +556,9 @@ namespace ValheimAxiom.Studio.Selection
             Vector3 axisX = new Vector3(matrix.m00, matrix.m10, matrix.m20).normalized;
             Vector3 axisY = new Vector3(matrix.m01, matrix.m11, matrix.m21).normalized;
             Vector3 axisZ = new Vector3(matrix.m02, matrix.m12, matrix.m22).normalized;
-            return Mathf.Abs(Vector3.Dot(axisX, axisY)) > MoveUndoMinDistance ||
-                   Mathf.Abs(Vector3.Dot(axisX, axisZ)) > MoveUndoMinDistance ||
-                   Mathf.Abs(Vector3.Dot(axisY, axisZ)) > MoveUndoMinDistance;
+            return Mathf.Abs(Vector3.Dot(axisX, axisY)) > 0.001f ||
+                   Mathf.Abs(Vector3.Dot(axisX, axisZ)) > 0.001f ||
+                   Mathf.Abs(Vector3.Dot(axisY, axisZ)) > 0.001f;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace ValheimAxiom.Studio.Selection
         /// <summary>
         /// Cleans a saved blueprint thumbnail in place: corner-sampled background pixels become
         /// transparent, the image is cropped to its content plus padding, then scaled and centred
-        /// on a square canvas of InitialMaxHits pixels. Any failure leaves the file untouched or
+        /// on a square canvas of 256 pixels. Any failure leaves the file untouched or
         /// partly processed but never throws; exceptions are logged and both textures are destroyed
         /// in the finally block.
         /// </summary>
@@ -79,13 +79,13 @@ namespace ValheimAxiom.Studio.Selection
                         bool isBackground = false;
                         // Three ways to count as background: nearly transparent already, a dark
                         // pixel close in colour to a dark background, or any pixel below the
-                        // ClipboardPasteSurfaceOffset luma within squared distance 0.03 of the
+                        // 0.035 luma within squared distance 0.03 of the
                         // background.
-                        if (pixel.a <= ExtrudeMinimumStep) {
+                        if (pixel.a <= 0.02f) {
                             isBackground = true;
-                        } else if (bgLuma < ConnectedSnapPointTolerance && luma < ConnectedSnapPointTolerance && colorDist < ExtrudeMinimumStep) {
+                        } else if (bgLuma < 0.18f && luma < 0.18f && colorDist < 0.02f) {
                             isBackground = true;
-                        } else if (luma < ClipboardPasteSurfaceOffset && colorDist < 0.03f) {
+                        } else if (luma < 0.035f && colorDist < 0.03f) {
                             isBackground = true;
                         }
 
@@ -136,7 +136,7 @@ namespace ValheimAxiom.Studio.Selection
                     return;
                 }
 
-                int targetSize = InitialMaxHits;
+                int targetSize = 256;
                 int textPadY = 18;
                 // 18 pixels are reserved on every side, so the content fits in a box 36 pixels
                 // smaller than the target in each direction.
@@ -350,7 +350,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static Texture2D CreatePlanBuildBlueprintThumbnail(List<PlanBuildBlueprintPiece> pieces)
         {
-            int size = InitialMaxHits;
+            int size = 256;
             Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false);
             texture.filterMode = FilterMode.Bilinear;
             texture.wrapMode = TextureWrapMode.Clamp;
@@ -400,10 +400,10 @@ namespace ValheimAxiom.Studio.Selection
                 maxY += 1f;
             }
 
-            // MoveGizmoSizeOffsetFactor sets a lower bound on the span so a tiny layout is not
+            // 0.1 sets a lower bound on the span so a tiny layout is not
             // magnified without limit.
-            float spanX = Mathf.Max(MoveGizmoSizeOffsetFactor, maxX - minX);
-            float spanY = Mathf.Max(MoveGizmoSizeOffsetFactor, maxY - minY);
+            float spanX = Mathf.Max(0.1f, maxX - minX);
+            float spanY = Mathf.Max(0.1f, maxY - minY);
             // Fits the projected layout into 188 by 204 pixels; the taller allowance leaves room
             // for piece heights drawn above their anchor.
             float scale = Mathf.Min(188f / spanX, 204f / spanY);
@@ -464,17 +464,17 @@ namespace ValheimAxiom.Studio.Selection
         {
             string normalized = (prefab ?? string.Empty).ToLowerInvariant();
             int baseW = 18;
-            int baseH = DragPreviewMaxColumns;
+            int baseH = 12;
             // The first matching keyword wins, so a name containing both "wall" and "floor" is
             // sized as a wall.
             if (normalized.Contains("pillar") || normalized.Contains("pole") || normalized.Contains("column"))
             {
-                baseW = DefaultUndoHistoryLimit;
+                baseW = 10;
                 baseH = 34;
             }
             else if (normalized.Contains("beam") || normalized.Contains("log"))
             {
-                baseW = DragSelectMaxColumns;
+                baseW = 28;
                 baseH = 8;
             }
             else if (normalized.Contains("wall") || normalized.Contains("gate") || normalized.Contains("door"))
@@ -496,7 +496,7 @@ namespace ValheimAxiom.Studio.Selection
             // Scale is mirrored to positive and limited to 0.4..2.5 times before the pixel clamp,
             // so an extreme or negative piece scale still draws a visible box. For example an
             // 18-pixel base at scale 3 becomes 45 pixels.
-            baseW = Mathf.Clamp(Mathf.RoundToInt(baseW * Mathf.Max(0.4f, Mathf.Min(2.5f, Mathf.Abs(scale.x)))), 4, BulkSelectionVisualThreshold);
+            baseW = Mathf.Clamp(Mathf.RoundToInt(baseW * Mathf.Max(0.4f, Mathf.Min(2.5f, Mathf.Abs(scale.x)))), 4, 64);
             baseH = Mathf.Clamp(Mathf.RoundToInt(baseH * Mathf.Max(0.4f, Mathf.Min(2.5f, Mathf.Abs(scale.y)))), 4, 80);
 
             Color fillColor = ColorForPlanBuildPreviewPrefab(prefab);
@@ -507,17 +507,17 @@ namespace ValheimAxiom.Studio.Selection
 
             Color fillTop = Color.Lerp(fillColor, Color.white, 0.3f);
             fillTop.a = 0.96f;
-            Color fillBottom = Color.Lerp(fillColor, Color.black, DirectMoveAutoSnapPointDistance);
+            Color fillBottom = Color.Lerp(fillColor, Color.black, 0.24f);
             fillBottom.a = 0.96f;
             DrawBlueprintPreviewRect(tex, x - baseW / 2, y - baseH, baseW, baseH, fillBottom);
             // Lighter top band of one fifth of the height, at least 2 pixels, painted over the
             // darker body.
             DrawBlueprintPreviewRect(tex, x - baseW / 2, y - baseH, baseW, Mathf.Max(2, baseH / 5), fillTop);
             // The four edges form a translucent dark outline around the body rectangle.
-            DrawBlueprintPreviewLine(tex, x - baseW / 2, y - baseH, x + baseW / 2, y - baseH, new Color(0f, 0f, 0f, BlueprintGhostGizmoSensitivity));
-            DrawBlueprintPreviewLine(tex, x + baseW / 2, y - baseH, x + baseW / 2, y, new Color(0f, 0f, 0f, BlueprintGhostGizmoSensitivity));
-            DrawBlueprintPreviewLine(tex, x - baseW / 2, y, x + baseW / 2, y, new Color(0f, 0f, 0f, BlueprintGhostGizmoSensitivity));
-            DrawBlueprintPreviewLine(tex, x - baseW / 2, y - baseH, x - baseW / 2, y, new Color(0f, 0f, 0f, BlueprintGhostGizmoSensitivity));
+            DrawBlueprintPreviewLine(tex, x - baseW / 2, y - baseH, x + baseW / 2, y - baseH, new Color(0f, 0f, 0f, 0.35f));
+            DrawBlueprintPreviewLine(tex, x + baseW / 2, y - baseH, x + baseW / 2, y, new Color(0f, 0f, 0f, 0.35f));
+            DrawBlueprintPreviewLine(tex, x - baseW / 2, y, x + baseW / 2, y, new Color(0f, 0f, 0f, 0.35f));
+            DrawBlueprintPreviewLine(tex, x - baseW / 2, y - baseH, x - baseW / 2, y, new Color(0f, 0f, 0f, 0.35f));
         }
 
         /// <summary>

@@ -223,10 +223,10 @@ namespace ValheimAxiom.Studio.Selection
 
             Transform current = t;
             // The loop body is empty; the header climbs toward the root. At most
-            // BulkSelectionVisualThreshold steps are taken, so a very deep object reports an
+            // 64 steps are taken, so a very deep object reports an
             // intermediate name.
             for (int i = 0;
-                 current.parent != null && i < BulkSelectionVisualThreshold;
+                 current.parent != null && i < 64;
                  current = current.parent, i++)
             {
             }
@@ -434,10 +434,10 @@ namespace ValheimAxiom.Studio.Selection
 
             Transform current = start;
 
-            // The depth cap reuses DragPreviewMaxColumns. If no ancestor within that cap renders,
+            // The depth cap is 12 levels. If no ancestor within that cap renders,
             // start's own object is used.
             for (int depth = 0;
-                 current != null && depth < DragPreviewMaxColumns;
+                 current != null && depth < 12;
                  current = current.parent, depth++)
             {
                 if (HasUsableRenderer(current.gameObject))
@@ -820,7 +820,7 @@ namespace ValheimAxiom.Studio.Selection
             catch (Exception ex)
             {
                 // Any failure deletes the partial instance and clears the pending state. The next
-                // attempt waits BlueprintGhostGizmoSensitivity seconds.
+                // attempt waits 0.35 seconds.
                 if (go != null)
                 {
                     TryHardDeleteNoDrop(go);
@@ -829,7 +829,7 @@ namespace ValheimAxiom.Studio.Selection
                 _activeBuildMoveObject = null;
                 _activeBuildMovePending = false;
                 _activeBuildPlacementBottomAnchor = false;
-                _nextBuildSpawnAttemptTime = Time.unscaledTime + BlueprintGhostGizmoSensitivity;
+                _nextBuildSpawnAttemptTime = Time.unscaledTime + 0.35f;
                 Debug.LogWarning("[AxiomHover] Build placement failed for '" + _activeBuildPrefabName + "': " + ex.GetType().Name + ".");
             }
 

@@ -373,12 +373,12 @@ namespace ValheimAxiom.Studio.Selection
 
         /// <summary>
         /// Snaps the yaw to whole steps counted from baseYaw, not from zero. A step at or below
-        /// MoveUndoMinDistance turns snapping off. Example: with base 10, yaw 52 and step 45, the
+        /// 0.001 turns snapping off. Example: with base 10, yaw 52 and step 45, the
         /// delta 42 rounds to 45, giving 55.
         /// </summary>
         private static float QuantizeYawRelative(float yaw, float baseYaw, float stepDegrees)
         {
-            if (stepDegrees <= MoveUndoMinDistance)
+            if (stepDegrees <= 0.001f)
             {
                 return yaw;
             }
@@ -389,15 +389,15 @@ namespace ValheimAxiom.Studio.Selection
         }
 
         /// <summary>
-        /// Wraps the yaw into [0, RotationStepMaxDegrees); the added step corrects the negative
+        /// Wraps the yaw into [0, 360); the added step corrects the negative
         /// remainder that % leaves.
         /// </summary>
         private static float NormalizeYaw(float yaw)
         {
-            yaw %= RotationStepMaxDegrees;
+            yaw %= 360f;
             if (yaw < 0f)
             {
-                yaw += RotationStepMaxDegrees;
+                yaw += 360f;
             }
             return yaw;
         }
