@@ -748,8 +748,8 @@ namespace ValheimAxiom.Studio.Selection
                 int copiedTargetCount = 0;
                 _blueprintCaptureStudioWorldBakedRendererCount = 0;
 
-                int copiedPlacementCount = 0;
-                int filteredRendererCount = 0;
+                int spatiallyFilteredRendererCount = 0;
+                int oversizedRendererCount = 0;
                 Bounds sourceRenderBounds = new Bounds();
                 bool hasSourceRenderBounds = false;
 
@@ -774,8 +774,8 @@ namespace ValheimAxiom.Studio.Selection
                             copiedCharacters,
                             anchorCenter,
                             anchorSelected,
-                            ref copiedPlacementCount,
-                            ref filteredRendererCount,
+                            ref spatiallyFilteredRendererCount,
+                            ref oversizedRendererCount,
                             ref sourceRenderBounds,
                             ref hasSourceRenderBounds);
                         copiedTargetCount++;
@@ -826,8 +826,8 @@ namespace ValheimAxiom.Studio.Selection
                     copiedRendererCount + " Renderer geklont, " +
                     _blueprintCaptureStudioWorldBakedRendererCount +
                     " mit Weltmatrix entzerrt, " +
-                    copiedPlacementCount + " Renderer räumlich gefiltert (davon " +
-                    filteredRendererCount + " über " +
+                    spatiallyFilteredRendererCount + " Renderer räumlich gefiltert (davon " +
+                    oversizedRendererCount + " über " +
                     BlueprintCaptureStudioMaxPreviewRendererExtent.ToString("F0") +
                     " m), Ausgangsgrenzen " +
                     (hasSourceRenderBounds ? FormatVectorShort(sourceRenderBounds.size) : "n/a") +
