@@ -658,10 +658,10 @@ namespace ValheimAxiom.Studio.Selection
                 PersistMoveStateTransform(state);
                 restored++;
 
-                HoverTarget target2 = ResolveTargetFromTransform(state.Transform);
-                if (target2.IsValid && IsSelectableTarget(target2))
+                HoverTarget movedTarget = ResolveTargetFromTransform(state.Transform);
+                if (movedTarget.IsValid && IsSelectableTarget(movedTarget))
                 {
-                    AddSelection(target2);
+                    AddSelection(movedTarget);
                 }
             }
 
