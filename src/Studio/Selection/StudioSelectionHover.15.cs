@@ -134,9 +134,9 @@ namespace ValheimAxiom.Studio.Selection
             // Match UpdateRotationGizmo's local scale expression without
             // multiplying the already-scaled marker size.
             float desiredScreenRadius = Mathf.Clamp(
-                Vector3.Distance(camera.transform.position, selectionCenter) * 0.075f * 1f,
-                0.55f,
-                7.0f);
+                Vector3.Distance(camera.transform.position, selectionCenter) * 0.075f * RotationGizmoBaseScale,
+                RotationGizmoMinScale,
+                RotationGizmoMaxScale);
 
             // Pixels per world unit at the selection's depth. For example, with a 1080 px height,
             // a 60° field of view and a depth of 10, the frustum is about 11.55 units tall, so
@@ -229,7 +229,7 @@ namespace ValheimAxiom.Studio.Selection
             // Scales with camera distance, so the rings keep a roughly constant size on screen.
             // For example, a distance of 20 gives a scale of 1.5, which is then clamped between
             // RotationGizmoMinScale and 7.
-            float scale = Mathf.Clamp(Vector3.Distance(camera.transform.position, center) * 0.075f * 1f, RotationGizmoMinScale, 7.0f);
+            float scale = Mathf.Clamp(Vector3.Distance(camera.transform.position, center) * 0.075f * RotationGizmoBaseScale, RotationGizmoMinScale, RotationGizmoMaxScale);
             _rotationGizmoRoot.transform.localScale = Vector3.one * scale;
             _rotationGizmoRoot.SetActive(true);
         }
