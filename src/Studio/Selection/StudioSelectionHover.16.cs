@@ -386,11 +386,11 @@ namespace ValheimAxiom.Studio.Selection
                 return;
             }
 
-            Color c = material.GetColor(property);
+            Color color = material.GetColor(property);
             // Multiplies rather than sets alpha, so an already translucent source keeps its
             // relative transparency: 0.5 becomes 0.21.
-            c.a *= alpha;
-            material.SetColor(property, c);
+            color.a *= alpha;
+            material.SetColor(property, color);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace ValheimAxiom.Studio.Selection
                 right = Vector3.right;
             }
 
-            return pasteCenter + right.normalized * 0.3f;
+            return pasteCenter + right.normalized * ClipboardPasteOverlapNudge;
         }
 
         private static bool IsFiniteVector(Vector3 value)
