@@ -26,14 +26,14 @@ namespace ValheimAxiom.Studio.Selection
         {
             spawned = null;
 
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 return false;
             }
 
             try
             {
-                if ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null)
+                if (ZNetScene.instance != null)
                 {
                     // Looked up on the declared ZNetScene type; the next block repeats the lookup
                     // on the runtime type, which can expose an override this one misses.
@@ -61,7 +61,7 @@ namespace ValheimAxiom.Studio.Selection
 
             try
             {
-                if ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null)
+                if (ZNetScene.instance != null)
                 {
                     // The runtime type of the instance is used here, so a subclass of ZNetScene
                     // can contribute its own Instantiate overloads.
@@ -201,7 +201,7 @@ namespace ValheimAxiom.Studio.Selection
                 // strategy is skipped on every later call.
                 CacheClipboardSpawnMembers();
 
-                if ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null &&
+                if (ZNetScene.instance != null &&
                     _zNetSceneSpawnMethod != null)
                 {
                     spawned = InvokeSpawnMethod(_zNetSceneSpawnMethod, ZNetScene.instance, prefab, position, rotation) as GameObject;
@@ -250,7 +250,7 @@ namespace ValheimAxiom.Studio.Selection
         private static bool TrySpawnViaInactiveHolderWithZdo(GameObject prefab, Vector3 position, Quaternion rotation, out GameObject spawned)
         {
             spawned = null;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 return false;
             }
@@ -261,7 +261,7 @@ namespace ValheimAxiom.Studio.Selection
                 // Instantiating under the staging parent first and then detaching means the clone
                 // never starts life parented at the scene root.
                 GameObject clone = UnityEngine.Object.Instantiate<GameObject>(prefab, position, rotation, holder);
-                if ((UnityEngine.Object)clone == (UnityEngine.Object)null)
+                if (clone == null)
                 {
                     return false;
                 }
@@ -270,7 +270,7 @@ namespace ValheimAxiom.Studio.Selection
                 // own startup does not run while it still carries editor staging state.
                 clone.SetActive(false);
                 EditorStagingMarker marker = clone.GetComponent<EditorStagingMarker>();
-                if ((UnityEngine.Object)marker != (UnityEngine.Object)null)
+                if (marker != null)
                 {
                     UnityEngine.Object.DestroyImmediate(marker);
                 }
@@ -286,7 +286,7 @@ namespace ValheimAxiom.Studio.Selection
                     for (int i = 0; i < views.Length; i++)
                     {
                         ZNetView view = views[i];
-                        if ((UnityEngine.Object)view != (UnityEngine.Object)null && !view.enabled)
+                        if (view != null && !view.enabled)
                         {
                             view.enabled = true;
                         }
@@ -309,7 +309,7 @@ namespace ValheimAxiom.Studio.Selection
                     return true;
                 }
 
-                if ((UnityEngine.Object)clone != (UnityEngine.Object)null)
+                if (clone != null)
                 {
                     UnityEngine.Object.Destroy(clone);
                 }
@@ -332,7 +332,7 @@ namespace ValheimAxiom.Studio.Selection
         private static bool TrySpawnViaZNetSceneHashLookup(GameObject prefab, Vector3 position, Quaternion rotation, out GameObject spawned)
         {
             spawned = null;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null)
+            if (prefab == null || ZNetScene.instance == null)
             {
                 return false;
             }
@@ -362,18 +362,18 @@ namespace ValheimAxiom.Studio.Selection
                 {
                     object lookupResult = getPrefabByHash.Invoke(ZNetScene.instance, new object[] { prefabHash });
                     GameObject hashedPrefab = lookupResult as GameObject;
-                    if ((UnityEngine.Object)hashedPrefab != (UnityEngine.Object)null)
+                    if (hashedPrefab != null)
                     {
                         registeredPrefab = hashedPrefab;
                     }
                 }
 
-                if ((UnityEngine.Object)registeredPrefab == (UnityEngine.Object)null)
+                if (registeredPrefab == null)
                 {
                     registeredPrefab = ZNetScene.instance.GetPrefab(prefabName);
                 }
 
-                if ((UnityEngine.Object)registeredPrefab == (UnityEngine.Object)null)
+                if (registeredPrefab == null)
                 {
                     return false;
                 }
@@ -383,25 +383,25 @@ namespace ValheimAxiom.Studio.Selection
                 MethodInfo[] methods = typeof(ZNetScene).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 for (int i = 0; i < methods.Length; i++)
                 {
-                    MethodInfo m = methods[i];
-                    if (m == null || !typeof(GameObject).IsAssignableFrom(m.ReturnType))
+                    MethodInfo method = methods[i];
+                    if (method == null || !typeof(GameObject).IsAssignableFrom(method.ReturnType))
                     {
                         continue;
                     }
 
-                    string name = m.Name ?? string.Empty;
+                    string name = method.Name ?? string.Empty;
                     if (name.IndexOf("Create", StringComparison.OrdinalIgnoreCase) < 0 &&
                         name.IndexOf("Spawn", StringComparison.OrdinalIgnoreCase) < 0)
                     {
                         continue;
                     }
 
-                    if (!CanInvokeSpawnMethod(m))
+                    if (!CanInvokeSpawnMethod(method))
                     {
                         continue;
                     }
 
-                    spawned = InvokeSpawnMethod(m, ZNetScene.instance, registeredPrefab, position, rotation) as GameObject;
+                    spawned = InvokeSpawnMethod(method, ZNetScene.instance, registeredPrefab, position, rotation) as GameObject;
                     if (TryAcceptPersistableSpawn(ref spawned))
                     {
                         return true;
@@ -423,7 +423,7 @@ namespace ValheimAxiom.Studio.Selection
         private static bool TrySpawnViaUnityInstantiateWithZdo(GameObject prefab, Vector3 position, Quaternion rotation, out GameObject spawned)
         {
             spawned = null;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 return false;
             }
@@ -432,7 +432,7 @@ namespace ValheimAxiom.Studio.Selection
             {
                 Transform holder = GetEditorStagingInstantiateParent();
                 spawned = UnityEngine.Object.Instantiate<GameObject>(prefab, position, rotation, holder);
-                if ((UnityEngine.Object)spawned == (UnityEngine.Object)null)
+                if (spawned == null)
                 {
                     return false;
                 }
@@ -455,12 +455,12 @@ namespace ValheimAxiom.Studio.Selection
                 // The root view is preferred, then any view in the children, including inactive
                 // ones.
                 ZNetView view = spawned.GetComponent<ZNetView>();
-                if ((UnityEngine.Object)view == (UnityEngine.Object)null)
+                if (view == null)
                 {
                     view = spawned.GetComponentInChildren<ZNetView>(true);
                 }
 
-                if ((UnityEngine.Object)view != (UnityEngine.Object)null)
+                if (view != null)
                 {
                     object zdo = TryInvokeNoArgs(view, "GetZDO");
                     if (zdo != null)
@@ -476,7 +476,7 @@ namespace ValheimAxiom.Studio.Selection
 
             // Reached on rejection or exception, so the partial clone is destroyed and the out
             // value is cleared.
-            if ((UnityEngine.Object)spawned != (UnityEngine.Object)null)
+            if (spawned != null)
             {
                 UnityEngine.Object.Destroy(spawned);
                 spawned = null;
@@ -491,7 +491,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static void TryForceSpawnedObjectZdoRegistration(GameObject spawned, GameObject prefab)
         {
-            if ((UnityEngine.Object)spawned == (UnityEngine.Object)null)
+            if (spawned == null)
             {
                 return;
             }
@@ -505,7 +505,7 @@ namespace ValheimAxiom.Studio.Selection
             for (int i = 0; i < views.Length; i++)
             {
                 ZNetView view = views[i];
-                if ((UnityEngine.Object)view == (UnityEngine.Object)null)
+                if (view == null)
                 {
                     continue;
                 }
@@ -553,7 +553,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static void TryRegisterSpawnedViewWithZNetScene(ZNetView view, GameObject prefab)
         {
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null)
+            if (view == null || ZNetScene.instance == null)
             {
                 return;
             }
@@ -568,13 +568,13 @@ namespace ValheimAxiom.Studio.Selection
 
                 for (int i = 0; i < methods.Length; i++)
                 {
-                    MethodInfo m = methods[i];
-                    if (m == null)
+                    MethodInfo method = methods[i];
+                    if (method == null)
                     {
                         continue;
                     }
 
-                    string name = m.Name ?? string.Empty;
+                    string name = method.Name ?? string.Empty;
                     bool looksLikeRegisterMethod =
                         name.IndexOf("Register", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         name.IndexOf("AddInstance", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -586,7 +586,7 @@ namespace ValheimAxiom.Studio.Selection
                         continue;
                     }
 
-                    ParameterInfo[] parameters = m.GetParameters();
+                    ParameterInfo[] parameters = method.GetParameters();
                     // Methods with one to three parameters are the only ones considered;
                     // BuildZNetSceneRegisterArgs then rejects any parameter type it cannot fill.
                     if (parameters == null || parameters.Length == 0 || parameters.Length > 3)
@@ -602,7 +602,7 @@ namespace ValheimAxiom.Studio.Selection
 
                     try
                     {
-                        m.Invoke(ZNetScene.instance, args);
+                        method.Invoke(ZNetScene.instance, args);
                     }
                     catch
                     {
@@ -620,7 +620,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static object[] BuildZNetSceneRegisterArgs(ParameterInfo[] parameters, ZNetView view, GameObject prefab)
         {
-            if (parameters == null || (UnityEngine.Object)view == (UnityEngine.Object)null)
+            if (parameters == null || view == null)
             {
                 return null;
             }
@@ -650,14 +650,14 @@ namespace ValheimAxiom.Studio.Selection
                 {
                     // The prefab name is preferred. With no prefab, the view's own object name is
                     // cleaned and used instead.
-                    string name = prefab != (UnityEngine.Object)null ? CleanCloneName(prefab.name) : CleanCloneName(view.gameObject.name);
+                    string name = prefab != null ? CleanCloneName(prefab.name) : CleanCloneName(view.gameObject.name);
                     args[i] = name;
                     continue;
                 }
 
                 if (pType == typeof(int))
                 {
-                    string name = prefab != (UnityEngine.Object)null ? CleanCloneName(prefab.name) : CleanCloneName(view.gameObject.name);
+                    string name = prefab != null ? CleanCloneName(prefab.name) : CleanCloneName(view.gameObject.name);
                     // An int parameter is treated as the prefab-name hash. This is the same hash
                     // the hash-lookup spawn uses, so the values match.
                     args[i] = GetStableHashCodeCompat(name);
@@ -738,13 +738,13 @@ namespace ValheimAxiom.Studio.Selection
 
             for (int i = 0; i < methods.Length; i++)
             {
-                MethodInfo m = methods[i];
-                if (m == null || !typeof(GameObject).IsAssignableFrom(m.ReturnType))
+                MethodInfo method = methods[i];
+                if (method == null || !typeof(GameObject).IsAssignableFrom(method.ReturnType))
                 {
                     continue;
                 }
 
-                string name = m.Name ?? string.Empty;
+                string name = method.Name ?? string.Empty;
                 // Methods whose names contain RPC are excluded, since those are network handlers
                 // and not local spawn calls.
                 if (name.IndexOf("RPC", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -759,16 +759,16 @@ namespace ValheimAxiom.Studio.Selection
                     continue;
                 }
 
-                if (!CanInvokeSpawnMethod(m))
+                if (!CanInvokeSpawnMethod(method))
                 {
                     continue;
                 }
 
                 // Strict greater-than, so when scores tie the first method in reflection order is
                 // kept.
-                if (best == null || GetSpawnMethodScore(m) > GetSpawnMethodScore(best))
+                if (best == null || GetSpawnMethodScore(method) > GetSpawnMethodScore(best))
                 {
-                    best = m;
+                    best = method;
                 }
             }
 
@@ -864,7 +864,7 @@ namespace ValheimAxiom.Studio.Selection
                 }
                 if (pType == typeof(string))
                 {
-                    args[i] = CleanCloneName(prefab != (UnityEngine.Object)null ? prefab.name : string.Empty);
+                    args[i] = CleanCloneName(prefab != null ? prefab.name : string.Empty);
                     continue;
                 }
                 if (pType == typeof(Vector3))
@@ -893,7 +893,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static void PrepareFreshBuildObjectForMove(GameObject go)
         {
-            if ((UnityEngine.Object)go == (UnityEngine.Object)null)
+            if (go == null)
             {
                 return;
             }
@@ -906,7 +906,7 @@ namespace ValheimAxiom.Studio.Selection
                     for (int i = 0; i < cols.Length; i++)
                     {
                         Collider col = cols[i];
-                        if ((UnityEngine.Object)col != (UnityEngine.Object)null)
+                        if (col != null)
                         {
                             col.enabled = true;
                         }
@@ -919,7 +919,7 @@ namespace ValheimAxiom.Studio.Selection
                     for (int i = 0; i < bodies.Length; i++)
                     {
                         Rigidbody rb = bodies[i];
-                        if ((UnityEngine.Object)rb == (UnityEngine.Object)null)
+                        if (rb == null)
                         {
                             continue;
                         }
@@ -938,12 +938,12 @@ namespace ValheimAxiom.Studio.Selection
                 // The Piece is searched for upward first, then in the children, so the method
                 // works whether go is the root or a child of a piece.
                 Piece piece = go.GetComponentInParent<Piece>();
-                if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+                if (piece == null)
                 {
                     piece = go.GetComponentInChildren<Piece>(true);
                 }
 
-                if ((UnityEngine.Object)piece != (UnityEngine.Object)null)
+                if (piece != null)
                 {
                     SetBoolFieldIfExists(piece.GetType(), piece, "m_placed", true);
                     TrySetCreatorIfPossible(piece);
@@ -956,7 +956,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private static void EnsureNetworkedPasteIsAwake(GameObject go)
         {
-            if ((UnityEngine.Object)go == (UnityEngine.Object)null)
+            if (go == null)
             {
                 return;
             }
@@ -972,7 +972,7 @@ namespace ValheimAxiom.Studio.Selection
                 for (int i = 0; i < views.Length; i++)
                 {
                     ZNetView view = views[i];
-                    if ((UnityEngine.Object)view == (UnityEngine.Object)null)
+                    if (view == null)
                     {
                         continue;
                     }
@@ -1054,7 +1054,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static int RepairWearNTearsOnObjectFully(GameObject go, HashSet<int> repairedIds)
         {
-            if ((UnityEngine.Object)go == (UnityEngine.Object)null)
+            if (go == null)
             {
                 return 0;
             }
@@ -1063,7 +1063,7 @@ namespace ValheimAxiom.Studio.Selection
             WearNTear[] wears = go.GetComponentsInChildren<WearNTear>(true);
             foreach (WearNTear wear in wears)
             {
-                if ((UnityEngine.Object)wear == (UnityEngine.Object)null)
+                if (wear == null)
                 {
                     continue;
                 }
@@ -1083,7 +1083,7 @@ namespace ValheimAxiom.Studio.Selection
             // Also repairs the nearest WearNTear on go or its ancestors. This covers a child
             // object of a piece, whose own children may hold none.
             WearNTear parentWear = go.GetComponentInParent<WearNTear>();
-            if ((UnityEngine.Object)parentWear != (UnityEngine.Object)null)
+            if (parentWear != null)
             {
                 int id = parentWear.GetInstanceID();
                 if (repairedIds == null || repairedIds.Add(id))
@@ -1100,7 +1100,7 @@ namespace ValheimAxiom.Studio.Selection
 
         private static bool TryRepairWearNTearFully(WearNTear wear)
         {
-            if ((UnityEngine.Object)wear == (UnityEngine.Object)null)
+            if (wear == null)
             {
                 return false;
             }
@@ -1122,12 +1122,12 @@ namespace ValheimAxiom.Studio.Selection
                 TryInvokeMethodWithSingleArg(wear, "SetHealthPercentage", 1f, typeof(float));
 
                 ZNetView view = wear.GetComponent<ZNetView>();
-                if ((UnityEngine.Object)view == (UnityEngine.Object)null)
+                if (view == null)
                 {
                     view = wear.GetComponentInParent<ZNetView>();
                 }
 
-                if ((UnityEngine.Object)view == (UnityEngine.Object)null)
+                if (view == null)
                 {
                     view = wear.GetComponentInChildren<ZNetView>(true);
                 }
@@ -1156,7 +1156,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static float GetWearMaxHealth(WearNTear wear)
         {
-            if ((UnityEngine.Object)wear == (UnityEngine.Object)null)
+            if (wear == null)
             {
                 return 100f;
             }
@@ -1240,7 +1240,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static bool TrySetZdoFloat(ZNetView view, string key, float value)
         {
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || string.IsNullOrEmpty(key))
+            if (view == null || string.IsNullOrEmpty(key))
             {
                 return false;
             }
