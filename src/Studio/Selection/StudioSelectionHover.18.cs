@@ -39,14 +39,14 @@ namespace ValheimAxiom.Studio.Selection
                         continue;
                     }
 
-                    ParameterInfo[] ps = method.GetParameters();
-                    if (ps == null || ps.Length != 2)
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (parameters == null || parameters.Length != 2)
                     {
                         continue;
                     }
 
                     object keyArg;
-                    Type keyType = ps[0].ParameterType;
+                    Type keyType = parameters[0].ParameterType;
                     if (keyType == typeof(string))
                     {
                         keyArg = key;
@@ -61,7 +61,7 @@ namespace ValheimAxiom.Studio.Selection
                     }
 
                     object converted;
-                    if (!TryConvertReflectionArg(value, ps[1].ParameterType, out converted))
+                    if (!TryConvertReflectionArg(value, parameters[1].ParameterType, out converted))
                     {
                         continue;
                     }
@@ -91,16 +91,16 @@ namespace ValheimAxiom.Studio.Selection
 
             try
             {
-                Type exts = AccessTools.TypeByName("StringExtensionMethods");
-                if (exts != null)
+                Type extensionsType = AccessTools.TypeByName("StringExtensionMethods");
+                if (extensionsType != null)
                 {
-                    MethodInfo m = exts.GetMethod("GetStableHashCode", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(string) }, null);
-                    if (m != null)
+                    MethodInfo hashMethod = extensionsType.GetMethod("GetStableHashCode", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(string) }, null);
+                    if (hashMethod != null)
                     {
-                        object h = m.Invoke(null, new object[] { text });
-                        if (h != null)
+                        object result = hashMethod.Invoke(null, new object[] { text });
+                        if (result != null)
                         {
-                            return Convert.ToInt32(h);
+                            return Convert.ToInt32(result);
                         }
                     }
                 }
@@ -995,7 +995,7 @@ namespace ValheimAxiom.Studio.Selection
         private static bool TryGetWearBounds(List<WearNTear> wearList, out Bounds bounds)
         {
             bounds = new Bounds(Vector3.zero, Vector3.zero);
-            bool has = false;
+            bool hasBounds = false;
             if (wearList == null)
             {
                 return false;
@@ -1004,24 +1004,24 @@ namespace ValheimAxiom.Studio.Selection
             for (int i = 0; i < wearList.Count; i++)
             {
                 WearNTear wear = wearList[i];
-                Bounds b;
-                if (wear == null || !TryGetObjectBounds(wear.gameObject, out b))
+                Bounds wearBounds;
+                if (wear == null || !TryGetObjectBounds(wear.gameObject, out wearBounds))
                 {
                     continue;
                 }
 
-                if (!has)
+                if (!hasBounds)
                 {
-                    bounds = b;
-                    has = true;
+                    bounds = wearBounds;
+                    hasBounds = true;
                 }
                 else
                 {
-                    bounds.Encapsulate(b);
+                    bounds.Encapsulate(wearBounds);
                 }
             }
 
-            return has;
+            return hasBounds;
         }
 
         private static void AddWearToList(WearNTear wear, List<WearNTear> list, HashSet<int> ids)
@@ -1058,8 +1058,8 @@ namespace ValheimAxiom.Studio.Selection
                 MethodInfo clear = FindMethodNoLog(typeof(WearNTear), "ClearCachedSupport");
                 if (clear != null)
                 {
-                    ParameterInfo[] ps = clear.GetParameters();
-                    if (ps.Length == 0)
+                    ParameterInfo[] parameters = clear.GetParameters();
+                    if (parameters.Length == 0)
                     {
                         clear.Invoke(wear, null);
                     }
@@ -1068,8 +1068,8 @@ namespace ValheimAxiom.Studio.Selection
                 MethodInfo update = FindMethodNoLog(typeof(WearNTear), "UpdateSupport");
                 if (update != null)
                 {
-                    ParameterInfo[] ps = update.GetParameters();
-                    if (ps.Length == 0)
+                    ParameterInfo[] parameters = update.GetParameters();
+                    if (parameters.Length == 0)
                     {
                         update.Invoke(wear, null);
                     }
