@@ -1220,9 +1220,9 @@ namespace ValheimAxiom.Studio.Selection
 
                 for (int i = 0; i < systems.Length; i++)
                 {
-                    UnityEngine.Object obj = systems[i];
-                    Component component = obj as Component;
-                    if (obj == null || component == null || component.gameObject == null)
+                    UnityEngine.Object particleSystem = systems[i];
+                    Component component = particleSystem as Component;
+                    if (particleSystem == null || component == null || component.gameObject == null)
                     {
                         continue;
                     }
@@ -1233,7 +1233,7 @@ namespace ValheimAxiom.Studio.Selection
                         continue;
                     }
 
-                    int id = obj.GetInstanceID();
+                    int id = particleSystem.GetInstanceID();
                     // The original active state is recorded only the first time a system is seen,
                     // so switching modes again cannot overwrite it with a state the editor itself
                     // forced.
@@ -1242,19 +1242,19 @@ namespace ValheimAxiom.Studio.Selection
                         _editorWeatherParticleOriginalActive[id] = component.gameObject.activeSelf;
                     }
 
-                    bool named = LooksLikeRainObject(path);
+                    bool rainNamed = LooksLikeRainObject(path);
                     bool fogNamed = LooksLikeFogObject(path);
-                    bool enabled = (rain && named) || (fog && fogNamed);
-                    bool isPlaying = GetBoolMember(obj, particleType, "isPlaying");
+                    bool enabled = (rain && rainNamed) || (fog && fogNamed);
+                    bool isPlaying = GetBoolMember(particleSystem, particleType, "isPlaying");
 
                     // A system is stopped for clear, for no recognized mode, or when its type
                     // opposes the chosen mode (rain effects under fog, fog effects under rain).
                     // Stopped ids are remembered so they can be restored later.
-                    if (clear || (fog && named) || (rain && fogNamed) || (!rain && !fog))
+                    if (clear || (fog && rainNamed) || (rain && fogNamed) || (!rain && !fog))
                     {
                         if (isPlaying || component.gameObject.activeSelf)
                         {
-                            InvokeUnityMethod(obj, particleType, "Stop", true);
+                            InvokeUnityMethod(particleSystem, particleType, "Stop", true);
                             _editorWeatherStoppedParticles.Add(id);
                         }
                     }
@@ -1268,7 +1268,7 @@ namespace ValheimAxiom.Studio.Selection
                             component.gameObject.SetActive(true);
                         }
 
-                        InvokeUnityMethod(obj, particleType, "Play", true);
+                        InvokeUnityMethod(particleSystem, particleType, "Play", true);
                     }
                 }
             }
