@@ -11,18 +11,18 @@ namespace ValheimAxiom.Studio.Selection
         {
             try
             {
-                Type t = AccessTools.TypeByName("UnityEngine.AudioSource");
-                if (t == null) return;
-                foreach (UnityEngine.Object obj in UnityEngine.Object.FindObjectsOfType(t))
+                Type audioSourceType = AccessTools.TypeByName("UnityEngine.AudioSource");
+                if (audioSourceType == null) return;
+                foreach (UnityEngine.Object audioSource in UnityEngine.Object.FindObjectsOfType(audioSourceType))
                 {
-                    Component component = obj as Component;
-                    if (obj == null || component == null || component.gameObject == null) continue;
+                    Component component = audioSource as Component;
+                    if (audioSource == null || component == null || component.gameObject == null) continue;
                     string lowerPath = GetObjectPathLower(component.gameObject);
                     // Studio-owned objects and audio whose path has no weather keyword are left
                     // untouched and never recorded.
                     if (IsStudioInternalName(lowerPath) || !LooksLikeWeatherAudio(lowerPath)) continue;
-                    int id = obj.GetInstanceID();
-                    float current = GetFloatMember(obj, t, "volume", 1f);
+                    int id = audioSource.GetInstanceID();
+                    float current = GetFloatMember(audioSource, audioSourceType, "volume", 1f);
                     // Only the first seen volume is stored, so repeated calls that already muted a
                     // source keep its real original volume for the restore.
                     if (!_editorWeatherAudioOriginalVolume.ContainsKey(id)) _editorWeatherAudioOriginalVolume[id] = current;
@@ -31,21 +31,21 @@ namespace ValheimAxiom.Studio.Selection
                     bool isRainAudio = LooksLikeRainObject(lowerPath) || lowerPath.Contains("thunder");
                     bool isFogAudio = LooksLikeFogObject(lowerPath);
                     bool shouldPlay = (rain && isRainAudio) || (fog && isFogAudio);
-                    bool isPlaying = GetBoolMember(obj, t, "isPlaying");
+                    bool isPlaying = GetBoolMember(audioSource, audioSourceType, "isPlaying");
                     // Sources that are not wanted are muted rather than stopped, except in the
                     // clear case where a playing source is also stopped.
                     if (clear || !shouldPlay)
                     {
-                        SetFloatMember(obj, t, "volume", 0f);
-                        if (isPlaying && clear) InvokeUnityMethod(obj, t, "Stop");
+                        SetFloatMember(audioSource, audioSourceType, "volume", 0f);
+                        if (isPlaying && clear) InvokeUnityMethod(audioSource, audioSourceType, "Stop");
                     }
                     else if (shouldPlay)
                     {
                         float original;
                         // The stored original is used so re-enabled weather audio returns to its
                         // own level rather than a fixed one.
-                        SetFloatMember(obj, t, "volume", _editorWeatherAudioOriginalVolume.TryGetValue(id, out original) ? original : Mathf.Max(current, 0.25f));
-                        if (!isPlaying) InvokeUnityMethod(obj, t, "Play");
+                        SetFloatMember(audioSource, audioSourceType, "volume", _editorWeatherAudioOriginalVolume.TryGetValue(id, out original) ? original : Mathf.Max(current, 0.25f));
+                        if (!isPlaying) InvokeUnityMethod(audioSource, audioSourceType, "Play");
                     }
                 }
             }
@@ -58,11 +58,11 @@ namespace ValheimAxiom.Studio.Selection
                 Type particleType = AccessTools.TypeByName("UnityEngine.ParticleSystem");
                 if (particleType != null)
                 {
-                    foreach (UnityEngine.Object obj in UnityEngine.Object.FindObjectsOfType(particleType))
+                    foreach (UnityEngine.Object particleSystem in UnityEngine.Object.FindObjectsOfType(particleType))
                     {
-                        Component component = obj as Component;
-                        if (obj == null || component == null || component.gameObject == null) continue;
-                        int id = obj.GetInstanceID();
+                        Component component = particleSystem as Component;
+                        if (particleSystem == null || component == null || component.gameObject == null) continue;
+                        int id = particleSystem.GetInstanceID();
                         bool originalActive;
                         if (_editorWeatherParticleOriginalActive.TryGetValue(id, out originalActive))
                         {
@@ -70,7 +70,7 @@ namespace ValheimAxiom.Studio.Selection
                             // Only particles this preview stopped are replayed, and only if their
                             // object was originally active. The true argument selects the Play
                             // overload that takes a bool.
-                            if (originalActive && _editorWeatherStoppedParticles.Contains(id)) InvokeUnityMethod(obj, particleType, "Play", true);
+                            if (originalActive && _editorWeatherStoppedParticles.Contains(id)) InvokeUnityMethod(particleSystem, particleType, "Play", true);
                         }
                     }
                 }
@@ -83,11 +83,11 @@ namespace ValheimAxiom.Studio.Selection
                 Type audioType = AccessTools.TypeByName("UnityEngine.AudioSource");
                 if (audioType != null)
                 {
-                    foreach (UnityEngine.Object obj in UnityEngine.Object.FindObjectsOfType(audioType))
+                    foreach (UnityEngine.Object audioSource in UnityEngine.Object.FindObjectsOfType(audioType))
                     {
-                        if (obj == null) continue;
+                        if (audioSource == null) continue;
                         float original;
-                        if (_editorWeatherAudioOriginalVolume.TryGetValue(obj.GetInstanceID(), out original)) SetFloatMember(obj, audioType, "volume", original);
+                        if (_editorWeatherAudioOriginalVolume.TryGetValue(audioSource.GetInstanceID(), out original)) SetFloatMember(audioSource, audioType, "volume", original);
                     }
                 }
             }
@@ -254,9 +254,9 @@ namespace ValheimAxiom.Studio.Selection
                 if (methods == null) return; int argCount = args != null ? args.Length : 0;
                 for (int mi = 0; mi < methods.Length; mi++)
                 {
-                    MethodInfo method = methods[mi]; if (method == null || method.Name != name) continue; ParameterInfo[] ps = method.GetParameters(); if ((ps != null ? ps.Length : 0) != argCount) continue;
+                    MethodInfo method = methods[mi]; if (method == null || method.Name != name) continue; ParameterInfo[] parameters = method.GetParameters(); if ((parameters != null ? parameters.Length : 0) != argCount) continue;
                     object[] invokeArgs = new object[argCount]; bool ok = true;
-                    for (int i = 0; i < argCount; i++) { Type pt = ps[i].ParameterType; object converted; if (!TryConvertReflectionArg(args[i], pt, out converted)) { ok = false; break; } invokeArgs[i] = converted; }
+                    for (int i = 0; i < argCount; i++) { Type parameterType = parameters[i].ParameterType; object converted; if (!TryConvertReflectionArg(args[i], parameterType, out converted)) { ok = false; break; } invokeArgs[i] = converted; }
                     if (ok) { method.Invoke(method.IsStatic ? null : instance, invokeArgs); return; }
                 }
             }
@@ -286,7 +286,7 @@ namespace ValheimAxiom.Studio.Selection
             // Common singleton field names are tried in order. The first non-null value wins, and
             // a scene search is the last resort.
             if (type == null) return null; string[] names = new[] { "instance", "m_instance", "s_instance" };
-            for (int n = 0; n < names.Length; n++) { FieldInfo field = type.GetField(names[n], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic); if (field == null) continue; object v = field.GetValue(null); if (v != null) return v; }
+            for (int n = 0; n < names.Length; n++) { FieldInfo field = type.GetField(names[n], BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic); if (field == null) continue; object value = field.GetValue(null); if (value != null) return value; }
             return UnityEngine.Object.FindObjectOfType(type);
         }
         static void SetFloatFieldIfExists(Type type, object instance, string name, float value)
@@ -350,7 +350,7 @@ namespace ValheimAxiom.Studio.Selection
             catch { }
             // Otherwise the first Plant, Pickable or TreeBase component with an m_icon sprite
             // backed by a texture is used, matched by type name.
-            try { foreach (Component component in prefab.GetComponentsInChildren<Component>(true)) { if (component == null) continue; Type t = component.GetType(); string typeName = t.Name ?? string.Empty; if (!typeName.Equals("Plant", StringComparison.OrdinalIgnoreCase) && !typeName.Equals("Pickable", StringComparison.OrdinalIgnoreCase) && !typeName.Equals("TreeBase", StringComparison.OrdinalIgnoreCase)) continue; FieldInfo iicon = t.GetField("m_icon", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); if (iicon == null) continue; Sprite sprite = iicon.GetValue(component) as Sprite; if (sprite != null && sprite.texture != null) return sprite; } }
+            try { foreach (Component component in prefab.GetComponentsInChildren<Component>(true)) { if (component == null) continue; Type componentType = component.GetType(); string typeName = componentType.Name ?? string.Empty; if (!typeName.Equals("Plant", StringComparison.OrdinalIgnoreCase) && !typeName.Equals("Pickable", StringComparison.OrdinalIgnoreCase) && !typeName.Equals("TreeBase", StringComparison.OrdinalIgnoreCase)) continue; FieldInfo iconField = componentType.GetField("m_icon", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); if (iconField == null) continue; Sprite sprite = iconField.GetValue(component) as Sprite; if (sprite != null && sprite.texture != null) return sprite; } }
             catch { }
             return null;
         }
