@@ -130,9 +130,9 @@ namespace ValheimAxiom.Studio.Selection
             int visible = 0;
             for (int i = 0; i < pixels.Length; i++)
             {
-                Color32 p = pixels[i];
-                if (p.a <= 16) continue;
-                if (p.r + p.g + p.b <= 48) continue;
+                Color32 pixel = pixels[i];
+                if (pixel.a <= 16) continue;
+                if (pixel.r + pixel.g + pixel.b <= 48) continue;
                 visible++;
                 if (visible >= 16) return true;
             }
@@ -301,7 +301,7 @@ namespace ValheimAxiom.Studio.Selection
                         if (SelectionGlow.IsGlowObject(t.gameObject) || IsMoveGizmoObject(t.gameObject) || IsRotationGizmoObject(t.gameObject)) continue;
                         movedTransforms.Add(t);
                         originalLayers.Add(t.gameObject.layer);
-                        t.gameObject.layer = 30;
+                        t.gameObject.layer = PreviewLayer;
                     }
                 }
 
@@ -323,12 +323,12 @@ namespace ValheimAxiom.Studio.Selection
                     // The background alpha is 0, so the empty area of the thumbnail comes out
                     // transparent.
                     cam.backgroundColor = new Color(0.05f, 0.07f, 0.09f, 0f);
-                    cam.cullingMask = 1 << 30;
+                    cam.cullingMask = 1 << PreviewLayer;
 
                     Light light = camGo.AddComponent<Light>();
                     light.type = LightType.Directional;
                     light.intensity = 1.6f;
-                    light.cullingMask = 1 << 30;
+                    light.cullingMask = 1 << PreviewLayer;
                     light.shadows = LightShadows.None;
 
                     cam.orthographic = true;
@@ -742,9 +742,9 @@ namespace ValheimAxiom.Studio.Selection
             {
                 for (int i = 0; i < colliders.Length; i++)
                 {
-                    Collider c = colliders[i];
-                    if (c == null || SelectionGlow.IsGlowObject(c.gameObject)) continue;
-                    state.Colliders.Add(new ColliderDeletedState { Collider = c, WasEnabled = c.enabled });
+                    Collider collider = colliders[i];
+                    if (collider == null || SelectionGlow.IsGlowObject(collider.gameObject)) continue;
+                    state.Colliders.Add(new ColliderDeletedState { Collider = collider, WasEnabled = collider.enabled });
                 }
             }
 
