@@ -151,10 +151,10 @@ namespace ValheimAxiom.Studio.Selection
                 // The game assembly is searched first; Type.GetType by bare name is only a second
                 // try.
                 System.Type zdoManType = null;
-                System.Reflection.Assembly asm = typeof(ZNetView).Assembly;
-                if (asm != null)
+                System.Reflection.Assembly assembly = typeof(ZNetView).Assembly;
+                if (assembly != null)
                 {
-                    zdoManType = asm.GetType("ZDOMan");
+                    zdoManType = assembly.GetType("ZDOMan");
                 }
                 if (zdoManType == null)
                 {
@@ -168,17 +168,17 @@ namespace ValheimAxiom.Studio.Selection
                 object instance = null;
                 // The singleton is read as a static field first, then as a static property, so
                 // either form of the member is accepted.
-                System.Reflection.FieldInfo f = zdoManType.GetField("instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                if (f != null)
+                System.Reflection.FieldInfo instanceField = zdoManType.GetField("instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                if (instanceField != null)
                 {
-                    instance = f.GetValue(null);
+                    instance = instanceField.GetValue(null);
                 }
                 if (instance == null)
                 {
-                    System.Reflection.PropertyInfo p = zdoManType.GetProperty("instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                    if (p != null)
+                    System.Reflection.PropertyInfo instanceProperty = zdoManType.GetProperty("instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                    if (instanceProperty != null)
                     {
-                        instance = p.GetValue(null, null);
+                        instance = instanceProperty.GetValue(null, null);
                     }
                 }
                 if (instance == null)
@@ -191,20 +191,20 @@ namespace ValheimAxiom.Studio.Selection
                 System.Reflection.MethodInfo[] methods = zdoManType.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 for (int i = 0; i < methods.Length; i++)
                 {
-                    System.Reflection.MethodInfo m = methods[i];
-                    if (m == null || m.Name != "DestroyZDO")
+                    System.Reflection.MethodInfo method = methods[i];
+                    if (method == null || method.Name != "DestroyZDO")
                     {
                         continue;
                     }
 
-                    System.Reflection.ParameterInfo[] parameters = m.GetParameters();
+                    System.Reflection.ParameterInfo[] parameters = method.GetParameters();
                     if (parameters == null || parameters.Length != 1)
                     {
                         continue;
                     }
 
-                    System.Type pt = parameters[0].ParameterType;
-                    if (pt == null || !pt.IsAssignableFrom(zdo.GetType()))
+                    System.Type parameterType = parameters[0].ParameterType;
+                    if (parameterType == null || !parameterType.IsAssignableFrom(zdo.GetType()))
                     {
                         continue;
                     }
@@ -214,7 +214,7 @@ namespace ValheimAxiom.Studio.Selection
                     // der Netzwerk-Zuständigkeitsprüfung entfernen und dadurch Valheims
                     // "HandleApplying error / Missing ZDO info" auslösen. ZDOMan.DestroyZDO
                     // erledigt den lokalen Entfernungswunsch sicher ohne diesen Claim-Schritt.
-                    m.Invoke(instance, new object[] { zdo });
+                    method.Invoke(instance, new object[] { zdo });
                     return true;
                 }
             }
@@ -265,18 +265,18 @@ namespace ValheimAxiom.Studio.Selection
                 return true;
             }
 
-            UnityEngine.Transform p = go.transform;
+            UnityEngine.Transform current = go.transform;
             // The walk upward is capped at BulkSelectionVisualThreshold levels. A soft-deleted
             // ancestor above that depth is only caught by the component lookups below.
             int depth = 0;
-            while (p != null && depth < BulkSelectionVisualThreshold)
+            while (current != null && depth < BulkSelectionVisualThreshold)
             {
-                if (_softDeletedObjectIds.Contains(p.gameObject.GetInstanceID()))
+                if (_softDeletedObjectIds.Contains(current.gameObject.GetInstanceID()))
                 {
                     return true;
                 }
 
-                p = p.parent;
+                current = current.parent;
                 depth++;
             }
 
@@ -883,7 +883,7 @@ namespace ValheimAxiom.Studio.Selection
 
             // Full revalidation is throttled to about every 0.12 s of unscaled time, so it still
             // runs while the game is paused.
-            _nextSelectionFullRefreshTime = Time.unscaledTime + 0.12f;
+            _nextSelectionFullRefreshTime = Time.unscaledTime + SelectionFullRefreshInterval;
 
             // Iterating backwards keeps the indices valid while invalid entries are removed.
             for (int i = _selectedTargets.Count - 1; i >= 0; i--)
@@ -978,8 +978,8 @@ namespace ValheimAxiom.Studio.Selection
             signature = signature * 31 + _selectedTargets.Count;
             for (int i = 0; i < _selectedTargets.Count; i++)
             {
-                HoverTarget t = _selectedTargets[i];
-                signature = signature * 31 + (t.GameObject != null ? t.GameObject.GetInstanceID() : 0);
+                HoverTarget target = _selectedTargets[i];
+                signature = signature * 31 + (target.GameObject != null ? target.GameObject.GetInstanceID() : 0);
             }
 
             return signature;
@@ -1230,8 +1230,8 @@ namespace ValheimAxiom.Studio.Selection
                 return true;
             }
 
-            string n = go.name ?? string.Empty;
-            if (n == "Terrain" || n == "WaterSurface" || n == "_Zone(Clone)" || n == "_Zone")
+            string objectName = go.name ?? string.Empty;
+            if (objectName == "Terrain" || objectName == "WaterSurface" || objectName == "_Zone(Clone)" || objectName == "_Zone")
             {
                 return false;
             }
@@ -1306,8 +1306,8 @@ namespace ValheimAxiom.Studio.Selection
                 }
                 else
                 {
-                    string n = piece.name ?? string.Empty;
-                    if (n.StartsWith("$piece_", StringComparison.OrdinalIgnoreCase))
+                    string pieceName = piece.name ?? string.Empty;
+                    if (pieceName.StartsWith("$piece_", StringComparison.OrdinalIgnoreCase))
                     {
                         result = true;
                     }
@@ -1316,10 +1316,10 @@ namespace ValheimAxiom.Studio.Selection
                         EnsurePiecePlaceableFieldCached();
                         if (_piecePlaceableField != null)
                         {
-                            object v = _piecePlaceableField.GetValue(piece);
+                            object placeableValue = _piecePlaceableField.GetValue(piece);
                             // A non-bool, non-null field value also counts as placeable.
-                            if (v is bool) result = (bool)v;
-                            else result = v != null;
+                            if (placeableValue is bool) result = (bool)placeableValue;
+                            else result = placeableValue != null;
                         }
                         else
                         {
