@@ -165,7 +165,7 @@ namespace ValheimAxiom.Studio.Selection
             float lastPrepared;
             // Example: a piece prepared at t=100 is skipped until t=108, then updated again.
             if (_supportPreparedAt.TryGetValue(id, out lastPrepared) &&
-                now - lastPrepared < 8f)
+                now - lastPrepared < SupportPrepCacheSeconds)
             {
                 return;
             }
@@ -434,7 +434,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         public static void ResetExtrudeCounts()
         {
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < ExtrudeDirectionCount; i++)
             {
                 _extrudeDirectionCounts[i] = 0;
                 _extrudeDirectionEnabled[i] = false;
@@ -709,7 +709,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             var builder = new System.Text.StringBuilder(96);
             builder.Append(BuildExtrudeSelectionSignature());
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < ExtrudeDirectionCount; i++)
             {
                 builder.Append(':');
                 builder.Append(_extrudeDirectionCounts[i]);
@@ -997,9 +997,9 @@ namespace ValheimAxiom.Studio.Selection
                             continue;
                         }
 
-                        Color col = materials[m].color;
-                        col.a = 0.62f;
-                        materials[m].color = col;
+                        Color color = materials[m].color;
+                        color.a = 0.62f;
+                        materials[m].color = color;
                     }
                 }
             }
