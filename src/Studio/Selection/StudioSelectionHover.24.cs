@@ -177,7 +177,7 @@ namespace ValheimAxiom.Studio.Selection {
         }
 
         private static bool HasAnyExtrudeDirectionEnabled() {
-            for (int i = 0; i < 6; i++) {
+            for (int i = 0; i < ExtrudeDirectionCount; i++) {
                 if (_extrudeDirectionCounts[i] > 0) {
                     return true;
                 }
@@ -374,7 +374,7 @@ namespace ValheimAxiom.Studio.Selection {
         }
         private static int CountActiveExtrudeDirections() {
             int count = 0;
-            for (int i = 0; i < 6; i++) {
+            for (int i = 0; i < ExtrudeDirectionCount; i++) {
                 if (_extrudeDirectionCounts[i] > 0) {
                     count++;
                 }
