@@ -477,11 +477,11 @@ public sealed partial class StudioSelectionHover : EditorModule
         var spawnedPoints = new List<Vector3>();
         var spawnedRoots = new List<GameObject>();
         var batch = new MoveSelectionBatch { RevertNewEditorPlacementOnUndo = true };
-        int target = VegetationBrushCount;
+        int targetCount = VegetationBrushCount;
 
         // Tries up to 40 candidates per wanted object. With tight spacing the loop can finish with
         // fewer than the target, and the log reports placed/target.
-        for (int attempt = 0; attempt < target * 40 && spawnedRoots.Count < target; attempt++)
+        for (int attempt = 0; attempt < targetCount * 40 && spawnedRoots.Count < targetCount; attempt++)
         {
             float angle = (float)_vegetationRandom.NextDouble() * Mathf.PI * 2f;
             // Taking the square root of the uniform sample spreads points evenly over the disc
@@ -588,7 +588,7 @@ public sealed partial class StudioSelectionHover : EditorModule
             "Vegetationspinsel: "
                 + batch.Objects.Count
                 + "/"
-                + target
+                + targetCount
                 + " Objekte platziert. Mindestabstand "
                 + VegetationBrushSpacing.ToString("0.#")
                 + " m; gemeinsam rückgängig machbar."
