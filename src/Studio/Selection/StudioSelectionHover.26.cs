@@ -28,7 +28,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static int _polygonSelectionPointCount = 4;
         private static readonly Dictionary<string, float> _hotClickLogTimes = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
-        private static int _undoHistoryLimit = 10;
+        private static int _undoHistoryLimit = DefaultUndoHistoryLimit;
         private static bool _moveSnapToObject = true;
         private static bool _buildVanillaSnapEnabled = true;
         private static bool _moveSnapAxisX = true;
@@ -405,8 +405,8 @@ namespace ValheimAxiom.Studio.Selection
         /// Indexed by the int value of ExtrudeDirection, so these arrays must keep six slots in the
         /// same order as the enum.
         /// </summary>
-        private static readonly bool[] _extrudeDirectionEnabled = new bool[6];
-        private static readonly int[] _extrudeDirectionCounts = new int[6];
+        private static readonly bool[] _extrudeDirectionEnabled = new bool[ExtrudeDirectionCount];
+        private static readonly int[] _extrudeDirectionCounts = new int[ExtrudeDirectionCount];
         private static ExtrudeDirection _extrudeHighlightedDirection = ExtrudeDirection.PositiveX;
 
         private sealed class ExtrudeSourceState
