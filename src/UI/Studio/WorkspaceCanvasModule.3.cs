@@ -245,7 +245,7 @@ namespace ValheimAxiom.UI.Studio
                 // The three create buttons share the width minus 48 in equal thirds with a 6 gap
                 // between them. For a width of 540 each button is 164 wide and they start at x 18,
                 // 188 and 358.
-                if (button != null) StudioUIFactory.SetTopLeft(button, 18f + (float)index * (((width - 48f) / 3f) + 6f), 318f, (width - 48f) / 3f, 28f);
+                if (button != null) StudioUIFactory.SetTopLeft(button, 18f + index * (((width - 48f) / 3f) + 6f), 318f, (width - 48f) / 3f, 28f);
             }
             // The name inputs are hidden once the adaptive layout runs, so folders, groups and
             // classes are named through OpenBlueprintFolderDialog rather than through these
@@ -305,12 +305,12 @@ namespace ValheimAxiom.UI.Studio
             // Rows are never fewer than 1, so an empty library still gets one row in the size
             // check. The viewport height still wins as long as it is taller.
             int rows = Mathf.Max(1, Mathf.CeilToInt(itemCount / (float)Mathf.Max(1, columns)));
-            float height2 = Mathf.Max(_blueprintLibraryListViewportRect.rect.height, 12f + rows * (cardH + gapY));
+            float gridHeight = Mathf.Max(_blueprintLibraryListViewportRect.rect.height, 12f + rows * (cardH + gapY));
             // The content width is the sum of the card columns plus a 20 margin, minus the one gap
             // that has no card after it, and it never falls below the viewport width. Horizontal
             // scrolling only takes effect when a single column is wider than the viewport.
             float width = Mathf.Max(_blueprintLibraryListViewportRect.rect.width, 20f + columns * (cardW + gapX) - gapX);
-            _blueprintLibraryContentRect.sizeDelta = new Vector2(width, height2);
+            _blueprintLibraryContentRect.sizeDelta = new Vector2(width, gridHeight);
         }
 
         private void SetBlueprintLibraryViewMode(int mode)
