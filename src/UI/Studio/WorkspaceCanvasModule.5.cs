@@ -364,9 +364,9 @@ namespace ValheimAxiom.UI.Studio
                 Color skyLow = new Color(0.68f, 0.82f, 0.98f, 1f);
                 for (int y = 0; y < height; y++)
                 {
-                    float t = y / (float)Mathf.Max(1, height - 1);
-                    Color c = Color.Lerp(sky, skyLow, t);
-                    for (int x = 0; x < width; x++) tex.SetPixel(x, y, c);
+                    float rowFraction = y / (float)Mathf.Max(1, height - 1);
+                    Color rowColor = Color.Lerp(sky, skyLow, rowFraction);
+                    for (int x = 0; x < width; x++) tex.SetPixel(x, y, rowColor);
                 }
 
                 float minX = float.MaxValue;
@@ -376,13 +376,13 @@ namespace ValheimAxiom.UI.Studio
                 for (int i = 0; i < pieces.Count; i++)
                 {
                     Vector3[] corners = GetBlueprintPreviewBoxCorners(pieces[i]);
-                    for (int c = 0; c < corners.Length; c++)
+                    for (int cornerIndex = 0; cornerIndex < corners.Length; cornerIndex++)
                     {
-                        Vector2 p = ProjectBlueprintPreviewPoint(corners[c]);
-                        if (p.x < minX) minX = p.x;
-                        if (p.x > maxX) maxX = p.x;
-                        if (p.y < minZ) minZ = p.y;
-                        if (p.y > maxZ) maxZ = p.y;
+                        Vector2 projectedCorner = ProjectBlueprintPreviewPoint(corners[cornerIndex]);
+                        if (projectedCorner.x < minX) minX = projectedCorner.x;
+                        if (projectedCorner.x > maxX) maxX = projectedCorner.x;
+                        if (projectedCorner.y < minZ) minZ = projectedCorner.y;
+                        if (projectedCorner.y > maxZ) maxZ = projectedCorner.y;
                     }
                 }
 
@@ -416,23 +416,23 @@ namespace ValheimAxiom.UI.Studio
                 int groundY = Mathf.RoundToInt(pixelCenterY + bboxH * scale * 0.28f);
                 DrawPreviewRect(tex, groundX, groundY, groundW, 8, new Color(0f, 0f, 0f, 0.12f));
 
-                var draw = new List<int>(pieces.Count);
-                for (int i = 0; i < pieces.Count; i++) draw.Add(i);
+                var drawOrder = new List<int>(pieces.Count);
+                for (int i = 0; i < pieces.Count; i++) drawOrder.Add(i);
                 // Painter's order: lower keys are drawn first and later pieces paint over them.
                 // List.Sort is not stable, so pieces with equal keys can swap drawing order.
-                draw.Sort((a, b) =>
+                drawOrder.Sort((a, b) =>
                 {
-                    Vector3 pa = pieces[a].Position;
-                    Vector3 pb = pieces[b].Position;
+                    Vector3 positionA = pieces[a].Position;
+                    Vector3 positionB = pieces[b].Position;
                     // x and z dominate the key, and height counts only 0.32 per unit, so a piece
                     // further along x/z is drawn over a higher piece nearer the front.
-                    float sa = pa.x + pa.z + pa.y * 0.32f;
-                    float sb = pb.x + pb.z + pb.y * 0.32f;
-                    return sa.CompareTo(sb);
+                    float depthKeyA = positionA.x + positionA.z + positionA.y * 0.32f;
+                    float depthKeyB = positionB.x + positionB.z + positionB.y * 0.32f;
+                    return depthKeyA.CompareTo(depthKeyB);
                 });
 
-                for (int d = 0; d < draw.Count; d++)
-                    DrawBlueprintPreviewPieceBox(tex, pieces[draw[d]], scale, centerX, centerZ, pixelCenterX, pixelCenterY);
+                for (int drawIndex = 0; drawIndex < drawOrder.Count; drawIndex++)
+                    DrawBlueprintPreviewPieceBox(tex, pieces[drawOrder[drawIndex]], scale, centerX, centerZ, pixelCenterX, pixelCenterY);
 
                 tex.Apply(false, false);
                 _blueprintPreviewTextureCache[cacheKey] = tex;
@@ -486,41 +486,41 @@ namespace ValheimAxiom.UI.Studio
         /// </summary>
         private static Vector3 GetBlueprintPreviewPieceSize(string prefab, Vector3 scale)
         {
-            string p = (prefab ?? string.Empty).ToLowerInvariant();
+            string prefabLower = (prefab ?? string.Empty).ToLowerInvariant();
             Vector3 baseSize = new Vector3(1f, 1f, 1f);
 
-            if (p.Contains("floor")) baseSize = new Vector3(2.0f, 0.20f, 2.0f);
-            else if (p.Contains("roof")) baseSize = new Vector3(2.0f, 0.34f, 2.0f);
-            else if (p.Contains("wall") || p.Contains("door") || p.Contains("gate")) baseSize = new Vector3(2.0f, 2.0f, 0.24f);
-            else if (p.Contains("stair") || p.Contains("stairs")) baseSize = new Vector3(2.0f, 1.2f, 2.4f);
-            else if (p.Contains("arch")) baseSize = new Vector3(2.0f, 2.0f, 0.40f);
-            else if (p.Contains("pillar") || p.Contains("pole") || p.Contains("column")) baseSize = new Vector3(0.42f, 2.0f, 0.42f);
-            else if (p.Contains("beam") || p.Contains("log")) baseSize = new Vector3(2.0f, 0.28f, 0.28f);
-            else if (p.Contains("stone")) baseSize = new Vector3(1.2f, 1.0f, 1.2f);
-            else if (p.Contains("chest") || p.Contains("table") || p.Contains("bench")) baseSize = new Vector3(1.2f, 0.9f, 0.8f);
+            if (prefabLower.Contains("floor")) baseSize = new Vector3(2.0f, 0.20f, 2.0f);
+            else if (prefabLower.Contains("roof")) baseSize = new Vector3(2.0f, 0.34f, 2.0f);
+            else if (prefabLower.Contains("wall") || prefabLower.Contains("door") || prefabLower.Contains("gate")) baseSize = new Vector3(2.0f, 2.0f, 0.24f);
+            else if (prefabLower.Contains("stair") || prefabLower.Contains("stairs")) baseSize = new Vector3(2.0f, 1.2f, 2.4f);
+            else if (prefabLower.Contains("arch")) baseSize = new Vector3(2.0f, 2.0f, 0.40f);
+            else if (prefabLower.Contains("pillar") || prefabLower.Contains("pole") || prefabLower.Contains("column")) baseSize = new Vector3(0.42f, 2.0f, 0.42f);
+            else if (prefabLower.Contains("beam") || prefabLower.Contains("log")) baseSize = new Vector3(2.0f, 0.28f, 0.28f);
+            else if (prefabLower.Contains("stone")) baseSize = new Vector3(1.2f, 1.0f, 1.2f);
+            else if (prefabLower.Contains("chest") || prefabLower.Contains("table") || prefabLower.Contains("bench")) baseSize = new Vector3(1.2f, 0.9f, 0.8f);
 
             // Grid tags override the width. For example, a floor (2, 0.20, 2) tagged "1x1" becomes
             // (1, max(1, 0.20) = 1, min(2, 1) = 1).
-            if (p.Contains("1x1")) baseSize = new Vector3(1f, Mathf.Max(1f, baseSize.y), Mathf.Min(baseSize.z, 1f));
-            else if (p.Contains("2x2")) baseSize = new Vector3(2f, Mathf.Max(2f, baseSize.y), Mathf.Max(baseSize.z, 0.24f));
-            else if (p.Contains("4x2")) baseSize = new Vector3(4f, Mathf.Max(2f, baseSize.y), Mathf.Max(baseSize.z, 0.24f));
+            if (prefabLower.Contains("1x1")) baseSize = new Vector3(1f, Mathf.Max(1f, baseSize.y), Mathf.Min(baseSize.z, 1f));
+            else if (prefabLower.Contains("2x2")) baseSize = new Vector3(2f, Mathf.Max(2f, baseSize.y), Mathf.Max(baseSize.z, 0.24f));
+            else if (prefabLower.Contains("4x2")) baseSize = new Vector3(4f, Mathf.Max(2f, baseSize.y), Mathf.Max(baseSize.z, 0.24f));
 
             // Length tags change only the long axis: y for poles, pillars and columns, and x for
             // beams and logs. Other pieces ignore them.
-            if (p.Contains("1m"))
+            if (prefabLower.Contains("1m"))
             {
-                if (p.Contains("pole") || p.Contains("pillar") || p.Contains("column")) baseSize.y = 1f;
-                else if (p.Contains("beam") || p.Contains("log")) baseSize.x = 1f;
+                if (prefabLower.Contains("pole") || prefabLower.Contains("pillar") || prefabLower.Contains("column")) baseSize.y = 1f;
+                else if (prefabLower.Contains("beam") || prefabLower.Contains("log")) baseSize.x = 1f;
             }
-            else if (p.Contains("2m"))
+            else if (prefabLower.Contains("2m"))
             {
-                if (p.Contains("pole") || p.Contains("pillar") || p.Contains("column")) baseSize.y = 2f;
-                else if (p.Contains("beam") || p.Contains("log")) baseSize.x = 2f;
+                if (prefabLower.Contains("pole") || prefabLower.Contains("pillar") || prefabLower.Contains("column")) baseSize.y = 2f;
+                else if (prefabLower.Contains("beam") || prefabLower.Contains("log")) baseSize.x = 2f;
             }
-            else if (p.Contains("4m"))
+            else if (prefabLower.Contains("4m"))
             {
-                if (p.Contains("pole") || p.Contains("pillar") || p.Contains("column")) baseSize.y = 4f;
-                else if (p.Contains("beam") || p.Contains("log")) baseSize.x = 4f;
+                if (prefabLower.Contains("pole") || prefabLower.Contains("pillar") || prefabLower.Contains("column")) baseSize.y = 4f;
+                else if (prefabLower.Contains("beam") || prefabLower.Contains("log")) baseSize.x = 4f;
             }
 
             // Absolute values with a 0.05 floor keep mirrored or zero scales from flipping or
@@ -545,10 +545,10 @@ namespace ValheimAxiom.UI.Studio
             Vector2[] projected = new Vector2[corners.Length];
             for (int i = 0; i < corners.Length; i++)
             {
-                Vector2 p = ProjectBlueprintPreviewPoint(corners[i]);
+                Vector2 projectedCorner = ProjectBlueprintPreviewPoint(corners[i]);
                 projected[i] = new Vector2(
-                    pixelCenterX + (p.x - centerProjX) * scale,
-                    pixelCenterY - (p.y - centerProjY) * scale);
+                    pixelCenterX + (projectedCorner.x - centerProjX) * scale,
+                    pixelCenterY - (projectedCorner.y - centerProjY) * scale);
             }
 
             Color baseColor = ColorForBlueprintPrefab(piece.Prefab);
@@ -578,28 +578,28 @@ namespace ValheimAxiom.UI.Studio
         /// </summary>
         private static void DrawBlueprintIsoPiece(Texture2D tex, int x, int y, string prefab, Color color)
         {
-            string p = (prefab ?? string.Empty).ToLowerInvariant();
+            string prefabLower = (prefab ?? string.Empty).ToLowerInvariant();
             int depthW = 16;
             int depthD = 10;
             int height = 8;
 
-            if (p.Contains("pillar") || p.Contains("pole") || p.Contains("column"))
+            if (prefabLower.Contains("pillar") || prefabLower.Contains("pole") || prefabLower.Contains("column"))
             {
                 depthW = 9; depthD = 9; height = 28;
             }
-            else if (p.Contains("beam"))
+            else if (prefabLower.Contains("beam"))
             {
                 depthW = 22; depthD = 7; height = 8;
             }
-            else if (p.Contains("wall") || p.Contains("gate") || p.Contains("door"))
+            else if (prefabLower.Contains("wall") || prefabLower.Contains("gate") || prefabLower.Contains("door"))
             {
                 depthW = 24; depthD = 7; height = 20;
             }
-            else if (p.Contains("floor") || p.Contains("roof"))
+            else if (prefabLower.Contains("floor") || prefabLower.Contains("roof"))
             {
                 depthW = 26; depthD = 16; height = 5;
             }
-            else if (p.Contains("arch"))
+            else if (prefabLower.Contains("arch"))
             {
                 depthW = 24; depthD = 8; height = 24;
             }
@@ -660,10 +660,10 @@ namespace ValheimAxiom.UI.Studio
             {
                 for (int x = minX; x <= maxX; x++)
                 {
-                    Vector2 p = new Vector2(x + 0.5f, y + 0.5f);
-                    float w0 = EdgeFunction(b, c, p);
-                    float w1 = EdgeFunction(c, a, p);
-                    float w2 = EdgeFunction(a, b, p);
+                    Vector2 pixelCenter = new Vector2(x + 0.5f, y + 0.5f);
+                    float w0 = EdgeFunction(b, c, pixelCenter);
+                    float w1 = EdgeFunction(c, a, pixelCenter);
+                    float w2 = EdgeFunction(a, b, pixelCenter);
 
                     // Both windings are accepted by matching the weight signs to the sign of the
                     // area. Callers can therefore pass corners in either order.
@@ -687,18 +687,18 @@ namespace ValheimAxiom.UI.Studio
         /// </summary>
         private static Color ColorForBlueprintPrefab(string prefab)
         {
-            string p = (prefab ?? string.Empty).ToLowerInvariant();
-            if (p.Contains("wood") || p.Contains("pole") || p.Contains("beam") || p.Contains("log"))
+            string prefabLower = (prefab ?? string.Empty).ToLowerInvariant();
+            if (prefabLower.Contains("wood") || prefabLower.Contains("pole") || prefabLower.Contains("beam") || prefabLower.Contains("log"))
                 return new Color(0.62f, 0.40f, 0.22f, 1f);
-            if (p.Contains("stone"))
+            if (prefabLower.Contains("stone"))
                 return new Color(0.62f, 0.64f, 0.64f, 1f);
-            if (p.Contains("marble") || p.Contains("blackmarble"))
+            if (prefabLower.Contains("marble") || prefabLower.Contains("blackmarble"))
                 return new Color(0.70f, 0.72f, 0.76f, 1f);
-            if (p.Contains("iron") || p.Contains("metal") || p.Contains("blackmetal"))
+            if (prefabLower.Contains("iron") || prefabLower.Contains("metal") || prefabLower.Contains("blackmetal"))
                 return new Color(0.36f, 0.39f, 0.43f, 1f);
-            if (p.Contains("roof") || p.Contains("thatch"))
+            if (prefabLower.Contains("roof") || prefabLower.Contains("thatch"))
                 return new Color(0.45f, 0.25f, 0.12f, 1f);
-            if (p.Contains("torch") || p.Contains("fire") || p.Contains("brazier"))
+            if (prefabLower.Contains("torch") || prefabLower.Contains("fire") || prefabLower.Contains("brazier"))
                 return new Color(1f, 0.56f, 0.18f, 1f);
             return new Color(0.45f, 0.62f, 0.86f, 1f);
         }
