@@ -87,8 +87,7 @@ namespace ValheimAxiom.UI.Studio
 
             // The capture button is wired to the same confirm as the save button but stays hidden.
             // Saving always goes through one confirm path, whichever button is shown.
-            UnityEngine.Events.UnityAction createDialogConfirmAction = delegate { ConfirmBlueprintCreateDialog(); };
-            _blueprintCreateDialogCaptureButton.onClick.AddListener(createDialogConfirmAction);
+            _blueprintCreateDialogCaptureButton.onClick.AddListener(delegate { ConfirmBlueprintCreateDialog(); });
             _blueprintCreateDialogCaptureButton.gameObject.SetActive(false);
             Button cancelButton = StudioUIFactory.CreateButton("BlueprintCreateDialogCancel", _blueprintCreateDialogPanel.transform, "Abbrechen", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(cancelButton.GetComponent<RectTransform>(), 438f, 506f, 132f, 32f);
@@ -451,13 +450,13 @@ namespace ValheimAxiom.UI.Studio
         {
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return string.Empty;
             string token = "\"" + key + "\"";
-            int k = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
-            if (k < 0) return string.Empty;
-            k = json.IndexOf(':', k);
-            if (k < 0) return string.Empty;
-            k = json.IndexOf('"', k + 1);
-            if (k < 0) return string.Empty;
-            int start = k + 1;
+            int cursor = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
+            if (cursor < 0) return string.Empty;
+            cursor = json.IndexOf(':', cursor);
+            if (cursor < 0) return string.Empty;
+            cursor = json.IndexOf('"', cursor + 1);
+            if (cursor < 0) return string.Empty;
+            int start = cursor + 1;
             System.Text.StringBuilder value = new System.Text.StringBuilder();
             bool escaped = false;
             for (int i = start; i < json.Length; i++)
@@ -494,13 +493,13 @@ namespace ValheimAxiom.UI.Studio
             if (objectStart < 0) return false;
             int objectEnd = json.IndexOf('}', objectStart + 1);
             if (objectEnd <= objectStart) return false;
-            string obj = json.Substring(objectStart, objectEnd - objectStart + 1);
+            string vectorJson = json.Substring(objectStart, objectEnd - objectStart + 1);
             float x;
-            if (!TryExtractBlueprintFloat(obj, "x", out x)) x = 0f;
+            if (!TryExtractBlueprintFloat(vectorJson, "x", out x)) x = 0f;
             float y;
-            if (!TryExtractBlueprintFloat(obj, "y", out y)) y = 0f;
+            if (!TryExtractBlueprintFloat(vectorJson, "y", out y)) y = 0f;
             float z;
-            if (!TryExtractBlueprintFloat(obj, "z", out z)) z = 0f;
+            if (!TryExtractBlueprintFloat(vectorJson, "z", out z)) z = 0f;
             value = new Vector3(x, y, z);
             return true;
         }
@@ -513,11 +512,11 @@ namespace ValheimAxiom.UI.Studio
         {
             value = 0f;
             string token = "\"" + key + "\"";
-            int k = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
-            if (k < 0) return false;
-            k = json.IndexOf(':', k);
-            if (k < 0) return false;
-            int start = k + 1;
+            int cursor = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
+            if (cursor < 0) return false;
+            cursor = json.IndexOf(':', cursor);
+            if (cursor < 0) return false;
+            int start = cursor + 1;
             while (start < json.Length && char.IsWhiteSpace(json[start])) start++;
             int end = start;
             while (end < json.Length && (char.IsDigit(json[end]) || json[end] == '-' || json[end] == '+' || json[end] == '.' || json[end] == 'e' || json[end] == 'E')) end++;
@@ -597,13 +596,13 @@ namespace ValheimAxiom.UI.Studio
         {
             if (string.IsNullOrEmpty(json) || string.IsNullOrEmpty(key)) return string.Empty;
             string token = "\"" + key + "\"";
-            int k = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
-            if (k < 0) return string.Empty;
-            k = json.IndexOf(':', k);
-            if (k < 0) return string.Empty;
-            k = json.IndexOf('"', k);
-            if (k < 0) return string.Empty;
-            int start = k + 1;
+            int cursor = json.IndexOf(token, StringComparison.OrdinalIgnoreCase);
+            if (cursor < 0) return string.Empty;
+            cursor = json.IndexOf(':', cursor);
+            if (cursor < 0) return string.Empty;
+            cursor = json.IndexOf('"', cursor);
+            if (cursor < 0) return string.Empty;
+            int start = cursor + 1;
             int end = json.IndexOf('"', start);
             if (end <= start) return string.Empty;
             return json.Substring(start, end - start);
