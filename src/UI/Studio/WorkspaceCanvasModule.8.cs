@@ -21,21 +21,21 @@ namespace ValheimAxiom.UI.Studio
             {
                 Type locType = FindLoadedType("Localization");
                 if (locType == null) return label;
-                object? inst = null;
+                object? instance = null;
                 var instProp = locType.GetProperty("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
-                if (instProp != null) inst = instProp.GetValue(null, null);
-                if (inst == null)
+                if (instProp != null) instance = instProp.GetValue(null, null);
+                if (instance == null)
                 {
                     var instField = locType.GetField("instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
-                    if (instField != null) inst = instField.GetValue(null);
+                    if (instField != null) instance = instField.GetValue(null);
                 }
-                if (inst == null) return label;
+                if (instance == null) return label;
                 var locMethod = locType.GetMethod("Localize", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(string) }, null);
                 if (locMethod == null) return label;
-                var res = locMethod.Invoke(inst, new object[] { label }) as string;
+                var localized = locMethod.Invoke(instance, new object[] { label }) as string;
                 // An empty result, or the token coming back unchanged, means there was no
                 // translation, so the original label is kept.
-                if (!string.IsNullOrEmpty(res) && res != label) return res;
+                if (!string.IsNullOrEmpty(localized) && localized != label) return localized;
             }
             catch { }
             return label;
@@ -235,8 +235,8 @@ namespace ValheimAxiom.UI.Studio
             if (entries == null) return;
             for (int i = entries.Count - 1; i >= 0; i--)
             {
-                BuildCatalogEntry? e = entries[i];
-                if (e == null || string.IsNullOrEmpty(e.PrefabName) || IsPlannedBuildPiece(e.PrefabName, e.Label))
+                BuildCatalogEntry? entry = entries[i];
+                if (entry == null || string.IsNullOrEmpty(entry.PrefabName) || IsPlannedBuildPiece(entry.PrefabName, entry.Label))
                 {
                     entries.RemoveAt(i);
                 }
@@ -244,19 +244,19 @@ namespace ValheimAxiom.UI.Studio
             var byPrefab = new Dictionary<string, BuildCatalogEntry>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < entries.Count; i++)
             {
-                BuildCatalogEntry? e = entries[i];
-                if (e == null) continue;
-                string key = (e.PrefabName ?? string.Empty).Trim();
+                BuildCatalogEntry? entry = entries[i];
+                if (entry == null) continue;
+                string key = (entry.PrefabName ?? string.Empty).Trim();
                 BuildCatalogEntry? existing;
                 // A later entry replaces an earlier one only if its priority is strictly higher.
                 // On a tie the first one seen stays.
-                if (!byPrefab.TryGetValue(key, out existing) || BuildCatalogEntryPriority(e) > BuildCatalogEntryPriority(existing!))
-                    byPrefab[key] = e;
+                if (!byPrefab.TryGetValue(key, out existing) || BuildCatalogEntryPriority(entry) > BuildCatalogEntryPriority(existing!))
+                    byPrefab[key] = entry;
             }
             entries.Clear();
             // This rebuilds the list from the dictionary. Its order here does not matter because
             // of the sort at the end.
-            foreach (KeyValuePair<string, BuildCatalogEntry> kv in byPrefab) entries.Add(kv.Value);
+            foreach (KeyValuePair<string, BuildCatalogEntry> pair in byPrefab) entries.Add(pair.Value);
             var labelCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < entries.Count; i++)
             {
@@ -269,8 +269,8 @@ namespace ValheimAxiom.UI.Studio
             // without case. Labels that are already unique stay as they are.
             for (int i = 0; i < entries.Count; i++)
             {
-                BuildCatalogEntry? e = entries[i];
-                if (labelCounts[(e.Label ?? string.Empty).Trim()] > 1) entries[i] = new BuildCatalogEntry(GetDistinctBuildCatalogLabel(e), e.PrefabName);
+                BuildCatalogEntry? entry = entries[i];
+                if (labelCounts[(entry.Label ?? string.Empty).Trim()] > 1) entries[i] = new BuildCatalogEntry(GetDistinctBuildCatalogLabel(entry), entry.PrefabName);
             }
             entries.Sort(CompareBuildCatalogEntries);
         }
@@ -403,7 +403,7 @@ namespace ValheimAxiom.UI.Studio
         {
             _statusBar = StudioUIFactory.CreateRect("StatusBar", _workspace, StudioPalette.Background);
             RectTransform status = _statusBar.GetComponent<RectTransform>();
-            StudioUIFactory.AnchorBottom(status, 36f);
+            StudioUIFactory.AnchorBottom(status, StatusBarHeight);
             RectTransform line = StudioUIFactory.CreateRect("StatusBarLine", _statusBar.transform, StudioPalette.Border).GetComponent<RectTransform>();
             line.anchorMin = new Vector2(0f, 1f);
             line.anchorMax = new Vector2(1f, 1f);
@@ -412,18 +412,18 @@ namespace ValheimAxiom.UI.Studio
             line.sizeDelta = new Vector2(0f, 1f);
 
             _statusText = StudioUIFactory.CreateText("StatusText", _statusBar.transform, "Ready", 13, StudioPalette.MutedText, TextAnchor.MiddleLeft);
-            StudioUIFactory.SetTopLeft(_statusText.rectTransform, TutorialCardGap, 0f, 490f, 36f);
+            StudioUIFactory.SetTopLeft(_statusText.rectTransform, TutorialCardGap, 0f, 490f, StatusBarHeight);
             _statusText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _statusText.verticalOverflow = VerticalWrapMode.Truncate;
             _locationStatusText = StudioUIFactory.CreateText("LocationStatus", _statusBar.transform, "Location: —", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_locationStatusText.rectTransform, BlueprintLibraryWidth, 0f, 250f, 36f);
+            StudioUIFactory.SetTopLeft(_locationStatusText.rectTransform, BlueprintLibraryWidth, 0f, 250f, StatusBarHeight);
             _rotationStatusText = StudioUIFactory.CreateText("RotationStatus", _statusBar.transform, "Rotation: —", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_rotationStatusText.rectTransform, 790f, 0f, RightDockDefaultWidth, 36f);
-            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, BlueprintLibraryWidth + 560f, 0f, 160f, 36f);
+            StudioUIFactory.SetTopLeft(_rotationStatusText.rectTransform, 790f, 0f, RightDockDefaultWidth, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, BlueprintLibraryWidth + 560f, 0f, 160f, StatusBarHeight);
             _fpsStatusText = StudioUIFactory.CreateText("FpsStatus", _statusBar.transform, "FPS: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, BlueprintLibraryWidth + 740f, 0f, 110f, 36f);
+            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, BlueprintLibraryWidth + 740f, 0f, 110f, StatusBarHeight);
             _memoryStatusText = StudioUIFactory.CreateText("MemoryStatus", _statusBar.transform, "Memory: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, BlueprintLibraryWidth + 870f, 0f, LeftDockMinWidth, 36f);
+            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, BlueprintLibraryWidth + 870f, 0f, LeftDockMinWidth, StatusBarHeight);
         }
 
         /// <summary>
@@ -442,7 +442,7 @@ namespace ValheimAxiom.UI.Studio
             headerTransform.pivot = new Vector2(0.5f, 1f);
             // The header is 36 units tall, and the body is stretched with a 36-unit top inset to
             // start right below it.
-            headerTransform.offsetMin = new Vector2(0f, -36f);
+            headerTransform.offsetMin = new Vector2(0f, -PanelHeaderHeight);
             headerTransform.offsetMax = Vector2.zero;
             if (!string.IsNullOrEmpty(titleText))
             {
@@ -469,7 +469,7 @@ namespace ValheimAxiom.UI.Studio
             GameObject body = StudioUIFactory.CreateRect("Body", panel.transform, id == "Overview" ? StudioPanelDark : StudioPanel);
             // UI immer auf das Panel begrenzen.
             if (body.GetComponent<RectMask2D>() == null) body.AddComponent<RectMask2D>();
-            StudioUIFactory.Stretch(body.GetComponent<RectTransform>(), 0f, 36f, 0f, 0f);
+            StudioUIFactory.Stretch(body.GetComponent<RectTransform>(), 0f, PanelHeaderHeight, 0f, 0f);
             return panel;
         }
 
