@@ -22,7 +22,7 @@ namespace ValheimAxiom.UI.Studio
             bool leavingVegetation = IsVegetationToolLabel(_activeToolLabel) && !IsVegetationToolLabel(label);
             // True when Build was already active, so re-selecting Build keeps the chosen part
             // instead of resetting it.
-            bool leavingBuild = IsBuildToolLabel(_activeToolLabel);
+            bool buildWasActive = IsBuildToolLabel(_activeToolLabel);
             _activeToolLabel = label;
 
             if (leavingVegetation)
@@ -158,7 +158,7 @@ namespace ValheimAxiom.UI.Studio
                     _materialBrowserMode = MaterialBrowserMode.Build;
                     // A fresh entry into Build clears the previous part selection, the tile
                     // highlight and the preview. Re-selecting Build while it is active keeps them.
-                    if (!leavingBuild)
+                    if (!buildWasActive)
                     {
                         StudioSelectionHover.ClearBuildPlacementPrefab();
                         _selectedBuildPrefabName = String.Empty;
@@ -174,7 +174,7 @@ namespace ValheimAxiom.UI.Studio
                     // Placement resumes only when Build was already active and a part is still
                     // selected. On a fresh entry the selection was just cleared, so placement is
                     // always cleared.
-                    if (leavingBuild && !String.IsNullOrEmpty(_selectedBuildPrefabName))
+                    if (buildWasActive && !String.IsNullOrEmpty(_selectedBuildPrefabName))
                     {
                         StudioSelectionHover.SetBuildPlacementPrefab(_selectedBuildPrefabName, _selectedBuildLabel);
                     }
@@ -186,7 +186,7 @@ namespace ValheimAxiom.UI.Studio
                     // A fresh entry rebuilds the category tabs and the layout. Re-selecting only
                     // refreshes the panels, and re-lays out when the bottom dock is hidden, so the
                     // grid is not rebuilt needlessly.
-                    if (!leavingBuild)
+                    if (!buildWasActive)
                     {
                         RebuildBrowserCategoryTabs();
                         RefreshToolButtons();
