@@ -152,19 +152,19 @@ namespace ValheimAxiom.UI.Studio
                     new PrefabPreviewBinding(rawImage, display, prefabName, label));
             }
 
-            var name = StudioUIFactory.CreateText(
+            var nameText = StudioUIFactory.CreateText(
                 "Name",
                 tile.transform,
                 label,
                 _browserFullscreen ? 12 : 9,
                 StudioPalette.Text,
                 TextAnchor.UpperCenter);
-            name.raycastTarget = false;
-            name.horizontalOverflow = HorizontalWrapMode.Wrap;
-            name.verticalOverflow = VerticalWrapMode.Truncate;
-            name.lineSpacing = 0.9f;
+            nameText.raycastTarget = false;
+            nameText.horizontalOverflow = HorizontalWrapMode.Wrap;
+            nameText.verticalOverflow = VerticalWrapMode.Truncate;
+            nameText.lineSpacing = 0.9f;
             StudioUIFactory.SetTopLeft(
-                name.rectTransform,
+                nameText.rectTransform,
                 5f,
                 tileHeight - 35f,
                 tileWidth - DockMargin,
