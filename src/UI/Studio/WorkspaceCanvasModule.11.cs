@@ -20,14 +20,14 @@ namespace ValheimAxiom.UI.Studio
         {
             // The multiplier is shown as a whole percent from 1 to 100. For example, 0.255 becomes
             // 26%. The slider gets the same rounded value.
-            int v = Mathf.Clamp(Mathf.RoundToInt(_cameraPanSpeedMultiplier * 100f), 1, 100);
-            if (_cameraPanSpeedValueText != null) _cameraPanSpeedValueText.text = v.ToString("0") + "%";
+            int percent = Mathf.Clamp(Mathf.RoundToInt(_cameraPanSpeedMultiplier * 100f), 1, 100);
+            if (_cameraPanSpeedValueText != null) _cameraPanSpeedValueText.text = percent.ToString("0") + "%";
             if (_cameraPanSpeedSlider != null)
             {
                 // This guard flag lets the slider's change handler ignore the programmatic set, so
                 // it does not write the rounded value back into the multiplier.
                 _updatingCameraPanSpeedSlider = true;
-                _cameraPanSpeedSlider.value = v;
+                _cameraPanSpeedSlider.value = percent;
                 _updatingCameraPanSpeedSlider = false;
             }
         }
@@ -51,28 +51,28 @@ namespace ValheimAxiom.UI.Studio
     Heightmap.Biome.DeepNorth
 };
 
-            foreach (var z in ZoneSystem.instance.m_vegetation)
+            foreach (var vegetation in ZoneSystem.instance.m_vegetation)
             {
-                if (z.m_prefab == null) continue;
+                if (vegetation.m_prefab == null) continue;
                 // Entries are keyed by prefab name, so all vegetation rules for one prefab merge
                 // into one list.
-                if (!NativeVegetationBiomes.TryGetValue(z.m_prefab.name, out var l)) NativeVegetationBiomes[z.m_prefab.name] = l = new List<string>();
+                if (!NativeVegetationBiomes.TryGetValue(vegetation.m_prefab.name, out var prefabBiomes)) NativeVegetationBiomes[vegetation.m_prefab.name] = prefabBiomes = new List<string>();
                 // A vegetation entry may cover several biomes as a bit mask. Each matching biome
                 // name is added once per prefab, even if several entries share the prefab. The two
                 // arrays are parallel and must stay the same length and order.
-                for (int b = 0; b < biomes.Length; b++) if ((z.m_biome & biomes[b]) != 0 && !l.Contains(biomeNames[b])) l.Add(biomeNames[b]);
+                for (int biomeIndex = 0; biomeIndex < biomes.Length; biomeIndex++) if ((vegetation.m_biome & biomes[biomeIndex]) != 0 && !prefabBiomes.Contains(biomeNames[biomeIndex])) prefabBiomes.Add(biomeNames[biomeIndex]);
             }
 
-            int DeepNorth = 0;
-            foreach (var kv in NativeVegetationBiomes)
+            int deepNorthCount = 0;
+            foreach (var pair in NativeVegetationBiomes)
             {
-                if (kv.Value.Contains("Deep North"))
+                if (pair.Value.Contains("Deep North"))
                 {
-                    DeepNorth++;
-                    UnityEngine.Debug.Log("[AxiomCatalog] Deep North: " + kv.Key);
+                    deepNorthCount++;
+                    UnityEngine.Debug.Log("[AxiomCatalog] Deep North: " + pair.Key);
                 }
             }
-            UnityEngine.Debug.Log("[AxiomCatalog] Native Vegetation: " + NativeVegetationBiomes.Count + " Prefabs, Deep North: " + DeepNorth);
+            UnityEngine.Debug.Log("[AxiomCatalog] Native Vegetation: " + NativeVegetationBiomes.Count + " Prefabs, Deep North: " + deepNorthCount);
         }
 
         private static void AddVegetationBiomeCatalogEntry(string category, string fallback, string label, string prefab)
@@ -80,7 +80,7 @@ namespace ValheimAxiom.UI.Studio
             // A prefab found in the native vegetation table is listed once under each biome it
             // grows in. Unknown prefabs, or prefabs with no matched biome, appear once under the
             // fallback.
-            if (NativeVegetationBiomes.TryGetValue(prefab, out var b) && b.Count > 0) foreach (string x in b) AddVegetationBiomeCatalogEntryCore(category, x, label, prefab);
+            if (NativeVegetationBiomes.TryGetValue(prefab, out var biomes) && biomes.Count > 0) foreach (string biome in biomes) AddVegetationBiomeCatalogEntryCore(category, biome, label, prefab);
             else AddVegetationBiomeCatalogEntryCore(category, fallback, label, prefab);
         }
 
@@ -251,8 +251,8 @@ namespace ValheimAxiom.UI.Studio
                 // With no active instance, the second preset interval is the default. The index is
                 // clamped so a stale saved index cannot go out of range.
                 if (_activeInstance == null) return QuickSaveIntervalsMinutes[1];
-                int idx = Mathf.Clamp(_activeInstance._quickSaveIntervalIndex, 0, QuickSaveIntervalsMinutes.Length - 1);
-                return QuickSaveIntervalsMinutes[idx];
+                int intervalIndex = Mathf.Clamp(_activeInstance._quickSaveIntervalIndex, 0, QuickSaveIntervalsMinutes.Length - 1);
+                return QuickSaveIntervalsMinutes[intervalIndex];
             }
         }
         public static string FormatEditorQuickSaveInterval(int minutes)
