@@ -250,7 +250,7 @@ namespace ValheimAxiom.UI.Studio
             {
                 // With no active instance, the second preset interval is the default. The index is
                 // clamped so a stale saved index cannot go out of range.
-                if (_activeInstance == null) return QuickSaveIntervalsMinutes[1];
+                if (_activeInstance == null) return QuickSaveIntervalsMinutes[DefaultQuickSaveIntervalIndex];
                 int intervalIndex = Mathf.Clamp(_activeInstance._quickSaveIntervalIndex, 0, QuickSaveIntervalsMinutes.Length - 1);
                 return QuickSaveIntervalsMinutes[intervalIndex];
             }
@@ -591,7 +591,7 @@ namespace ValheimAxiom.UI.Studio
                 overviewRect.anchorMax = new Vector2(1f, 1f);
                 overviewRect.pivot = new Vector2(1f, 0.5f);
                 overviewRect.offsetMin = new Vector2(-340f, 46f);
-                overviewRect.offsetMax = new Vector2(-10f, -64f);
+                overviewRect.offsetMax = new Vector2(-DockMargin, -64f);
             }
             if (_rightDock != null)
             {
@@ -620,7 +620,7 @@ namespace ValheimAxiom.UI.Studio
                 viewportRect.anchorMax = Vector2.one;
                 // The viewport starts 36 px above the bottom dock or margin, leaving room below it
                 // for the status bar, and stops 64 px below the top for the top bar.
-                viewportRect.offsetMin = new Vector2(leftInset, 36f + vInset);
+                viewportRect.offsetMin = new Vector2(leftInset, StatusBarHeight + vInset);
                 viewportRect.offsetMax = new Vector2(-hInset, -64f);
             }
 
