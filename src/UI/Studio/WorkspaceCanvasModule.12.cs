@@ -13,13 +13,13 @@ namespace ValheimAxiom.UI.Studio
     {
         public void AdjustRightDockWidth(float deltaX)
         {
-            float old = _rightDockWidth;
+            float startWidth = _rightDockWidth;
             // Dragging to the right shrinks the right dock, so deltaX is subtracted before
             // clamping to the allowed range.
             _rightDockWidth = Mathf.Clamp(_rightDockWidth - deltaX, RightDockMinWidth, RightDockMaxWidth);
             // Ignores sub-pixel changes, including drags that are already against the clamp, so no
             // relayout or status update happens for them.
-            if (Mathf.Abs(_rightDockWidth - old) < 0.5f)
+            if (Mathf.Abs(_rightDockWidth - startWidth) < 0.5f)
                 return;
 
             // The relayout has to run before the reference width is updated, because the pattern
@@ -35,24 +35,24 @@ namespace ValheimAxiom.UI.Studio
                 return;
 
             GameObject handle = StudioUIFactory.CreateRect(edge == StudioDockResizeEdge.Right ? "DockResizeRight" : "DockResizeLeft", dock.transform, StudioPalette.Panel);
-            RectTransform hrt = handle.GetComponent<RectTransform>();
+            RectTransform handleRect = handle.GetComponent<RectTransform>();
             if (edge == StudioDockResizeEdge.Right)
             {
-                hrt.anchorMin = new Vector2(1f, 0f);
-                hrt.anchorMax = new Vector2(1f, 1f);
-                hrt.pivot = new Vector2(1f, 0.5f);
+                handleRect.anchorMin = new Vector2(1f, 0f);
+                handleRect.anchorMax = new Vector2(1f, 1f);
+                handleRect.pivot = new Vector2(1f, 0.5f);
                 // An 8 px strip on the inside of the dock's right edge; the left variant mirrors
                 // it.
-                hrt.offsetMin = new Vector2(-8f, 0f);
-                hrt.offsetMax = Vector2.zero;
+                handleRect.offsetMin = new Vector2(-8f, 0f);
+                handleRect.offsetMax = Vector2.zero;
             }
             else
             {
-                hrt.anchorMin = new Vector2(0f, 0f);
-                hrt.anchorMax = new Vector2(0f, 1f);
-                hrt.pivot = new Vector2(0f, 0.5f);
-                hrt.offsetMin = Vector2.zero;
-                hrt.offsetMax = new Vector2(8f, 0f);
+                handleRect.anchorMin = new Vector2(0f, 0f);
+                handleRect.anchorMax = new Vector2(0f, 1f);
+                handleRect.pivot = new Vector2(0f, 0.5f);
+                handleRect.offsetMin = Vector2.zero;
+                handleRect.offsetMax = new Vector2(8f, 0f);
             }
 
             Image handleImage = handle.GetComponent<Image>();
@@ -91,74 +91,74 @@ namespace ValheimAxiom.UI.Studio
             RectTransform[] rects = dockRoot.GetComponentsInChildren<RectTransform>(true);
             for (int i = 0; i < rects.Length; i++)
             {
-                RectTransform rt = rects[i];
+                RectTransform rect = rects[i];
                 // The resize handles anchor themselves to the dock edge, and the dock root is
                 // sized by the layout, so neither is rescaled here.
-                if (rt == null || rt.gameObject == dockRoot || rt.gameObject.name.IndexOf("Resize", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (rect == null || rect.gameObject == dockRoot || rect.gameObject.name.IndexOf("Resize", StringComparison.OrdinalIgnoreCase) >= 0)
                     continue;
                 // Only top-left anchored rects are adjusted, because they have fixed pixel
                 // positions; stretched rects already follow the parent.
-                if (rt.anchorMin != new Vector2(0f, 1f) || rt.anchorMax != new Vector2(0f, 1f))
+                if (rect.anchorMin != new Vector2(0f, 1f) || rect.anchorMax != new Vector2(0f, 1f))
                     continue;
 
-                Vector2 ap = rt.anchoredPosition;
-                Vector2 sz = rt.sizeDelta;
+                Vector2 position = rect.anchoredPosition;
+                Vector2 size = rect.sizeDelta;
                 // Full-width rows: anchored at the left edge and exactly as wide as the old dock
                 // (within 1 px) take the new dock width unchanged, e.g. 300 -> 340 makes a
                 // 300-wide row 340 wide.
-                if (ap.x <= 1f && sz.x >= oldRefWidth - 1f && sz.x <= oldRefWidth + 1f)
+                if (position.x <= 1f && size.x >= oldRefWidth - 1f && size.x <= oldRefWidth + 1f)
                 {
-                    rt.sizeDelta = new Vector2(newRefWidth, sz.y);
+                    rect.sizeDelta = new Vector2(newRefWidth, size.y);
                     continue;
                 }
                 // Rows inset 18 px on both sides keep that 36 px total margin; these match the
                 // LeftDockWidth - 36 layout used by the panel builders.
-                if (Mathf.Abs(ap.x - 18f) < 1.5f && Mathf.Abs(sz.x - (oldRefWidth - 36f)) < 2.5f)
+                if (Mathf.Abs(position.x - 18f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - 36f)) < 2.5f)
                 {
-                    rt.sizeDelta = new Vector2(newRefWidth - 36f, sz.y);
+                    rect.sizeDelta = new Vector2(newRefWidth - 36f, size.y);
                     continue;
                 }
                 // Rows inset 12 px on both sides keep a 24 px total margin.
-                if (Mathf.Abs(ap.x - 12f) < 1.5f && Mathf.Abs(sz.x - (oldRefWidth - 24f)) < 2.5f)
+                if (Mathf.Abs(position.x - 12f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - 24f)) < 2.5f)
                 {
-                    rt.sizeDelta = new Vector2(newRefWidth - 24f, sz.y);
+                    rect.sizeDelta = new Vector2(newRefWidth - 24f, size.y);
                     continue;
                 }
                 // Rows at x 12 sized by TutorialContentPad keep that pad as their total margin;
                 // when TutorialContentPad equals 24 the previous rule already matched them.
-                if (Mathf.Abs(ap.x - 12f) < 1.5f && Mathf.Abs(sz.x - (oldRefWidth - TutorialContentPad)) < 2.5f)
+                if (Mathf.Abs(position.x - 12f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - TutorialContentPad)) < 2.5f)
                 {
-                    rt.sizeDelta = new Vector2(newRefWidth - TutorialContentPad, sz.y);
+                    rect.sizeDelta = new Vector2(newRefWidth - TutorialContentPad, size.y);
                     continue;
                 }
                 // Value columns starting at x 104 keep a 118 px total margin, e.g. at width 340
                 // they become 222 px wide.
-                if (Mathf.Abs(ap.x - 104f) < 1.5f && Mathf.Abs(sz.x - (oldRefWidth - 118f)) < 2.5f)
+                if (Mathf.Abs(position.x - 104f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - 118f)) < 2.5f)
                 {
-                    rt.sizeDelta = new Vector2(newRefWidth - 118f, sz.y);
+                    rect.sizeDelta = new Vector2(newRefWidth - 118f, size.y);
                     continue;
                 }
                 // Controls near the right edge: keep their inset distance to the dock's right edge.
-                if (ap.x >= 90f)
+                if (position.x >= 90f)
                 {
                     // Distance from the control's right edge to the dock's old right edge; a
                     // negative value down to -2 tolerates controls that overhang slightly.
-                    float insetR = oldRefWidth - (ap.x + sz.x);
+                    float insetR = oldRefWidth - (position.x + size.x);
                     if (insetR >= -2f && insetR <= 96f)
                     {
                         // Moves the control without resizing it, so the right inset stays fixed,
                         // e.g. insetR 18, width 18, new width 340 puts x at 304.
-                        rt.anchoredPosition = new Vector2(newRefWidth - insetR - sz.x, ap.y);
+                        rect.anchoredPosition = new Vector2(newRefWidth - insetR - size.x, position.y);
                         continue;
                     }
                 }
                 // Other wide controls (fills, wide sliders).
-                if (sz.x > oldRefWidth - 84f && sz.x <= oldRefWidth + 1f)
+                if (size.x > oldRefWidth - 84f && size.x <= oldRefWidth + 1f)
                 {
                     // Keeps the left-plus-right margin constant, floored at 24 px so a very narrow
                     // dock never gives zero or negative widths.
-                    float insetL = oldRefWidth - sz.x;
-                    rt.sizeDelta = new Vector2(Mathf.Max(24f, newRefWidth - insetL), sz.y);
+                    float insetL = oldRefWidth - size.x;
+                    rect.sizeDelta = new Vector2(Mathf.Max(24f, newRefWidth - insetL), size.y);
                 }
             }
         }
@@ -177,21 +177,21 @@ namespace ValheimAxiom.UI.Studio
             CreateContextBackButton(content, "ExtrudeBackToTools");
             AddToolButtonAt(content, "Extrude (E)", 58f, true).onClick.AddListener(ApplyExtrudeFromUi);
 
-            const float p = 18f;
+            const float sideInset = 18f;
             const float gap = 4f;
-            const float minusWidth = p;
-            const float plusWidth = p;
+            const float minusWidth = sideInset;
+            const float plusWidth = sideInset;
 
             GameObject panel = StudioUIFactory.CreateRect("ExtrudeSettingsPanel", content, new Color(0.012f, 0.017f, 0.024f, 0.78f));
             const float panelHeight = 648f;
             StudioUIFactory.SetTopLeft(panel.GetComponent<RectTransform>(), 0f, 106f, LeftDockWidth, panelHeight);
-            Transform p2 = panel.transform;
+            Transform panelRoot = panel.transform;
             float y = 8f;
 
-            AddSection(p2, "EXTRUDE", y); y += TutorialContentPad;
+            AddSection(panelRoot, "EXTRUDE", y); y += TutorialContentPad;
 
             Text intro = StudioUIFactory.CreateText(
-              "ExtrudeIntro", p2,
+              "ExtrudeIntro", panelRoot,
               "Kopien entlang der Teil-Achsen (X/Y/Z). Der Schieber ist fuer wenige Schritte fein abgestimmt.",
               9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             intro.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -200,24 +200,24 @@ namespace ValheimAxiom.UI.Studio
             y += 32f;
 
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText(
-              "ExtrudeSizeLabel", p2,
+              "ExtrudeSizeLabel", panelRoot,
               "Teilgroesse (Schritt) X / Y / Z",
               10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 18f, y, LeftDockWidth - 36f, 18f);
             y += 20f;
             _extrudeSizeValueText = StudioUIFactory.CreateText(
-              "ExtrudeSizeValue", p2,
+              "ExtrudeSizeValue", panelRoot,
               "-",
               10, StudioPalette.Text, TextAnchor.MiddleLeft);
             StudioUIFactory.SetTopLeft(_extrudeSizeValueText.rectTransform, 18f, y, LeftDockWidth - 36f, 18f);
             y += 22f;
             _extrudePreviewCountText = StudioUIFactory.CreateText(
-              "ExtrudePreviewCount", p2,
+              "ExtrudePreviewCount", panelRoot,
               "Vorschau: 0",
               10, StudioPalette.Text, TextAnchor.MiddleLeft);
             StudioUIFactory.SetTopLeft(_extrudePreviewCountText.rectTransform, 18f, y, LeftDockWidth - 36f, 18f);
             y += 22f;
             _extrudeActiveDirectionText = StudioUIFactory.CreateText(
-              "ExtrudeActiveDirection", p2,
+              "ExtrudeActiveDirection", panelRoot,
               "Aktive Richtung: -",
               9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _extrudeActiveDirectionText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -242,7 +242,7 @@ namespace ValheimAxiom.UI.Studio
             float countMinusX = valueX + TutorialContentPad;
             // Plus and minus buttons are laid out from the right edge leftwards; the slider takes
             // whatever width is left and never less than DockMargin.
-            float plusRight = LeftDockWidth - p;
+            float plusRight = LeftDockWidth - sideInset;
             float plusX = plusRight - plusWidth;
             float minusX = plusX - gap - minusWidth;
             float sliderWidth = Mathf.Max(DockMargin, minusX - gap - countMinusX);
@@ -253,12 +253,12 @@ namespace ValheimAxiom.UI.Studio
                 int captured = dirIndex;
                 StudioSelectionHover.ExtrudeDirection direction = (StudioSelectionHover.ExtrudeDirection)dirIndex;
                 StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText(
-                  "ExtrudeAxisLabel_" + dirIndex, p2,
+                  "ExtrudeAxisLabel_" + dirIndex, panelRoot,
                   dirNames[dirIndex],
-                  10, dirColors[dirIndex], TextAnchor.MiddleLeft).rectTransform, p, y, axisLabelW, 22f);
+                  10, dirColors[dirIndex], TextAnchor.MiddleLeft).rectTransform, sideInset, y, axisLabelW, 22f);
 
                 Text countText = StudioUIFactory.CreateText(
-                  "ExtrudeDirCount_" + dirIndex, p2,
+                  "ExtrudeDirCount_" + dirIndex, panelRoot,
                   "0",
                   10, StudioPalette.Text, TextAnchor.MiddleCenter);
                 StudioUIFactory.SetTopLeft(countText.rectTransform, valueX, y, 26f, 22f);
@@ -269,16 +269,16 @@ namespace ValheimAxiom.UI.Studio
                   count => StudioSelectionHover.SetExtrudeDirectionCount(direction, Mathf.RoundToInt(count)),
                   "Extrude " + StudioSelectionHover.GetExtrudeDirectionLabel(direction));
 
-                Slider countSlider = CreateExtrudeCountSlider(p2, countMinusX, y + 5f, sliderWidth, 12f, captured);
+                Slider countSlider = CreateExtrudeCountSlider(panelRoot, countMinusX, y + 5f, sliderWidth, 12f, captured);
                 countSlider.onValueChanged.AddListener(new ExtrudeDirectionControl { Direction = captured, Owner = this }.OnSliderChanged);
                 _extrudeCountSliders[dirIndex] = countSlider;
 
-                Button minusCount = StudioUIFactory.CreateButton("ExtrudeCountMinus_" + dirIndex, p2, "-", 12, StudioTile, StudioPalette.Text);
+                Button minusCount = StudioUIFactory.CreateButton("ExtrudeCountMinus_" + dirIndex, panelRoot, "-", 12, StudioTile, StudioPalette.Text);
                 StudioUIFactory.SetTopLeft(minusCount.GetComponent<RectTransform>(), minusX, y, minusWidth, 22f);
                 minusCount.onClick.AddListener(() => ChangeExtrudeCount(captured, -1));
                 _extrudeCountMinusButtons[dirIndex] = minusCount;
 
-                Button plusCount = StudioUIFactory.CreateButton("ExtrudeCountPlus_" + dirIndex, p2, "+", 12, StudioTile, StudioPalette.Text);
+                Button plusCount = StudioUIFactory.CreateButton("ExtrudeCountPlus_" + dirIndex, panelRoot, "+", 12, StudioTile, StudioPalette.Text);
                 StudioUIFactory.SetTopLeft(plusCount.GetComponent<RectTransform>(), plusX, y, plusWidth, 22f);
                 plusCount.onClick.AddListener(() => ChangeExtrudeCount(captured, 1));
                 _extrudeCountPlusButtons[dirIndex] = plusCount;
@@ -286,8 +286,8 @@ namespace ValheimAxiom.UI.Studio
                 y += 34f;
             }
 
-            Button reset = StudioUIFactory.CreateButton("ExtrudeResetButton", p2, "Zuruecksetzen", 10, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(reset.GetComponent<RectTransform>(), p, y, LeftDockWidth - 36f, TutorialContentPad);
+            Button reset = StudioUIFactory.CreateButton("ExtrudeResetButton", panelRoot, "Zuruecksetzen", 10, StudioTile, StudioPalette.Text);
+            StudioUIFactory.SetTopLeft(reset.GetComponent<RectTransform>(), sideInset, y, LeftDockWidth - 36f, TutorialContentPad);
             reset.onClick.AddListener(() =>
             {
                 // Sets every one of the six directions to zero; indices 0..5 are cast to
@@ -299,7 +299,7 @@ namespace ValheimAxiom.UI.Studio
             y += 38f;
 
             Text hint = StudioUIFactory.CreateText(
-              "ExtrudeContextHint", p2,
+              "ExtrudeContextHint", panelRoot,
               "Q/E = Snap-Punkt wechseln; im Extrude-Modus: E wendet die Vorschau an. Richtungen: R rechts, L links, H hoch, R runter, V vorne, H hinten.",
               9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -379,7 +379,7 @@ namespace ValheimAxiom.UI.Studio
                     _extrudePreviewCountText.text = "Vorschau: " + StudioSelectionHover.GetExtrudePreviewCount() + " Objekt(e)";
 
                 int activeCount = 0;
-                StudioSelectionHover.ExtrudeDirection firstActive = StudioSelectionHover.ExtrudeDirection.PositiveX;
+                StudioSelectionHover.ExtrudeDirection lastActiveDirection = StudioSelectionHover.ExtrudeDirection.PositiveX;
                 for (int i = 0; i < 6; i++)
                 {
                     StudioSelectionHover.ExtrudeDirection dir = (StudioSelectionHover.ExtrudeDirection)i;
@@ -389,7 +389,7 @@ namespace ValheimAxiom.UI.Studio
                         activeCount++;
                         // Overwritten on each active direction, so it ends as the last active one
                         // in index order, not the first.
-                        firstActive = dir;
+                        lastActiveDirection = dir;
                     }
                     if (_extrudeDirectionCountTexts[i] != null)
                         _extrudeDirectionCountTexts[i].text = steps.ToString();
@@ -409,8 +409,8 @@ namespace ValheimAxiom.UI.Studio
                     if (activeCount == 0)
                         _extrudeActiveDirectionText.text = "Aktive Richtung: Schieberegler bewegen (0 = aus)";
                     else
-                        _extrudeActiveDirectionText.text = "Aktive Richtung: " + StudioSelectionHover.GetExtrudeDirectionLabel(firstActive)
-                          + " (" + StudioSelectionHover.GetExtrudeDirectionHint(firstActive) + ")";
+                        _extrudeActiveDirectionText.text = "Aktive Richtung: " + StudioSelectionHover.GetExtrudeDirectionLabel(lastActiveDirection)
+                          + " (" + StudioSelectionHover.GetExtrudeDirectionHint(lastActiveDirection) + ")";
                 }
             }
             finally
