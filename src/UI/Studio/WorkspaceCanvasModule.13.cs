@@ -203,7 +203,7 @@ private void BuildInspectorDock()
             // fixed 1150 units tall whatever the items hold. Anything placed below y = 1150 falls
             // outside the scrollable range. The -14 right inset leaves a strip for the scrollbar,
             // which sits 2 to 11 units in from the right edge.
-            _inspectorScrollContentRect.offsetMin = new Vector2(0f, -1150f);
+            _inspectorScrollContentRect.offsetMin = new Vector2(0f, -InspectorScrollContentHeight);
             _inspectorScrollContentRect.offsetMax = new Vector2(-14f, 0f);
             _inspectorScrollRect.content = _inspectorScrollContentRect;
             // A value of 1 is the top of the list, so the inspector opens scrolled to its first
