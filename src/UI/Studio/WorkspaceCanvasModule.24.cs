@@ -371,24 +371,24 @@ namespace ValheimAxiom.UI.Studio
 				return;
 			}
 			Rect rect = _rect.rect;
-			Vector2 vector = new Vector2(localPoint.x - rect.center.x, localPoint.y - rect.center.y);
-				float num = vector.magnitude;
+			Vector2 offset = new Vector2(localPoint.x - rect.center.x, localPoint.y - rect.center.y);
+				float distance = offset.magnitude;
 				// The usable radius is 48% of the shorter side. For example, a 200×160 rect gives
 				// 76.8. Points outside that radius are ignored, and so is the exact centre, where
 				// the angle is undefined.
-				float num2 = Mathf.Min(rect.width, rect.height) * 0.48f;
-				if (num > num2 || num < 0.001f)
+				float usableRadius = Mathf.Min(rect.width, rect.height) * 0.48f;
+				if (distance > usableRadius || distance < 0.001f)
 				{
 					return;
 				}
 				// The angle is mapped to 0..1 and wrapped, so 0 points along +x and values
 				// increase counter-clockwise. For example, straight up (+y) gives 0.25, and
 				// straight down gives -0.25, which wraps to 0.75.
-				float num3 = Mathf.Repeat(Mathf.Atan2(vector.y, vector.x) / (Mathf.PI * 2f), 1f);
+				float hue = Mathf.Repeat(Mathf.Atan2(offset.y, offset.x) / (Mathf.PI * 2f), 1f);
 				// Distance from the centre, normalised by the usable radius. For example, 38.4 out
 				// of 76.8 gives 0.5.
-				float num4 = Mathf.Clamp01(num / num2);
-				_onColorChanged(num3, num4);
+				float saturation = Mathf.Clamp01(distance / usableRadius);
+				_onColorChanged(hue, saturation);
 			}
 		}
 	}
