@@ -267,9 +267,9 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(shortcutsBtn.GetComponent<RectTransform>(), menuX, 12f, 92f, 30f);
             shortcutsBtn.onClick.AddListener(new UnityEngine.Events.UnityAction(OpenShortcutsOverlay));
             menuX += 98f;
-            Button fBtn = StudioUIFactory.CreateButton("F9CameraSettings", _topBar.transform, "F9 Kamera", 14, StudioPalette.Button, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(fBtn.GetComponent<RectTransform>(), menuX, 12f, 108f, 30f);
-            fBtn.onClick.AddListener(new UnityEngine.Events.UnityAction(OpenScreenshotCameraSettings));
+            Button cameraSettingsButton = StudioUIFactory.CreateButton("F9CameraSettings", _topBar.transform, "F9 Kamera", 14, StudioPalette.Button, StudioPalette.Text);
+            StudioUIFactory.SetTopLeft(cameraSettingsButton.GetComponent<RectTransform>(), menuX, 12f, 108f, 30f);
+            cameraSettingsButton.onClick.AddListener(new UnityEngine.Events.UnityAction(OpenScreenshotCameraSettings));
             AddTopMenuButton("Language", menuX + 114f, 96f, new string[] { "Deutsch", "English" });
             float iconX = 1370f;
             AddIconButton("UndoIcon", "↶", iconX); iconX += 42f;
