@@ -147,16 +147,16 @@ namespace ValheimAxiom.UI.Studio
             for (int i = 0; i < maxCount; i++)
             {
                 StudioSelectionHover.SourceSnapInfo info = infos[i];
-                Vector3 s = camera.WorldToScreenPoint(info.WorldPosition);
+                Vector3 screenPoint = camera.WorldToScreenPoint(info.WorldPosition);
                 // Screen coordinates are halved before rounding, so movement of under about two
                 // pixels leaves the signature unchanged. For example, x = 801 and x = 802 both
                 // give 401.
-                sb.Append(Mathf.RoundToInt(s.x * 0.5f)).Append(',');
-                sb.Append(Mathf.RoundToInt(s.y * 0.5f)).Append(',');
+                sb.Append(Mathf.RoundToInt(screenPoint.x * 0.5f)).Append(',');
+                sb.Append(Mathf.RoundToInt(screenPoint.y * 0.5f)).Append(',');
                 sb.Append(info.Active ? 'A' : '-');
                 // The signature must record whether the point is in front of or behind the camera.
                 // Otherwise a point crossing the near plane would not trigger a refresh.
-                sb.Append(s.z > 0.01f ? 'F' : 'B').Append(';');
+                sb.Append(screenPoint.z > 0.01f ? 'F' : 'B').Append(';');
             }
 
             string signature = sb.ToString();
@@ -218,13 +218,13 @@ namespace ValheimAxiom.UI.Studio
                         : new Color(0.12f, 0.24f, 0.48f, 0.78f);
                 }
 
-                Text marker_text = marker.GetComponentInChildren<Text>();
+                Text markerText = marker.GetComponentInChildren<Text>();
 
-                if (marker_text != null)
+                if (markerText != null)
                 {
                     // The displayed number is one-based, while info.Index is used as stored.
-                    marker_text.text = (info.Index + 1).ToString();
-                    marker_text.color = info.Active ? Color.black : StudioPalette.Text;
+                    markerText.text = (info.Index + 1).ToString();
+                    markerText.color = info.Active ? Color.black : StudioPalette.Text;
                 }
 
                 if (!marker.activeSelf)
@@ -720,7 +720,7 @@ namespace ValheimAxiom.UI.Studio
             _shortcutsOverlay = StudioUIFactory.CreateRect("ShortcutsOverlay", _workspace, new Color(0f, 0f, 0f, 0.75f));
             StudioUIFactory.Stretch(_shortcutsOverlay.GetComponent<RectTransform>(), 0, 0, 0, 0);
             GameObject panel = StudioUIFactory.CreateRect("ShortcutsPanel", _shortcutsOverlay.transform, StudioPalette.Panel);
-            RectTransform prt = panel.GetComponent<RectTransform>(); prt.anchorMin = prt.anchorMax = new Vector2(0.5f, 0.5f); prt.pivot = new Vector2(0.5f, 0.5f); prt.sizeDelta = new Vector2(BlueprintLibraryHeight, 850f);
+            RectTransform panelRect = panel.GetComponent<RectTransform>(); panelRect.anchorMin = panelRect.anchorMax = new Vector2(0.5f, 0.5f); panelRect.pivot = new Vector2(0.5f, 0.5f); panelRect.sizeDelta = new Vector2(BlueprintLibraryHeight, 850f);
             Text title = StudioUIFactory.CreateText("ShortcutsTitle", panel.transform, "SHORTCUTS", 20, StudioPalette.Text, TextAnchor.MiddleLeft); title.fontStyle = FontStyle.Bold; StudioUIFactory.SetTopLeft(title.rectTransform, 22, 12, 460, 34);
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ShortcutsHint", panel.transform, "Belegen anklicken, dann Tastenkombination drücken. X hebt die Belegung auf.", 11, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 22, 46, 716, TutorialContentPad);
             _resetShortcutsButton = StudioUIFactory.CreateButton("ResetShortcuts", panel.transform, "Alle Shortcuts zurücksetzen", 10, StudioPalette.Button, StudioPalette.Text);
