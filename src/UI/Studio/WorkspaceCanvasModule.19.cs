@@ -92,9 +92,9 @@ namespace ValheimAxiom.UI.Studio
             // The marker must not take raycasts, otherwise clicks on it would not reach the wheel
             // input underneath.
             _terrainColorWheelMarker.raycastTarget = false;
-            Outline marker = _terrainColorWheelMarker.gameObject.AddComponent<Outline>();
-            marker.effectColor = Color.white;
-            marker.effectDistance = new Vector2(1f, -1f);
+            Outline markerOutline = _terrainColorWheelMarker.gameObject.AddComponent<Outline>();
+            markerOutline.effectColor = Color.white;
+            markerOutline.effectDistance = new Vector2(1f, -1f);
             TerrainColorWheelInput wheelInput = wheelObject.AddComponent<TerrainColorWheelInput>();
             // The wheel reports hue and saturation in 0..1; the marker moves before the colour is
             // applied so both reflect the same pick.
