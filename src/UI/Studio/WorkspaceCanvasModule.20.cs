@@ -362,22 +362,22 @@ namespace ValheimAxiom.UI.Studio
             _terrainSubmenuPanel = root;
             StudioUIFactory.Stretch(root.GetComponent<RectTransform>(),
                 0f, 0f, 0f, 0f);
-            Transform t = root.transform;
-            StructuralButton(t, "< Zurück zum Terrain", 12f).onClick.AddListener(() =>
+            Transform panel = root.transform;
+            StructuralButton(panel, "< Zurück zum Terrain", 12f).onClick.AddListener(() =>
             {
                 CloseTerrainSubmenu();
             });
             StructuralText(
-                t,
+                panel,
                 "FEINARBEIT & SICHT",
                 TopBarHeight,
                 25f);
             // Labels start empty and are filled by refresh, called once at the end and after each
             // toggle, so the label text lives in one place.
-            Button visibility = StructuralButton(t, "", 90f);
-            Button fine = StructuralButton(t, "", 130f);
-            Button single = StructuralButton(t, "", 170f);
-            Button fixedHeight = StructuralButton(t, "", 210f);
+            Button visibility = StructuralButton(panel, "", 90f);
+            Button fine = StructuralButton(panel, "", 130f);
+            Button single = StructuralButton(panel, "", 170f);
+            Button fixedHeight = StructuralButton(panel, "", 210f);
             System.Action refresh = () =>
             {
                     visibility
@@ -423,7 +423,7 @@ namespace ValheimAxiom.UI.Studio
             });
             // Repeat interval for held strokes, bounded to 0.05 to 1 seconds by the slider.
             BrushSlider(
-                t,
+                panel,
                 "Wiederholung (Sekunden)",
                 BottomDockDefaultHeight,
                 0.05f,
@@ -435,7 +435,7 @@ namespace ValheimAxiom.UI.Studio
                 });
             Text height = StudioUIFactory.CreateText(
                 "FlattenHeight",
-                t,
+                panel,
                 terrain.FlattenHeight.ToString("0.00") + " m",
                 11,
                 StudioPalette.Text,
@@ -464,7 +464,7 @@ namespace ValheimAxiom.UI.Studio
                 },
                 "Flatten-Zielhöhe");
             StructuralText(
-                t,
+                panel,
                 "Zielhöhe anklicken und eingeben.\n\n" +
                 "Feinschritte: Mausrad sowie Anheben/Absenken mit einem Zehntel der Schrittweite.\n\n" +
                 "Einzelklick verhindert wiederholtes Anwenden beim Halten.\n\n" +
