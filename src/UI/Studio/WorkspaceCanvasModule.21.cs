@@ -67,14 +67,14 @@ namespace ValheimAxiom.UI.Studio
                 settingsTop,
                 LeftDockWidth,
                 650f);
-            Transform p = settingsPanel.transform;
+            Transform settingsBody = settingsPanel.transform;
 
             float y = 0f;
-            AddSection(p, "BLUEPRINT ERSTELLEN", y);
+            AddSection(settingsBody, "BLUEPRINT ERSTELLEN", y);
             y += TutorialContentPad;
 
             StudioUIFactory.SetTopLeft(
-                StudioUIFactory.CreateText("BlueprintNameLabel", p, "Name", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
+                StudioUIFactory.CreateText("BlueprintNameLabel", settingsBody, "Name", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
                 18f, y, LeftDockWidth - 36f, 20f);
             y += 22f;
 
@@ -87,7 +87,7 @@ namespace ValheimAxiom.UI.Studio
             }
 
             _blueprintNameInput = CreateStudioInputField(
-                p, "BlueprintNameInput", _blueprintNameText,
+                settingsBody, "BlueprintNameInput", _blueprintNameText,
                 18f, y, LeftDockWidth - 36f, TutorialContentPad);
             // A null value is stored as an empty string, so _blueprintNameText is never null after
             // an edit.
@@ -95,7 +95,7 @@ namespace ValheimAxiom.UI.Studio
             y += 38f;
 
             StudioUIFactory.SetTopLeft(
-                StudioUIFactory.CreateText("BlueprintFolderLabel", p, "Speicherort", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
+                StudioUIFactory.CreateText("BlueprintFolderLabel", settingsBody, "Speicherort", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
                 18f, y, LeftDockWidth - 36f, 20f);
             y += 22f;
 
@@ -112,7 +112,7 @@ namespace ValheimAxiom.UI.Studio
             }
 
             _blueprintFolderInput = CreateStudioInputField(
-                p, "BlueprintFolderInput", _blueprintFolderPath,
+                settingsBody, "BlueprintFolderInput", _blueprintFolderPath,
                 18f, y, LeftDockWidth - 98f, TutorialContentPad);
             // Every edit of the folder field moves the browser to the normalized path. The path is
             // stored before both refreshes run, so the label and the listing show the new folder
@@ -127,7 +127,7 @@ namespace ValheimAxiom.UI.Studio
                 RefreshBlueprintBrowser();
             });
 
-            Button browseFolderButton = StudioUIFactory.CreateButton("BlueprintBrowseButton", p, "Durchs.", 9, StudioTile, StudioPalette.Text);
+            Button browseFolderButton = StudioUIFactory.CreateButton("BlueprintBrowseButton", settingsBody, "Durchs.", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(
                 browseFolderButton.GetComponent<RectTransform>(),
                 LeftDockWidth - 76f, y, 58f, TutorialContentPad);
@@ -136,35 +136,35 @@ namespace ValheimAxiom.UI.Studio
 
             // Long paths are wrapped and cut off at the box height (Truncate), so they never push
             // into the controls below.
-            _blueprintFolderPreviewText = StudioUIFactory.CreateText("BlueprintFolderPreview", p, ShortPath(_blueprintFolderPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintFolderPreviewText = StudioUIFactory.CreateText("BlueprintFolderPreview", settingsBody, ShortPath(_blueprintFolderPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintFolderPreviewText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintFolderPreviewText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintFolderPreviewText.rectTransform, 18f, y, LeftDockWidth - 36f, 30f);
             y += 36f;
 
-            Button centerToggle = StudioUIFactory.CreateButton("BlueprintCenterToggle", p, "Ursprung Mitte", 10, StudioTile, StudioPalette.Text);
+            Button centerToggle = StudioUIFactory.CreateButton("BlueprintCenterToggle", settingsBody, "Ursprung Mitte", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(centerToggle.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
             centerToggle.onClick.AddListener(delegate
             {
                 _blueprintUseSelectionCenter = !_blueprintUseSelectionCenter;
                 RefreshBlueprintSettingsText();
             });
-            _blueprintCenterValueText = StudioUIFactory.CreateText("BlueprintCenterValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _blueprintCenterValueText = StudioUIFactory.CreateText("BlueprintCenterValue", settingsBody, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_blueprintCenterValueText.rectTransform, 158f, y, TopBarHeight, 26f);
             y += 33f;
 
-            Button scaleToggle = StudioUIFactory.CreateButton("BlueprintScaleToggle", p, "Scale speichern", 10, StudioTile, StudioPalette.Text);
+            Button scaleToggle = StudioUIFactory.CreateButton("BlueprintScaleToggle", settingsBody, "Scale speichern", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(scaleToggle.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
             scaleToggle.onClick.AddListener(delegate
             {
                 _blueprintIncludeScale = !_blueprintIncludeScale;
                 RefreshBlueprintSettingsText();
             });
-            _blueprintScaleValueText = StudioUIFactory.CreateText("BlueprintScaleValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _blueprintScaleValueText = StudioUIFactory.CreateText("BlueprintScaleValue", settingsBody, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_blueprintScaleValueText.rectTransform, 158f, y, TopBarHeight, 26f);
             y += 34f;
 
-            Button createButton = StudioUIFactory.CreateButton("CreateBlueprintButton", p, "Blueprint aus Auswahl erstellen", 10, StudioOrange, StudioPalette.Text);
+            Button createButton = StudioUIFactory.CreateButton("CreateBlueprintButton", settingsBody, "Blueprint aus Auswahl erstellen", 10, StudioOrange, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(createButton.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 30f);
             createButton.onClick.AddListener(RequestCreateBlueprintFromUi);
 
@@ -172,36 +172,36 @@ namespace ValheimAxiom.UI.Studio
             y += 44f;
             // The divider sits 12 above the section heading, in the gap left by the larger step of
             // 44.
-            AddDivider(p, y - 12f);
-            AddSection(p, "BLUEPRINT BIBLIOTHEK", y);
+            AddDivider(settingsBody, y - 12f);
+            AddSection(settingsBody, "BLUEPRINT BIBLIOTHEK", y);
             y += TutorialContentPad;
 
-            _blueprintBrowserPathText = _blueprintCreatePathText = StudioUIFactory.CreateText("BlueprintBrowserPath", p, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintBrowserPathText = _blueprintCreatePathText = StudioUIFactory.CreateText("BlueprintBrowserPath", settingsBody, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintBrowserPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintBrowserPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, y, LeftDockWidth - 36f, TutorialContentPad);
             y += 31f;
 
-            Button browseExploreFolder = StudioUIFactory.CreateButton("BlueprintUseFolder", p, "Diesen Ordner verwenden", 9, StudioTile, StudioPalette.Text);
+            Button browseExploreFolder = StudioUIFactory.CreateButton("BlueprintUseFolder", settingsBody, "Diesen Ordner verwenden", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(browseExploreFolder.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 23f);
             browseExploreFolder.onClick.AddListener(UseBrowsedBlueprintFolderFromUi);
             y += TutorialContentPad;
 
             // Ordner-Navigation
             // BlueprintFolderUp
-            Button folderUp = StudioUIFactory.CreateButton("BlueprintFolderUp", p, String.Empty, 13, StudioTile, StudioPalette.Text);
+            Button folderUp = StudioUIFactory.CreateButton("BlueprintFolderUp", settingsBody, String.Empty, 13, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(folderUp.GetComponent<RectTransform>(), 18f, y, 30f, 24f);
             StudioIcons.AttachToolbarIcon(folderUp.transform, "FolderUpIcon", 3f, 0f, 22f, StudioPalette.Text);
             folderUp.onClick.AddListener(BlueprintBrowserGoUp);
 
             // BlueprintFolderDown
-            Button folderDown = StudioUIFactory.CreateButton("BlueprintFolderDown", p, String.Empty, 13, StudioTile, StudioPalette.Text);
+            Button folderDown = StudioUIFactory.CreateButton("BlueprintFolderDown", settingsBody, String.Empty, 13, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(folderDown.GetComponent<RectTransform>(), 52f, y, 30f, 24f);
             StudioIcons.AttachToolbarIcon(folderDown.transform, "FolderDownIcon", 3f, 0f, 22f, StudioPalette.Text);
             folderDown.onClick.AddListener(BlueprintBrowserGoForward);
 
             // Standard-Ordner
-            Button folderDefault = StudioUIFactory.CreateButton("BlueprintFolderDefault", p, "Standard", 9, StudioTile, StudioPalette.Text);
+            Button folderDefault = StudioUIFactory.CreateButton("BlueprintFolderDefault", settingsBody, "Standard", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(folderDefault.GetComponent<RectTransform>(), 86f, y, 64f, 23f);
             // Going back to the default folder also resets the browser. The selection and the
             // forward history are cleared because they belong to the folder that was shown before.
@@ -221,18 +221,18 @@ namespace ValheimAxiom.UI.Studio
 
             // Schnellaktionen rechts
             // BlueprintRefresh
-            Button refreshFolder = StudioUIFactory.CreateButton("BlueprintRefresh", p, String.Empty, 13, StudioTile, StudioPalette.Text);
+            Button refreshFolder = StudioUIFactory.CreateButton("BlueprintRefresh", settingsBody, String.Empty, 13, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(refreshFolder.GetComponent<RectTransform>(), 154f, y, 30f, 24f);
             StudioIcons.AttachToolbarIcon(refreshFolder.transform, "RefreshIcon", 3f, 0f, 22f, StudioPalette.Text);
             refreshFolder.onClick.AddListener(RefreshBlueprintBrowser);
 
             // Löschen
-            Button deleteSelected = StudioUIFactory.CreateButton("BlueprintDeleteSelected", p, "Löschen", 9, new Color(0.42f, 0.12f, 0.10f, 0.96f), StudioPalette.Text);
+            Button deleteSelected = StudioUIFactory.CreateButton("BlueprintDeleteSelected", settingsBody, "Löschen", 9, new Color(0.42f, 0.12f, 0.10f, 0.96f), StudioPalette.Text);
             StudioUIFactory.SetTopLeft(deleteSelected.GetComponent<RectTransform>(), 188f, y, 56f, 23f);
             deleteSelected.onClick.AddListener(DeleteSelectedBlueprintPathFromUi);
             y += TutorialContentPad;
 
-            Button createFolderButton = StudioUIFactory.CreateButton("BlueprintCreateFolder", p, "+ Ordner", 8, StudioTile, StudioPalette.Text);
+            Button createFolderButton = StudioUIFactory.CreateButton("BlueprintCreateFolder", settingsBody, "+ Ordner", 8, StudioTile, StudioPalette.Text);
             // The two buttons share the row as half-width columns. Each is (LeftDockWidth - 42) /
             // 2 wide. The left one starts at 18 and the right one at 24 + half, which leaves a 6
             // gap between them. The right edge lands at 24 + 2 * half = LeftDockWidth - 18, the
@@ -242,27 +242,27 @@ namespace ValheimAxiom.UI.Studio
             // Ordner", 1 for "+ Gruppe", 2 for "+ Klasse".
             createFolderButton.onClick.AddListener(delegate { OpenBlueprintFolderDialog(0); });
 
-            Button createGroupFolderButton = StudioUIFactory.CreateButton("BlueprintCreateGroup", p, "+ Gruppe", 8, StudioBlueSoft, StudioPalette.Text);
+            Button createGroupFolderButton = StudioUIFactory.CreateButton("BlueprintCreateGroup", settingsBody, "+ Gruppe", 8, StudioBlueSoft, StudioPalette.Text);
             // Same column math as above. This is the right-hand column.
             StudioUIFactory.SetTopLeft(createGroupFolderButton.GetComponent<RectTransform>(), 24f + ((LeftDockWidth - 42f) / 2f), y, (LeftDockWidth - 42f) / 2f, 24f);
             createGroupFolderButton.onClick.AddListener(delegate { OpenBlueprintFolderDialog(1); });
             y += 29f;
 
-            Button createClassFolderButton = StudioUIFactory.CreateButton("BlueprintCreateClass", p, "+ Klasse", 8, new Color(0.20f, 0.30f, 0.44f, 0.96f), StudioPalette.Text);
+            Button createClassFolderButton = StudioUIFactory.CreateButton("BlueprintCreateClass", settingsBody, "+ Klasse", 8, new Color(0.20f, 0.30f, 0.44f, 0.96f), StudioPalette.Text);
             StudioUIFactory.SetTopLeft(createClassFolderButton.GetComponent<RectTransform>(), 18f, y, (LeftDockWidth - 42f) / 2f, 24f);
             createClassFolderButton.onClick.AddListener(delegate { OpenBlueprintFolderDialog(2); });
 
-            Button renameSelectedButton = StudioUIFactory.CreateButton("BlueprintRename", p, "Umben.", 8, StudioTile, StudioPalette.Text);
+            Button renameSelectedButton = StudioUIFactory.CreateButton("BlueprintRename", settingsBody, "Umben.", 8, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(renameSelectedButton.GetComponent<RectTransform>(), 24f + ((LeftDockWidth - 42f) / 2f), y, (LeftDockWidth - 42f) / 2f, 24f);
             renameSelectedButton.onClick.AddListener(RenameSelectedBlueprintPathFromUi);
             y += 29f;
 
-            _blueprintRenameInput = _blueprintCreateRenameInput = CreateStudioInputField(p, "BlueprintRenameInput", _blueprintRenameText, 18f, y, LeftDockWidth - 36f, 24f);
+            _blueprintRenameInput = _blueprintCreateRenameInput = CreateStudioInputField(settingsBody, "BlueprintRenameInput", _blueprintRenameText, 18f, y, LeftDockWidth - 36f, 24f);
             _blueprintRenameInput.onValueChanged.AddListener(delegate(string value) { _blueprintRenameText = value ?? String.Empty; });
             y += 30f;
 
             // Preview card
-            _blueprintPreviewCard = StudioUIFactory.CreateRect("BlueprintPreviewCard", p, new Color(0.020f, 0.032f, 0.050f, 0.96f));
+            _blueprintPreviewCard = StudioUIFactory.CreateRect("BlueprintPreviewCard", settingsBody, new Color(0.020f, 0.032f, 0.050f, 0.96f));
             StudioUIFactory.SetTopLeft(_blueprintPreviewCard.GetComponent<RectTransform>(), 12f, y, LeftDockWidth - 24f, 74f);
 
             StudioIcons.AttachToolbarIcon(_blueprintPreviewCard.transform, "BlueprintPreviewIcon", 12f, 20f, 36f, new Color(0.46f, 0.66f, 0.92f, 1f));
@@ -276,7 +276,7 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(_blueprintPreviewMetaText.rectTransform, 66f, TutorialContentPad, LeftDockWidth - 104f, 36f);
             y += 80f;
 
-            _blueprintSelectedPathText = _blueprintCreateSelectedPathText = StudioUIFactory.CreateText("BlueprintSelectedPath", p, "", 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
+            _blueprintSelectedPathText = _blueprintCreateSelectedPathText = StudioUIFactory.CreateText("BlueprintSelectedPath", settingsBody, "", 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintSelectedPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintSelectedPathText.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_blueprintSelectedPathText.rectTransform, 18f, y, LeftDockWidth - 36f, 24f);
@@ -284,7 +284,7 @@ namespace ValheimAxiom.UI.Studio
 
             // List host:
             GameObject list = StudioUIFactory.CreateRect(
-                "BlueprintBrowserList", p, new Color(0f, 0f, 0f, 0f));
+                "BlueprintBrowserList", settingsBody, new Color(0f, 0f, 0f, 0f));
             // This transparent rect only hosts the browser entries. RefreshBlueprintBrowser fills
             // it through _blueprintBrowserListRoot.
             StudioUIFactory.SetTopLeft(list.GetComponent<RectTransform>(), 12f, y, LeftDockWidth - 24f, BottomDockMinHeight);
@@ -316,13 +316,13 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(
                 _moveSettingsPanel.GetComponent<RectTransform>(),
                 0f, top, LeftDockWidth, 532f);
-            Transform p = _moveSettingsPanel.transform;
+            Transform panel = _moveSettingsPanel.transform;
 
             float y = 0f;
-            AddSection(p, "MOVE SETTINGS", y);
+            AddSection(panel, "MOVE SETTINGS", y);
             y += 26f;
 
-            Button snapToggle = StudioUIFactory.CreateButton("MoveSnapToggle", p, "Objekt-Snap", 10, StudioTile, StudioPalette.Text);
+            Button snapToggle = StudioUIFactory.CreateButton("MoveSnapToggle", panel, "Objekt-Snap", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapToggle.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
             snapToggle.onClick.AddListener(delegate
             {
@@ -331,61 +331,61 @@ namespace ValheimAxiom.UI.Studio
             });
             // "AN", "AUS" and "MAUS" are only the first captions. RefreshMoveSettingsText sets the
             // values shown after each toggle.
-            _moveSnapValueText = StudioUIFactory.CreateText("MoveSnapValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _moveSnapValueText = StudioUIFactory.CreateText("MoveSnapValue", panel, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_moveSnapValueText.rectTransform, 158f, y, TopBarHeight, 26f);
             y += 33f;
 
-            Button freeToggle = StudioUIFactory.CreateButton("MoveFreeToggle", p, "Freies Bewegen", 10, StudioTile, StudioPalette.Text);
+            Button freeToggle = StudioUIFactory.CreateButton("MoveFreeToggle", panel, "Freies Bewegen", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(freeToggle.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
             freeToggle.onClick.AddListener(delegate
             {
                 ValheimAxiom.Studio.Selection.StudioSelectionHover.ToggleMoveFreePlacement();
                 RefreshMoveSettingsText();
             });
-            _moveFreeValueText = StudioUIFactory.CreateText("MoveFreeValue", p, "AUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _moveFreeValueText = StudioUIFactory.CreateText("MoveFreeValue", panel, "AUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_moveFreeValueText.rectTransform, 158f, y, TopBarHeight, 26f);
             y += 33f;
 
-            Button pasteToggle = StudioUIFactory.CreateButton("PasteLocationToggle", p, "Einfügen", 10, StudioTile, StudioPalette.Text);
+            Button pasteToggle = StudioUIFactory.CreateButton("PasteLocationToggle", panel, "Einfügen", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(pasteToggle.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
             pasteToggle.onClick.AddListener(delegate
             {
                 ValheimAxiom.Studio.Selection.StudioSelectionHover.TogglePasteAtOriginalLocation();
                 RefreshMoveSettingsText();
             });
-            _pasteLocationValueText = StudioUIFactory.CreateText("PasteLocationValue", p, "MAUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _pasteLocationValueText = StudioUIFactory.CreateText("PasteLocationValue", panel, "MAUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_pasteLocationValueText.rectTransform, 158f, y, TopBarHeight, 26f);
             y += 33f;
 
             StudioUIFactory.SetTopLeft(
-                StudioUIFactory.CreateText("MoveSnapAxesLabel", p, "Snap-Achsen", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
+                StudioUIFactory.CreateText("MoveSnapAxesLabel", panel, "Snap-Achsen", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
                 18f, y, 92f, 22f);
             y += 24f;
 
             // Each axis button flips one axis. The combined result is shown in the XYZ label to
             // the right.
-            Button snapX = StudioUIFactory.CreateButton("MoveSnapX", p, "X", 10, StudioTile, StudioPalette.Text);
+            Button snapX = StudioUIFactory.CreateButton("MoveSnapX", panel, "X", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapX.GetComponent<RectTransform>(), 18f, y, 38f, 26f);
             snapX.onClick.AddListener(delegate
             {
                 ValheimAxiom.Studio.Selection.StudioSelectionHover.ToggleMoveSnapAxisX();
                 RefreshMoveSettingsText();
             });
-            Button snapY = StudioUIFactory.CreateButton("MoveSnapY", p, "Y", 10, StudioTile, StudioPalette.Text);
+            Button snapY = StudioUIFactory.CreateButton("MoveSnapY", panel, "Y", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapY.GetComponent<RectTransform>(), 62f, y, 38f, 26f);
             snapY.onClick.AddListener(delegate
             {
                 ValheimAxiom.Studio.Selection.StudioSelectionHover.ToggleMoveSnapAxisY();
                 RefreshMoveSettingsText();
             });
-            Button snapZ = StudioUIFactory.CreateButton("MoveSnapZ", p, "Z", 10, StudioTile, StudioPalette.Text);
+            Button snapZ = StudioUIFactory.CreateButton("MoveSnapZ", panel, "Z", 10, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapZ.GetComponent<RectTransform>(), 106f, y, 38f, 26f);
             snapZ.onClick.AddListener(delegate
             {
                 ValheimAxiom.Studio.Selection.StudioSelectionHover.ToggleMoveSnapAxisZ();
                 RefreshMoveSettingsText();
             });
-            _moveSnapAxesValueText = StudioUIFactory.CreateText("MoveSnapAxesValue", p, "XYZ", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _moveSnapAxesValueText = StudioUIFactory.CreateText("MoveSnapAxesValue", panel, "XYZ", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_moveSnapAxesValueText.rectTransform, 152f, y, 60f, 26f);
             y += 36f;
 
@@ -393,11 +393,11 @@ namespace ValheimAxiom.UI.Studio
             // Punkt-Snap: erst wird ein Punkt am bewegten Objekt gewählt,
             // danach der Zielpunkt am anderen Objekt.
             // ------------------------------------------------------------
-            AddSection(p, "PUNKT-SNAP SOURCE → ZIEL", y);
+            AddSection(panel, "PUNKT-SNAP SOURCE → ZIEL", y);
             y += 24f;
 
             _moveSourceSnapStatusText = StudioUIFactory.CreateText(
-                "MoveSourceSnapStatus", p,
+                "MoveSourceSnapStatus", panel,
                 "4 aktiviert Punkt-Snap: Source-Punkt am bewegten Objekt wählen, dann Ziel-Punkt am Zielobjekt anklicken.",
                 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _moveSourceSnapStatusText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -405,7 +405,7 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(_moveSourceSnapStatusText.rectTransform, 18f, y, LeftDockWidth - 36f, 32f);
             y += 36f;
 
-            Button sourcePrev = StudioUIFactory.CreateButton("MoveSourceSnapQ", p, "Q  ◀", 9, StudioTile, StudioPalette.Text);
+            Button sourcePrev = StudioUIFactory.CreateButton("MoveSourceSnapQ", panel, "Q  ◀", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(sourcePrev.GetComponent<RectTransform>(), 18f, y, 58f, 24f);
             sourcePrev.onClick.AddListener(delegate
             {
@@ -419,10 +419,10 @@ namespace ValheimAxiom.UI.Studio
             });
 
             StudioUIFactory.SetTopLeft(
-                StudioUIFactory.CreateText("MoveSourceSnapHint", p, "Quelle", 8, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform,
+                StudioUIFactory.CreateText("MoveSourceSnapHint", panel, "Quelle", 8, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform,
                 80f, y, 76f, 24f);
 
-            Button sourceNext = StudioUIFactory.CreateButton("MoveSourceSnapE", p, "▶  E", 9, StudioTile, StudioPalette.Text);
+            Button sourceNext = StudioUIFactory.CreateButton("MoveSourceSnapE", panel, "▶  E", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(sourceNext.GetComponent<RectTransform>(), 160f, y, 58f, 24f);
             sourceNext.onClick.AddListener(delegate
             {
@@ -432,7 +432,7 @@ namespace ValheimAxiom.UI.Studio
             });
             y += 30f;
 
-            Button sourceSnapPicker = StudioUIFactory.CreateButton("MoveSourceSnapPickerToggle", p, "Punkt-Snap (4) umschalten", 8, StudioTile, StudioPalette.Text);
+            Button sourceSnapPicker = StudioUIFactory.CreateButton("MoveSourceSnapPickerToggle", panel, "Punkt-Snap (4) umschalten", 8, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(sourceSnapPicker.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 22f);
             sourceSnapPicker.onClick.AddListener(delegate
             {
@@ -444,26 +444,26 @@ namespace ValheimAxiom.UI.Studio
             });
             y += TutorialContentPad;
 
-            Button snapPointNumbersToggle = StudioUIFactory.CreateButton("MoveSnapPointNumbersToggle", p, "Snap-Zahlen anzeigen", 8, StudioTile, StudioPalette.Text);
+            Button snapPointNumbersToggle = StudioUIFactory.CreateButton("MoveSnapPointNumbersToggle", panel, "Snap-Zahlen anzeigen", 8, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapPointNumbersToggle.GetComponent<RectTransform>(), 18f, y, 138f, 22f);
             snapPointNumbersToggle.onClick.AddListener(delegate
             {
                 ToggleMoveSnapPointNumbers();
             });
-            _moveSnapPointNumbersValueText = StudioUIFactory.CreateText("MoveSnapPointNumbersValue", p, "AUS", 9, StudioPalette.Text, TextAnchor.MiddleCenter);
+            _moveSnapPointNumbersValueText = StudioUIFactory.CreateText("MoveSnapPointNumbersValue", panel, "AUS", 9, StudioPalette.Text, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_moveSnapPointNumbersValueText.rectTransform, 164f, y, TopBarHeight, 22f);
             y += TutorialContentPad;
 
-            GameObject sourceGrid = StudioUIFactory.CreateRect("MoveSourceSnapGrid", p, new Color(0.006f, 0.010f, 0.016f, 0.70f));
+            GameObject sourceGrid = StudioUIFactory.CreateRect("MoveSourceSnapGrid", panel, new Color(0.006f, 0.010f, 0.016f, 0.70f));
             StudioUIFactory.SetTopLeft(sourceGrid.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 126f);
             _moveSourceSnapGridRoot = sourceGrid.transform;
             // The grid is 126 high. Advancing by 142 leaves a 16 gap before the rotation row.
             y += 142f;
 
             StudioUIFactory.SetTopLeft(
-                StudioUIFactory.CreateText("RotateStepLabel", p, "Rotation", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
+                StudioUIFactory.CreateText("RotateStepLabel", panel, "Rotation", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
                 18f, y, 90f, 24f);
-            _rotationStepValueText = StudioUIFactory.CreateText("RotateStepValue", p, "22.5°", 10, StudioPalette.Text, TextAnchor.MiddleRight);
+            _rotationStepValueText = StudioUIFactory.CreateText("RotateStepValue", panel, "22.5°", 10, StudioPalette.Text, TextAnchor.MiddleRight);
             StudioUIFactory.SetTopLeft(_rotationStepValueText.rectTransform, 132f, y, 80f, 24f);
             // The getter reads the live rotation step from StudioSelectionHover, so the editor
             // always opens on the current value. The setter stores through SetRotationStepDegrees
@@ -480,7 +480,7 @@ namespace ValheimAxiom.UI.Studio
                 "Rotations-Schritt");
             y += 26f;
 
-            _rotationStepSlider = CreateRotationStepSlider(p, 18f, y, LeftDockWidth - 36f, 12f);
+            _rotationStepSlider = CreateRotationStepSlider(panel, 18f, y, LeftDockWidth - 36f, 12f);
             y += 30f;
         }
 
