@@ -47,15 +47,15 @@ namespace ValheimAxiom.UI.Studio
             for (int i = 0; i < VegetationCategories.Length; i++)
             {
                 string category = VegetationCategories[i];
-                Button cb = StudioUIFactory.CreateButton(
+                Button categoryButton = StudioUIFactory.CreateButton(
                     "VegetationContextCategory_" + category,
                     context,
                     category,
                     11,
                     StudioTile,
                     StudioPalette.Text);
-                StudioUIFactory.SetTopLeft(cb.GetComponent<RectTransform>(), 18f, categoryButtonY, LeftDockWidth - 36f, 24);
-                cb.onClick.AddListener(() => SelectVegetationCategory(category));
+                StudioUIFactory.SetTopLeft(categoryButton.GetComponent<RectTransform>(), 18f, categoryButtonY, LeftDockWidth - 36f, 24);
+                categoryButton.onClick.AddListener(() => SelectVegetationCategory(category));
                 categoryButtonY += 27;
             }
 
@@ -502,7 +502,7 @@ namespace ValheimAxiom.UI.Studio
             {
                 string category = categories[i];
                 string label = labels[i];
-                Button b = StudioUIFactory.CreateButton(
+                Button tabButton = StudioUIFactory.CreateButton(
                     "Tab_" + category,
                     body,
                     label,
@@ -510,13 +510,13 @@ namespace ValheimAxiom.UI.Studio
                     IsActiveBuildCategory(category) ? StudioBlueSoft : StudioTile,
                     StudioPalette.Text);
                 StudioUIFactory.SetTopLeft(
-                    b.GetComponent<RectTransform>(),
+                    tabButton.GetComponent<RectTransform>(),
                     x,
                     DockMargin,
                     96,
                     30);
-                b.onClick.AddListener(() => SelectBuildCategory(category));
-                _buildCategoryButtons.Add(b);
+                tabButton.onClick.AddListener(() => SelectBuildCategory(category));
+                _buildCategoryButtons.Add(tabButton);
                 x += 104;
             }
 
