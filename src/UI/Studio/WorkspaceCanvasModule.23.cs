@@ -698,27 +698,27 @@ namespace ValheimAxiom.UI.Studio
             }
             _vegetationBrushPanel = StudioUIFactory.CreateRect("VegetationBrushSettings", parent, new Color(0.07f,0.07f,0.07f,1f));
             StudioUIFactory.Stretch(_vegetationBrushPanel.GetComponent<RectTransform>(),0,0,0,0);
-            Transform p = _vegetationBrushPanel.transform;
+            Transform panel = _vegetationBrushPanel.transform;
             // The back button only hides the panel; it stays in memory until the next open
             // destroys it.
-            StructuralButton(p, "< Zurück zur Einzelplatzierung", 12).onClick.AddListener(() => { StudioSelectionHover.VegetationBrushEnabled = false; _vegetationBrushPanel.SetActive(false); RefreshBuildTileSelection(); });
-            StructuralText(p, "MEHRFACHAUSWAHL / PINSEL", 55, 25);
-            StructuralText(p, "Arten im Browser anklicken: zur Mischung hinzufügen oder entfernen. Mausrad im Viewport: Radius. Linksklick: aktive Pinselaktion ausführen.", 88, 82);
-            BrushSlider(p, "Radius (m)", 175, 2, 32, StudioSelectionHover.VegetationBrushRadius, v => { StudioSelectionHover.VegetationBrushRadius = v; RefreshVegetationBrushSummary(); });
-            BrushSlider(p, "Dichte / 100 m²", 240, 1, 30, StudioSelectionHover.VegetationBrushDensity, v => { StudioSelectionHover.VegetationBrushDensity = v; RefreshVegetationBrushSummary(); });
-            BrushSlider(p, "Mindestabstand (m)", 305, .5f, 10, StudioSelectionHover.VegetationBrushSpacing, v => { StudioSelectionHover.VegetationBrushSpacing = v; RefreshVegetationBrushSummary(); });
+            StructuralButton(panel, "< Zurück zur Einzelplatzierung", 12).onClick.AddListener(() => { StudioSelectionHover.VegetationBrushEnabled = false; _vegetationBrushPanel.SetActive(false); RefreshBuildTileSelection(); });
+            StructuralText(panel, "MEHRFACHAUSWAHL / PINSEL", 55, 25);
+            StructuralText(panel, "Arten im Browser anklicken: zur Mischung hinzufügen oder entfernen. Mausrad im Viewport: Radius. Linksklick: aktive Pinselaktion ausführen.", 88, 82);
+            BrushSlider(panel, "Radius (m)", 175, 2, 32, StudioSelectionHover.VegetationBrushRadius, value => { StudioSelectionHover.VegetationBrushRadius = value; RefreshVegetationBrushSummary(); });
+            BrushSlider(panel, "Dichte / 100 m²", 240, 1, 30, StudioSelectionHover.VegetationBrushDensity, value => { StudioSelectionHover.VegetationBrushDensity = value; RefreshVegetationBrushSummary(); });
+            BrushSlider(panel, "Mindestabstand (m)", 305, .5f, 10, StudioSelectionHover.VegetationBrushSpacing, value => { StudioSelectionHover.VegetationBrushSpacing = value; RefreshVegetationBrushSummary(); });
             // The label set straight after replaces the placeholder "AN" with the actual state.
-            Button random = StructuralButton(p, "Arten zufällig mischen: AN", 375);
+            Button random = StructuralButton(panel, "Arten zufällig mischen: AN", 375);
             random.onClick.AddListener(() => { StudioSelectionHover.VegetationBrushRandomize = !StudioSelectionHover.VegetationBrushRandomize; random.GetComponentInChildren<Text>().text = "Arten zufällig mischen: " + (StudioSelectionHover.VegetationBrushRandomize ? "AN" : "AUS"); });
             random.GetComponentInChildren<Text>().text = "Arten zufällig mischen: " + (StudioSelectionHover.VegetationBrushRandomize ? "AN" : "AUS");
-            StructuralButton(p, "Artenauswahl leeren", 414).onClick.AddListener(() => { StudioSelectionHover.VegetationBrushSpecies.Clear(); RefreshVegetationBrushSummary(); RefreshBuildTileSelection(); });
-            Button deleteMode = StructuralButton(p, "Weltobjekte löschen: AUS", 453);
+            StructuralButton(panel, "Artenauswahl leeren", 414).onClick.AddListener(() => { StudioSelectionHover.VegetationBrushSpecies.Clear(); RefreshVegetationBrushSummary(); RefreshBuildTileSelection(); });
+            Button deleteMode = StructuralButton(panel, "Weltobjekte löschen: AUS", 453);
             deleteMode.onClick.AddListener(() => {
                 StudioSelectionHover.VegetationBrushDeleteMode = !StudioSelectionHover.VegetationBrushDeleteMode;
                 deleteMode.GetComponentInChildren<Text>().text = "Weltobjekte löschen: " + (StudioSelectionHover.VegetationBrushDeleteMode ? "AN" : "AUS");
                 RefreshVegetationBrushSummary();
             });
-            _vegetationBrushSummary = StudioUIFactory.CreateText("BrushSpecies", p, "", 10, StudioPalette.Text, TextAnchor.UpperLeft);
+            _vegetationBrushSummary = StudioUIFactory.CreateText("BrushSpecies", panel, "", 10, StudioPalette.Text, TextAnchor.UpperLeft);
             _vegetationBrushSummary.horizontalOverflow = HorizontalWrapMode.Wrap;
             _vegetationBrushSummary.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(_vegetationBrushSummary.rectTransform,18,494,LeftDockWidth-36,174);
@@ -728,16 +728,16 @@ namespace ValheimAxiom.UI.Studio
         private void BrushSlider(Transform parent,string label,float y,float min,float max,float value,UnityAction<float> changed)
         {
             // Labels show at most one decimal, so 0.5 appears as "0.5" and 2 appears as "2".
-            Text t = StudioUIFactory.CreateText("BrushLabel", parent, label+": "+value.ToString("0.#"),11,StudioPalette.Text,TextAnchor.MiddleLeft);
-            StudioUIFactory.SetTopLeft(t.rectTransform,18,y,LeftDockWidth-36,22);
-            GameObject go = StudioUIFactory.CreateRect("Brush_"+label,parent,Color.clear); StudioUIFactory.SetTopLeft(go.GetComponent<RectTransform>(),18,y+28,LeftDockWidth-36,20);
-            Slider s = go.AddComponent<Slider>(); s.minValue=min;s.maxValue=max;s.value=value;
+            Text labelText = StudioUIFactory.CreateText("BrushLabel", parent, label+": "+value.ToString("0.#"),11,StudioPalette.Text,TextAnchor.MiddleLeft);
+            StudioUIFactory.SetTopLeft(labelText.rectTransform,18,y,LeftDockWidth-36,22);
+            GameObject sliderObject = StudioUIFactory.CreateRect("Brush_"+label,parent,Color.clear); StudioUIFactory.SetTopLeft(sliderObject.GetComponent<RectTransform>(),18,y+28,LeftDockWidth-36,20);
+            Slider slider = sliderObject.AddComponent<Slider>(); slider.minValue=min;slider.maxValue=max;slider.value=value;
             // The radius slider is found by its label text, so renaming this label breaks the
             // mouse-wheel sync in RefreshVegetationBrushRadiusUi.
-            if (label == "Radius (m)") { _vegetationBrushRadiusSlider = s; }
-            BuildSimpleSliderVisuals(go,LeftDockWidth-36,20,StudioPalette.AccentSoft,StudioPalette.Accent,new Vector2(12,24));
-            s.fillRect=go.transform.Find("Fill Area/Fill").GetComponent<RectTransform>();s.handleRect=go.transform.Find("Handle Slide Area/Handle").GetComponent<RectTransform>();s.targetGraphic=s.handleRect.GetComponent<Image>();
-            s.onValueChanged.AddListener(v=>{t.text=label+": "+v.ToString("0.#");changed(v);});
+            if (label == "Radius (m)") { _vegetationBrushRadiusSlider = slider; }
+            BuildSimpleSliderVisuals(sliderObject,LeftDockWidth-36,20,StudioPalette.AccentSoft,StudioPalette.Accent,new Vector2(12,24));
+            slider.fillRect=sliderObject.transform.Find("Fill Area/Fill").GetComponent<RectTransform>();slider.handleRect=sliderObject.transform.Find("Handle Slide Area/Handle").GetComponent<RectTransform>();slider.targetGraphic=slider.handleRect.GetComponent<Image>();
+            slider.onValueChanged.AddListener(newValue=>{labelText.text=label+": "+newValue.ToString("0.#");changed(newValue);});
         }
         private void RefreshVegetationBrushSummary()
         {
