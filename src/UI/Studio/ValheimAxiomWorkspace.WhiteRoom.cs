@@ -407,19 +407,19 @@ namespace ValheimAxiom.UI.Studio
             // category key is cats[i]; the label is display text only.
             string[] cats = { "Holz", "Stein", "Graustein", "Marmor", "Metall", "Dächer", "Möbel", "Crafting", "Deko", "Sonstiges", "Blueprints" };
             string[] catLabels = { "✎ Holz", "◈ Stein", "▣ Graustein", "◆ Marmor", "▦ Metall", "⌂ Dächer", "▰ Möbel", "⚙ Crafting", "♕ Deko", "✿ Sonstiges", "Blueprints" };
-            float tx = 18f;
+            float tabX = 18f;
             for (int i = 0; i < cats.Length; i++)
             {
                 string cat = cats[i];
-                Button b = StudioUIFactory.CreateButton("Tab_" + cat, body, catLabels[i], 12, IsActiveBuildCategory(cat) ? StudioBlueSoft : StudioTile, StudioPalette.Text);
-                StudioUIFactory.SetTopLeft(b.GetComponent<RectTransform>(), tx, DockMargin, 96f, 30f);
+                Button tabButton = StudioUIFactory.CreateButton("Tab_" + cat, body, catLabels[i], 12, IsActiveBuildCategory(cat) ? StudioBlueSoft : StudioTile, StudioPalette.Text);
+                StudioUIFactory.SetTopLeft(tabButton.GetComponent<RectTransform>(), tabX, DockMargin, 96f, 30f);
                 // cat is a fresh local on each pass, so each lambda captures its own category
                 // rather than the last one.
-                b.onClick.AddListener(() => SelectBuildCategory(cat));
-                _buildCategoryButtons.Add(b);
+                tabButton.onClick.AddListener(() => SelectBuildCategory(cat));
+                _buildCategoryButtons.Add(tabButton);
                 // Tabs are 96 wide with an 8 gap; 11 tabs reach about 18 + 11*104 = 1162 units
                 // before the right-anchored search box.
-                tx += 104f;
+                tabX += 104f;
             }
 
             GameObject search = StudioUIFactory.CreateRect("SearchBox", body, new Color(0.018f, 0.024f, 0.032f, 0.98f));
