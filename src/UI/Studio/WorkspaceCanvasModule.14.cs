@@ -111,10 +111,10 @@ namespace ValheimAxiom.UI.Studio
             GameObject sliderObject = StudioUIFactory.CreateRect(objectName, body, new Color(0f, 0f, 0f, 0f));
             StudioUIFactory.SetTopLeft(sliderObject.GetComponent<RectTransform>(), x, y, width, height);
             Slider slider = sliderObject.AddComponent<Slider>();
-            slider.minValue = 4f;
-            slider.maxValue = 30f;
+            slider.minValue = StudioSelectionHover.PolygonSelectionPointMinimum;
+            slider.maxValue = StudioSelectionHover.PolygonSelectionPointMaximum;
             slider.wholeNumbers = true;
-            slider.value = Mathf.Clamp(_polygonSelectionPointCount, 4, 30);
+            slider.value = Mathf.Clamp(_polygonSelectionPointCount, StudioSelectionHover.PolygonSelectionPointMinimum, StudioSelectionHover.PolygonSelectionPointMaximum);
             slider.direction = Slider.Direction.LeftToRight;
 
             BuildSimpleSliderVisuals(
