@@ -265,7 +265,7 @@ namespace ValheimAxiom.UI.Studio
             params string[] shortcuts)
         {
             // The second column's x is shifted by one card width plus a 14-pixel gutter.
-            float x = TutorialContentPad + column * (TutorialCardWidth + 14f);
+            float x = TutorialContentPad + column * (TutorialCardWidth + TutorialCardGap);
             float y = rowStartY;
             AddTutorialCard(parent, x, y, TutorialCardWidth, TutorialCardHeight, step, title, body, accent, toolIcon, shortcuts);
             column++;
