@@ -134,10 +134,10 @@ namespace ValheimAxiom.UI.Studio
 			}
 		}
 
-		private float _leftDockWidth = 238f;
-		private float _leftDockLayoutReferenceWidth = 238f;
-		private float _rightDockWidth = 270f;
-		private float _rightDockLayoutReferenceWidth = 270f;
+		private float _leftDockWidth = LeftDockDefaultWidth;
+		private float _leftDockLayoutReferenceWidth = LeftDockDefaultWidth;
+		private float _rightDockWidth = RightDockDefaultWidth;
+		private float _rightDockLayoutReferenceWidth = RightDockDefaultWidth;
 		private readonly List<GameObject> _selectionNumberLabels = new List<GameObject>();
 		private Quaternion _selectionLabelLastCameraRotation = Quaternion.identity;
 		/// <summary>
@@ -155,7 +155,7 @@ namespace ValheimAxiom.UI.Studio
 		private string _lastSelectionInspectorSignature = string.Empty;
 		private StudioSelectionHover.SelectionInfo[] _cachedSelectionInfos = new StudioSelectionHover.SelectionInfo[0];
 		private int _blueprintLibraryViewMode = 2;
-		private float _blueprintLibraryWidth = 520f;
+		private float _blueprintLibraryWidth = BlueprintLibraryWidth;
 		private string _blueprintCreateDialogPreviewPath = string.Empty;
 		private readonly List<PrefabPreviewBinding> _prefabPreviewBindings = new List<PrefabPreviewBinding>(32);
 		/// <summary>
@@ -190,7 +190,7 @@ namespace ValheimAxiom.UI.Studio
 		private readonly List<string> _buildTileKeys = new List<string>(64);
 		private string _buildSearchText = string.Empty;
 		private float _lastMaterialBrowserGridWidth = -1f;
-		private float _buildBrowserHeight = 260f;
+		private float _buildBrowserHeight = BottomDockDefaultHeight;
 		private string _activeBuildCategory = "Holz";
 		private string _activeBuildProgress = "Alles";
 		private string _selectedBuildPrefabName = string.Empty;
@@ -211,7 +211,7 @@ namespace ValheimAxiom.UI.Studio
 		private float _cameraMoveSpeedMultiplier = 1.0f;
 		private float _cameraPanSpeedMultiplier = 0.08f;
 		private float _selectionRangeMeters = 50f;
-		private int _quickSaveIntervalIndex = 1;
+		private int _quickSaveIntervalIndex = DefaultQuickSaveIntervalIndex;
 		/// <summary>
 		/// _quickSaveIntervalIndex selects an entry from this table. Its initial value of 1 gives 5
 		/// minutes.
