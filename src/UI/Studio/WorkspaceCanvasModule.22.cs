@@ -784,7 +784,7 @@ namespace ValheimAxiom.UI.Studio
                 int total = _vegetationScanPrefabs != null ? _vegetationScanPrefabs.Count : 0;
                 if (total > 0)
                 {
-                    return Mathf.Clamp01((float)_vegetationScanIndex / (float)total);
+                    return Mathf.Clamp01((float)_vegetationScanIndex / total);
                 }
 
                 return _vegetationScanComplete ? 1f : 0f;
