@@ -140,7 +140,7 @@ namespace ValheimAxiom
 
             // The max support below returns the same value, so staging pieces always report full
             // support.
-            __result = 999999f;
+            __result = FreeBuildReflection.HugeSupport;
             return false;
         }
     }
@@ -153,7 +153,7 @@ namespace ValheimAxiom
             if (!EditorStagingWearNTearHelper.ShouldSkipWearUpdate(__instance))
                 return true;
 
-            __result = 999999f;
+            __result = FreeBuildReflection.HugeSupport;
             return false;
         }
     }
