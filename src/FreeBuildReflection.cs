@@ -116,11 +116,11 @@ namespace ValheimAxiom
             {
                 // Walks the base types because Type.GetField does not return private fields
                 // declared on a base class.
-                System.Type t = type;
-                while (t != null && found == null)
+                System.Type searchType = type;
+                while (searchType != null && found == null)
                 {
-                    found = t.GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    t = t.BaseType;
+                    found = searchType.GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    searchType = searchType.BaseType;
                 }
                 byType[fieldName] = found;
             }
