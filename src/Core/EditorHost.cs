@@ -157,8 +157,8 @@ namespace ValheimAxiom.Core
             {
                 if (blueprintCaptureStudio)
                 {
-                    Camera capCam = ActiveCamera != null ? ActiveCamera : Camera.main;
-                    _workspaceCanvas?.HandleBlueprintCaptureStudioFrame(_selectionHover, capCam);
+                    Camera captureCamera = ActiveCamera != null ? ActiveCamera : Camera.main;
+                    _workspaceCanvas?.HandleBlueprintCaptureStudioFrame(_selectionHover, captureCamera);
                 }
                 else if (_realGameLookViewport)
                 {
@@ -465,10 +465,10 @@ namespace ValheimAxiom.Core
 
             try
             {
-                EventSystem es = EventSystem.current;
+                EventSystem eventSystem = EventSystem.current;
                 // No deselect while a UI InputField has focus, so the key still works for typing.
-                if (es != null && es.currentSelectedGameObject != null
-                    && es.currentSelectedGameObject.GetComponent<InputField>() != null)
+                if (eventSystem != null && eventSystem.currentSelectedGameObject != null
+                    && eventSystem.currentSelectedGameObject.GetComponent<InputField>() != null)
                     return false;
             }
             catch
@@ -1041,16 +1041,16 @@ namespace ValheimAxiom.Core
             if (!_screenshotMode || _workspaceCanvas == null)
                 return;
 
-            float value = _workspaceCanvas.ScreenshotCameraFieldOfView;
+            float fieldOfView = _workspaceCanvas.ScreenshotCameraFieldOfView;
             if (_realGameLookViewport)
             {
-                ApplyGameCameraFieldOfView(value);
+                ApplyGameCameraFieldOfView(fieldOfView);
                 return;
             }
 
             Camera target = _editorCamera != null ? _editorCamera : Camera.main;
             if (target != null)
-                target.fieldOfView = value;
+                target.fieldOfView = fieldOfView;
         }
 
         public void SetRealGameLookViewport(bool active)
@@ -1357,11 +1357,11 @@ namespace ValheimAxiom.Core
             float captureDistance = ReadGameCameraDistance(gameCameraObj);
 
             ResetGameCameraInternalState(gameCameraObj, captureYaw, localEyePitch, captureDistance);
-            UnityEngine.Component gcComp = gameCameraObj as UnityEngine.Component;
-            if (gcComp != null)
+            UnityEngine.Component gameCameraComponent = gameCameraObj as UnityEngine.Component;
+            if (gameCameraComponent != null)
             {
-                gcComp.transform.position = player.transform.position;
-                gcComp.transform.rotation = Quaternion.Euler(0f, captureYaw, 0f);
+                gameCameraComponent.transform.position = player.transform.position;
+                gameCameraComponent.transform.rotation = Quaternion.Euler(0f, captureYaw, 0f);
             }
 
             Camera camToEnable = _gameCamera != null ? _gameCamera : Camera.main;
@@ -2341,13 +2341,13 @@ namespace ValheimAxiom.Core
                 if (item == null)
                     return false;
 
-                string name = GetItemDebugText(item).ToLowerInvariant();
+                string itemText = GetItemDebugText(item).ToLowerInvariant();
                 // Matched on lowercased text collected from the item. Any text containing "hammer"
                 // counts.
-                return name.Contains("hammer")
-                    || name.Contains("$item_hammer")
-                    || name.Contains("item_hammer")
-                    || name.Contains("bauhammer");
+                return itemText.Contains("hammer")
+                    || itemText.Contains("$item_hammer")
+                    || itemText.Contains("item_hammer")
+                    || itemText.Contains("bauhammer");
             }
             catch (Exception ex)
             {
