@@ -359,8 +359,8 @@ namespace ValheimAxiom.Studio.Terrain
             }
 
             Vector3 center;
-            Vector3 gizmoUpDir;
-            if (!ValheimTerrainBridge.TryGetGroundPoint(camera, out center, out gizmoUpDir))
+            Vector3 groundNormal;
+            if (!ValheimTerrainBridge.TryGetGroundPoint(camera, out center, out groundNormal))
             {
                 _hasPreviewCenter = false;
                 return;
@@ -548,8 +548,8 @@ namespace ValheimAxiom.Studio.Terrain
                 return;
 
             Vector3 center;
-            Vector3 gizmoUpDir;
-            if (!ValheimTerrainBridge.TryGetGroundPoint(camera, out center, out gizmoUpDir))
+            Vector3 groundNormal;
+            if (!ValheimTerrainBridge.TryGetGroundPoint(camera, out center, out groundNormal))
                 return;
 
             bool applied = false;
@@ -654,13 +654,13 @@ namespace ValheimAxiom.Studio.Terrain
 
         private static void DrawWorldRectPreview(Camera camera, Vector3 center, float width, float length, Color color)
         {
-            float hw = width * 0.5f;
-            float hl = length * 0.5f;
+            float halfWidth = width * 0.5f;
+            float halfLength = length * 0.5f;
 
-            Vector3 tl = GroundPoint(center.x - hw, center.z - hl, center.y);
-            Vector3 tr = GroundPoint(center.x + hw, center.z - hl, center.y);
-            Vector3 br = GroundPoint(center.x + hw, center.z + hl, center.y);
-            Vector3 bl = GroundPoint(center.x - hw, center.z + hl, center.y);
+            Vector3 tl = GroundPoint(center.x - halfWidth, center.z - halfLength, center.y);
+            Vector3 tr = GroundPoint(center.x + halfWidth, center.z - halfLength, center.y);
+            Vector3 br = GroundPoint(center.x + halfWidth, center.z + halfLength, center.y);
+            Vector3 bl = GroundPoint(center.x - halfWidth, center.z + halfLength, center.y);
 
             DrawWorldLine(camera, tl, tr, color);
             DrawWorldLine(camera, tr, br, color);
@@ -673,18 +673,18 @@ namespace ValheimAxiom.Studio.Terrain
             return new Vector3(x, fallbackY, z);
         }
 
-        private static void DrawWorldLine(Camera camera, Vector3 a, Vector3 b, Color color)
+        private static void DrawWorldLine(Camera camera, Vector3 worldStart, Vector3 worldEnd, Color color)
         {
-            Vector3 sa = camera.WorldToScreenPoint(a);
-            Vector3 sb = camera.WorldToScreenPoint(b);
+            Vector3 screenStart = camera.WorldToScreenPoint(worldStart);
+            Vector3 screenEnd = camera.WorldToScreenPoint(worldEnd);
             // Skips a line if either end is behind or right at the camera, since its projected
             // screen point would be mirrored.
-            if (sa.z <= 0.01f || sb.z <= 0.01f) return;
+            if (screenStart.z <= 0.01f || screenEnd.z <= 0.01f) return;
 
             // Screen space has y going up, while IMGUI has y going down, so y is flipped.
-            float y1 = Screen.height - sa.y;
-            float y2 = Screen.height - sb.y;
-            DrawScreenLine(new Vector2(sa.x, y1), new Vector2(sb.x, y2), color);
+            float y1 = Screen.height - screenStart.y;
+            float y2 = Screen.height - screenEnd.y;
+            DrawScreenLine(new Vector2(screenStart.x, y1), new Vector2(screenEnd.x, y2), color);
         }
 
         private static void DrawScreenLine(Vector2 p1, Vector2 p2, Color color)
@@ -751,15 +751,15 @@ namespace ValheimAxiom.Studio.Terrain
             {
                 Piece piece = pieces[i];
                 Renderer[] renderers = piece.GetComponentsInChildren<Renderer>(true);
-                for (int v = 0; v < renderers.Length; v++)
+                for (int j = 0; j < renderers.Length; j++)
                 {
-                    Renderer r = renderers[v];
-                    if (r == null) continue;
+                    Renderer renderer = renderers[j];
+                    if (renderer == null) continue;
                     // Only the first seen state is kept, because later scans would otherwise
                     // record the forced-off value as the original.
-                    if (!_hiddenBuildings.ContainsKey(r))
-                        _hiddenBuildings.Add(r, r.forceRenderingOff);
-                    r.forceRenderingOff = true;
+                    if (!_hiddenBuildings.ContainsKey(renderer))
+                        _hiddenBuildings.Add(renderer, renderer.forceRenderingOff);
+                    renderer.forceRenderingOff = true;
                 }
             }
         }
