@@ -110,14 +110,14 @@ namespace ValheimAxiom.Studio.Terrain
                 // The major-line test counts cells from the world origin, so bright lines stay
                 // fixed in the world as the grid moves. Negatives work too: x -10 with cellSize 2
                 // gives -5, and -5 % 5 is 0.
-                Color col = Mathf.RoundToInt(x / cellSize) % 5 == 0 ? majorColor : baseColor;
-                ApplyLine(lineIndex++, col, SampleGroundLine(x, minZ, maxZ, true, cellSize));
+                Color lineColor = Mathf.RoundToInt(x / cellSize) % 5 == 0 ? majorColor : baseColor;
+                ApplyLine(lineIndex++, lineColor, SampleGroundLine(x, minZ, maxZ, true, cellSize));
             }
 
             for (float z = minZ; z <= maxZ + 0.001f; z += cellSize)
             {
-                Color col = Mathf.RoundToInt(z / cellSize) % 5 == 0 ? majorColor : baseColor;
-                ApplyLine(lineIndex++, col, SampleGroundLine(z, minX, maxX, false, cellSize));
+                Color lineColor = Mathf.RoundToInt(z / cellSize) % 5 == 0 ? majorColor : baseColor;
+                ApplyLine(lineIndex++, lineColor, SampleGroundLine(z, minX, maxX, false, cellSize));
             }
 
             // Surplus renderers are emptied rather than destroyed so they can be reused when the
