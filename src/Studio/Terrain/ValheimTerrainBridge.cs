@@ -398,20 +398,20 @@ namespace ValheimAxiom.Studio.Terrain
                 if (!b.Values.TryGetValue(pair.Key, out object other))
                     return false;
 
-                Array aa = pair.Value as Array;
-                Array ab = other as Array;
-                if (aa == null || ab == null)
+                Array array = pair.Value as Array;
+                Array otherArray = other as Array;
+                if (array == null || otherArray == null)
                 {
                     if (!object.Equals(pair.Value, other))
                         return false;
                     continue;
                 }
 
-                if (aa.Length != ab.Length)
+                if (array.Length != otherArray.Length)
                     return false;
-                for (int index = 0; index < aa.Length; index++)
+                for (int index = 0; index < array.Length; index++)
                 {
-                    if (!object.Equals(aa.GetValue(index), ab.GetValue(index)))
+                    if (!object.Equals(array.GetValue(index), otherArray.GetValue(index)))
                         return false;
                 }
             }
@@ -1045,12 +1045,12 @@ namespace ValheimAxiom.Studio.Terrain
             EnsureInitialized();
             try
             {
-                TerrainComp tc = TerrainComp.FindTerrainCompiler(worldPos);
-                if (tc != null)
-                    return tc;
+                TerrainComp compiler = TerrainComp.FindTerrainCompiler(worldPos);
+                if (compiler != null)
+                    return compiler;
 
-                Heightmap hmap = Heightmap.FindHeightmap(worldPos);
-                return hmap != null ? hmap.GetAndCreateTerrainCompiler() : null;
+                Heightmap heightmap = Heightmap.FindHeightmap(worldPos);
+                return heightmap != null ? heightmap.GetAndCreateTerrainCompiler() : null;
             }
             catch (Exception exception)
             {
@@ -1087,11 +1087,11 @@ namespace ValheimAxiom.Studio.Terrain
             if (prefab == null)
                 return 2f;
 
-            TerrainModifier mod = prefab.GetComponent<TerrainModifier>();
-            if (mod == null)
+            TerrainModifier modifier = prefab.GetComponent<TerrainModifier>();
+            if (modifier == null)
                 return 2f;
 
-            return mod.m_levelRadius > 0.1f ? mod.m_levelRadius : 2f;
+            return modifier.m_levelRadius > 0.1f ? modifier.m_levelRadius : 2f;
         }
 
         private static bool RaycastTerrain(Ray ray, out RaycastHit hit)
@@ -1104,12 +1104,12 @@ namespace ValheimAxiom.Studio.Terrain
             if (hit.collider == null)
                 return false;
 
-            for (Transform t = hit.collider.transform; t != null; t = t.parent)
+            for (Transform current = hit.collider.transform; current != null; current = current.parent)
             {
-                if (t.GetComponent<WaterVolume>() != null)
+                if (current.GetComponent<WaterVolume>() != null)
                     return true;
 
-                string name = t.name ?? string.Empty;
+                string name = current.name ?? string.Empty;
                 if (name.IndexOf("water", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     name.IndexOf("WaterPlane", StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
@@ -1472,18 +1472,18 @@ namespace ValheimAxiom.Studio.Terrain
                 return false;
             try
             {
-                foreach (TerrainComp comp in AffectedTerrainCompilers)
+                foreach (TerrainComp compiler in AffectedTerrainCompilers)
                 {
-                    Heightmap map = (Heightmap)typeof(TerrainComp).GetField("m_hmap", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(comp);
+                    Heightmap map = (Heightmap)typeof(TerrainComp).GetField("m_hmap", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(compiler);
                     // A pending late update is flushed before the paint arrays are read and
                     // changed.
                     if (map.m_doLateUpdate != 0)
                         map.Poke(wait: false);
 
-                    Color[] paint = (Color[])typeof(TerrainComp).GetField("m_paintMask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(comp);
-                    bool[] modified = (bool[])typeof(TerrainComp).GetField("m_modifiedPaint", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(comp);
-                    int pitch = (int)typeof(TerrainComp).GetField("m_pitch", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(comp);
-                    CaptureBeforeTerrainChange(comp);
+                    Color[] paint = (Color[])typeof(TerrainComp).GetField("m_paintMask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(compiler);
+                    bool[] modified = (bool[])typeof(TerrainComp).GetField("m_modifiedPaint", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(compiler);
+                    int pitch = (int)typeof(TerrainComp).GetField("m_pitch", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(compiler);
+                    CaptureBeforeTerrainChange(compiler);
                     // The paint mask is pitch by pitch with index z * pitch + x, unlike the height
                     // grid's width + 1 rows.
                     for (int z = 0; z < pitch; z++)
@@ -1492,9 +1492,9 @@ namespace ValheimAxiom.Studio.Terrain
                         {
                             // Each mask cell is tested at the mask vertex's world position offset
                             // by half a unit on x and z.
-                            Vector3 wp = map.VertexMaskToWorld(x, z) + new Vector3(0.5f, 0f, 0.5f);
-                            float dx = wp.x - center.x;
-                            float dz = wp.z - center.z;
+                            Vector3 worldPosition = map.VertexMaskToWorld(x, z) + new Vector3(0.5f, 0f, 0.5f);
+                            float dx = worldPosition.x - center.x;
+                            float dz = worldPosition.z - center.z;
                             bool inside = square ? (Mathf.Abs(dx) <= radius && Mathf.Abs(dz) <= radius) : (dx * dx + dz * dz <= radius * radius);
                             if (!inside)
                                 continue;
@@ -1530,7 +1530,7 @@ namespace ValheimAxiom.Studio.Terrain
                             modified[index] = true;
                         }
                     }
-                    PersistTerrainCompiler(comp);
+                    PersistTerrainCompiler(compiler);
                     map.Poke(false, true);
                 }
                 // A square brush reaches its corners at radius times the square root of 2. For
