@@ -1177,7 +1177,7 @@ namespace ValheimAxiom.Studio.Terrain
 
             try
             {
-                GameObject go = (GameObject)UnityEngine.Object.Instantiate(prefab, position, rotation);
+                GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
                 if (go == null)
                     return null;
 
