@@ -104,13 +104,13 @@ namespace ValheimAxiom.Studio.Selection
                         Vector3 worldPoint = _directMoveStartCenter + offset;
                         // The half-size never drops below 0.025, so far or tiny markers still give
                         // a visible shape.
-                        float s = Mathf.Max(0.025f, GetFourPointSelectionMarkerScale(worldPoint, camera, false) * 0.48f);
+                        float halfSize = Mathf.Max(0.025f, GetFourPointSelectionMarkerScale(worldPoint, camera, false) * 0.48f);
                         int baseVertex = vertices.Count;
                         // Vertices stay in offset space, so the mesh follows the selection just by
                         // moving the marker transform to the picker center.
-                        vertices.Add(offset + Vector3.up * s); vertices.Add(offset + Vector3.down * s);
-                        vertices.Add(offset + Vector3.left * s); vertices.Add(offset + Vector3.right * s);
-                        vertices.Add(offset + Vector3.forward * s); vertices.Add(offset + Vector3.back * s);
+                        vertices.Add(offset + Vector3.up * halfSize); vertices.Add(offset + Vector3.down * halfSize);
+                        vertices.Add(offset + Vector3.left * halfSize); vertices.Add(offset + Vector3.right * halfSize);
+                        vertices.Add(offset + Vector3.forward * halfSize); vertices.Add(offset + Vector3.back * halfSize);
                         for (int t = 0; t < octaTriangles.Length; t++) triangles.Add(baseVertex + octaTriangles[t]);
                     }
                     _directMoveSourceSnapBatchMesh.SetVertices(vertices);
@@ -213,8 +213,8 @@ namespace ValheimAxiom.Studio.Selection
                 // Points at or behind the camera would project to misleading screen positions, so
                 // they are skipped.
                 if (screen.z <= 0.01f) continue;
-                float dx = screen.x - mousePosition.x; float dy = screen.y - mousePosition.y; float d = dx * dx + dy * dy;
-                if (d < best) { best = d; bestIndex = i; }
+                float dx = screen.x - mousePosition.x; float dy = screen.y - mousePosition.y; float distanceSqr = dx * dx + dy * dy;
+                if (distanceSqr < best) { best = distanceSqr; bestIndex = i; }
             }
             _directMoveTargetSnapIndex = bestIndex;
         }
@@ -268,9 +268,9 @@ namespace ValheimAxiom.Studio.Selection
                 Renderer markerRenderer = marker.GetComponent<Renderer>();
                 if (markerRenderer != null && markerRenderer.sharedMaterial != null)
                 {
-                    Color c = selected ? new Color(0.25f, 1f, 0.3f, 1f) : new Color(1f, 0.45f, 0.04f, 0.92f);
-                    try { if (markerRenderer.sharedMaterial.HasProperty("_Color")) markerRenderer.sharedMaterial.SetColor("_Color", c); markerRenderer.sharedMaterial.color = c; } catch { }
-                    try { if (markerRenderer.sharedMaterial.HasProperty("_EmissionColor")) markerRenderer.sharedMaterial.SetColor("_EmissionColor", c * (selected ? 4.6f : 2.7f)); } catch { }
+                    Color color = selected ? new Color(0.25f, 1f, 0.3f, 1f) : new Color(1f, 0.45f, 0.04f, 0.92f);
+                    try { if (markerRenderer.sharedMaterial.HasProperty("_Color")) markerRenderer.sharedMaterial.SetColor("_Color", color); markerRenderer.sharedMaterial.color = color; } catch { }
+                    try { if (markerRenderer.sharedMaterial.HasProperty("_EmissionColor")) markerRenderer.sharedMaterial.SetColor("_EmissionColor", color * (selected ? 4.6f : 2.7f)); } catch { }
                 }
                 if (!marker.activeSelf) marker.SetActive(true);
             }
