@@ -44,7 +44,7 @@ namespace ValheimAxiom.Studio.Selection
             var snapCells = new Dictionary<Vector3Int, List<ConnectedSnapPoint>>(256);
             // Squared tolerance, 0.18 * 0.18 = 0.0324, so distances compare without a square root.
             // It must match ConnectedSnapPointTolerance.
-            float snapToleranceSqr = 0.18f * 0.18f;
+            float snapToleranceSqr = ConnectedSnapPointTolerance * ConnectedSnapPointTolerance;
             // The cell size equals the snap tolerance. Two points within 0.18 of each other
             // therefore always fall in the same or an adjacent cell, so scanning the 3x3x3
             // neighbourhood finds every candidate pair.
