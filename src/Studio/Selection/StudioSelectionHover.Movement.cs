@@ -257,13 +257,13 @@ namespace ValheimAxiom.Studio.Selection
                         Collider col = _snapTargetOverlapHits[i];
                         if (col == null || col.isTrigger) continue;
 
-                        HoverTarget ht = ResolveTargetFromCollider(col);
-                        GameObject go = ht.IsValid ? ht.GameObject : col.gameObject;
+                        HoverTarget hoverTarget = ResolveTargetFromCollider(col);
+                        GameObject go = hoverTarget.IsValid ? hoverTarget.GameObject : col.gameObject;
                         // Selected objects, parts or parents of the selection, and soft-deleted
                         // objects are never snap targets. The instance-id set ensures several
                         // colliders of one object add only one target.
                         if (go == null || IsSelectedObject(go) || IsSoftDeletedObject(go)) continue;
-                        if (ht.IsValid && ht.GameObject != null) go = ht.GameObject;
+                        if (hoverTarget.IsValid && hoverTarget.GameObject != null) go = hoverTarget.GameObject;
                         int instanceId = go.GetInstanceID();
                         if (!_snapTargetIdScratch.Add(instanceId)) continue;
 
@@ -516,9 +516,9 @@ namespace ValheimAxiom.Studio.Selection
                 {
                     for (int j = 0; j < otherPoints.Count; j++)
                     {
-                        float sqr = (selectedPoints[i] - otherPoints[j]).sqrMagnitude;
-                        if (sqr >= bestSqrDistance) continue;
-                        bestSqrDistance = sqr;
+                        float sqrDistance = (selectedPoints[i] - otherPoints[j]).sqrMagnitude;
+                        if (sqrDistance >= bestSqrDistance) continue;
+                        bestSqrDistance = sqrDistance;
                         pivot = selectedPoints[i];
                         found = true;
                     }
