@@ -413,7 +413,7 @@ namespace ValheimAxiom.Studio.Selection
             _moveGizmoRoot.transform.rotation = GetSelectionAxisRotation();
             // Scale grows with camera distance so the handle keeps a roughly constant on-screen
             // size, clamped between MoveGizmoMinScale and 6.
-            float distanceScale = Mathf.Clamp(Vector3.Distance(camera.transform.position, anchor) * MissGraceSeconds, MoveGizmoMinScale, 6f);
+            float distanceScale = Mathf.Clamp(Vector3.Distance(camera.transform.position, anchor) * MissGraceSeconds, MoveGizmoMinScale, MoveGizmoMaxScale);
             _moveGizmoRoot.transform.localScale = Vector3.one * distanceScale;
             _moveGizmoRoot.SetActive(true);
         }
