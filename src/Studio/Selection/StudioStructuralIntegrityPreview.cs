@@ -84,9 +84,9 @@ internal static class StudioStructuralIntegrityPreview
         PendingWear.Clear();
         for (int i = 0; i < stagedObjects.Count; i++)
         {
-            GameObject obj = stagedObjects[i];
-            if (obj == null) continue;
-            WearNTear[] stagedWear = obj.GetComponentsInChildren<WearNTear>(true);
+            GameObject stagedObject = stagedObjects[i];
+            if (stagedObject == null) continue;
+            WearNTear[] stagedWear = stagedObject.GetComponentsInChildren<WearNTear>(true);
             for (int j = 0; j < stagedWear.Length; j++)
             {
                 if (stagedWear[j] == null) continue;
