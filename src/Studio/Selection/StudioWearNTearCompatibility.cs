@@ -237,17 +237,17 @@ namespace ValheimAxiom.Studio.Selection
                     return true;
                 }
 
-                string text = arg as string;
-                if (string.IsNullOrEmpty(text))
+                string keyName = arg as string;
+                if (string.IsNullOrEmpty(keyName))
                 {
                     continue;
                 }
 
                 // Besides Escape, the gamepad back buttons B and 1 are let through by name.
-                if (string.Equals(text, "Escape", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(text, "Esc", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(text, "JoyButtonB", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(text, "JoyButton1", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(keyName, "Escape", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(keyName, "Esc", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(keyName, "JoyButtonB", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(keyName, "JoyButton1", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
