@@ -252,15 +252,15 @@ namespace ValheimAxiom.UI.Studio
         private static void DrawRotate(Canvas c)
         {
             // circular arrow
-            Vector2 pt = new Vector2(16f, 16f);
-            float r = 9.5f;
+            Vector2 center = new Vector2(16f, 16f);
+            float radius = 9.5f;
             // The arc skips 330 to 35 degrees around the right side, leaving the gap where the
             // arrowhead goes. Steps of 3 degrees at radius 9.5 put the radius-1 discs about 0.5px
             // apart, so the stroke stays unbroken.
             for (int deg = 35; deg <= 330; deg += 3)
             {
                 float a = deg * Mathf.Deg2Rad;
-                c.Disc(Mathf.RoundToInt(pt.x + Mathf.Cos(a) * r), Mathf.RoundToInt(pt.y + Mathf.Sin(a) * r), 1);
+                c.Disc(Mathf.RoundToInt(center.x + Mathf.Cos(a) * radius), Mathf.RoundToInt(center.y + Mathf.Sin(a) * radius), 1);
             }
 
             c.Line(23, 22, 29, 22);
@@ -323,13 +323,13 @@ namespace ValheimAxiom.UI.Studio
 
         private static void DrawCircle(Canvas c)
         {
-            Vector2 pt = new Vector2(16f, 16f);
+            Vector2 center = new Vector2(16f, 16f);
             // Steps of 4 degrees at radius 9 space the discs about 0.63px apart, which is close
             // enough for radius-1 discs to overlap into a solid ring.
             for (int deg = 0; deg < 360; deg += 4)
             {
                 float a = deg * Mathf.Deg2Rad;
-                c.Disc(Mathf.RoundToInt(pt.x + Mathf.Cos(a) * 9), Mathf.RoundToInt(pt.y + Mathf.Sin(a) * 9), 1);
+                c.Disc(Mathf.RoundToInt(center.x + Mathf.Cos(a) * 9), Mathf.RoundToInt(center.y + Mathf.Sin(a) * 9), 1);
             }
         }
 
@@ -481,11 +481,11 @@ namespace ValheimAxiom.UI.Studio
         private static void DrawSearch(Canvas c, int s)
         {
             float k = s / 32f;
-            Vector2 pt = new Vector2(11 * k, 11 * k);
+            Vector2 center = new Vector2(11 * k, 11 * k);
             for (int deg = 0; deg < 360; deg += 6)
             {
                 float a = deg * Mathf.Deg2Rad;
-                c.Disc(Mathf.RoundToInt(pt.x + Mathf.Cos(a) * 5.5f * k), Mathf.RoundToInt(pt.y + Mathf.Sin(a) * 5.5f * k), 1);
+                c.Disc(Mathf.RoundToInt(center.x + Mathf.Cos(a) * 5.5f * k), Mathf.RoundToInt(center.y + Mathf.Sin(a) * 5.5f * k), 1);
             }
 
             c.Line(Mathf.RoundToInt(15 * k), Mathf.RoundToInt(15 * k), Mathf.RoundToInt(20 * k), Mathf.RoundToInt(20 * k));
