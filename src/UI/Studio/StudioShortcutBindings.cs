@@ -142,10 +142,10 @@ namespace ValheimAxiom.UI.Studio
         {
             Initialize(); ConfigEntry<KeyCode> entry;
             if (Keys.TryGetValue(id, out entry)) entry.Value = key;
-            ConfigEntry<bool> value;
-            if (Ctrl.TryGetValue(id, out value)) value.Value = key != KeyCode.None && ctrl;
-            if (Alt.TryGetValue(id, out value)) value.Value = key != KeyCode.None && alt;
-            if (Shift.TryGetValue(id, out value)) value.Value = key != KeyCode.None && shift;
+            ConfigEntry<bool> modifier;
+            if (Ctrl.TryGetValue(id, out modifier)) modifier.Value = key != KeyCode.None && ctrl;
+            if (Alt.TryGetValue(id, out modifier)) modifier.Value = key != KeyCode.None && alt;
+            if (Shift.TryGetValue(id, out modifier)) modifier.Value = key != KeyCode.None && shift;
             Plugin.SaveConfigNow();
         }
         public static string GetCustomName(int slot) { Initialize(); EnsureCustomSlot(slot); return CustomNames[slot].Value; }
