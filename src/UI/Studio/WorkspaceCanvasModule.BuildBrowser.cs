@@ -58,18 +58,18 @@ namespace ValheimAxiom.UI.Studio
 
             // ---- VerticalScrollbar (rechts), immer eingeblendet -----------------
             // Default-Background = blau-tiefdunkel, kontrastreicher Track.
-            GameObject sbObj = StudioUIFactory.CreateRect("VerticalScrollbar", scroll.transform, new Color(0.010f, 0.014f, 0.020f, 0.92f));
-            RectTransform sbRect = sbObj.GetComponent<RectTransform>();
-            sbRect.anchorMin = new Vector2(1f, 0f);
-            sbRect.anchorMax = new Vector2(1f, 1f);
-            sbRect.pivot = new Vector2(1f, 0.5f);
-            sbRect.offsetMin = new Vector2(-12f, 2f);
-            sbRect.offsetMax = new Vector2(0f, -2f);
-            Scrollbar bar = sbObj.AddComponent<Scrollbar>();
+            GameObject scrollbarObject = StudioUIFactory.CreateRect("VerticalScrollbar", scroll.transform, new Color(0.010f, 0.014f, 0.020f, 0.92f));
+            RectTransform scrollbarRect = scrollbarObject.GetComponent<RectTransform>();
+            scrollbarRect.anchorMin = new Vector2(1f, 0f);
+            scrollbarRect.anchorMax = new Vector2(1f, 1f);
+            scrollbarRect.pivot = new Vector2(1f, 0.5f);
+            scrollbarRect.offsetMin = new Vector2(-12f, 2f);
+            scrollbarRect.offsetMax = new Vector2(0f, -2f);
+            Scrollbar bar = scrollbarObject.AddComponent<Scrollbar>();
             bar.direction = Scrollbar.Direction.BottomToTop;
 
             GameObject slideAreaObj = new GameObject("Sliding Area", typeof(RectTransform));
-            slideAreaObj.transform.SetParent(sbObj.transform, false);
+            slideAreaObj.transform.SetParent(scrollbarObject.transform, false);
             StudioUIFactory.Stretch(slideAreaObj.GetComponent<RectTransform>(), 2f, 2f, 2f, 2f);
 
             GameObject handleObj = StudioUIFactory.CreateRect("Handle", slideAreaObj.transform, StudioBlueSoft);
@@ -194,13 +194,13 @@ namespace ValheimAxiom.UI.Studio
         /// </summary>
         public void AdjustBuildBrowserHeight(float delta)
         {
-            float oldH = _buildBrowserHeight;
+            float oldHeight = _buildBrowserHeight;
             // The height is clamped to the bottom dock limits. For example, if the height is at
             // the maximum and delta is +50, the height stays at the maximum.
             _buildBrowserHeight = Mathf.Clamp(_buildBrowserHeight + delta, BottomDockMinHeight, BottomDockMaxHeight);
             // Changes under half a pixel, including a delta that is pushed back to the same value
             // by the clamp, skip the relayout and the tile rebuild.
-            if (Mathf.Abs(_buildBrowserHeight - oldH) < 0.5f)
+            if (Mathf.Abs(_buildBrowserHeight - oldHeight) < 0.5f)
             {
                 return;
             }
@@ -261,10 +261,10 @@ namespace ValheimAxiom.UI.Studio
 
             for (int i = 0; i < _viewportOverlayObjects.Count; i++)
             {
-                GameObject obj = _viewportOverlayObjects[i];
-                if (obj != null)
+                GameObject overlay = _viewportOverlayObjects[i];
+                if (overlay != null)
                 {
-                    obj.SetActive(!_realGameLook);
+                    overlay.SetActive(!_realGameLook);
                 }
             }
         }
@@ -278,15 +278,15 @@ namespace ValheimAxiom.UI.Studio
                 return new BuildCatalogEntry[0];
             }
 
-            string q = (_buildSearchText ?? string.Empty).Trim();
-            if (q.Length == 0)
+            string query = (_buildSearchText ?? string.Empty).Trim();
+            if (query.Length == 0)
             {
                 // An empty search text, or one that is only whitespace, returns the same array
                 // instance unfiltered.
                 return entries;
             }
 
-            string lower = q.ToLowerInvariant();
+            string lower = query.ToLowerInvariant();
             List<BuildCatalogEntry> filtered = new List<BuildCatalogEntry>(entries.Length);
             for (int i = 0; i < entries.Length; i++)
             {
@@ -335,8 +335,8 @@ namespace ValheimAxiom.UI.Studio
             RefreshBuildHolzContextSubmenu();
             BuildMaterialTilesForActiveCategory();
             ApplyLayout();
-            string sub = IsActiveBuildCategory("Holz") && !IsActiveHolzSubcategory("Alle") ? " | Holz: " + _activeHolzSubcategory : string.Empty;
-            SetStatus("Build: " + category + sub + " geöffnet | Filter: " + _activeBuildProgress + ".");
+            string holzSuffix = IsActiveBuildCategory("Holz") && !IsActiveHolzSubcategory("Alle") ? " | Holz: " + _activeHolzSubcategory : string.Empty;
+            SetStatus("Build: " + category + holzSuffix + " geöffnet | Filter: " + _activeBuildProgress + ".");
         }
 
         private bool IsActiveBuildCategory(string category)
@@ -489,17 +489,17 @@ namespace ValheimAxiom.UI.Studio
 
         private void SelectBuildMaterial(string prefabName, string label)
         {
-            string p = prefabName ?? string.Empty;
-            string l = label ?? string.Empty;
+            string prefabNameOrEmpty = prefabName ?? string.Empty;
+            string labelOrEmpty = label ?? string.Empty;
             // An unavailable prefab leaves the previous selection unchanged and only reports a
             // status message.
-            if (!StudioSelectionHover.IsBuildPlacementPrefabAvailable(p))
+            if (!StudioSelectionHover.IsBuildPlacementPrefabAvailable(prefabNameOrEmpty))
             {
-                SetStatus("Bauteil nicht verfuegbar: " + l + " (" + p + "). Bitte ein anderes Bauteil waehlen.");
+                SetStatus("Bauteil nicht verfuegbar: " + labelOrEmpty + " (" + prefabNameOrEmpty + "). Bitte ein anderes Bauteil waehlen.");
                 return;
             }
-            _selectedBuildPrefabName = p;
-            _selectedBuildLabel = l;
+            _selectedBuildPrefabName = prefabNameOrEmpty;
+            _selectedBuildLabel = labelOrEmpty;
             _selectedBuildKey = BuildSelectionKey(_selectedBuildPrefabName, _selectedBuildLabel);
             StudioSelectionHover.SetBuildPlacementPrefab(_selectedBuildPrefabName, _selectedBuildLabel);
             _activeToolLabel = "Build";
