@@ -372,8 +372,8 @@ namespace ValheimAxiom.UI.Studio
                     {
                         // WorkingSet64 is in bytes; dividing by 1024*1024 gives whole megabytes,
                         // rounded down.
-                        long mb = process.WorkingSet64 / (1024L * 1024L);
-                        _memoryStatusText.text = "Memory: " + mb.ToString("N0", CultureInfo.InvariantCulture) + " MB";
+                        long megabytes = process.WorkingSet64 / (1024L * 1024L);
+                        _memoryStatusText.text = "Memory: " + megabytes.ToString("N0", CultureInfo.InvariantCulture) + " MB";
                     }
                 }
                 catch
