@@ -174,13 +174,13 @@ public sealed partial class WorkspaceCanvasModule
 
         GameObject panel = StudioUIFactory.CreateRect("RotateSettingsPanel", parent, new Color(0.012f, 0.017f, 0.024f, 0.68f));
         StudioUIFactory.SetTopLeft(panel.GetComponent<RectTransform>(), 0f, 106f, LeftDockWidth, 250f);
-        Transform p = panel.transform;
+        Transform panelParent = panel.transform;
         float y = 0f;
-        AddSection(p, "ROTATE SETTINGS", y);
+        AddSection(panelParent, "ROTATE SETTINGS", y);
         y += 26f;
 
-        StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("RotatePanelStepLabel", p, "Schrittweite", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 18f, y, 112f, 24f);
-        _rotationPanelStepValueText = StudioUIFactory.CreateText("RotatePanelStepValue", p, "22.5°", 10, StudioPalette.Text, TextAnchor.MiddleRight);
+        StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("RotatePanelStepLabel", panelParent, "Schrittweite", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 18f, y, 112f, 24f);
+        _rotationPanelStepValueText = StudioUIFactory.CreateText("RotatePanelStepValue", panelParent, "22.5°", 10, StudioPalette.Text, TextAnchor.MiddleRight);
         StudioUIFactory.SetTopLeft(_rotationPanelStepValueText.rectTransform, 132f, y, 80f, 24f);
         // The step allows 1–360 degrees with one decimal, so values like 22.5 can be kept.
         // RefreshMoveSettingsText is called after setting it because the move and rotate panels
@@ -191,10 +191,10 @@ public sealed partial class WorkspaceCanvasModule
             RefreshMoveSettingsText();
         }, "Rotations-Schritt");
         y += 26f;
-        _rotationPanelStepSlider = CreateRotationStepSlider(p, 18f, y, LeftDockWidth - 36f, 12f);
+        _rotationPanelStepSlider = CreateRotationStepSlider(panelParent, 18f, y, LeftDockWidth - 36f, 12f);
         y += 32f;
 
-        Button wheel = StudioUIFactory.CreateButton("RotateWheelToggle", p, "Mausrad-Rotation", 10, StudioTile, StudioPalette.Text);
+        Button wheel = StudioUIFactory.CreateButton("RotateWheelToggle", panelParent, "Mausrad-Rotation", 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(wheel.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
         // Each rotate toggle changes the shared state first and then refreshes the displayed
         // texts, so the AN placeholder labels are corrected on the first refresh.
@@ -203,33 +203,33 @@ public sealed partial class WorkspaceCanvasModule
             StudioSelectionHover.ToggleRotationWheelEnabled();
             RefreshMoveSettingsText();
         });
-        _rotationWheelValueText = StudioUIFactory.CreateText("RotateWheelValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+        _rotationWheelValueText = StudioUIFactory.CreateText("RotateWheelValue", panelParent, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
         StudioUIFactory.SetTopLeft(_rotationWheelValueText.rectTransform, 158f, y, 54f, 26f);
         y += 33f;
 
-        Button gizmo = StudioUIFactory.CreateButton("RotateGizmoToggle", p, "3D-Ringe", 10, StudioTile, StudioPalette.Text);
+        Button gizmo = StudioUIFactory.CreateButton("RotateGizmoToggle", panelParent, "3D-Ringe", 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(gizmo.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
         gizmo.onClick.AddListener(() =>
         {
             StudioSelectionHover.ToggleRotationGizmoEnabled();
             RefreshMoveSettingsText();
         });
-        _rotationGizmoValueText = StudioUIFactory.CreateText("RotateGizmoValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+        _rotationGizmoValueText = StudioUIFactory.CreateText("RotateGizmoValue", panelParent, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
         StudioUIFactory.SetTopLeft(_rotationGizmoValueText.rectTransform, 158f, y, 54f, 26f);
         y += 33f;
 
-        Button dragSnap = StudioUIFactory.CreateButton("RotateDragSnapToggle", p, "Shift-Raster", 10, StudioTile, StudioPalette.Text);
+        Button dragSnap = StudioUIFactory.CreateButton("RotateDragSnapToggle", panelParent, "Shift-Raster", 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(dragSnap.GetComponent<RectTransform>(), 18f, y, 132f, 26f);
         dragSnap.onClick.AddListener(() =>
         {
             StudioSelectionHover.ToggleRotationDragSnapToStep();
             RefreshMoveSettingsText();
         });
-        _rotationDragSnapValueText = StudioUIFactory.CreateText("RotateDragSnapValue", p, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
+        _rotationDragSnapValueText = StudioUIFactory.CreateText("RotateDragSnapValue", panelParent, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
         StudioUIFactory.SetTopLeft(_rotationDragSnapValueText.rectTransform, 158f, y, 54f, 26f);
         y += 36f;
 
-        Text hint = StudioUIFactory.CreateText("RotateContextHint", p, "Mausrad rotiert mit 1°–360° Slider. R zeigt/versteckt Ringe.\nDrag an X/Y/Z-Ringen rotiert die Auswahl.\nWährend Sucheingabe sind alle Shortcuts blockiert.", 10, StudioPalette.MutedText, TextAnchor.UpperLeft);
+        Text hint = StudioUIFactory.CreateText("RotateContextHint", panelParent, "Mausrad rotiert mit 1°–360° Slider. R zeigt/versteckt Ringe.\nDrag an X/Y/Z-Ringen rotiert die Auswahl.\nWährend Sucheingabe sind alle Shortcuts blockiert.", 10, StudioPalette.MutedText, TextAnchor.UpperLeft);
         hint.horizontalOverflow = HorizontalWrapMode.Wrap;
         // Overflow rather than Truncate, so the three-line hint stays fully visible even if it is
         // taller than its 70 px box.
