@@ -86,7 +86,7 @@ public sealed partial class WorkspaceCanvasModule
         StudioUIFactory.SetTopLeft(_selectPolygonPointCountValueText.rectTransform, LeftDockWidth - 76f, y, 58f, 24f);
         // The polygon point count is limited to 4–30 whole points, matching the range given in the
         // hint text below.
-        MakeNumericValueEditable(_selectPolygonPointCountValueText, "SelectPolygonPointCountValueInput", 4f, 30f, true, 0, string.Empty, () => ValheimAxiom.Studio.Selection.StudioSelectionHover.PolygonSelectionPointCount, SetPolygonSelectionPointCount, "Punkte im Polygon");
+        MakeNumericValueEditable(_selectPolygonPointCountValueText, "SelectPolygonPointCountValueInput", StudioSelectionHover.PolygonSelectionPointMinimum, StudioSelectionHover.PolygonSelectionPointMaximum, true, 0, string.Empty, () => ValheimAxiom.Studio.Selection.StudioSelectionHover.PolygonSelectionPointCount, SetPolygonSelectionPointCount, "Punkte im Polygon");
         y += 26f;
         _selectPolygonPointCountSlider = CreatePolygonPointCountSlider(panelParent, 18f, y, LeftDockWidth - 36f, 13f, "SelectPolygonPointCountSlider");
         y += TutorialContentPad;
