@@ -172,7 +172,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             // The path is built root first, such as "root/child/leaf", with its depth bounded by
             // the guard counter. Lowercasing it lets the keyword checks use plain Contains.
-            if (go == null) return string.Empty; try { System.Text.StringBuilder sb = new System.Text.StringBuilder(PreviewTextureSize); Transform current = go.transform; int guard = 0; while (current != null && guard++ < DragPreviewMaxColumns) { if (sb.Length > 0) sb.Insert(0, "/"); sb.Insert(0, current.name ?? string.Empty); current = current.parent; } return sb.ToString().ToLowerInvariant(); }
+            if (go == null) return string.Empty; try { System.Text.StringBuilder sb = new System.Text.StringBuilder(128); Transform current = go.transform; int guard = 0; while (current != null && guard++ < 12) { if (sb.Length > 0) sb.Insert(0, "/"); sb.Insert(0, current.name ?? string.Empty); current = current.parent; } return sb.ToString().ToLowerInvariant(); }
             catch { return (go.name ?? string.Empty).ToLowerInvariant(); }
         }
         static void CaptureEditorWeatherState()
@@ -197,10 +197,10 @@ namespace ValheimAxiom.Studio.Selection
                 // gives phase -1 and day 0, and 0.25 or 0.75 gives phase 0 and day 0.5. Repeat
                 // wraps fractions outside 0..1, so 1.25 behaves like 0.25.
                 CaptureEditorTimeLightingState(); float phase = Mathf.Sin((Mathf.Repeat(dayFraction, 1f) - 0.25f) * Mathf.PI * 2f); float day = Mathf.Clamp01(phase * 0.5f + 0.5f);
-                Color dayColor = new Color(0.72f, 0.78f, 0.86f, 1f); Color nightColor = new Color(0.045f, ConnectedCollisionTolerance, 0.105f, 1f); Color twilightColor = new Color(0.36f, 0.25f, 0.2f, 1f);
+                Color dayColor = new Color(0.72f, 0.78f, 0.86f, 1f); Color nightColor = new Color(0.045f, 0.06f, 0.105f, 1f); Color twilightColor = new Color(0.36f, 0.25f, 0.2f, 1f);
                 // Twilight peaks at 1 when phase is 0 (dayFraction 0.25 or 0.75) and falls to 0
                 // once |phase| reaches 1/3, so the warm tint only shows near those two points.
-                float twilight = Mathf.Clamp01(1f - Mathf.Abs(phase) * 3f); Color ambient = Color.Lerp(Color.Lerp(nightColor, dayColor, day), twilightColor, twilight * MoveGizmoMinScale);
+                float twilight = Mathf.Clamp01(1f - Mathf.Abs(phase) * 3f); Color ambient = Color.Lerp(Color.Lerp(nightColor, dayColor, day), twilightColor, twilight * 0.45f);
                 RenderSettings.ambientLight = ambient; RenderSettings.ambientSkyColor = ambient * 1.18f; RenderSettings.ambientEquatorColor = ambient; RenderSettings.ambientGroundColor = ambient * 0.62f;
                 // RenderSettings.sun is assigned the found light below, so later calls reuse it
                 // without searching again.
@@ -209,10 +209,10 @@ namespace ValheimAxiom.Studio.Selection
                 {
                     // Pitch runs from 8 degrees when day is 0 to 74 when day is 1, so the light
                     // never drops below the horizon.
-                    RenderSettings.sun = sun; float yaw = Mathf.Repeat(dayFraction, 1f) * RotationStepMaxDegrees - 90f; float pitch = Mathf.Lerp(8f, 74f, day); sun.transform.rotation = Quaternion.Euler(pitch, yaw, 0f);
+                    RenderSettings.sun = sun; float yaw = Mathf.Repeat(dayFraction, 1f) * 360f - 90f; float pitch = Mathf.Lerp(8f, 74f, day); sun.transform.rotation = Quaternion.Euler(pitch, yaw, 0f);
                     // The sunset tint is skipped when twilight is negligible, which keeps the
                     // midday color unchanged.
-                    sun.intensity = Mathf.Lerp(0.05f, 1.15f, day); sun.color = Color.Lerp(new Color(0.23f, 0.33f, 0.58f, 1f), new Color(1f, 0.93f, 0.82f, 1f), day); if (twilight > 0.01f) sun.color = Color.Lerp(sun.color, new Color(1f, 0.48f, DirectMoveAutoSnapPointDistance, 1f), twilight * RotationGizmoMinScale);
+                    sun.intensity = Mathf.Lerp(0.05f, 1.15f, day); sun.color = Color.Lerp(new Color(0.23f, 0.33f, 0.58f, 1f), new Color(1f, 0.93f, 0.82f, 1f), day); if (twilight > 0.01f) sun.color = Color.Lerp(sun.color, new Color(1f, 0.48f, 0.24f, 1f), twilight * 0.55f);
                 }
             }
             catch { }
@@ -305,7 +305,7 @@ namespace ValheimAxiom.Studio.Selection
         {
             // The fraction wraps into 0..1 before it is scaled to minutes, and the hour is taken
             // modulo 24 so a rounded full day reads 00. The prefix reflects the enabled flag.
-            int minutes = Mathf.RoundToInt(Mathf.Repeat(fraction, 1f) * BlueprintCaptureStudioMaxPreviewRendererExtent * 60f); int hour = (minutes / 60) % 24; int minute = minutes % 60; return (enabled ? "AN " : "AUS ") + hour.ToString("00") + ":" + minute.ToString("00");
+            int minutes = Mathf.RoundToInt(Mathf.Repeat(fraction, 1f) * 24f * 60f); int hour = (minutes / 60) % 24; int minute = minutes % 60; return (enabled ? "AN " : "AUS ") + hour.ToString("00") + ":" + minute.ToString("00");
         }
         public static Sprite GetPrefabPreviewSprite(string prefabName)
         {
