@@ -736,10 +736,10 @@ namespace ValheimAxiom.Studio.Selection
                 return false;
             }
 
-            // Wheel ticks at or below the move-undo minimum distance are treated as noise. The
+            // Wheel ticks at or below 0.001 are treated as noise. The
             // vanilla rotation step is used during a pending build move so results match the
             // game's own rotation.
-            if (Mathf.Abs(wheel) <= MoveUndoMinDistance || IsPointerBlockedByUi())
+            if (Mathf.Abs(wheel) <= 0.001f || IsPointerBlockedByUi())
             {
                 return false;
             }
