@@ -446,7 +446,7 @@ namespace ValheimAxiom.Studio.Selection
 
             Vector3 mouse = Input.mousePosition;
             float distance = Vector3.Distance(camera.transform.position, _clipboardCenter);
-            if (distance < 1f || distance > BlueprintCaptureStudioPreviewNeighborhoodRadius)
+            if (distance < 1f || distance > 80f)
             {
                 distance = 4f;
             }
@@ -476,8 +476,8 @@ namespace ValheimAxiom.Studio.Selection
             // The radius is 0.3 at most, scaled with the clipboard's bounds, and never below the
             // epsilon.
             float overlapRadius = _clipboardHasBounds
-                ? Mathf.Max(DragSelectThroughBehindEpsilon, Mathf.Min(0.3f, _clipboardBounds.size.magnitude * ExtrudeMinimumStep))
-                : DragSelectThroughBehindEpsilon;
+                ? Mathf.Max(0.04f, Mathf.Min(0.3f, _clipboardBounds.size.magnitude * 0.02f))
+                : 0.04f;
             if (Vector3.Distance(pasteCenter, _clipboardCenter) > overlapRadius)
             {
                 return pasteCenter;
