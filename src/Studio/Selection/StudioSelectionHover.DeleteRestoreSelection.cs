@@ -266,10 +266,10 @@ namespace ValheimAxiom.Studio.Selection
             }
 
             UnityEngine.Transform current = go.transform;
-            // The walk upward is capped at BulkSelectionVisualThreshold levels. A soft-deleted
+            // The walk upward is capped at 64 levels. A soft-deleted
             // ancestor above that depth is only caught by the component lookups below.
             int depth = 0;
-            while (current != null && depth < BulkSelectionVisualThreshold)
+            while (current != null && depth < 64)
             {
                 if (_softDeletedObjectIds.Contains(current.gameObject.GetInstanceID()))
                 {
@@ -949,9 +949,9 @@ namespace ValheimAxiom.Studio.Selection
             int id = wear.gameObject.GetInstanceID();
             float now = Time.unscaledTime;
             float lastRefresh;
-            // An entry refreshed less than MissGraceSeconds ago is skipped to limit Highlight
+            // An entry refreshed less than 0.08 seconds ago is skipped to limit Highlight
             // calls.
-            if (_selectionHighlightRefreshedAt.TryGetValue(id, out lastRefresh) && now - lastRefresh < MissGraceSeconds)
+            if (_selectionHighlightRefreshedAt.TryGetValue(id, out lastRefresh) && now - lastRefresh < 0.08f)
             {
                 return;
             }
