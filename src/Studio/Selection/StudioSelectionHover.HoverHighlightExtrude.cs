@@ -118,7 +118,7 @@ namespace ValheimAxiom.Studio.Selection
             }
 
             float supportValue = GetSupportColorValue(target);
-            SelectionGlow.Apply(target.GameObject, GetSupportColor(supportValue, 0.16f), GetSupportEmissionColor(supportValue) * BlueprintGhostGizmoSensitivity);
+            SelectionGlow.Apply(target.GameObject, GetSupportColor(supportValue, 0.16f), GetSupportEmissionColor(supportValue) * 0.35f);
         }
 
         /// <summary>
@@ -505,12 +505,12 @@ namespace ValheimAxiom.Studio.Selection
 
         /// <summary>
         /// Debounces refreshes. Repeated calls keep pushing the refresh time forward, so the
-        /// preview is rebuilt once changes stop for MissGraceSeconds.
+        /// preview is rebuilt once changes stop for 0.08 seconds.
         /// </summary>
         public void ScheduleExtrudePreviewRefresh()
         {
             _extrudePreviewDirty = true;
-            _extrudePreviewRefreshTime = Time.unscaledTime + MissGraceSeconds;
+            _extrudePreviewRefreshTime = Time.unscaledTime + 0.08f;
         }
 
         /// <summary>
@@ -1116,7 +1116,7 @@ namespace ValheimAxiom.Studio.Selection
             {
                 float candidate = ExtrudeCommonAxisSizes[i];
                 float distance = Mathf.Abs(size - candidate);
-                float tolerance = candidate * ConnectedSnapPointTolerance + MissGraceSeconds;
+                float tolerance = candidate * 0.18f + 0.08f;
                 if (distance <= tolerance && distance < bestDistance)
                 {
                     bestDistance = distance;
