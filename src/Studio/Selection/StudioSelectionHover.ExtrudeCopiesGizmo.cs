@@ -520,7 +520,7 @@ namespace ValheimAxiom.Studio.Selection {
         private Vector3 GetExtrudeGizmoAnchor() {
             if (TryGetCurrentSelectionBounds(out Bounds bounds)) {
                 if (IsFlatHorizontalExtrudeSelection()) {
-                    return new Vector3(bounds.center.x, bounds.max.y + MissGraceSeconds, bounds.center.z);
+                    return new Vector3(bounds.center.x, bounds.max.y + 0.08f, bounds.center.z);
                 }
                 return bounds.center;
             }
@@ -532,7 +532,7 @@ namespace ValheimAxiom.Studio.Selection {
                 return false;
             }
             float horizontalSpan = Mathf.Min(bounds.size.x, bounds.size.z);
-            return horizontalSpan >= 0.5f && bounds.size.y <= horizontalSpan * BlueprintGhostGizmoSensitivity;
+            return horizontalSpan >= 0.5f && bounds.size.y <= horizontalSpan * 0.35f;
         }
 
         private Quaternion GetExtrudeGizmoRotation() {
@@ -558,7 +558,7 @@ namespace ValheimAxiom.Studio.Selection {
             float viewHeight = camera.orthographic ? (camera.orthographicSize * 2f) : (2f * distanceToCamera * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f));
             // The gizmo scale is a fixed fraction of the view height, which keeps it a roughly
             // constant size on screen. Dividing by at least 1 pixel prevents division by zero.
-            float worldScale = Mathf.Max(MoveUndoMinDistance, viewHeight * BlueprintCaptureStudioPreviewNeighborhoodRadius / Mathf.Max(1, camera.pixelHeight) / 0.84f);
+            float worldScale = Mathf.Max(0.001f, viewHeight * 80f / Mathf.Max(1, camera.pixelHeight) / 0.84f);
             _extrudeGizmoRoot.transform.localScale = Vector3.one * worldScale;
             UpdateExtrudeGizmoArrowLengths();
             for (int i = 0; i < _extrudeGizmoDirectionLabels.Length; i++) {
@@ -599,8 +599,8 @@ namespace ValheimAxiom.Studio.Selection {
             if (shaft == null || head == null) {
                 return;
             }
-            const float minLength = BlueprintGhostGizmoSensitivity;
-            const float minLabelOffset = RotationGizmoMinScale;
+            const float minLength = 0.35f;
+            const float minLabelOffset = 0.55f;
             float shaftLength = Mathf.Max(length * 0.72f, minLength);
             float headOffset = Mathf.Max(length * 1.05f, minLabelOffset);
             shaft.localPosition = direction * (shaftLength * 0.5f);
