@@ -267,7 +267,7 @@ public sealed partial class StudioSelectionHover : EditorModule
             _vegetationBrushRing.useWorldSpace = true;
             _vegetationBrushRing.loop = true;
             _vegetationBrushRing.positionCount = 64;
-            _vegetationBrushRing.widthMultiplier = ConnectedCollisionTolerance;
+            _vegetationBrushRing.widthMultiplier = 0.06f;
             _vegetationBrushRing.startColor = _vegetationBrushRing.endColor =
                 new Color(0.4f, 1f, 0.35f, 0.9f);
         }
