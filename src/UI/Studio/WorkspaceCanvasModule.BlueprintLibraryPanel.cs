@@ -17,25 +17,25 @@ namespace ValheimAxiom.UI.Studio
             GameObject header = StudioUIFactory.CreateRect("BlueprintLibraryHeader", libraryRoot, new Color(0.018f, 0.024f, 0.034f, 1f));
             StudioUIFactory.SetTopLeft(header.GetComponent<RectTransform>(), 0f, 0f, BlueprintLibraryWidth, 48f);
             Button backButton = StudioUIFactory.CreateButton("BlueprintLibraryBack", header.transform, "←", 13, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(backButton.GetComponent<RectTransform>(), TutorialCardGap, DockMargin, 34f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(backButton.GetComponent<RectTransform>(), 14f, 10f, 34f, 28f);
             backButton.onClick.AddListener(() => ActivateNamedTool("Blueprint erstellen"));
 
             Text title = StudioUIFactory.CreateText("BlueprintLibraryTitle", header.transform, "BLUEPRINT-BIBLIOTHEK", 15, StudioPalette.Text, TextAnchor.MiddleLeft);
             title.fontStyle = FontStyle.Bold;
             StudioUIFactory.SetTopLeft(title.rectTransform, 58f, 0f, 250f, 48f);
             Button createTab = StudioUIFactory.CreateButton("BlueprintLibraryCreateTab", header.transform, "+ Blueprint erstellen", 10, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(createTab.GetComponent<RectTransform>(), 342f, DockMargin, 156f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(createTab.GetComponent<RectTransform>(), 342f, 10f, 156f, 28f);
             createTab.onClick.AddListener(() => ActivateNamedTool("Blueprint erstellen"));
 
             Text hint = StudioUIFactory.CreateText("BlueprintLibraryHint", libraryRoot, "Blueprint anklicken = nur auswählen. Platzieren geht über ▶. So kannst du auswählen, löschen oder umbenennen, ohne sofort in den Platziermodus zu gehen.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
             hint.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(hint.rectTransform, 18f, TopBarHeight, BlueprintLibraryWidth - 36f, 32f);
+            StudioUIFactory.SetTopLeft(hint.rectTransform, 18f, 54f, BlueprintLibraryWidth - 36f, 32f);
 
             GameObject previewCard = StudioUIFactory.CreateRect("BlueprintLibraryPreviewCard", libraryRoot, new Color(0.02f, 0.032f, 0.05f, 0.98f));
             StudioUIFactory.SetTopLeft(previewCard.GetComponent<RectTransform>(), 18f, 92f, BlueprintLibraryWidth - 36f, 118f);
             GameObject previewFrame = StudioUIFactory.CreateRect("BlueprintLibraryPreviewImageFrame", previewCard.transform, new Color(0.006f, 0.01f, 0.016f, 1f));
-            StudioUIFactory.SetTopLeft(previewFrame.GetComponent<RectTransform>(), DockMargin, DockMargin, 128f, 96f);
+            StudioUIFactory.SetTopLeft(previewFrame.GetComponent<RectTransform>(), 10f, 10f, 128f, 96f);
             Image previewFrameImage = previewFrame.GetComponent<Image>();
             // The frame and the preview image do not take raycasts, so clicks pass through the
             // preview card.
@@ -48,7 +48,7 @@ namespace ValheimAxiom.UI.Studio
             _blueprintPreviewImage.raycastTarget = false;
             _blueprintPreviewTitleText = _blueprintLibraryPreviewTitleText = StudioUIFactory.CreateText("BlueprintLibraryPreviewTitle", previewCard.transform, "Blueprint wählen", 14, StudioPalette.Text, TextAnchor.UpperLeft);
             _blueprintPreviewTitleText.fontStyle = FontStyle.Bold;
-            StudioUIFactory.SetTopLeft(_blueprintPreviewTitleText.rectTransform, 152f, TutorialCardGap, BlueprintLibraryWidth - 184f, 24f);
+            StudioUIFactory.SetTopLeft(_blueprintPreviewTitleText.rectTransform, 152f, 14f, BlueprintLibraryWidth - 184f, 24f);
             _blueprintPreviewMetaText = _blueprintLibraryPreviewMetaText = StudioUIFactory.CreateText("BlueprintLibraryPreviewMeta", previewCard.transform, "Vorschau erscheint hier. Die Thumbnails werden sicher aus Blueprint-Daten gerendert, ohne echte Prefabs in die Welt zu spawnen.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintPreviewMetaText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintPreviewMetaText.verticalOverflow = VerticalWrapMode.Truncate;
@@ -59,10 +59,10 @@ namespace ValheimAxiom.UI.Studio
             _blueprintBrowserPathText = _blueprintLibraryPathText = StudioUIFactory.CreateText("BlueprintLibraryPath", libraryRoot, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintBrowserPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintBrowserPathText.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, topY, BlueprintLibraryWidth - 36f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, topY, BlueprintLibraryWidth - 36f, 28f);
             topY += 32f;
             Button viewList = StudioUIFactory.CreateButton("BlueprintLibraryViewList", libraryRoot, "Liste", 8, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(viewList.GetComponent<RectTransform>(), 18f, topY, TopBarHeight, 24f);
+            StudioUIFactory.SetTopLeft(viewList.GetComponent<RectTransform>(), 18f, topY, 54f, 24f);
             viewList.onClick.AddListener(() => SetBlueprintLibraryViewMode(0));
             Button viewTiles = StudioUIFactory.CreateButton("BlueprintLibraryViewTiles", libraryRoot, "Kacheln", 8, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(viewTiles.GetComponent<RectTransform>(), 78f, topY, 62f, 24f);
@@ -70,10 +70,10 @@ namespace ValheimAxiom.UI.Studio
             // tile mode it keeps the current size.
             viewTiles.onClick.AddListener(() => SetBlueprintLibraryViewMode(_blueprintLibraryViewMode == 0 ? 2 : _blueprintLibraryViewMode));
             Button viewSmaller = StudioUIFactory.CreateButton("BlueprintLibraryViewSmaller", libraryRoot, "-", 10, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(viewSmaller.GetComponent<RectTransform>(), 146f, topY, TutorialContentPad, 24f);
+            StudioUIFactory.SetTopLeft(viewSmaller.GetComponent<RectTransform>(), 146f, topY, 28f, 24f);
             viewSmaller.onClick.AddListener(() => AdjustBlueprintLibraryViewSize(-1));
             Button viewLarger = StudioUIFactory.CreateButton("BlueprintLibraryViewLarger", libraryRoot, "+", 10, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(viewLarger.GetComponent<RectTransform>(), 178f, topY, TutorialContentPad, 24f);
+            StudioUIFactory.SetTopLeft(viewLarger.GetComponent<RectTransform>(), 178f, topY, 28f, 24f);
             viewLarger.onClick.AddListener(() => AdjustBlueprintLibraryViewSize(1));
             _blueprintLibraryViewValueText = StudioUIFactory.CreateText("BlueprintLibraryViewValue", libraryRoot, string.Empty, 8, StudioPalette.MutedText, TextAnchor.MiddleLeft);
             StudioUIFactory.SetTopLeft(_blueprintLibraryViewValueText.rectTransform, 214f, topY, BlueprintLibraryWidth - 232f, 24f);
@@ -206,21 +206,21 @@ namespace ValheimAxiom.UI.Studio
             if (_blueprintLibraryOnlyPanel == null) return;
             width = Mathf.Clamp(width, BlueprintLibraryMinWidth, BlueprintLibraryMaxWidth);
             // The panel height follows the left dock's height minus 38, but never drops below
-            // LeftDockMaxWidth, so a short dock still leaves room for the fixed rows above the
+            // 440, so a short dock still leaves room for the fixed rows above the
             // list.
-            float height = Mathf.Max(LeftDockMaxWidth, _leftDock.GetComponent<RectTransform>().rect.height - 38f);
+            float height = Mathf.Max(440f, _leftDock.GetComponent<RectTransform>().rect.height - 38f);
             if (_blueprintLibraryPanelRect != null) StudioUIFactory.SetTopLeft(_blueprintLibraryPanelRect, 0f, 0f, width, height);
 
             RectTransform header = FindChildRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryHeader");
             if (header != null) StudioUIFactory.SetTopLeft(header, 0f, 0f, width, 48f);
             RectTransform back = FindChildRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryHeader/BlueprintLibraryBack");
-            if (back != null) StudioUIFactory.SetTopLeft(back, TutorialCardGap, DockMargin, 34f, TutorialContentPad);
+            if (back != null) StudioUIFactory.SetTopLeft(back, 14f, 10f, 34f, 28f);
             RectTransform title = FindChildTextRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryHeader/BlueprintLibraryTitle");
             if (title != null) StudioUIFactory.SetTopLeft(title, 58f, 0f, Mathf.Max(160f, width - 250f), 48f);
             RectTransform createTab = FindChildRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryHeader/BlueprintLibraryCreateTab");
             if (createTab != null) StudioUIFactory.SetTopLeft(createTab, width - 178f, 10f, 156f, 28f);
             RectTransform hintRect = FindChildTextRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryHint");
-            if (hintRect != null) StudioUIFactory.SetTopLeft(hintRect, 18f, TopBarHeight, width - 36f, 32f);
+            if (hintRect != null) StudioUIFactory.SetTopLeft(hintRect, 18f, 54f, width - 36f, 32f);
 
             RectTransform previewCard = FindChildRect(_blueprintLibraryOnlyPanel.transform, "BlueprintLibraryPreviewCard");
             if (previewCard != null) StudioUIFactory.SetTopLeft(previewCard, 18f, 92f, width - 36f, 118f);
@@ -369,8 +369,8 @@ namespace ValheimAxiom.UI.Studio
             if (listMode)
             {
                 // A list row fills the viewport minus a margin on each side, but is never narrower
-                // than RightDockMinWidth.
-                cardW = Mathf.Max(RightDockMinWidth, viewportW - (DockMargin * 2f));
+                // than 220.
+                cardW = Mathf.Max(220f, viewportW - (10f * 2f));
                 cardH = 76f;
                 columns = 1;
                 return;
@@ -393,9 +393,9 @@ namespace ValheimAxiom.UI.Studio
             }
             // Columns are the count of card-plus-gap steps that fit in the viewport. One gap is
             // added back because the last card has no trailing gap. For a viewport of 500 with
-            // medium cards of 156 and gap 12 this gives floor((500 - DockMargin + 12) / 168), and
+            // medium cards of 156 and gap 12 this gives floor((500 - 10 + 12) / 168), and
             // never less than 1.
-            columns = Mathf.Max(1, Mathf.FloorToInt((viewportW - DockMargin + gapX) / (cardW + gapX)));
+            columns = Mathf.Max(1, Mathf.FloorToInt((viewportW - 10f + gapX) / (cardW + gapX)));
         }
     }
 }
