@@ -661,7 +661,7 @@ namespace ValheimAxiom.UI.Studio
                 ? StudioBlueSoft
                 : folder ? StudioTile : new Color(0.045f, 0.060f, 0.080f, 0.96f);
             Button row = StudioUIFactory.CreateButton("BlueprintBrowserRow_" + Mathf.RoundToInt(y), _blueprintBrowserListRoot, displayLabel, 9, color, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(row.GetComponent<RectTransform>(), 0f, y, LeftDockWidth - TopBarHeight, 22f);
+            StudioUIFactory.SetTopLeft(row.GetComponent<RectTransform>(), 0f, y, LeftDockWidth - 54f, 22f);
             // Copies are taken for the lambdas so that each row's listener keeps its own path.
             string capturedPath = path;
             bool capturedFolder = folder;
@@ -696,16 +696,16 @@ namespace ValheimAxiom.UI.Studio
             float top;
             if (listMode)
             {
-                left = DockMargin;
-                top = DockMargin + index * (cardHeight + gapY);
+                left = 10f;
+                top = 10f + index * (cardHeight + gapY);
             }
             else
             {
                 // Cards fill the grid row by row. For example, with 3 columns, index 7 lands in
                 // column 1 and row 2. Columns are clamped to at least 1 to avoid dividing by zero.
                 int safeColumns = Mathf.Max(1, columns);
-                left = DockMargin + (index % safeColumns) * (cardWidth + gapX);
-                top = DockMargin + (index / safeColumns) * (cardHeight + gapY);
+                left = 10f + (index % safeColumns) * (cardWidth + gapX);
+                top = 10f + (index / safeColumns) * (cardHeight + gapY);
             }
 
             bool selected = !string.IsNullOrEmpty(path) && SamePath(path, _blueprintSelectedPath);
@@ -760,7 +760,7 @@ namespace ValheimAxiom.UI.Studio
             metaText.verticalOverflow = VerticalWrapMode.Truncate;
             if (listMode)
             {
-                StudioUIFactory.SetTopLeft(titleText.rectTransform, 114f, DockMargin, cardWidth - 148f, 20f);
+                StudioUIFactory.SetTopLeft(titleText.rectTransform, 114f, 10f, cardWidth - 148f, 20f);
                 StudioUIFactory.SetTopLeft(metaText.rectTransform, 114f, 34f, cardWidth - 148f, cardHeight - 44f);
             }
             else
@@ -777,7 +777,7 @@ namespace ValheimAxiom.UI.Studio
             if (!string.IsNullOrEmpty(path))
             {
                 Button open = StudioUIFactory.CreateButton("BlueprintLibraryCardOpen_" + suffix, card.transform, "▶", 9, StudioBlueSoft, StudioPalette.Text);
-                StudioUIFactory.SetTopLeft(open.GetComponent<RectTransform>(), cardWidth - TutorialContentPad, 8f, 20f, 20f);
+                StudioUIFactory.SetTopLeft(open.GetComponent<RectTransform>(), cardWidth - 28f, 8f, 20f, 20f);
                 AttachBlueprintLibraryScrollRelay(open.gameObject);
                 string openPath = path;
                 bool openFolder = folder;
