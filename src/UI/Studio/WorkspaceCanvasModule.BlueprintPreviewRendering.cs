@@ -354,7 +354,7 @@ namespace ValheimAxiom.UI.Studio
                 if (pieces == null || pieces.Count == 0)
                     return CreateBlueprintPlaceholderTexture(false);
 
-                int width = PrefabPreviewIconsPerFrame;
+                int width = 256;
                 int height = 192;
                 Texture2D tex = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 tex.filterMode = FilterMode.Bilinear;
@@ -391,7 +391,7 @@ namespace ValheimAxiom.UI.Studio
                 if (!(minX < maxX && minZ < maxZ))
                     return CreateBlueprintPlaceholderTexture(false);
 
-                float pad = TutorialCardGap;
+                float pad = 14f;
                 // A minimum extent of 0.25 keeps tiny blueprints from getting an enormous scale.
                 float bboxW = Mathf.Max(0.25f, maxX - minX);
                 float bboxH = Mathf.Max(0.25f, maxZ - minZ);
