@@ -30,12 +30,12 @@ namespace ValheimAxiom.UI.Studio
             panelRect.anchorMin = new Vector2(0.5f, 0.5f);
             panelRect.anchorMax = new Vector2(0.5f, 0.5f);
             panelRect.pivot = new Vector2(0.5f, 0.5f);
-            panelRect.sizeDelta = new Vector2(BlueprintLibraryHeight, 560f);
+            panelRect.sizeDelta = new Vector2(760f, 560f);
             panelRect.anchoredPosition = Vector2.zero;
 
             Text title = StudioUIFactory.CreateText("BlueprintCreateDialogTitle", _blueprintCreateDialogPanel.transform, "BLUEPRINT ERSTELLEN", 18, StudioPalette.Text, TextAnchor.MiddleLeft);
             title.fontStyle = FontStyle.Bold;
-            StudioUIFactory.SetTopLeft(title.rectTransform, 22f, 16f, BottomDockMaxHeight, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(title.rectTransform, 22f, 16f, 420f, 28f);
 
             Text subtitle = StudioUIFactory.CreateText("BlueprintCreateDialogSubtitle", _blueprintCreateDialogPanel.transform, "Weißer Preview-Raum. Das Blueprint-Objekt bleibt fixiert und immer sichtbar. Speichern erstellt automatisch Screenshot + Blueprint-PNG in einem Schritt.", 10, StudioPalette.MutedText, TextAnchor.UpperLeft);
             subtitle.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -60,7 +60,7 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(_blueprintCreateDialogInfoText.rectTransform, 300f, 96f, 436f, 138f);
 
             Text nameLabel = StudioUIFactory.CreateText("BlueprintCreateDialogNameLabel", _blueprintCreateDialogPanel.transform, "Blueprint-Name", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft);
-            StudioUIFactory.SetTopLeft(nameLabel.rectTransform, 300f, BottomDockDefaultHeight, 160f, 18f);
+            StudioUIFactory.SetTopLeft(nameLabel.rectTransform, 300f, 260f, 160f, 18f);
 
             _blueprintCreateDialogNameInput = CreateStudioInputField(_blueprintCreateDialogPanel.transform, "BlueprintCreateDialogNameInput", _blueprintNameText, 300f, 248f, 356f, 30f);
             // Keeps the cached name in sync with the field while typing. Null is stored as empty
@@ -68,7 +68,7 @@ namespace ValheimAxiom.UI.Studio
             _blueprintCreateDialogNameInput.onValueChanged.AddListener(delegate(string value) { _blueprintNameText = value ?? string.Empty; });
 
             Text folderLabel = StudioUIFactory.CreateText("BlueprintCreateDialogFolderLabel", _blueprintCreateDialogPanel.transform, "Ordner", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft);
-            StudioUIFactory.SetTopLeft(folderLabel.rectTransform, 300f, OverviewDockWidth, 160f, 18f);
+            StudioUIFactory.SetTopLeft(folderLabel.rectTransform, 300f, 330f, 160f, 18f);
             _blueprintCreateDialogFolderText = StudioUIFactory.CreateText("BlueprintCreateDialogFolder", _blueprintCreateDialogPanel.transform, string.Empty, 10, StudioPalette.Text, TextAnchor.UpperLeft);
             _blueprintCreateDialogFolderText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintCreateDialogFolderText.verticalOverflow = VerticalWrapMode.Truncate;
@@ -77,11 +77,11 @@ namespace ValheimAxiom.UI.Studio
             Text hint = StudioUIFactory.CreateText("BlueprintCreateDialogHint", _blueprintCreateDialogPanel.transform, "Das Objekt kann hier nicht bewegt oder abgewählt werden. Kamera-Steuerung bleibt aktiv, das Objekt bleibt sichtbar. Speichern oder # erstellt direkt Screenshot + Blueprint in einem Schritt.", 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
             hint.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(hint.rectTransform, 22f, 446f, 714f, TopBarHeight);
+            StudioUIFactory.SetTopLeft(hint.rectTransform, 22f, 446f, 714f, 54f);
             _blueprintCreateDialogControlHintText = hint;
 
             _blueprintCreateDialogCaptureButton = StudioUIFactory.CreateButton("BlueprintCreateDialogCapture", _blueprintCreateDialogPanel.transform, string.Empty, 10, StudioBlue, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(_blueprintCreateDialogCaptureButton.GetComponent<RectTransform>(), 22f, 506f, RightDockMinWidth, 32f);
+            StudioUIFactory.SetTopLeft(_blueprintCreateDialogCaptureButton.GetComponent<RectTransform>(), 22f, 506f, 220f, 32f);
             _blueprintCreateDialogCaptureButtonText = _blueprintCreateDialogCaptureButton.GetComponentInChildren<Text>();
             if (_blueprintCreateDialogCaptureButtonText != null) _blueprintCreateDialogCaptureButtonText.text = "Speichern (#)";
 
@@ -94,7 +94,7 @@ namespace ValheimAxiom.UI.Studio
             cancelButton.onClick.AddListener(delegate { CloseBlueprintCreateDialog(false); });
 
             Button confirmButton = StudioUIFactory.CreateButton("BlueprintCreateDialogSave", _blueprintCreateDialogPanel.transform, "Speichern (#)", 10, StudioOrange, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(confirmButton.GetComponent<RectTransform>(), 586f, 506f, BottomDockMinHeight, 32f);
+            StudioUIFactory.SetTopLeft(confirmButton.GetComponent<RectTransform>(), 586f, 506f, 150f, 32f);
             confirmButton.onClick.AddListener(delegate { ConfirmBlueprintCreateDialog(); });
 
             // Hidden until the dialog is opened, so building it has no visible effect.
