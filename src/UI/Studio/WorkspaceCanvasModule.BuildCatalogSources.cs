@@ -604,7 +604,7 @@ namespace ValheimAxiom.UI.Studio
                 List<BuildCatalogEntry> bucket;
                 if (!grouped.TryGetValue(category, out bucket))
                 {
-                    bucket = new List<BuildCatalogEntry>(VegetationScanPrefabsPerFrame);
+                    bucket = new List<BuildCatalogEntry>(32);
                     grouped[category] = bucket;
                 }
                 bucket.Add(new BuildCatalogEntry(label, prefabName));
