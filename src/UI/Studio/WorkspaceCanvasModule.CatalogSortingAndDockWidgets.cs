@@ -412,18 +412,18 @@ namespace ValheimAxiom.UI.Studio
             line.sizeDelta = new Vector2(0f, 1f);
 
             _statusText = StudioUIFactory.CreateText("StatusText", _statusBar.transform, "Ready", 13, StudioPalette.MutedText, TextAnchor.MiddleLeft);
-            StudioUIFactory.SetTopLeft(_statusText.rectTransform, TutorialCardGap, 0f, 490f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_statusText.rectTransform, 14f, 0f, 490f, StatusBarHeight);
             _statusText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _statusText.verticalOverflow = VerticalWrapMode.Truncate;
             _locationStatusText = StudioUIFactory.CreateText("LocationStatus", _statusBar.transform, "Location: —", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_locationStatusText.rectTransform, BlueprintLibraryWidth, 0f, 250f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_locationStatusText.rectTransform, 520f, 0f, 250f, StatusBarHeight);
             _rotationStatusText = StudioUIFactory.CreateText("RotationStatus", _statusBar.transform, "Rotation: —", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_rotationStatusText.rectTransform, 790f, 0f, RightDockDefaultWidth, StatusBarHeight);
-            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, BlueprintLibraryWidth + 560f, 0f, 160f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_rotationStatusText.rectTransform, 790f, 0f, 270f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, 520f + 560f, 0f, 160f, StatusBarHeight);
             _fpsStatusText = StudioUIFactory.CreateText("FpsStatus", _statusBar.transform, "FPS: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, BlueprintLibraryWidth + 740f, 0f, 110f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, 520f + 740f, 0f, 110f, StatusBarHeight);
             _memoryStatusText = StudioUIFactory.CreateText("MemoryStatus", _statusBar.transform, "Memory: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, BlueprintLibraryWidth + 870f, 0f, LeftDockMinWidth, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, 520f + 870f, 0f, 180f, StatusBarHeight);
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace ValheimAxiom.UI.Studio
             {
                 Text title = StudioUIFactory.CreateText("Title", header.transform, titleText, 13, StudioPalette.MutedText, TextAnchor.MiddleLeft);
                 title.fontStyle = FontStyle.Bold;
-                StudioUIFactory.Stretch(title.rectTransform, TutorialCardGap, 0f, 44f, 0f);
+                StudioUIFactory.Stretch(title.rectTransform, 14f, 0f, 44f, 0f);
                 if (id == "Tools") _leftDockTitleText = title;
             }
             RectTransform headerLine = StudioUIFactory.CreateRect("HeaderLine", header.transform, StudioPalette.Border).GetComponent<RectTransform>();
@@ -492,7 +492,7 @@ namespace ValheimAxiom.UI.Studio
         {
             Button button = StudioUIFactory.CreateButton(name, parent, string.Empty, 14, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(button.GetComponent<RectTransform>(), 12f, 12f, LeftDockWidth - 24f, 36f);
-            StudioIcons.AttachToolbarIcon(button.transform, "BackIcon", DockMargin, 7f, 22f, StudioPalette.Text);
+            StudioIcons.AttachToolbarIcon(button.transform, "BackIcon", 10f, 7f, 22f, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("BackLabel", button.transform, "Tools", 14, StudioPalette.Text, TextAnchor.MiddleLeft).rectTransform, 38f, 0f, LeftDockWidth - 70f, 36f);
             button.onClick.AddListener(ReturnToMainToolsFromContext);
             return button;
@@ -512,7 +512,7 @@ namespace ValheimAxiom.UI.Studio
             // other.
             Text fallback = StudioUIFactory.CreateText("IconFallback", rowObj.transform, StudioIcons.HasToolIcon(label) ? string.Empty : icon, 16, StudioPalette.Text, TextAnchor.MiddleCenter);
             fallback.fontStyle = FontStyle.Normal;
-            StudioUIFactory.SetTopLeft(fallback.rectTransform, DockMargin, 0f, TutorialContentPad, 36f);
+            StudioUIFactory.SetTopLeft(fallback.rectTransform, 10f, 0f, 28f, 36f);
             if (StudioIcons.AttachToolIcon(rowObj.transform, label, 11f, 5f, 26f, StudioPalette.Text) != null)
                 fallback.text = string.Empty;
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("Label", rowObj.transform, label, 14, StudioPalette.Text, TextAnchor.MiddleLeft).rectTransform, 46f, 0f, LeftDockWidth - 70f, 36f);
