@@ -808,7 +808,7 @@ namespace ValheimAxiom.UI.Studio
                 RectTransform dockRect = _bottomDock.GetComponent<RectTransform>();
                 if (dockRect != null)
                 {
-                    usableWidth = dockRect.rect.width - TutorialContentPad;
+                    usableWidth = dockRect.rect.width - 28f;
                 }
             }
 
@@ -821,13 +821,13 @@ namespace ValheimAxiom.UI.Studio
                 float rightReserve = overview + inspector + DockMargin;
                 // The screen estimate reserves space for the left dock, the overview at 340
                 // pixels, and the inspector when each is shown.
-                usableWidth = Mathf.Max(BottomDockMaxHeight, Screen.width - left - rightReserve - 40f);
+                usableWidth = Mathf.Max(420f, Screen.width - left - rightReserve - 40f);
             }
 
             // Columns equal floor((width - 36 + gap) / (tile + gap)), clamped to
-            // 3..MaxSelectionNumberLabels. For example a width of 800 with tile 124 and gap 8
+            // 3..48. For example a width of 800 with tile 124 and gap 8
             // gives 5.
-            return Mathf.Clamp(Mathf.FloorToInt((Mathf.Max(LeftDockMinWidth, usableWidth) - 36f + gap) / (tileWidth + gap)), 3, MaxSelectionNumberLabels);
+            return Mathf.Clamp(Mathf.FloorToInt((Mathf.Max(180f, usableWidth) - 36f + gap) / (tileWidth + gap)), 3, 48);
         }
 
         private void UpdateMaterialBrowserContentSize(int entryCount)
@@ -838,13 +838,13 @@ namespace ValheimAxiom.UI.Studio
             }
 
             float tileWidth = 124f;
-            float gap = DockMargin;
+            float gap = 10f;
             float tileHeight = 100f;
             int columns = GetMaterialTileColumns(tileWidth, gap);
             // Always at least one row, even with zero entries. The column count is guarded against
             // division by zero.
             int rows = Mathf.Max(1, Mathf.CeilToInt((float)entryCount / Mathf.Max(1, columns)));
-            float contentHeight = 6f + rows * (tileHeight + 8f) + TutorialCardGap;
+            float contentHeight = 6f + rows * (tileHeight + 8f) + 14f;
 
             float viewportHeight = _materialScrollViewportRect != null ? _materialScrollViewportRect.rect.height : 0f;
             // Content is kept one pixel taller than the viewport, so the scroll view always has a
