@@ -11,7 +11,7 @@ namespace ValheimAxiom.UI.Studio
         {
             var tileWidth = 124f;
             var tileHeight = 100f;
-            var gap = DockMargin;
+            var gap = 10f;
             var columns = GetMaterialTileColumns(tileWidth, gap);
             var contentWidth = columns * tileWidth + Mathf.Max(0, columns - 1) * gap;
             var viewportWidth = _materialScrollViewportRect != null ? _materialScrollViewportRect.rect.width : 0f;
@@ -113,7 +113,7 @@ namespace ValheimAxiom.UI.Studio
                 preview.GetComponent<RectTransform>(),
                 5f,
                 5f,
-                tileWidth - DockMargin,
+                tileWidth - 10f,
                 tileHeight - 42f);
 
             var iconGo = new GameObject("PreviewImage", typeof(RectTransform), typeof(RawImage));
@@ -167,7 +167,7 @@ namespace ValheimAxiom.UI.Studio
                 nameText.rectTransform,
                 5f,
                 tileHeight - 35f,
-                tileWidth - DockMargin,
+                tileWidth - 10f,
                 31f);
         }
 
