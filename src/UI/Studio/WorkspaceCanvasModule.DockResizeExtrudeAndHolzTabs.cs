@@ -124,11 +124,11 @@ namespace ValheimAxiom.UI.Studio
                     rect.sizeDelta = new Vector2(newRefWidth - 24f, size.y);
                     continue;
                 }
-                // Rows at x 12 sized by TutorialContentPad keep that pad as their total margin;
-                // when TutorialContentPad equals 24 the previous rule already matched them.
-                if (Mathf.Abs(position.x - 12f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - TutorialContentPad)) < 2.5f)
+                // Rows at x 12 sized by 28 keep that pad as their total margin;
+                // when 28 equals 24 the previous rule already matched them.
+                if (Mathf.Abs(position.x - 12f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - 28f)) < 2.5f)
                 {
-                    rect.sizeDelta = new Vector2(newRefWidth - TutorialContentPad, size.y);
+                    rect.sizeDelta = new Vector2(newRefWidth - 28f, size.y);
                     continue;
                 }
                 // Value columns starting at x 104 keep a 118 px total margin, e.g. at width 340
@@ -188,7 +188,7 @@ namespace ValheimAxiom.UI.Studio
             Transform panelRoot = panel.transform;
             float y = 8f;
 
-            AddSection(panelRoot, "EXTRUDE", y); y += TutorialContentPad;
+            AddSection(panelRoot, "EXTRUDE", y); y += 28f;
 
             Text intro = StudioUIFactory.CreateText(
               "ExtrudeIntro", panelRoot,
@@ -196,7 +196,7 @@ namespace ValheimAxiom.UI.Studio
               9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             intro.horizontalOverflow = HorizontalWrapMode.Wrap;
             intro.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(intro.rectTransform, 18f, y, LeftDockWidth - 36f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(intro.rectTransform, 18f, y, LeftDockWidth - 36f, 28f);
             y += 32f;
 
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText(
@@ -222,7 +222,7 @@ namespace ValheimAxiom.UI.Studio
               9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _extrudeActiveDirectionText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _extrudeActiveDirectionText.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(_extrudeActiveDirectionText.rectTransform, 18f, y, LeftDockWidth - 36f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(_extrudeActiveDirectionText.rectTransform, 18f, y, LeftDockWidth - 36f, 28f);
             y += 32f;
 
             string[] dirNames = { "+X rechts", "-X links", "+Y hoch", "-Y runter", "+Z vorne", "-Z hinten" };
@@ -239,13 +239,13 @@ namespace ValheimAxiom.UI.Studio
             // gives 76.8.
             float axisLabelW = Mathf.Clamp(LeftDockWidth * 0.32f, 56f, 78f);
             float valueX = 18f + axisLabelW + 2f;
-            float countMinusX = valueX + TutorialContentPad;
+            float countMinusX = valueX + 28f;
             // Plus and minus buttons are laid out from the right edge leftwards; the slider takes
-            // whatever width is left and never less than DockMargin.
+            // whatever width is left and never less than 10.
             float plusRight = LeftDockWidth - sideInset;
             float plusX = plusRight - plusWidth;
             float minusX = plusX - gap - minusWidth;
-            float sliderWidth = Mathf.Max(DockMargin, minusX - gap - countMinusX);
+            float sliderWidth = Mathf.Max(10f, minusX - gap - countMinusX);
             for (int dirIndex = 0; dirIndex < 6; dirIndex++)
             {
                 // A per-iteration copy, so each listener closes over its own direction index and
@@ -287,7 +287,7 @@ namespace ValheimAxiom.UI.Studio
             }
 
             Button reset = StudioUIFactory.CreateButton("ExtrudeResetButton", panelRoot, "Zuruecksetzen", 10, StudioTile, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(reset.GetComponent<RectTransform>(), sideInset, y, LeftDockWidth - 36f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(reset.GetComponent<RectTransform>(), sideInset, y, LeftDockWidth - 36f, 28f);
             reset.onClick.AddListener(() =>
             {
                 // Sets every one of the six directions to zero; indices 0..5 are cast to
