@@ -23,7 +23,7 @@ private void BuildInspectorDock()
             // The width leaves 12 units of left inset plus the scrollbar strip.
             StudioUIFactory.SetTopLeft(_selectedNameText.rectTransform, 12, 12, RightDockWidth - 28f, 24);
 
-            _positionValueText = AddPropertyLabel(content, "Position", "-", TopBarHeight);
+            _positionValueText = AddPropertyLabel(content, "Position", "-", 54f);
             _rotationValueText = AddPropertyLabel(content, "Rotation", "-", 86);
             _scaleValueText = AddPropertyLabel(content, "Scale", "-", 118);
             _snappingValueText = AddPropertyLabel(content, "Integrity", "-", 150);
@@ -283,7 +283,7 @@ private void BuildInspectorDock()
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("CameraMoveSpeedLabel", panel, "WASD Bewegung", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 12, 134, 138, 22);
             _cameraMoveSpeedValueText = StudioUIFactory.CreateText("CameraMoveSpeedValue", panel, "100%", 10, StudioPalette.Text, TextAnchor.MiddleRight);
             StudioUIFactory.SetTopLeft(_cameraMoveSpeedValueText.rectTransform, 154, 134, RightDockWidth - 168f, 22);
-            MakeNumericValueEditable(_cameraMoveSpeedValueText, "CameraMoveSpeedValueInput", DockMargin, 800f, true, 0, "%", () => _cameraMoveSpeedMultiplier * 100f, value => SetCameraMoveSpeedPercent(Mathf.RoundToInt(value)), "WASD-Bewegung");
+            MakeNumericValueEditable(_cameraMoveSpeedValueText, "CameraMoveSpeedValueInput", 10f, 800f, true, 0, "%", () => _cameraMoveSpeedMultiplier * 100f, value => SetCameraMoveSpeedPercent(Mathf.RoundToInt(value)), "WASD-Bewegung");
             _cameraMoveSpeedSlider = CreateCameraMoveSpeedPercentSlider(panel, 12f, 162f, RightDockWidth - 24f, 12f);
             RefreshCameraMoveSpeedText();
 
