@@ -333,7 +333,7 @@ namespace ValheimAxiom.UI.Studio
                         cardIcon,
                         width - 46f,
                         14f,
-                        TutorialContentPad,
+                        28f,
                         accent);
                     if (icon != null)
                     {
@@ -422,10 +422,10 @@ namespace ValheimAxiom.UI.Studio
         {
             Text groupText = StudioUIFactory.CreateText("Group_" + groupTitle, parent, groupTitle, 12, StudioOrange, TextAnchor.UpperLeft);
             groupText.fontStyle = FontStyle.Bold;
-            // Each group may use RightDockMaxWidth for its width, and its chips wrap within that
+            // Each group may use 480 for its width, and its chips wrap within that
             // width.
-            StudioUIFactory.SetTopLeft(groupText.rectTransform, x, y, RightDockMaxWidth, 18f);
-            AddTutorialShortcutChips(parent, x, y + 20f, RightDockMaxWidth, chips);
+            StudioUIFactory.SetTopLeft(groupText.rectTransform, x, y, 480f, 18f);
+            AddTutorialShortcutChips(parent, x, y + 20f, 480f, chips);
         }
 
         private void OpenTutorialOverlay()
