@@ -312,8 +312,8 @@ namespace ValheimAxiom.UI.Studio
                 text.fontStyle = FontStyle.Normal;
                 text.horizontalOverflow = HorizontalWrapMode.Overflow;
                 // Each width is the rounded-up text width plus padding. For example, 40.3 px of
-                // text gives 41 + TutorialContentPad.
-                float width = Mathf.Ceil(text.preferredWidth) + TutorialContentPad;
+                // text gives 41 + 28.
+                float width = Mathf.Ceil(text.preferredWidth) + 28f;
                 StudioUIFactory.SetTopLeft(button.GetComponent<RectTransform>(), nextX, 12f, width, 30f);
                 nextX += width + 6f;
             }
@@ -637,8 +637,8 @@ namespace ValheimAxiom.UI.Studio
             if (deselectRect != null)
             {
                 deselectRect.anchoredPosition = new Vector2(
-                    Mathf.Clamp(TutorialCardGap * uiScale, 9f, 18f),
-                    Mathf.Clamp(TutorialCardGap * uiScale, 9f, 18f));
+                    Mathf.Clamp(14f * uiScale, 9f, 18f),
+                    Mathf.Clamp(14f * uiScale, 9f, 18f));
                 deselectRect.sizeDelta = new Vector2(deselectSize, deselectSize);
             }
 
