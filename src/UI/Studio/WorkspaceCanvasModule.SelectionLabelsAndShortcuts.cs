@@ -204,9 +204,9 @@ namespace ValheimAxiom.UI.Studio
 
                 if (rt != null)
                 {
-                    // The marker is lifted by TutorialCardGap so it sits above the snap point
+                    // The marker is lifted by 14 so it sits above the snap point
                     // instead of covering it.
-                    rt.anchoredPosition = localPoint + new Vector2(0f, TutorialCardGap);
+                    rt.anchoredPosition = localPoint + new Vector2(0f, 14f);
                 }
 
                 Image bg = marker.GetComponent<Image>();
@@ -720,9 +720,9 @@ namespace ValheimAxiom.UI.Studio
             _shortcutsOverlay = StudioUIFactory.CreateRect("ShortcutsOverlay", _workspace, new Color(0f, 0f, 0f, 0.75f));
             StudioUIFactory.Stretch(_shortcutsOverlay.GetComponent<RectTransform>(), 0, 0, 0, 0);
             GameObject panel = StudioUIFactory.CreateRect("ShortcutsPanel", _shortcutsOverlay.transform, StudioPalette.Panel);
-            RectTransform panelRect = panel.GetComponent<RectTransform>(); panelRect.anchorMin = panelRect.anchorMax = new Vector2(0.5f, 0.5f); panelRect.pivot = new Vector2(0.5f, 0.5f); panelRect.sizeDelta = new Vector2(BlueprintLibraryHeight, 850f);
+            RectTransform panelRect = panel.GetComponent<RectTransform>(); panelRect.anchorMin = panelRect.anchorMax = new Vector2(0.5f, 0.5f); panelRect.pivot = new Vector2(0.5f, 0.5f); panelRect.sizeDelta = new Vector2(760f, 850f);
             Text title = StudioUIFactory.CreateText("ShortcutsTitle", panel.transform, "SHORTCUTS", 20, StudioPalette.Text, TextAnchor.MiddleLeft); title.fontStyle = FontStyle.Bold; StudioUIFactory.SetTopLeft(title.rectTransform, 22, 12, 460, 34);
-            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ShortcutsHint", panel.transform, "Belegen anklicken, dann Tastenkombination drücken. X hebt die Belegung auf.", 11, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 22, 46, 716, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ShortcutsHint", panel.transform, "Belegen anklicken, dann Tastenkombination drücken. X hebt die Belegung auf.", 11, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 22, 46, 716, 28f);
             _resetShortcutsButton = StudioUIFactory.CreateButton("ResetShortcuts", panel.transform, "Alle Shortcuts zurücksetzen", 10, StudioPalette.Button, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(_resetShortcutsButton.GetComponent<RectTransform>(), 500, 12, 230, 28);
             _resetShortcutsButton.onClick.AddListener(delegate
@@ -745,7 +745,7 @@ namespace ValheimAxiom.UI.Studio
                 string id = StudioShortcutBindings.ActionIds[i];
                 StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ShortcutLabel_" + id, panel.transform, StudioShortcutBindings.Labels[i], 11, StudioPalette.Text, TextAnchor.MiddleLeft).rectTransform, 24, y, 390, 22);
                 Button bind = StudioUIFactory.CreateButton("ShortcutBind_" + id, panel.transform, "Belegen", 10, StudioTile, StudioPalette.Text);
-                StudioUIFactory.SetTopLeft(bind.GetComponent<RectTransform>(), 550, y + 1, BottomDockMinHeight, 20);
+                StudioUIFactory.SetTopLeft(bind.GetComponent<RectTransform>(), 550, y + 1, 150f, 20);
                 bind.onClick.AddListener(delegate { BeginShortcutCapture(id, bind); });
                 _shortcutButtons[id] = bind;
                 Button clear = StudioUIFactory.CreateButton("ShortcutClear_" + id, panel.transform, "X", 10, new Color(0.55f, 0.08f, 0.05f), StudioPalette.Text);
@@ -786,7 +786,7 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(addButton.GetComponent<RectTransform>(), 22, y + 148, 110, 24);
             addButton.onClick.AddListener(delegate { BeginTargetSelection(0); });
             Button close = StudioUIFactory.CreateButton("ShortcutsClose", panel.transform, "Schließen", 12, StudioPalette.Button, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(close.GetComponent<RectTransform>(), 580, 805, BottomDockMinHeight, 30);
+            StudioUIFactory.SetTopLeft(close.GetComponent<RectTransform>(), 580, 805, 150f, 30);
             close.onClick.AddListener(CloseShortcutsOverlay);
             _shortcutsOverlay.SetActive(false);
             RebuildCustomRows();
