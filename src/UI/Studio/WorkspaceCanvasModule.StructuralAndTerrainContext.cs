@@ -110,10 +110,8 @@ public sealed partial class WorkspaceCanvasModule
             SetStatus("Startbauteil anklicken: Snap-Verbund prüfen. Alt+Klick fügt weitere Verbünde hinzu.");
         });
 
-        // The y argument is LeftDockDefaultWidth, so this button's vertical position follows the
-        // dock's default width rather than a fixed offset like the buttons above it; changing that
-        // constant moves this row.
-        StructuralButton(body, "Prüfung / Auswahl aufheben (O)", LeftDockDefaultWidth)
+        // The y argument is 238, a fixed offset like the buttons above it.
+        StructuralButton(body, "Prüfung / Auswahl aufheben (O)", 238f)
             .onClick.AddListener(() =>
             {
                 StudioSelectionHover.Instance?.DeselectAllFromShortcut();
@@ -135,7 +133,7 @@ public sealed partial class WorkspaceCanvasModule
     private Button StructuralButton(Transform parent, string text, float y)
     {
         var button = StudioUIFactory.CreateButton("Structure_" + y, parent, text, 10, StudioTile, StudioPalette.Text);
-        StudioUIFactory.SetTopLeft(button.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, TutorialContentPad);
+        StudioUIFactory.SetTopLeft(button.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 28f);
         return button;
     }
 
@@ -180,7 +178,7 @@ public sealed partial class WorkspaceCanvasModule
         // below are laid out in order from it.
         var y = 8f;
         AddSection(panelBody, "TERRAIN", y);
-        y += TutorialContentPad;
+        y += 28f;
         var info = StudioUIFactory.CreateText("TerrainIntro", panelBody,
             "Smooth gleicht zur Bodenhöhe am Cursor aus; Wasser wird ignoriert. LMB ziehen = Pinsel.",
             9, StudioPalette.MutedText, TextAnchor.UpperLeft);
@@ -226,12 +224,12 @@ public sealed partial class WorkspaceCanvasModule
             StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(_terrainGridToggleButton.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 24f);
         _terrainGridToggleButton.onClick.AddListener(ToggleTerrainGridVisibility);
-        y += TutorialContentPad;
+        y += 28f;
         var gridSettings = StudioUIFactory.CreateButton("TerrainGridSettingsOpen", panelBody, "Grid-Einstellungen", 9,
             StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(gridSettings.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 24f);
         gridSettings.onClick.AddListener(OpenTerrainGridSettings);
-        y += TutorialContentPad;
+        y += 28f;
 
         // shapeY is the shared top of two panels: the brush settings panel and the dig settings
         // panel are both anchored here, so they overlap in the same space.
