@@ -106,7 +106,7 @@ namespace ValheimAxiom.UI.Studio
                 ApplyTerrainColorPickerValues();
             });
 
-            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("TerrainGridBrightnessLabel", panel, "Helligkeit", 9, StudioPalette.MutedText).rectTransform, 12f, RightDockMinWidth, 94f, 18f);
+            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("TerrainGridBrightnessLabel", panel, "Helligkeit", 9, StudioPalette.MutedText).rectTransform, 12f, 220f, 94f, 18f);
             _terrainColorValueSlider = CreateTerrainSlider(panel, 12f, 240f, LeftDockWidth - 40f, 12f, 0.1f, 1f, 0.92f, delegate(float value)
             {
                 // Unlike the grid sliders, this does not check for the editor;
