@@ -370,7 +370,7 @@ namespace ValheimAxiom.UI.Studio
             StructuralText(
                 panel,
                 "FEINARBEIT & SICHT",
-                TopBarHeight,
+                54f,
                 25f);
             // Labels start empty and are filled by refresh, called once at the end and after each
             // toggle, so the label text lives in one place.
@@ -425,7 +425,7 @@ namespace ValheimAxiom.UI.Studio
             BrushSlider(
                 panel,
                 "Wiederholung (Sekunden)",
-                BottomDockDefaultHeight,
+                260f,
                 0.05f,
                 1f,
                 terrain.StrokeInterval,
@@ -445,7 +445,7 @@ namespace ValheimAxiom.UI.Studio
                 18f,
                 340f,
                 LeftDockWidth - 36f,
-                TutorialContentPad);
+                28f);
             // Entry is bounded to -1000 to 1000 m with two decimals; the setter also rewrites the
             // label, because the text was only formatted once at creation.
             MakeNumericValueEditable(
@@ -498,7 +498,7 @@ namespace ValheimAxiom.UI.Studio
             StructuralText(
                 root.transform,
                 "BODENBELAG & GRAS",
-                TopBarHeight,
+                54f,
                 26f);
             string[] labels =
             {
