@@ -71,7 +71,7 @@ namespace ValheimAxiom.UI.Studio
 
             float y = 0f;
             AddSection(settingsBody, "BLUEPRINT ERSTELLEN", y);
-            y += TutorialContentPad;
+            y += 28f;
 
             StudioUIFactory.SetTopLeft(
                 StudioUIFactory.CreateText("BlueprintNameLabel", settingsBody, "Name", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform,
@@ -88,7 +88,7 @@ namespace ValheimAxiom.UI.Studio
 
             _blueprintNameInput = CreateStudioInputField(
                 settingsBody, "BlueprintNameInput", _blueprintNameText,
-                18f, y, LeftDockWidth - 36f, TutorialContentPad);
+                18f, y, LeftDockWidth - 36f, 28f);
             // A null value is stored as an empty string, so _blueprintNameText is never null after
             // an edit.
             _blueprintNameInput.onValueChanged.AddListener(delegate(string value) { _blueprintNameText = value ?? String.Empty; });
@@ -113,7 +113,7 @@ namespace ValheimAxiom.UI.Studio
 
             _blueprintFolderInput = CreateStudioInputField(
                 settingsBody, "BlueprintFolderInput", _blueprintFolderPath,
-                18f, y, LeftDockWidth - 98f, TutorialContentPad);
+                18f, y, LeftDockWidth - 98f, 28f);
             // Every edit of the folder field moves the browser to the normalized path. The path is
             // stored before both refreshes run, so the label and the listing show the new folder
             // and not the old one.
@@ -130,7 +130,7 @@ namespace ValheimAxiom.UI.Studio
             Button browseFolderButton = StudioUIFactory.CreateButton("BlueprintBrowseButton", settingsBody, "Durchs.", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(
                 browseFolderButton.GetComponent<RectTransform>(),
-                LeftDockWidth - 76f, y, 58f, TutorialContentPad);
+                LeftDockWidth - 76f, y, 58f, 28f);
             browseFolderButton.onClick.AddListener(OpenBlueprintFolderBrowserFromUi);
             y += 34f;
 
@@ -150,7 +150,7 @@ namespace ValheimAxiom.UI.Studio
                 RefreshBlueprintSettingsText();
             });
             _blueprintCenterValueText = StudioUIFactory.CreateText("BlueprintCenterValue", settingsBody, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_blueprintCenterValueText.rectTransform, 158f, y, TopBarHeight, 26f);
+            StudioUIFactory.SetTopLeft(_blueprintCenterValueText.rectTransform, 158f, y, 54f, 26f);
             y += 33f;
 
             Button scaleToggle = StudioUIFactory.CreateButton("BlueprintScaleToggle", settingsBody, "Scale speichern", 10, StudioTile, StudioPalette.Text);
@@ -161,7 +161,7 @@ namespace ValheimAxiom.UI.Studio
                 RefreshBlueprintSettingsText();
             });
             _blueprintScaleValueText = StudioUIFactory.CreateText("BlueprintScaleValue", settingsBody, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_blueprintScaleValueText.rectTransform, 158f, y, TopBarHeight, 26f);
+            StudioUIFactory.SetTopLeft(_blueprintScaleValueText.rectTransform, 158f, y, 54f, 26f);
             y += 34f;
 
             Button createButton = StudioUIFactory.CreateButton("CreateBlueprintButton", settingsBody, "Blueprint aus Auswahl erstellen", 10, StudioOrange, StudioPalette.Text);
@@ -174,18 +174,18 @@ namespace ValheimAxiom.UI.Studio
             // 44.
             AddDivider(settingsBody, y - 12f);
             AddSection(settingsBody, "BLUEPRINT BIBLIOTHEK", y);
-            y += TutorialContentPad;
+            y += 28f;
 
             _blueprintBrowserPathText = _blueprintCreatePathText = StudioUIFactory.CreateText("BlueprintBrowserPath", settingsBody, ShortPath(_blueprintBrowserPath), 9, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintBrowserPathText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintBrowserPathText.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, y, LeftDockWidth - 36f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(_blueprintBrowserPathText.rectTransform, 18f, y, LeftDockWidth - 36f, 28f);
             y += 31f;
 
             Button browseExploreFolder = StudioUIFactory.CreateButton("BlueprintUseFolder", settingsBody, "Diesen Ordner verwenden", 9, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(browseExploreFolder.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 23f);
             browseExploreFolder.onClick.AddListener(UseBrowsedBlueprintFolderFromUi);
-            y += TutorialContentPad;
+            y += 28f;
 
             // Ordner-Navigation
             // BlueprintFolderUp
@@ -230,7 +230,7 @@ namespace ValheimAxiom.UI.Studio
             Button deleteSelected = StudioUIFactory.CreateButton("BlueprintDeleteSelected", settingsBody, "Löschen", 9, new Color(0.42f, 0.12f, 0.10f, 0.96f), StudioPalette.Text);
             StudioUIFactory.SetTopLeft(deleteSelected.GetComponent<RectTransform>(), 188f, y, 56f, 23f);
             deleteSelected.onClick.AddListener(DeleteSelectedBlueprintPathFromUi);
-            y += TutorialContentPad;
+            y += 28f;
 
             Button createFolderButton = StudioUIFactory.CreateButton("BlueprintCreateFolder", settingsBody, "+ Ordner", 8, StudioTile, StudioPalette.Text);
             // The two buttons share the row as half-width columns. Each is (LeftDockWidth - 42) /
@@ -273,7 +273,7 @@ namespace ValheimAxiom.UI.Studio
             _blueprintPreviewMetaText = _blueprintCreatePreviewMetaText = StudioUIFactory.CreateText("BlueprintPreviewMeta", _blueprintPreviewCard.transform, "Ordner wählen oder Blueprint anklicken.", 12, StudioPalette.MutedText, TextAnchor.UpperLeft);
             _blueprintPreviewMetaText.horizontalOverflow = HorizontalWrapMode.Wrap;
             _blueprintPreviewMetaText.verticalOverflow = VerticalWrapMode.Truncate;
-            StudioUIFactory.SetTopLeft(_blueprintPreviewMetaText.rectTransform, 66f, TutorialContentPad, LeftDockWidth - 104f, 36f);
+            StudioUIFactory.SetTopLeft(_blueprintPreviewMetaText.rectTransform, 66f, 28f, LeftDockWidth - 104f, 36f);
             y += 80f;
 
             _blueprintSelectedPathText = _blueprintCreateSelectedPathText = StudioUIFactory.CreateText("BlueprintSelectedPath", settingsBody, "", 8, StudioPalette.MutedText, TextAnchor.UpperLeft);
@@ -287,7 +287,7 @@ namespace ValheimAxiom.UI.Studio
                 "BlueprintBrowserList", settingsBody, new Color(0f, 0f, 0f, 0f));
             // This transparent rect only hosts the browser entries. RefreshBlueprintBrowser fills
             // it through _blueprintBrowserListRoot.
-            StudioUIFactory.SetTopLeft(list.GetComponent<RectTransform>(), 12f, y, LeftDockWidth - 24f, BottomDockMinHeight);
+            StudioUIFactory.SetTopLeft(list.GetComponent<RectTransform>(), 12f, y, LeftDockWidth - 24f, 150f);
             _blueprintBrowserListRoot = _blueprintCreateListRoot = list.transform;
 
             // The library-only panel is built on the context root, not on the settings panel. It
@@ -332,7 +332,7 @@ namespace ValheimAxiom.UI.Studio
             // "AN", "AUS" and "MAUS" are only the first captions. RefreshMoveSettingsText sets the
             // values shown after each toggle.
             _moveSnapValueText = StudioUIFactory.CreateText("MoveSnapValue", panel, "AN", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_moveSnapValueText.rectTransform, 158f, y, TopBarHeight, 26f);
+            StudioUIFactory.SetTopLeft(_moveSnapValueText.rectTransform, 158f, y, 54f, 26f);
             y += 33f;
 
             Button freeToggle = StudioUIFactory.CreateButton("MoveFreeToggle", panel, "Freies Bewegen", 10, StudioTile, StudioPalette.Text);
@@ -343,7 +343,7 @@ namespace ValheimAxiom.UI.Studio
                 RefreshMoveSettingsText();
             });
             _moveFreeValueText = StudioUIFactory.CreateText("MoveFreeValue", panel, "AUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_moveFreeValueText.rectTransform, 158f, y, TopBarHeight, 26f);
+            StudioUIFactory.SetTopLeft(_moveFreeValueText.rectTransform, 158f, y, 54f, 26f);
             y += 33f;
 
             Button pasteToggle = StudioUIFactory.CreateButton("PasteLocationToggle", panel, "Einfügen", 10, StudioTile, StudioPalette.Text);
@@ -354,7 +354,7 @@ namespace ValheimAxiom.UI.Studio
                 RefreshMoveSettingsText();
             });
             _pasteLocationValueText = StudioUIFactory.CreateText("PasteLocationValue", panel, "MAUS", 10, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_pasteLocationValueText.rectTransform, 158f, y, TopBarHeight, 26f);
+            StudioUIFactory.SetTopLeft(_pasteLocationValueText.rectTransform, 158f, y, 54f, 26f);
             y += 33f;
 
             StudioUIFactory.SetTopLeft(
@@ -442,7 +442,7 @@ namespace ValheimAxiom.UI.Studio
                 _moveSourceSnapLastSignature = String.Empty;
                 RefreshMoveSettingsText();
             });
-            y += TutorialContentPad;
+            y += 28f;
 
             Button snapPointNumbersToggle = StudioUIFactory.CreateButton("MoveSnapPointNumbersToggle", panel, "Snap-Zahlen anzeigen", 8, StudioTile, StudioPalette.Text);
             StudioUIFactory.SetTopLeft(snapPointNumbersToggle.GetComponent<RectTransform>(), 18f, y, 138f, 22f);
@@ -451,8 +451,8 @@ namespace ValheimAxiom.UI.Studio
                 ToggleMoveSnapPointNumbers();
             });
             _moveSnapPointNumbersValueText = StudioUIFactory.CreateText("MoveSnapPointNumbersValue", panel, "AUS", 9, StudioPalette.Text, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_moveSnapPointNumbersValueText.rectTransform, 164f, y, TopBarHeight, 22f);
-            y += TutorialContentPad;
+            StudioUIFactory.SetTopLeft(_moveSnapPointNumbersValueText.rectTransform, 164f, y, 54f, 22f);
+            y += 28f;
 
             GameObject sourceGrid = StudioUIFactory.CreateRect("MoveSourceSnapGrid", panel, new Color(0.006f, 0.010f, 0.016f, 0.70f));
             StudioUIFactory.SetTopLeft(sourceGrid.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 126f);
@@ -470,7 +470,7 @@ namespace ValheimAxiom.UI.Studio
             // and then refreshes the labels.
             MakeNumericValueEditable(
                 _rotationStepValueText,
-                "RotateStepValueInput", 1f, BlueprintLibraryMinWidth, false, 1, "°",
+                "RotateStepValueInput", 1f, 360f, false, 1, "°",
                 delegate { return ValheimAxiom.Studio.Selection.StudioSelectionHover.RotationStepDegrees; },
                 delegate(float value)
                 {
