@@ -41,9 +41,9 @@ namespace ValheimAxiom.UI.Studio
             hint.verticalOverflow = VerticalWrapMode.Truncate;
             StudioUIFactory.SetTopLeft(hint.rectTransform, 18f, 140, LeftDockWidth - 36f, 120);
 
-            // The category buttons start at a y-offset taken from the right dock's default width,
+            // The category buttons start at a y-offset of 270,
             // then step down 27 px per button.
-            float categoryButtonY = RightDockDefaultWidth;
+            float categoryButtonY = 270f;
             for (int i = 0; i < VegetationCategories.Length; i++)
             {
                 string category = VegetationCategories[i];
@@ -742,7 +742,7 @@ namespace ValheimAxiom.UI.Studio
 
             if (!biomeMap.TryGetValue(biome, out List<BuildCatalogEntry> entries))
             {
-                entries = new List<BuildCatalogEntry>(VegetationScanPrefabsPerFrame);
+                entries = new List<BuildCatalogEntry>(32);
                 biomeMap[biome] = entries;
             }
 
