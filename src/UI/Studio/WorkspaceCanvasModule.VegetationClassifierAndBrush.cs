@@ -63,7 +63,7 @@ namespace ValheimAxiom.UI.Studio
             {
                 // The capacity is only a starting size for the list; it does not cap how many
                 // entries a category can hold.
-                entries = new List<BuildCatalogEntry>(VegetationScanPrefabsPerFrame);
+                entries = new List<BuildCatalogEntry>(32);
                 buckets[category] = entries;
             }
 
