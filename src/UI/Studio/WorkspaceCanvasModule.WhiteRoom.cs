@@ -103,7 +103,7 @@ namespace ValheimAxiom.UI.Studio
                         panelRect.anchorMin = new Vector2(0.5f, 0.5f);
                         panelRect.anchorMax = new Vector2(0.5f, 0.5f);
                         panelRect.pivot = new Vector2(0.5f, 0.5f);
-                        panelRect.sizeDelta = new Vector2(BlueprintLibraryHeight, 560f);
+                        panelRect.sizeDelta = new Vector2(760f, 560f);
                         panelRect.anchoredPosition = Vector2.zero;
                     }
                 }
@@ -147,19 +147,19 @@ namespace ValheimAxiom.UI.Studio
             if (studioMode)
             {
                 if (nameLabel != null) StudioUIFactory.SetTopLeft(nameLabel.GetComponent<RectTransform>(), 18f, 12f, 140f, 18f);
-                if (_blueprintCreateDialogNameInput != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogNameInput.GetComponent<RectTransform>(), 18f, 34f, BottomDockDefaultHeight, TutorialContentPad);
+                if (_blueprintCreateDialogNameInput != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogNameInput.GetComponent<RectTransform>(), 18f, 34f, 260f, 28f);
 
-                if (_blueprintCreateDialogInfoText != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogInfoText.rectTransform, 300f, TutorialCardGap, 500f, 44f);
-                if (cancelButton != null) StudioUIFactory.SetTopLeft(cancelButton.GetComponent<RectTransform>(), 572f, 70f, 112f, TutorialContentPad);
-                if (saveButton != null) StudioUIFactory.SetTopLeft(saveButton.GetComponent<RectTransform>(), 688f, 70f, 116f, TutorialContentPad);
+                if (_blueprintCreateDialogInfoText != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogInfoText.rectTransform, 300f, 14f, 500f, 44f);
+                if (cancelButton != null) StudioUIFactory.SetTopLeft(cancelButton.GetComponent<RectTransform>(), 572f, 70f, 112f, 28f);
+                if (saveButton != null) StudioUIFactory.SetTopLeft(saveButton.GetComponent<RectTransform>(), 688f, 70f, 116f, 28f);
             }
             else
             {
-                if (nameLabel != null) StudioUIFactory.SetTopLeft(nameLabel.GetComponent<RectTransform>(), 300f, BottomDockDefaultHeight, 160f, 18f);
+                if (nameLabel != null) StudioUIFactory.SetTopLeft(nameLabel.GetComponent<RectTransform>(), 300f, 260f, 160f, 18f);
                 if (_blueprintCreateDialogNameInput != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogNameInput.GetComponent<RectTransform>(), 300f, 248f, 356f, 30f);
                 if (_blueprintCreateDialogInfoText != null) StudioUIFactory.SetTopLeft(_blueprintCreateDialogInfoText.rectTransform, 300f, 96f, 436f, 138f);
                 if (cancelButton != null) StudioUIFactory.SetTopLeft(cancelButton.GetComponent<RectTransform>(), 438f, 506f, 132f, 32f);
-                if (saveButton != null) StudioUIFactory.SetTopLeft(saveButton.GetComponent<RectTransform>(), 586f, 506f, BottomDockMinHeight, 32f);
+                if (saveButton != null) StudioUIFactory.SetTopLeft(saveButton.GetComponent<RectTransform>(), 586f, 506f, 150f, 32f);
             }
         }
 
@@ -392,7 +392,7 @@ namespace ValheimAxiom.UI.Studio
             {
                 Text title = StudioUIFactory.CreateText("BuildBrowserTitle", buildHeader, "BUILD-BROWSER", 13, StudioPalette.Text, TextAnchor.MiddleLeft);
                 title.fontStyle = FontStyle.Bold;
-                StudioUIFactory.Stretch(title.rectTransform, TutorialCardGap, 0f, LeftDockMinWidth, 0f);
+                StudioUIFactory.Stretch(title.rectTransform, 14f, 0f, 180f, 0f);
                 _buildBrowserTitleText = title;
 
                 Text resizeHint = StudioUIFactory.CreateText("BuildBrowserResizeHint", buildHeader, "Rand ziehen zum Skalieren", 12, StudioPalette.MutedText, TextAnchor.MiddleRight);
@@ -511,7 +511,7 @@ namespace ValheimAxiom.UI.Studio
             gripRect.anchorMax = new Vector2(1f, 1f);
             gripRect.pivot = new Vector2(1f, 0.5f);
             gripRect.anchoredPosition = new Vector2(-8f, 0f);
-            gripRect.sizeDelta = new Vector2(42f, DockMargin);
+            gripRect.sizeDelta = new Vector2(42f, 10f);
             Image gripImage = grip.GetComponent<Image>();
             if (gripImage != null)
             {
