@@ -186,7 +186,7 @@ namespace ValheimAxiom.Core
             if (now >= _nextBuildMenuCloseTime)
             {
                 CloseVanillaBuildMenus();
-                _nextBuildMenuCloseTime = now + SelectionUiRefreshInterval;
+                _nextBuildMenuCloseTime = now + 0.25f;
             }
 
             if (now >= _nextHudRefreshTime)
@@ -1087,7 +1087,7 @@ namespace ValheimAxiom.Core
             EnterEditorCameraMode();
             CloseVanillaBuildMenus();
             HideValheimHud();
-            _nextBuildMenuCloseTime = Time.unscaledTime + SelectionUiRefreshInterval;
+            _nextBuildMenuCloseTime = Time.unscaledTime + 0.25f;
             _nextHudRefreshTime = Time.unscaledTime + 1f;
             _nextSelectionUiRefreshTime = 0f;
             _lastEditorQuickSaveIntervalMinutes = WorkspaceCanvasModule.EditorQuickSaveIntervalMinutes;
