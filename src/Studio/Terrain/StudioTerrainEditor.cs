@@ -193,21 +193,21 @@ namespace ValheimAxiom.Studio.Terrain
 
         public void SetRiseAmount(float meters)
         {
-            // The lower bound reuses MinStrokeInterval (0.05) as a minimum height in metres, so
+            // The lower bound is a minimum height of 0.05 m, so
             // the amount is never zero or negative. Rise allows up to 20 m per application.
-            _riseAmount = Mathf.Clamp(meters, MinStrokeInterval, 20f);
+            _riseAmount = Mathf.Clamp(meters, 0.05f, 20f);
         }
 
         public void SetLowerAmount(float meters)
         {
             // Lowering is capped at 2 m per application, with the same 0.05 floor.
-            _lowerAmount = Mathf.Clamp(meters, MinStrokeInterval, 2f);
+            _lowerAmount = Mathf.Clamp(meters, 0.05f, 2f);
         }
 
         public void SetDigDepth(float meters)
         {
             // Dig depth shares the 0.05 to 2 m range of Lower.
-            _digDepth = Mathf.Clamp(meters, MinStrokeInterval, 2f);
+            _digDepth = Mathf.Clamp(meters, 0.05f, 2f);
         }
 
         public void SetDigWidth(float meters)
