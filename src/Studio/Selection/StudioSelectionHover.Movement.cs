@@ -24,9 +24,9 @@ namespace ValheimAxiom.Studio.Selection
         {
             // The degree step is compared against the same minimum used for move distances, so a
             // tiny accidental step never produces an undo entry.
-            if (_selectedTargets.Count == 0 || Mathf.Abs(degrees) < MoveUndoMinDistance) return;
+            if (_selectedTargets.Count == 0 || Mathf.Abs(degrees) < 0.001f) return;
 
-            List<MoveObjectState> states = new List<MoveObjectState>(BulkSelectionVisualThreshold);
+            List<MoveObjectState> states = new List<MoveObjectState>(64);
             CaptureMoveStartStates(states);
             if (states.Count == 0) return;
 
@@ -362,7 +362,7 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private static string FormatDegrees(float degrees)
         {
-            return degrees.ToString(Mathf.Abs(degrees - Mathf.Round(degrees)) < MoveUndoMinDistance ? "0" : "0.0") + "°";
+            return degrees.ToString(Mathf.Abs(degrees - Mathf.Round(degrees)) < 0.001f ? "0" : "0.0") + "°";
         }
 
         /// <summary>
@@ -413,7 +413,7 @@ namespace ValheimAxiom.Studio.Selection
             _moveGizmoRoot.transform.rotation = GetSelectionAxisRotation();
             // Scale grows with camera distance so the handle keeps a roughly constant on-screen
             // size, clamped between MoveGizmoMinScale and 6.
-            float distanceScale = Mathf.Clamp(Vector3.Distance(camera.transform.position, anchor) * MissGraceSeconds, MoveGizmoMinScale, MoveGizmoMaxScale);
+            float distanceScale = Mathf.Clamp(Vector3.Distance(camera.transform.position, anchor) * 0.08f, MoveGizmoMinScale, MoveGizmoMaxScale);
             _moveGizmoRoot.transform.localScale = Vector3.one * distanceScale;
             _moveGizmoRoot.SetActive(true);
         }
@@ -650,9 +650,9 @@ namespace ValheimAxiom.Studio.Selection
             }
 
             // The handle sits above the top of the selection, raised by a size-based offset. The
-            // vertical extent is floored at ExtrudeMinimumStep so flat selections still lift it.
+            // vertical extent is floored at 0.02 so flat selections still lift it.
             float sizeOffset = Mathf.Max(MoveGizmoSurfaceOffset, selectionBounds.extents.magnitude * MoveGizmoSizeOffsetFactor);
-            return selectionBounds.center + Vector3.up * (Mathf.Max(selectionBounds.extents.y, ExtrudeMinimumStep) + sizeOffset);
+            return selectionBounds.center + Vector3.up * (Mathf.Max(selectionBounds.extents.y, 0.02f) + sizeOffset);
         }
 
         private bool TryGetCurrentSelectionBounds(out Bounds bounds)
@@ -755,10 +755,10 @@ namespace ValheimAxiom.Studio.Selection
             CreateMoveGizmoPart("Z_Head", MoveAxis.Z, new Vector3(0f, 0f, 1.34f), new Vector3(0.16f, 0.16f, 0.16f), StudioPalette.AxisZ);
 
             // Invisible, thicker boxes sit along each axis so the thin shafts are easy to click.
-            // Their cross-section is set by DirectMoveAutoSnapPointDistance.
-            CreateMoveGizmoHitProxy("X", new Vector3(0.72f, 0f, 0f), new Vector3(1.52f, DirectMoveAutoSnapPointDistance, DirectMoveAutoSnapPointDistance));
-            CreateMoveGizmoHitProxy("Y", new Vector3(0f, 0.72f, 0f), new Vector3(DirectMoveAutoSnapPointDistance, 1.52f, DirectMoveAutoSnapPointDistance));
-            CreateMoveGizmoHitProxy("Z", new Vector3(0f, 0f, 0.72f), new Vector3(DirectMoveAutoSnapPointDistance, DirectMoveAutoSnapPointDistance, 1.52f));
+            // Their cross-section is set by 0.24.
+            CreateMoveGizmoHitProxy("X", new Vector3(0.72f, 0f, 0f), new Vector3(1.52f, 0.24f, 0.24f));
+            CreateMoveGizmoHitProxy("Y", new Vector3(0f, 0.72f, 0f), new Vector3(0.24f, 1.52f, 0.24f));
+            CreateMoveGizmoHitProxy("Z", new Vector3(0f, 0f, 0.72f), new Vector3(0.24f, 0.24f, 1.52f));
             HighlightMoveGizmoAxis(MoveAxis.None);
             _moveGizmoRoot.SetActive(false);
         }
