@@ -311,7 +311,7 @@ namespace ValheimAxiom.Studio.Selection
             // The ray starts just above the bounds top and reaches at least 4 units down. For
             // example, extents.y = 1 starts 1 plus the sensitivity above the center and reaches
             // max(5,4) = 5.
-            Vector3 origin = bounds.center + Vector3.up * (bounds.extents.y + BlueprintGhostGizmoSensitivity);
+            Vector3 origin = bounds.center + Vector3.up * (bounds.extents.y + 0.35f);
             float distance = Mathf.Max((bounds.extents.y * 2f) + 3f, 4f);
             RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, distance);
             if (hits == null || hits.Length == 0) return false;
