@@ -259,7 +259,7 @@ namespace ValheimAxiom.Studio.Selection
         private void RefreshDirectMoveTargetSnapMarkerVisuals(Camera camera)
         {
             if (camera == null) return;
-            int count = Mathf.Min(_directMoveTargetSnapPoints.Count, BulkSelectionVisualThreshold);
+            int count = Mathf.Min(_directMoveTargetSnapPoints.Count, 64);
             for (int i = 0; i < count; i++)
             {
                 GameObject marker = EnsureDirectMoveTargetSnapMarker(i); if (marker == null) continue;
