@@ -36,12 +36,12 @@ namespace ValheimAxiom.UI.Studio
             title.fontStyle = FontStyle.Bold;
             StudioUIFactory.SetTopLeft(title.rectTransform, 16f, 12f, 280f, 24f);
             Button fullscreenButton = StudioUIFactory.CreateButton("ScreenshotCameraFullscreen", panelBody, "Vollbild", 10, StudioPalette.AccentSoft, StudioPalette.Text);
-            StudioUIFactory.SetTopLeft(fullscreenButton.GetComponent<RectTransform>(), 318f, DockMargin, 126f, TutorialContentPad);
+            StudioUIFactory.SetTopLeft(fullscreenButton.GetComponent<RectTransform>(), 318f, 10f, 126f, 28f);
             fullscreenButton.onClick.AddListener(CloseScreenshotSettingsForFullscreen);
 
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ScreenshotFovLabel", panelBody, "FOV (Sichtfeld)", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 16f, 52f, 140f, 22f);
             _screenshotFovValueText = StudioUIFactory.CreateText("ScreenshotFovValue", panelBody, "65°", 10, StudioPalette.Text, TextAnchor.MiddleRight);
-            StudioUIFactory.SetTopLeft(_screenshotFovValueText.rectTransform, BlueprintLibraryMinWidth, 52f, 84f, 22f);
+            StudioUIFactory.SetTopLeft(_screenshotFovValueText.rectTransform, 360f, 52f, 84f, 22f);
             MakeNumericValueEditable(
                 _screenshotFovValueText,
                 "ScreenshotFovValueInput",
@@ -56,11 +56,11 @@ namespace ValheimAxiom.UI.Studio
             _screenshotFovSlider = CreateScreenshotFovSlider(panelBody, 16f, 80f, 428f, 12f);
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ScreenshotMoveSpeedLabel", panelBody, "Kamera Bewegung", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 16f, 104f, 140f, 22f);
             _screenshotMoveSpeedValueText = StudioUIFactory.CreateText("ScreenshotMoveSpeedValue", panelBody, "100%", 10, StudioPalette.Text, TextAnchor.MiddleRight);
-            StudioUIFactory.SetTopLeft(_screenshotMoveSpeedValueText.rectTransform, BlueprintLibraryMinWidth, 104f, 84f, 22f);
+            StudioUIFactory.SetTopLeft(_screenshotMoveSpeedValueText.rectTransform, 360f, 104f, 84f, 22f);
             MakeNumericValueEditable(
                 _screenshotMoveSpeedValueText,
                 "ScreenshotMoveSpeedValueInput",
-                DockMargin,
+                10f,
                 800f,
                 true,
                 0,
@@ -71,7 +71,7 @@ namespace ValheimAxiom.UI.Studio
             _screenshotMoveSpeedSlider = CreateCameraMoveSpeedPercentSlider(panelBody, 16f, 132f, 428f, 12f);
             StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("ScreenshotZoomLabel", panelBody, "Mausrad Zoom", 10, StudioPalette.MutedText, TextAnchor.MiddleLeft).rectTransform, 16f, 156f, 140f, 22f);
             _screenshotZoomValueText = StudioUIFactory.CreateText("ScreenshotZoomValue", panelBody, "25%", 10, StudioPalette.Text, TextAnchor.MiddleRight);
-            StudioUIFactory.SetTopLeft(_screenshotZoomValueText.rectTransform, BlueprintLibraryMinWidth, 156f, 84f, 22f);
+            StudioUIFactory.SetTopLeft(_screenshotZoomValueText.rectTransform, 360f, 156f, 84f, 22f);
             MakeNumericValueEditable(
                 _screenshotZoomValueText,
                 "ScreenshotZoomValueInput",
@@ -501,11 +501,11 @@ namespace ValheimAxiom.UI.Studio
                 sb.Append(':').Append(Mathf.RoundToInt(info.Position.x * 100f));
                 sb.Append(',').Append(Mathf.RoundToInt(info.Position.y * 100f));
                 sb.Append(',').Append(Mathf.RoundToInt(info.Position.z * 100f));
-                // Rotation is scaled by DockMargin before rounding, so that constant also sets how
+                // Rotation is scaled by 10 before rounding, so that constant also sets how
                 // fine a rotation change must be to count.
-                sb.Append(':').Append(Mathf.RoundToInt(info.Rotation.x * DockMargin));
-                sb.Append(',').Append(Mathf.RoundToInt(info.Rotation.y * DockMargin));
-                sb.Append(',').Append(Mathf.RoundToInt(info.Rotation.z * DockMargin));
+                sb.Append(':').Append(Mathf.RoundToInt(info.Rotation.x * 10f));
+                sb.Append(',').Append(Mathf.RoundToInt(info.Rotation.y * 10f));
+                sb.Append(',').Append(Mathf.RoundToInt(info.Rotation.z * 10f));
                 // Support percent is part of the signature, so a change in structural support
                 // alone also rebuilds the inspector.
                 sb.Append(':').Append(info.SupportPercent);
