@@ -33,7 +33,7 @@ public sealed partial class WorkspaceCanvasModule
         float y = 0f;
 
         AddSection(panelParent, "SELECT SETTINGS", y);
-        y += TutorialContentPad;
+        y += 28f;
 
         Button worldSelectionToggle = StudioUIFactory.CreateButton("SelectWorldSelectionToggle", panelParent, string.Empty, 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(worldSelectionToggle.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 28f);
@@ -89,7 +89,7 @@ public sealed partial class WorkspaceCanvasModule
         MakeNumericValueEditable(_selectPolygonPointCountValueText, "SelectPolygonPointCountValueInput", StudioSelectionHover.PolygonSelectionPointMinimum, StudioSelectionHover.PolygonSelectionPointMaximum, true, 0, string.Empty, () => ValheimAxiom.Studio.Selection.StudioSelectionHover.PolygonSelectionPointCount, SetPolygonSelectionPointCount, "Punkte im Polygon");
         y += 26f;
         _selectPolygonPointCountSlider = CreatePolygonPointCountSlider(panelParent, 18f, y, LeftDockWidth - 36f, 13f, "SelectPolygonPointCountSlider");
-        y += TutorialContentPad;
+        y += 28f;
 
         Button fourPointToggle = StudioUIFactory.CreateButton("SelectFourPointToggle", panelParent, string.Empty, 10, StudioTile, StudioPalette.Text);
         StudioUIFactory.SetTopLeft(fourPointToggle.GetComponent<RectTransform>(), 18f, y, LeftDockWidth - 36f, 26f);
