@@ -309,7 +309,7 @@ namespace ValheimAxiom.Studio.Selection
             Bounds bounds = _directMoveStartSelectionBounds;
             bounds.center += _directMoveBaseDelta;
             // The ray starts just above the bounds top and reaches at least 4 units down. For
-            // example, extents.y = 1 starts 1 plus the sensitivity above the center and reaches
+            // example, extents.y = 1 starts 1.35 above the center and reaches
             // max(5,4) = 5.
             Vector3 origin = bounds.center + Vector3.up * (bounds.extents.y + 0.35f);
             float distance = Mathf.Max((bounds.extents.y * 2f) + 3f, 4f);

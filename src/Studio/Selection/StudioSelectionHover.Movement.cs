@@ -22,8 +22,8 @@ namespace ValheimAxiom.Studio.Selection
         /// </summary>
         private void RotateSelectionByStep(float degrees, Camera camera)
         {
-            // The degree step is compared against the same minimum used for move distances, so a
-            // tiny accidental step never produces an undo entry.
+            // A degree step below 0.001 is ignored, so a tiny accidental step never produces an
+            // undo entry.
             if (_selectedTargets.Count == 0 || Mathf.Abs(degrees) < 0.001f) return;
 
             List<MoveObjectState> states = new List<MoveObjectState>(64);
@@ -755,7 +755,6 @@ namespace ValheimAxiom.Studio.Selection
             CreateMoveGizmoPart("Z_Head", MoveAxis.Z, new Vector3(0f, 0f, 1.34f), new Vector3(0.16f, 0.16f, 0.16f), StudioPalette.AxisZ);
 
             // Invisible, thicker boxes sit along each axis so the thin shafts are easy to click.
-            // Their cross-section is set by 0.24.
             CreateMoveGizmoHitProxy("X", new Vector3(0.72f, 0f, 0f), new Vector3(1.52f, 0.24f, 0.24f));
             CreateMoveGizmoHitProxy("Y", new Vector3(0f, 0.72f, 0f), new Vector3(0.24f, 1.52f, 0.24f));
             CreateMoveGizmoHitProxy("Z", new Vector3(0f, 0f, 0.72f), new Vector3(0.24f, 0.24f, 1.52f));

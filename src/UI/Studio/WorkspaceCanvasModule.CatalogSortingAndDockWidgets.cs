@@ -419,11 +419,11 @@ namespace ValheimAxiom.UI.Studio
             StudioUIFactory.SetTopLeft(_locationStatusText.rectTransform, 520f, 0f, 250f, StatusBarHeight);
             _rotationStatusText = StudioUIFactory.CreateText("RotationStatus", _statusBar.transform, "Rotation: —", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
             StudioUIFactory.SetTopLeft(_rotationStatusText.rectTransform, 790f, 0f, 270f, StatusBarHeight);
-            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, 520f + 560f, 0f, 160f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(StudioUIFactory.CreateText("SnapStatus", _statusBar.transform, "Snap: 0.5m", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter).rectTransform, 1080f, 0f, 160f, StatusBarHeight);
             _fpsStatusText = StudioUIFactory.CreateText("FpsStatus", _statusBar.transform, "FPS: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, 520f + 740f, 0f, 110f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_fpsStatusText.rectTransform, 1260f, 0f, 110f, StatusBarHeight);
             _memoryStatusText = StudioUIFactory.CreateText("MemoryStatus", _statusBar.transform, "Memory: --", 14, StudioPalette.MutedText, TextAnchor.MiddleCenter);
-            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, 520f + 870f, 0f, 180f, StatusBarHeight);
+            StudioUIFactory.SetTopLeft(_memoryStatusText.rectTransform, 1390f, 0f, 180f, StatusBarHeight);
         }
 
         /// <summary>

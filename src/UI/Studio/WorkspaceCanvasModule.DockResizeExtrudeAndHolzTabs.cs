@@ -124,8 +124,7 @@ namespace ValheimAxiom.UI.Studio
                     rect.sizeDelta = new Vector2(newRefWidth - 24f, size.y);
                     continue;
                 }
-                // Rows at x 12 sized by 28 keep that pad as their total margin;
-                // when 28 equals 24 the previous rule already matched them.
+                // Rows at x 12 sized by 28 keep that pad as their total margin.
                 if (Mathf.Abs(position.x - 12f) < 1.5f && Mathf.Abs(size.x - (oldRefWidth - 28f)) < 2.5f)
                 {
                     rect.sizeDelta = new Vector2(newRefWidth - 28f, size.y);

@@ -501,7 +501,7 @@ namespace ValheimAxiom.UI.Studio
                 sb.Append(':').Append(Mathf.RoundToInt(info.Position.x * 100f));
                 sb.Append(',').Append(Mathf.RoundToInt(info.Position.y * 100f));
                 sb.Append(',').Append(Mathf.RoundToInt(info.Position.z * 100f));
-                // Rotation is scaled by 10 before rounding, so that constant also sets how
+                // Rotation is scaled by 10 before rounding, so that factor also sets how
                 // fine a rotation change must be to count.
                 sb.Append(':').Append(Mathf.RoundToInt(info.Rotation.x * 10f));
                 sb.Append(',').Append(Mathf.RoundToInt(info.Rotation.y * 10f));
