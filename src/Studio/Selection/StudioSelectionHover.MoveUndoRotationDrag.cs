@@ -378,7 +378,7 @@ namespace ValheimAxiom.Studio.Selection
         /// whose own history is empty, or whose move batch has no live objects left, are discarded
         /// and the next older entry is tried.
         /// </summary>
-        public void UndoLastDelete()
+        public void UndoLastAction()
         {
             while (_undoActionStack.Count > 0)
             {

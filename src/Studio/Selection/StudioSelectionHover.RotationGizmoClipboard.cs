@@ -579,7 +579,7 @@ namespace ValheimAxiom.Studio.Selection
 
             if (GetUndoShortcutDown())
             {
-                UndoLastDelete();
+                UndoLastAction();
                 return;
             }
 

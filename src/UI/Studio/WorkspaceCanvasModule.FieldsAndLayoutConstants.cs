@@ -278,7 +278,7 @@ namespace ValheimAxiom.UI.Studio
         private Text _positionValueText;
         private Text _rotationValueText;
         private Text _scaleValueText;
-        private Text _snappingValueText;
+        private Text _integrityValueText;
         private Text _materialValueText;
         private RectTransform _selectionNumberLayer;
         private Vector3 _selectionLabelLastCameraPosition;

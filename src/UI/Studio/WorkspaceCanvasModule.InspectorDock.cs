@@ -26,7 +26,7 @@ private void BuildInspectorDock()
             _positionValueText = AddPropertyLabel(content, "Position", "-", 54f);
             _rotationValueText = AddPropertyLabel(content, "Rotation", "-", 86);
             _scaleValueText = AddPropertyLabel(content, "Scale", "-", 118);
-            _snappingValueText = AddPropertyLabel(content, "Integrity", "-", 150);
+            _integrityValueText = AddPropertyLabel(content, "Integrity", "-", 150);
             _materialValueText = AddPropertyLabel(content, "Piece", "None", 182, 72);
             // The piece label gets 72 units of height (the extra argument), so it wraps across
             // several lines. Overflow past that height is cut off.

@@ -203,7 +203,7 @@ namespace ValheimAxiom.UI.Studio
             }
             if (StudioSelectionHover.Instance != null)
             {
-                StudioSelectionHover.Instance.UndoLastDelete();
+                StudioSelectionHover.Instance.UndoLastAction();
             }
         }
         public static void TriggerRedoToolbarActionFromShortcut()
@@ -328,7 +328,7 @@ namespace ValheimAxiom.UI.Studio
             SetText(_positionValueText, FormatVector(position));
             SetText(_rotationValueText, FormatVector(rotation));
             SetText(_scaleValueText, FormatVector(scale));
-            SetText(_snappingValueText, "-");
+            SetText(_integrityValueText, "-");
             SetText(_materialValueText, "Object");
         }
 
@@ -342,7 +342,7 @@ namespace ValheimAxiom.UI.Studio
             SetText(_positionValueText, "Mehrfach");
             SetText(_rotationValueText, "Mehrfach");
             SetText(_scaleValueText, "Mehrfach");
-            SetText(_snappingValueText, "Mehrfach");
+            SetText(_integrityValueText, "Mehrfach");
             SetText(_materialValueText, "Objects");
         }
 
@@ -356,7 +356,7 @@ namespace ValheimAxiom.UI.Studio
             SetText(_positionValueText, "-");
             SetText(_rotationValueText, "-");
             SetText(_scaleValueText, "-");
-            SetText(_snappingValueText, "-");
+            SetText(_integrityValueText, "-");
             SetText(_materialValueText, "None");
             SetPreviewTexture(null, "Kein Bauteil");
         }
@@ -397,7 +397,7 @@ namespace ValheimAxiom.UI.Studio
             _positionValueText = null;
             _rotationValueText = null;
             _scaleValueText = null;
-            _snappingValueText = null;
+            _integrityValueText = null;
             _materialValueText = null;
             _worldSelectionToggleText = null;
             _zoomValueText = null;

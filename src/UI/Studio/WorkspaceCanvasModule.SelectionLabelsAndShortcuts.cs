@@ -41,7 +41,7 @@ namespace ValheimAxiom.UI.Studio
             if (selection == null || selection.Length == 0)
             {
                 ClearSelectionInfo();
-                SetText(_snappingValueText, "-");
+                SetText(_integrityValueText, "-");
 
                 if (IsBuildToolLabel(_activeToolLabel) && !string.IsNullOrEmpty(_selectedBuildLabel))
                 {
@@ -69,7 +69,7 @@ namespace ValheimAxiom.UI.Studio
                 SetText(_positionValueText, FormatVector(info.Position));
                 SetText(_rotationValueText, FormatVector(info.Rotation));
                 SetText(_scaleValueText, FormatVector(info.Scale));
-                SetText(_snappingValueText, FormatIntegrity(info));
+                SetText(_integrityValueText, FormatIntegrity(info));
                 SetText(_materialValueText, string.IsNullOrEmpty(info.PieceName) ? "Object" : info.PieceName);
                 SetPreviewTexture(info.PreviewTexture, string.IsNullOrEmpty(info.PieceName) ? info.Name : info.PieceName);
             }
@@ -84,7 +84,7 @@ namespace ValheimAxiom.UI.Studio
                 SetText(_positionValueText, "Mehrfach");
                 SetText(_rotationValueText, "Mehrfach");
                 SetText(_scaleValueText, "Mehrfach");
-                SetText(_snappingValueText, FormatMultiIntegrity(selection));
+                SetText(_integrityValueText, FormatMultiIntegrity(selection));
                 SetText(_materialValueText, FormatMultiPieceNames(selection));
                 SetPreviewTexture(null, selection.Length + " Objekte");
             }

@@ -374,7 +374,7 @@ namespace ValheimAxiom.UI.Studio
                     // that case.
                     if (StudioSelectionHover.Instance != null)
                     {
-                        StudioSelectionHover.Instance.UndoLastDelete();
+                        StudioSelectionHover.Instance.UndoLastAction();
                     }
                     SetStatus("Undo: linker Toolbar-Pfeil ausgeführt.");
                 });
@@ -494,7 +494,7 @@ namespace ValheimAxiom.UI.Studio
                 {
                     if (StudioSelectionHover.Instance != null)
                     {
-                        StudioSelectionHover.Instance.UndoLastDelete();
+                        StudioSelectionHover.Instance.UndoLastAction();
                     }
                     SetStatus("Undo: letzter Schritt rückgängig gemacht.");
                 }
