@@ -312,7 +312,7 @@ namespace ValheimAxiom.Studio.Selection
             // example, extents.y = 1 starts 1.35 above the center and reaches
             // max(5,4) = 5.
             Vector3 origin = bounds.center + Vector3.up * (bounds.extents.y + 0.35f);
-            float distance = Mathf.Max((bounds.extents.y * 2f) + 3f, 4f);
+            float distance = Mathf.Max((bounds.extents.y * 2f) + DirectMoveSupportRayExtra, 4f);
             RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, distance);
             if (hits == null || hits.Length == 0) return false;
             Array.Sort(hits, delegate (RaycastHit a, RaycastHit b) { return a.distance.CompareTo(b.distance); });
